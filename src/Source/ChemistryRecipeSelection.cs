@@ -1,0 +1,7 @@
+namespace BrateVo
+{
+    internal static class ChemistryRecipeSelection
+    {
+        private static string? _failure;
+    }
+}

@@ -1,0 +1,58 @@
+using HarmonyLib;
+using Il2CppInterop.Runtime;
+using Il2CppInterop.Runtime.InteropTypes;
+using Il2CppScheduleOne.NPCs.Behaviour;
+using Il2CppScheduleOne.ObjectScripts;
+using UnityEngine;
+using IACompiler = Il2CppScheduleOne.NPCs.Behaviour.StartMixingStationBehaviour.ObjectCompilerGeneratedNPrivateSealedIEnumerator1ObjectIEnumeratorIDisposableInObStQuItInObInObUnique;
+
+namespace BrateVo;
+
+[HarmonyPatch(typeof(IACompiler), nameof(IACompiler.MoveNext))]
+static class RefineryEmployeeRoutine
+{
+    sealed class Preparation(IACompiler routine, MixingStation station)
+    {
+        internal readonly IACompiler Routine = routine;
+        internal readonly MixingStation Station = station;
+        internal double Elapsed;
+        internal int Frame = Time.frameCount;
+    }
+
+    static readonly HashSet<nint> Failures = [];
+    static readonly Dictionary<nint, Preparation> Preparations = [];
+
+    internal static void Clear()
+    {
+        Failures.Clear();
+        Preparations.Clear();
+    }
+
+    internal static void Forget(StartMixingStationBehaviour behaviour) => Preparations.Remove(((Il2CppObjectBase)behaviour).Pointer);
+
+    [HarmonyPrefix]
+    internal static void CaptureState(IACompiler __instance, out int __state) => __state = __instance.__1__state;
+
+    [HarmonyPostfix]
+    internal static void Postfix(IACompiler __instance, bool __result, int __state)
+    {
+        StartMixingStationBehaviour behaviour = __instance.__4__this;
+        if (!__result || __state != 1 || __instance.__1__state != 2 || behaviour == null || !NativeFiltration.IsFilter(behaviour.targetStation)) return;
+        Preparations[((Il2CppObjectBase)behaviour).Pointer] = new(__instance, behaviour.targetStation);
+        __instance.__2__current = null;
+    }
+}
+
+[HarmonyPatch]
+static class RefineryEmployeeRoutineCleanup
+{
+    [HarmonyTargetMethods]
+    static IEnumerable<System.Reflection.MethodBase> Targets()
+    {
+        yield return AccessTools.Method(typeof(StartMixingStationBehaviour), nameof(StartMixingStationBehaviour.StopCook));
+        yield return AccessTools.Method(typeof(StartMixingStationBehaviour), nameof(StartMixingStationBehaviour.Deactivate));
+    }
+
+    [HarmonyPrefix]
+    internal static void Prefix(StartMixingStationBehaviour __instance) => RefineryEmployeeRoutine.Forget(__instance);
+}
