@@ -110,4 +110,56 @@ namespace BrateVo
         Complete,
         Cancelled
     }
+
+    public enum StationSoundCue
+    {
+        Stir,
+        Processor,
+        Latch,
+        Draw,
+        Servo,
+        Glass,
+        Complete,
+        Inject,
+        Pour,
+        Lift,
+        GlassSlide,
+        BeakerArm,
+        Pump,
+        Drip,
+        Burner,
+        BoilReagent,
+        BoilFirst,
+        BoilCenter,
+        Spore,
+        MjLoop,
+        CrankLoop,
+        CokeLoop,
+        Boil_ProcessActive,
+        Boil
+    }
+
+    public enum StrainKind
+    {
+        Weed,
+        Coca,
+        Meth,
+        Spores,
+        MarryJane,
+        Regular,
+        Rare,
+        Supplier,
+        ImportedSupplier,
+        Hybrid,
+        Cocaine,
+        Synthetic,
+        Super,
+        Seed,
+        ReGene,
+        Lsd,
+        Ghost,
+        Conventional,
+        Clone,
+        Base
+    }
 }
