@@ -1,0 +1,12 @@
+// Stand-in for Il2CppFishNet.Component.Transforming.NetworkTransform: would replicate its Transform; here it only stores its settings.
+namespace Il2CppFishNet.Component.Transforming
+{
+    public class NetworkTransform : Il2CppFishNet.Object.NetworkBehaviour
+    {
+        public bool SynchronizePosition { get; set; } = true;
+
+        public bool SynchronizeRotation { get; set; } = true;
+
+        public bool SynchronizeScale { get; set; } = true;
+    }
+}

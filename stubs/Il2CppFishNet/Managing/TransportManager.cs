@@ -1,0 +1,8 @@
+// Stand-in for Il2CppFishNet.Managing.Transporting.TransportManager and Il2CppFishNet.Transporting.Channel: nothing is sent.
+namespace Il2CppFishNet.Managing.Transporting
+{
+    public class TransportManager : Il2CppSystem.Object
+    {
+        public int GetMTU(byte channel) => 1200;
+    }
+}

@@ -1,0 +1,358 @@
+// Stand-in for Il2CppTMPro (TMP_Text, TextMeshProUGUI, TextMeshPro, TMP_FontAsset, TMP_Settings, TMP_InputField and the text enums): text components that store their text and the properties set on them.
+using UnityEngine;
+
+namespace Il2CppTMPro
+{
+    public abstract class TMP_Text : UnityEngine.UI.MaskableGraphic
+    {
+        private string _text = string.Empty;
+
+        public TMP_Text()
+        {
+        }
+
+        public TMP_Text(IntPtr pointer) : base(pointer)
+        {
+        }
+
+        public virtual string text
+        {
+            get => _text;
+            set => _text = value ?? string.Empty;
+        }
+
+        public TMP_FontAsset font { get; set; }
+
+        public Material fontSharedMaterial { get; set; }
+
+        public Material fontMaterial
+        {
+            get => fontSharedMaterial;
+            set => fontSharedMaterial = value;
+        }
+
+        public float fontSize { get; set; } = 36f;
+
+        public float fontSizeMin { get; set; } = 18f;
+
+        public float fontSizeMax { get; set; } = 72f;
+
+        public bool enableAutoSizing { get; set; }
+
+        public bool autoSizeTextContainer { get; set; }
+
+        public FontStyles fontStyle { get; set; }
+
+        public FontWeight fontWeight { get; set; } = FontWeight.Regular;
+
+        public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
+
+        public HorizontalAlignmentOptions horizontalAlignment { get; set; } = HorizontalAlignmentOptions.Left;
+
+        public VerticalAlignmentOptions verticalAlignment { get; set; } = VerticalAlignmentOptions.Top;
+
+        public bool enableWordWrapping { get; set; } = true;
+
+        public TextWrappingModes textWrappingMode
+        {
+            get => enableWordWrapping ? TextWrappingModes.Normal : TextWrappingModes.NoWrap;
+            set => enableWordWrapping = value != TextWrappingModes.NoWrap;
+        }
+
+        public TextOverflowModes overflowMode { get; set; }
+
+        public bool richText { get; set; } = true;
+
+        public bool isRightToLeftText { get; set; }
+
+        public bool enableKerning { get; set; } = true;
+
+        public bool extraPadding { get; set; }
+
+        public bool parseCtrlCharacters { get; set; } = true;
+
+        public float characterSpacing { get; set; }
+
+        public float wordSpacing { get; set; }
+
+        public float lineSpacing { get; set; }
+
+        public float paragraphSpacing { get; set; }
+
+        public Vector4 margin { get; set; }
+
+        public Color faceColor { get; set; } = Color.white;
+
+        public Color outlineColor { get; set; } = Color.black;
+
+        public float outlineWidth { get; set; }
+
+        public bool enableVertexGradient { get; set; }
+
+        public int maxVisibleCharacters { get; set; } = 99999;
+
+        public int maxVisibleLines { get; set; } = 99999;
+
+        public int pageToDisplay { get; set; } = 1;
+
+        public float alpha
+        {
+            get => color.a;
+            set
+            {
+                var c = color;
+                c.a = value;
+                color = c;
+            }
+        }
+
+        public string GetParsedText() => richText ? System.Text.RegularExpressions.Regex.Replace(_text, "<[^>]+>", string.Empty) : _text;
+
+        public float preferredWidth => GetParsedText().Split('\n').Select(l => l.Length).DefaultIfEmpty(0).Max() * fontSize * 0.5f;
+
+        public float preferredHeight => GetParsedText().Split('\n').Length * fontSize * 1.2f;
+
+        public float renderedWidth => preferredWidth;
+
+        public float renderedHeight => preferredHeight;
+
+        public Bounds bounds => new(Vector3.zero, new Vector3(preferredWidth, preferredHeight, 0f));
+
+        public Bounds textBounds => bounds;
+
+        public TMP_TextInfo textInfo => new(this);
+
+        public bool isTextOverflowing => false;
+
+        public void SetText(string sourceText) => text = sourceText;
+
+        public void SetText(string sourceText, bool syncTextInputBox) => text = sourceText;
+
+        public void SetText(string sourceText, float arg0) => text = FormatTmp(sourceText, arg0);
+
+        public void SetText(string sourceText, float arg0, float arg1) => text = FormatTmp(sourceText, arg0, arg1);
+
+        private static string FormatTmp(string format, params float[] args) =>
+            System.Text.RegularExpressions.Regex.Replace(format ?? string.Empty, @"\{(\d)(?::(\d+))?\}", m =>
+            {
+                var index = int.Parse(m.Groups[1].Value);
+                if (index >= args.Length)
+                {
+                    return m.Value;
+                }
+                return m.Groups[2].Success ? args[index].ToString("F" + m.Groups[2].Value) : args[index].ToString();
+            });
+
+        public Vector2 GetPreferredValues() => new(preferredWidth, preferredHeight);
+
+        public Vector2 GetPreferredValues(string text)
+        {
+            var plain = richText ? System.Text.RegularExpressions.Regex.Replace(text ?? string.Empty, "<[^>]+>", string.Empty) : text ?? string.Empty;
+            return new Vector2(plain.Split('\n').Select(l => l.Length).DefaultIfEmpty(0).Max() * fontSize * 0.5f, plain.Split('\n').Length * fontSize * 1.2f);
+        }
+
+        public Vector2 GetPreferredValues(float width, float height) => GetPreferredValues();
+
+        public void ForceMeshUpdate()
+        {
+        }
+
+        public void ForceMeshUpdate(bool ignoreActiveState, bool forceTextReparsing)
+        {
+        }
+
+        public void UpdateMeshPadding()
+        {
+        }
+    }
+
+    public class TMP_TextInfo : Il2CppSystem.Object
+    {
+        public TMP_TextInfo(TMP_Text text)
+        {
+            textComponent = text;
+            var parsed = text?.GetParsedText() ?? string.Empty;
+            characterCount = parsed.Length;
+            lineCount = parsed.Length == 0 ? 0 : parsed.Split('\n').Length;
+            wordCount = parsed.Split(new[] { ' ', '\n', '\t' }, StringSplitOptions.RemoveEmptyEntries).Length;
+        }
+
+        public TMP_Text textComponent { get; }
+
+        public int characterCount { get; }
+
+        public int lineCount { get; }
+
+        public int wordCount { get; }
+
+        public int linkCount => 0;
+
+        public int pageCount => 1;
+    }
+
+    public class TextMeshProUGUI : TMP_Text
+    {
+        public TextMeshProUGUI()
+        {
+        }
+
+        public TextMeshProUGUI(IntPtr pointer) : base(pointer)
+        {
+        }
+    }
+
+    public class TextMeshPro : TMP_Text
+    {
+        public TextMeshPro()
+        {
+        }
+
+        public TextMeshPro(IntPtr pointer) : base(pointer)
+        {
+        }
+
+        public int sortingOrder { get; set; }
+
+        public int sortingLayerID { get; set; }
+
+        public Renderer renderer => GetComponent<MeshRenderer>() ?? gameObject.AddComponent<MeshRenderer>();
+
+        internal override bool NeedsRectTransform => true;
+    }
+
+    public class TMP_FontAsset : UnityEngine.ScriptableObject
+    {
+        public TMP_FontAsset()
+        {
+        }
+
+        public TMP_FontAsset(IntPtr pointer) : base(pointer)
+        {
+        }
+
+        public Material material { get; set; }
+
+        public Font sourceFontFile { get; set; }
+
+        public System.Collections.Generic.List<TMP_FontAsset> fallbackFontAssetTable { get; set; } = new();
+
+        public static TMP_FontAsset CreateFontAsset(Font font) => new() { name = font?.name ?? string.Empty, sourceFontFile = font };
+
+        public bool HasCharacter(char character) => true;
+
+        public bool HasCharacters(string text) => true;
+    }
+
+    public static class TMP_Settings
+    {
+        public static TMP_FontAsset defaultFontAsset { get; set; }
+
+        public static float defaultFontSize { get; set; } = 36f;
+
+        public static bool enableWordWrapping { get; set; } = true;
+
+        public static bool enableKerning { get; set; } = true;
+
+        public static System.Collections.Generic.List<TMP_FontAsset> fallbackFontAssets { get; set; } = new();
+    }
+
+    [Flags]
+    public enum FontStyles
+    {
+        Normal = 0,
+        Bold = 1,
+        Italic = 2,
+        Underline = 4,
+        LowerCase = 8,
+        UpperCase = 16,
+        SmallCaps = 32,
+        Strikethrough = 64,
+        Superscript = 128,
+        Subscript = 256,
+        Highlight = 512,
+    }
+
+    public enum FontWeight
+    {
+        Thin = 100,
+        ExtraLight = 200,
+        Light = 300,
+        Regular = 400,
+        Medium = 500,
+        SemiBold = 600,
+        Bold = 700,
+        Heavy = 800,
+        Black = 900,
+    }
+
+    public enum TextAlignmentOptions
+    {
+        TopLeft = 257,
+        Top = 258,
+        TopRight = 260,
+        TopJustified = 264,
+        TopFlush = 272,
+        TopGeoAligned = 288,
+        Left = 513,
+        Center = 514,
+        Right = 516,
+        Justified = 520,
+        Flush = 528,
+        CenterGeoAligned = 544,
+        BottomLeft = 1025,
+        Bottom = 1026,
+        BottomRight = 1028,
+        BottomJustified = 1032,
+        BottomFlush = 1040,
+        BottomGeoAligned = 1056,
+        BaselineLeft = 2049,
+        Baseline = 2050,
+        BaselineRight = 2052,
+        MidlineLeft = 4097,
+        Midline = 4098,
+        MidlineRight = 4100,
+        CaplineLeft = 8193,
+        Capline = 8194,
+        CaplineRight = 8196,
+        Converted = 65535,
+    }
+
+    public enum HorizontalAlignmentOptions
+    {
+        Left = 1,
+        Center = 2,
+        Right = 4,
+        Justified = 8,
+        Flush = 16,
+        Geometry = 32,
+    }
+
+    public enum VerticalAlignmentOptions
+    {
+        Top = 256,
+        Middle = 512,
+        Bottom = 1024,
+        Baseline = 2048,
+        Geometry = 4096,
+        Capline = 8192,
+    }
+
+    public enum TextOverflowModes
+    {
+        Overflow,
+        Ellipsis,
+        Masking,
+        Truncate,
+        ScrollRect,
+        Page,
+        Linked,
+    }
+
+    public enum TextWrappingModes
+    {
+        NoWrap,
+        Normal,
+        PreserveWhitespace,
+        PreserveWhitespaceNoWrap,
+    }
+}

@@ -1,0 +1,167 @@
+// Stand-in for Il2CppScheduleOne.Product.ProductManager: keeps all, discovered and listed products, their asking prices and mix recipes.
+using System.Runtime.CompilerServices;
+using Il2CppFishNet.Connection;
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.Effects;
+using Il2CppScheduleOne.StationFramework;
+
+namespace Il2CppScheduleOne.Product
+{
+    public class ProductManager : NetworkSingleton<ProductManager>
+    {
+        public static Il2CppSystem.Collections.Generic.List<ProductDefinition> DiscoveredProducts { get; set; } = new();
+
+        public static Il2CppSystem.Collections.Generic.List<ProductDefinition> ListedProducts { get; set; } = new();
+
+        public Il2CppSystem.Collections.Generic.List<ProductDefinition> AllProducts { get; set; } = new();
+
+        public Il2CppSystem.Collections.Generic.List<ProductDefinition> DefaultKnownProducts { get; set; } = new();
+
+        public Il2CppSystem.Collections.Generic.List<PropertyItemDefinition> ValidMixIngredients { get; set; } = new();
+
+        public Il2CppSystem.Collections.Generic.List<string> ProductNames { get; set; } = new();
+
+        public Il2CppSystem.Collections.Generic.List<StationRecipe> mixRecipes { get; set; } = new();
+
+        public Il2CppSystem.Collections.Generic.Dictionary<ProductDefinition, float> ProductPrices { get; set; } = new();
+
+        public WeedDefinition DefaultWeed { get; set; }
+
+        public CocaineDefinition DefaultCocaine { get; set; }
+
+        public MethDefinition DefaultMeth { get; set; }
+
+        public ShroomDefinition DefaultShroom { get; set; }
+
+        public static float CalculateProductValue(float basePrice, Il2CppSystem.Collections.Generic.List<Effect> properties)
+        {
+            var multiplier = 1f;
+            var change = 0f;
+            foreach (var property in properties)
+            {
+                if (property != null)
+                {
+                    multiplier += property.ValueMultiplier;
+                    change += property.ValueChange;
+                }
+            }
+            return Math.Max(1f, basePrice * multiplier + change);
+        }
+
+        public static float CalculateProductValue(ProductDefinition product, float basePrice) =>
+            CalculateProductValue(basePrice, product?.Properties ?? new());
+
+        public ProductDefinition GetProduct(string id) => AllProducts.Find(p => p != null && p.ID == id);
+
+        public ProductDefinition GetKnownProduct(EDrugType type, Il2CppSystem.Collections.Generic.List<Effect> properties)
+        {
+            foreach (var product in AllProducts)
+            {
+                if (product == null || product.DrugType != type || product.Properties.Count != properties.Count)
+                {
+                    continue;
+                }
+                if (properties.ToArray().All(p => p != null && product.Properties.ToArray().Any(q => q != null && q.ID == p.ID)))
+                {
+                    return product;
+                }
+            }
+            return null;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public float GetPrice(ProductDefinition product) =>
+            product == null ? 0f : ProductPrices.ContainsKey(product) ? ProductPrices[product] : product.MarketValue;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SendPrice(string productID, float value) => SetPrice(null, productID, value);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SetPrice(NetworkConnection conn, string productID, float value) => RpcLogic___SetPrice_4077118173(conn, productID, value);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void RpcLogic___SendPrice_606697822(string productID, float value) => SetPrice(null, productID, value);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void RpcLogic___SetPrice_4077118173(NetworkConnection conn, string productID, float value)
+        {
+            var product = GetProduct(productID);
+            if (product != null)
+            {
+                ProductPrices[product] = value;
+            }
+        }
+
+        public void SetProductDiscovered(NetworkConnection conn, string productID, bool autoList)
+        {
+            var product = GetProduct(productID);
+            if (product == null)
+            {
+                return;
+            }
+            if (!DiscoveredProducts.Contains(product))
+            {
+                DiscoveredProducts.Add(product);
+            }
+            if (autoList)
+            {
+                SetProductListed(conn, productID, true);
+            }
+        }
+
+        public void SetProductListed(NetworkConnection conn, string productID, bool listed)
+        {
+            var product = GetProduct(productID);
+            if (product == null)
+            {
+                return;
+            }
+            if (listed && !ListedProducts.Contains(product))
+            {
+                ListedProducts.Add(product);
+            }
+            else if (!listed)
+            {
+                ListedProducts.Remove(product);
+            }
+        }
+
+        public StationRecipe GetRecipe(string productID, string mixerID)
+        {
+            foreach (var recipe in mixRecipes)
+            {
+                var ids = recipe?.Ingredients?.ToArray().Select(i => i?.Item?.ID).ToArray();
+                if (ids != null && ids.Contains(productID) && ids.Contains(mixerID))
+                {
+                    return recipe;
+                }
+            }
+            return null;
+        }
+
+        public void CreateMixRecipe(NetworkConnection conn, string productID, string mixerID, string outputID)
+        {
+            var product = Registry.GetItem(productID);
+            var mixer = Registry.GetItem(mixerID);
+            var output = Registry.GetItem(outputID)?.TryCast<ProductDefinition>();
+            if (product == null || mixer == null || output == null || GetRecipe(productID, mixerID) != null)
+            {
+                return;
+            }
+            var recipe = UnityEngine.ScriptableObject.CreateInstance<StationRecipe>();
+            recipe.Ingredients = new();
+            recipe.Ingredients.Add(new StationRecipe.IngredientQuantity { Items = ToList(product), Quantity = 1 });
+            recipe.Ingredients.Add(new StationRecipe.IngredientQuantity { Items = ToList(mixer), Quantity = 1 });
+            recipe.Product = new StationRecipe.ItemQuantity { Item = output, Quantity = 1 };
+            mixRecipes.Add(recipe);
+            output.AddRecipe(recipe);
+        }
+
+        private static Il2CppSystem.Collections.Generic.List<ItemFramework.ItemDefinition> ToList(ItemFramework.ItemDefinition item)
+        {
+            var list = new Il2CppSystem.Collections.Generic.List<ItemFramework.ItemDefinition>();
+            list.Add(item);
+            return list;
+        }
+    }
+}

@@ -1,0 +1,92 @@
+// Stand-in for Il2CppScheduleOne.ObjectScripts.ChemistryStation: a placed chemistry station with ingredient slots, an output slot and its cook operation.
+using System.Runtime.CompilerServices;
+using Il2CppFishNet.Object;
+using Il2CppScheduleOne.ItemFramework;
+using Il2CppScheduleOne.Management;
+using Il2CppScheduleOne.StationFramework;
+using UnityEngine;
+
+namespace Il2CppScheduleOne.ObjectScripts;
+
+public class ChemistryStation : Il2CppScheduleOne.EntityFramework.GridItem, IItemSlotOwner
+{
+    public Il2CppSystem.Collections.Generic.List<ItemSlot> ItemSlots { get; set; } = new Il2CppSystem.Collections.Generic.List<ItemSlot>();
+    public ItemSlot[] IngredientSlots = { new ItemSlot(), new ItemSlot(), new ItemSlot() };
+    public ItemSlot OutputSlot = new ItemSlot();
+    public GameObject BeakerPrefab;
+    public ChemistryCookOperation CurrentCookOperation;
+    public ChemistryStationConfiguration stationConfiguration;
+    public NetworkObject PlayerUserObject;
+
+    public ChemistryStation()
+    {
+        AddSlot(IngredientSlots[0]);
+        AddSlot(IngredientSlots[1]);
+        AddSlot(IngredientSlots[2]);
+        AddSlot(OutputSlot);
+        stationConfiguration = new ChemistryStationConfiguration(this);
+    }
+
+    public EntityConfiguration Configuration => stationConfiguration;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetPlayerUser(NetworkObject playerObject) => PlayerUserObject = playerObject;
+
+    public Il2CppSystem.Collections.Generic.List<ItemInstance> GetIngredients()
+    {
+        var result = new Il2CppSystem.Collections.Generic.List<ItemInstance>();
+        foreach (var slot in IngredientSlots)
+        {
+            if (slot.ItemInstance != null)
+            {
+                result.Add(slot.ItemInstance);
+            }
+        }
+        return result;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool DoesOutputHaveSpace(StationRecipe recipe)
+    {
+        var output = recipe?.GetProductInstance(GetIngredients());
+        if (output == null)
+        {
+            return false;
+        }
+        if (OutputSlot.ItemInstance == null)
+        {
+            return true;
+        }
+        return OutputSlot.ItemInstance.CanStackWith(output, false)
+            && OutputSlot.Quantity + output.Quantity <= output.Definition.StackLimit;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RpcLogic___FinalizeOperation_2166136261()
+    {
+        var operation = CurrentCookOperation;
+        if (operation == null || !operation.IsComplete())
+        {
+            return;
+        }
+        var output = operation.Recipe.GetProductInstance(operation.ProductQuality);
+        if (output != null)
+        {
+            if (OutputSlot.ItemInstance == null)
+            {
+                OutputSlot.SetStoredItem(output, false);
+            }
+            else
+            {
+                OutputSlot.ChangeQuantity(output.Quantity, false);
+            }
+        }
+        CurrentCookOperation = null;
+    }
+
+    private void AddSlot(ItemSlot slot)
+    {
+        ItemSlots.Add(slot);
+        slot.SetSlotOwner(this);
+    }
+}

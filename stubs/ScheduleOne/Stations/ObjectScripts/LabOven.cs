@@ -1,0 +1,41 @@
+// Stand-in for Il2CppScheduleOne.ObjectScripts.LabOven: a placed lab oven with ingredient and output slots and its cook operation.
+using System.Runtime.CompilerServices;
+using Il2CppScheduleOne.ItemFramework;
+using UnityEngine;
+
+namespace Il2CppScheduleOne.ObjectScripts;
+
+public class LabOven : Il2CppScheduleOne.EntityFramework.GridItem, IItemSlotOwner
+{
+    public Il2CppSystem.Collections.Generic.List<ItemSlot> ItemSlots { get; set; } = new Il2CppSystem.Collections.Generic.List<ItemSlot>();
+
+    public ItemSlot IngredientSlot = new ItemSlot();
+    public ItemSlot OutputSlot = new ItemSlot();
+    public OvenCookOperation CurrentOperation;
+    public MeshRenderer LiquidMesh;
+    public MeshRenderer CookedLiquidMesh;
+    public float LiquidLevel;
+
+    public LabOven()
+    {
+        AddSlot(IngredientSlot);
+        AddSlot(OutputSlot);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateOvenAppearance()
+    {
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateLiquid()
+    {
+        LiquidLevel = CurrentOperation == null ? 0f : 1f;
+    }
+
+    private void AddSlot(ItemSlot slot)
+    {
+        ItemSlots.Add(slot);
+        slot.SetSlotOwner(this);
+    }
+}

@@ -1,0 +1,72 @@
+// Stand-in for Il2CppScheduleOne.UI.StorageMenu: the storage menu that shows a slot owner's slots with a title and close callback.
+using Il2CppScheduleOne.ItemFramework;
+using Il2CppScheduleOne.Storage;
+using Il2CppTMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Il2CppScheduleOne.UI;
+
+public class StorageMenu : Il2CppScheduleOne.DevUtilities.Singleton<StorageMenu>
+{
+    public class MenuState : Il2CppSystem.Object
+    {
+        public Il2CppSystem.Collections.Generic.List<ItemSlot> SecondarySlots = new Il2CppSystem.Collections.Generic.List<ItemSlot>();
+
+        public void SetQuickMoveSecondarySlots(Il2CppSystem.Collections.Generic.List<ItemSlot> slots) => SecondarySlots = slots;
+    }
+
+    public bool IsOpen;
+    public StorageEntity OpenedStorageEntity;
+    public IItemSlotOwner OpenedOwner;
+    public ItemSlotUI[] SlotsUIs = new ItemSlotUI[0];
+    public GridLayoutGroup SlotGridLayout;
+    public RectTransform Container;
+    public RectTransform SlotContainer;
+    public RectTransform CloseButtonContainer;
+    public TextMeshProUGUI TitleLabel;
+    public TextMeshProUGUI SubtitleLabel;
+    public MenuState State = new MenuState();
+    public Il2CppSystem.Action onClosed;
+
+    public void Open(StorageEntity entity)
+    {
+        OpenedStorageEntity = entity;
+        Open(entity?.StorageEntityName, entity?.StorageEntitySubtitle, (object)entity as IItemSlotOwner, null);
+    }
+
+    public void Open(string title, string subtitle, IItemSlotOwner owner, Il2CppSystem.Action onClosed = null)
+    {
+        OpenedOwner = owner;
+        this.onClosed = onClosed;
+        if (TitleLabel != null)
+        {
+            TitleLabel.text = title;
+        }
+        if (SubtitleLabel != null)
+        {
+            SubtitleLabel.text = subtitle;
+        }
+        IsOpen = true;
+        gameObject?.SetActive(true);
+    }
+
+    public void Close()
+    {
+        if (!IsOpen)
+        {
+            return;
+        }
+        IsOpen = false;
+        foreach (var ui in SlotsUIs)
+        {
+            ui?.ClearSlot();
+        }
+        OpenedStorageEntity = null;
+        OpenedOwner = null;
+        gameObject?.SetActive(false);
+        var callback = onClosed;
+        onClosed = null;
+        callback?.Invoke();
+    }
+}

@@ -1,0 +1,12 @@
+// Stand-in for Il2CppScheduleOne.AvatarFramework.Animation.AvatarAnimation: remembers the animator flags set on an avatar.
+namespace Il2CppScheduleOne.AvatarFramework.Animation
+{
+    public class AvatarAnimation : UnityEngine.MonoBehaviour
+    {
+        private readonly Dictionary<string, bool> _bools = new();
+
+        public void SetBool(string id, bool value) => _bools[id] = value;
+
+        public bool GetBool(string id) => _bools.TryGetValue(id, out var value) && value;
+    }
+}

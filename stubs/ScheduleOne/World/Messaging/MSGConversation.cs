@@ -1,0 +1,165 @@
+// Stand-in for Il2CppScheduleOne.Messaging.MSGConversation: an NPC's phone conversation keeping its message history, sendable messages and replies.
+using System.Runtime.CompilerServices;
+
+namespace Il2CppScheduleOne.Messaging
+{
+    public class MSGConversation : Il2CppSystem.Object
+    {
+        public string contactName = string.Empty;
+
+        public ConversationSender _sender;
+
+        public Il2CppSystem.Collections.Generic.List<Message> _messageHistory = new();
+
+        public Il2CppSystem.Collections.Generic.List<SendableMessage> _sendables = new();
+
+        public Il2CppSystem.Collections.Generic.List<Response> currentResponses = new();
+
+        public Il2CppScheduleOne.UI.Phone.Messages.MessageSenderInterface senderInterface;
+
+        public bool uiCreated;
+
+        public bool IsOpen { get; protected set; }
+
+        public bool isKnown { get; protected set; }
+
+        public bool EntryVisible { get; protected set; } = true;
+
+        public UnityEngine.RectTransform entry;
+
+        public UnityEngine.RectTransform container;
+
+        public UnityEngine.RectTransform bubbleContainer;
+
+        public UnityEngine.RectTransform responseContainer;
+
+        public Il2CppSystem.Collections.Generic.List<UnityEngine.RectTransform> responseRects;
+
+        public Action<Message> onMessageRendered;
+
+        public MSGConversation()
+        {
+        }
+
+        public MSGConversation(Il2CppScheduleOne.NPCs.NPC npc, string contactName)
+        {
+            this.contactName = contactName;
+            _sender = new ConversationSender(npc);
+        }
+
+        public void SendMessage(Message message, bool notify = true, bool network = true)
+        {
+            if (message == null)
+            {
+                return;
+            }
+            _messageHistory.Add(message);
+            onMessageRendered?.Invoke(message);
+        }
+
+        public SendableMessage CreateSendableMessage(string text)
+        {
+            var sendable = new SendableMessage(text);
+            _sendables.Add(sendable);
+            return sendable;
+        }
+
+        public void ShowResponses(Il2CppSystem.Collections.Generic.List<Response> responses, float showResponseDelay = 0f, bool network = true)
+        {
+            currentResponses = new Il2CppSystem.Collections.Generic.List<Response>();
+            foreach (var response in responses)
+            {
+                currentResponses.Add(response);
+            }
+        }
+
+        public void ClearResponses(bool network = false) => currentResponses = new Il2CppSystem.Collections.Generic.List<Response>();
+
+        public void ResponseChosen(Response response, bool network = true)
+        {
+            if (response == null || !currentResponses.Contains(response))
+            {
+                return;
+            }
+            if (!response.disableDefaultResponseBehaviour)
+            {
+                SendMessage(new Message(response.text, Message.ESenderType.Player, true, -1), false, network);
+            }
+            ClearResponses(network);
+            response.callback?.Invoke();
+        }
+
+        public void SendPlayerMessage(SendableMessage sendable)
+        {
+            if (sendable == null || !_sendables.Contains(sendable) || !sendable.ShouldShow())
+            {
+                return;
+            }
+            SendMessage(new Message(sendable.Text, Message.ESenderType.Player, true, -1), false, true);
+            sendable.onSent?.Invoke();
+        }
+
+        public void SetIsKnown(bool known) => isKnown = known;
+
+        public void SetEntryVisibility(bool visible) => EntryVisible = visible;
+
+        public void EnsureUIExists()
+        {
+            if (!uiCreated)
+            {
+                CreateUI();
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void CreateUI()
+        {
+            uiCreated = true;
+            responseRects ??= new Il2CppSystem.Collections.Generic.List<UnityEngine.RectTransform>();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SetOpen(bool open)
+        {
+            IsOpen = open;
+            if (open)
+            {
+                EnsureUIExists();
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Load(Il2CppScheduleOne.Persistence.Datas.MSGConversationData data)
+        {
+            if (data == null)
+            {
+                return;
+            }
+            isKnown = data.Read || isKnown;
+            _messageHistory.Clear();
+            foreach (var saved in data.MessageHistory)
+            {
+                _messageHistory.Add(new Message(saved.Text, (Message.ESenderType)saved.Sender, saved.EndOfChain, saved.MessageId));
+            }
+        }
+    }
+
+    public class ConversationSender : Il2CppSystem.Object
+    {
+        public string _npcId;
+
+        private readonly Il2CppScheduleOne.NPCs.NPC _npc;
+
+        public ConversationSender(Il2CppScheduleOne.NPCs.NPC npc)
+        {
+            _npc = npc;
+            _npcId = npc?.ID;
+        }
+
+        public bool TryGetNPC(out Il2CppScheduleOne.NPCs.NPC npc)
+        {
+            npc = _npc;
+            return npc != null;
+        }
+    }
+}

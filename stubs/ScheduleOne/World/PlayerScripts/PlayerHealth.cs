@@ -1,0 +1,16 @@
+// Stand-in for Il2CppScheduleOne.PlayerScripts.Health.PlayerHealth: the player's health points.
+namespace Il2CppScheduleOne.PlayerScripts
+{
+    public class PlayerHealth : UnityEngine.MonoBehaviour
+    {
+        public const float MAX_HEALTH = 100f;
+
+        public float CurrentHealth { get; set; } = MAX_HEALTH;
+
+        public bool IsAlive => CurrentHealth > 0f;
+
+        public void TakeDamage(float damage) => CurrentHealth = Math.Max(0f, CurrentHealth - damage);
+
+        public void RestoreHealth() => CurrentHealth = MAX_HEALTH;
+    }
+}

@@ -1,0 +1,59 @@
+// Stand-in for Il2CppScheduleOne.Tiles: grid coordinates, footprint tiles and the coordinate/tile pairs of a grid item's footprint.
+namespace Il2CppScheduleOne.Tiles
+{
+    public class Coordinate : Il2CppSystem.Object
+    {
+        public int x;
+        public int y;
+
+        public Coordinate()
+        {
+        }
+
+        public Coordinate(int x, int y)
+        {
+            this.x = x;
+            this.y = y;
+        }
+
+        public override string ToString() => "(" + x + ", " + y + ")";
+    }
+
+    public class CoordinateFootprintTilePair : Il2CppSystem.Object
+    {
+        public Coordinate coord;
+        public FootprintTile footprintTile;
+    }
+
+    public class FootprintTile : UnityEngine.MonoBehaviour
+    {
+        public int X;
+        public int Y;
+        public Tile MatchedStandardTile;
+    }
+
+    public class Tile : UnityEngine.MonoBehaviour
+    {
+        public int x;
+        public int y;
+        public Grid OwnerGrid;
+        public Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.EntityFramework.GridItem> BuildableOccupants = new();
+    }
+
+    public class Grid : UnityEngine.MonoBehaviour
+    {
+        public Il2CppSystem.Collections.Generic.List<Tile> Tiles = new();
+
+        public Tile GetTile(Coordinate coord)
+        {
+            foreach (var tile in Tiles)
+            {
+                if (tile.x == coord.x && tile.y == coord.y)
+                {
+                    return tile;
+                }
+            }
+            return null;
+        }
+    }
+}

@@ -1,0 +1,262 @@
+// Stand-in for UnityEngine's UI base pieces (Canvas, CanvasGroup, CanvasRenderer, Font, FontStyle, TextAnchor, RectOffset, RectTransformUtility): they store their settings; nothing is laid out on screen.
+namespace UnityEngine
+{
+    public sealed class Canvas : Behaviour
+    {
+        public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
+
+        public int sortingOrder { get; set; }
+
+        public int sortingLayerID { get; set; }
+
+        public string sortingLayerName { get; set; } = "Default";
+
+        public bool overrideSorting { get; set; }
+
+        public bool pixelPerfect { get; set; }
+
+        public Camera worldCamera { get; set; }
+
+        public float scaleFactor { get; set; } = 1f;
+
+        public float referencePixelsPerUnit { get; set; } = 100f;
+
+        public float planeDistance { get; set; } = 100f;
+
+        public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
+
+        public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
+
+        public Canvas rootCanvas
+        {
+            get
+            {
+                var root = this;
+                for (var t = transform.parent; t != null; t = t.parent)
+                {
+                    var c = t.GetComponent<Canvas>();
+                    if (c != null)
+                    {
+                        root = c;
+                    }
+                }
+                return root;
+            }
+        }
+
+        internal override bool NeedsRectTransform => true;
+
+        internal override void OnAttached()
+        {
+            if (transform is RectTransform rect && rect.parent == null)
+            {
+                rect.sizeDelta = new Vector2(Screen.width, Screen.height);
+                rect.localPosition = new Vector3(Screen.width * rect.pivot.x, Screen.height * rect.pivot.y, 0f);
+            }
+        }
+
+        public static void ForceUpdateCanvases()
+        {
+        }
+    }
+
+    public enum RenderMode
+    {
+        ScreenSpaceOverlay,
+        ScreenSpaceCamera,
+        WorldSpace,
+    }
+
+    [Flags]
+    public enum AdditionalCanvasShaderChannels
+    {
+        None = 0,
+        TexCoord1 = 1,
+        TexCoord2 = 2,
+        TexCoord3 = 4,
+        Normal = 8,
+        Tangent = 16,
+    }
+
+    public sealed class CanvasGroup : Behaviour
+    {
+        public float alpha { get; set; } = 1f;
+
+        public bool interactable { get; set; } = true;
+
+        public bool blocksRaycasts { get; set; } = true;
+
+        public bool ignoreParentGroups { get; set; }
+    }
+
+    public sealed class CanvasRenderer : Component
+    {
+        public Color Color { get; private set; } = Color.white;
+
+        public float Alpha { get; private set; } = 1f;
+
+        public bool cull { get; set; }
+
+        public void SetColor(Color color) => Color = color;
+
+        public Color GetColor() => Color;
+
+        public void SetAlpha(float alpha) => Alpha = alpha;
+
+        public float GetAlpha() => Alpha;
+
+        public void Clear()
+        {
+        }
+    }
+
+    public class Font : Object
+    {
+        public Font()
+        {
+        }
+
+        public Font(string name)
+        {
+            this.name = name;
+        }
+
+        public int fontSize { get; set; } = 14;
+
+        public bool dynamic => true;
+
+        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new(fontname) { fontSize = size };
+
+        public static string[] GetOSInstalledFontNames() => new[] { "Arial" };
+    }
+
+    public enum FontStyle
+    {
+        Normal,
+        Bold,
+        Italic,
+        BoldAndItalic,
+    }
+
+    public enum TextAnchor
+    {
+        UpperLeft,
+        UpperCenter,
+        UpperRight,
+        MiddleLeft,
+        MiddleCenter,
+        MiddleRight,
+        LowerLeft,
+        LowerCenter,
+        LowerRight,
+    }
+
+    public enum HorizontalWrapMode
+    {
+        Wrap,
+        Overflow,
+    }
+
+    public enum VerticalWrapMode
+    {
+        Truncate,
+        Overflow,
+    }
+
+    public class RectOffset : Il2CppSystem.Object
+    {
+        public RectOffset()
+        {
+        }
+
+        public RectOffset(int left, int right, int top, int bottom)
+        {
+            this.left = left;
+            this.right = right;
+            this.top = top;
+            this.bottom = bottom;
+        }
+
+        public int left { get; set; }
+
+        public int right { get; set; }
+
+        public int top { get; set; }
+
+        public int bottom { get; set; }
+
+        public int horizontal => left + right;
+
+        public int vertical => top + bottom;
+
+        public override string ToString() => $"RectOffset (l:{left} r:{right} t:{top} b:{bottom})";
+    }
+
+    public static class RectTransformUtility
+    {
+        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) =>
+            RectangleContainsScreenPoint(rect, screenPoint, null);
+
+        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
+        {
+            if (rect == null)
+            {
+                return false;
+            }
+            return ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out var local) && rect.rect.Contains(local);
+        }
+
+        public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
+        {
+            localPoint = Vector2.zero;
+            if (rect == null)
+            {
+                return false;
+            }
+            localPoint = rect.InverseTransformPoint(new Vector3(screenPoint.x, screenPoint.y, rect.position.z));
+            return true;
+        }
+
+        public static bool ScreenPointToWorldPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector3 worldPoint)
+        {
+            worldPoint = new Vector3(screenPoint.x, screenPoint.y, rect != null ? rect.position.z : 0f);
+            return rect != null;
+        }
+
+        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) =>
+            cam != null ? (Vector2)cam.WorldToScreenPoint(worldPoint) : new Vector2(worldPoint.x, worldPoint.y);
+
+        public static Bounds CalculateRelativeRectTransformBounds(Transform trans) => CalculateRelativeRectTransformBounds(trans, trans);
+
+        public static Bounds CalculateRelativeRectTransformBounds(Transform root, Transform child)
+        {
+            var rects = child.gameObject.GetComponentsInChildren<RectTransform>(false);
+            if (rects.Length == 0)
+            {
+                return new Bounds(Vector3.zero, Vector3.zero);
+            }
+            var toLocal = root.worldToLocalMatrix;
+            var corners = new Vector3[4];
+            var first = true;
+            var bounds = new Bounds();
+            foreach (var r in rects)
+            {
+                r.GetWorldCorners(corners);
+                foreach (var corner in corners)
+                {
+                    var p = toLocal.MultiplyPoint3x4(corner);
+                    if (first)
+                    {
+                        bounds = new Bounds(p, Vector3.zero);
+                        first = false;
+                    }
+                    else
+                    {
+                        bounds.Encapsulate(p);
+                    }
+                }
+            }
+            return bounds;
+        }
+    }
+}

@@ -1,0 +1,217 @@
+// Stand-in for UnityEngine.Color and Color32: RGBA colours with Unity's helpers.
+namespace UnityEngine
+{
+    public struct Color : IEquatable<Color>
+    {
+        public float r;
+        public float g;
+        public float b;
+        public float a;
+
+        public Color(float r, float g, float b, float a)
+        {
+            this.r = r;
+            this.g = g;
+            this.b = b;
+            this.a = a;
+        }
+
+        public Color(float r, float g, float b) : this(r, g, b, 1f)
+        {
+        }
+
+        public static Color red => new(1f, 0f, 0f, 1f);
+        public static Color green => new(0f, 1f, 0f, 1f);
+        public static Color blue => new(0f, 0f, 1f, 1f);
+        public static Color white => new(1f, 1f, 1f, 1f);
+        public static Color black => new(0f, 0f, 0f, 1f);
+        public static Color yellow => new(1f, 0.921568632f, 0.0156862754f, 1f);
+        public static Color cyan => new(0f, 1f, 1f, 1f);
+        public static Color magenta => new(1f, 0f, 1f, 1f);
+        public static Color gray => new(0.5f, 0.5f, 0.5f, 1f);
+        public static Color grey => gray;
+        public static Color clear => new(0f, 0f, 0f, 0f);
+
+        public float this[int index]
+        {
+            get => index switch { 0 => r, 1 => g, 2 => b, 3 => a, _ => throw new IndexOutOfRangeException("Invalid Color index!") };
+            set
+            {
+                switch (index)
+                {
+                    case 0: r = value; break;
+                    case 1: g = value; break;
+                    case 2: b = value; break;
+                    case 3: a = value; break;
+                    default: throw new IndexOutOfRangeException("Invalid Color index!");
+                }
+            }
+        }
+
+        public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
+
+        public float maxColorComponent => MathF.Max(MathF.Max(r, g), b);
+
+        public Color linear => new(Mathf.GammaToLinearSpace(r), Mathf.GammaToLinearSpace(g), Mathf.GammaToLinearSpace(b), a);
+
+        public Color gamma => new(Mathf.LinearToGammaSpace(r), Mathf.LinearToGammaSpace(g), Mathf.LinearToGammaSpace(b), a);
+
+        public static Color Lerp(Color a, Color b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
+
+        public static Color LerpUnclamped(Color a, Color b, float t) =>
+            new(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
+
+        public static void RGBToHSV(Color rgbColor, out float H, out float S, out float V)
+        {
+            var max = rgbColor.maxColorComponent;
+            var min = MathF.Min(MathF.Min(rgbColor.r, rgbColor.g), rgbColor.b);
+            var delta = max - min;
+            V = max;
+            S = max <= 0f ? 0f : delta / max;
+            if (delta <= 0f)
+            {
+                H = 0f;
+                return;
+            }
+            float h;
+            if (max == rgbColor.r)
+            {
+                h = (rgbColor.g - rgbColor.b) / delta;
+            }
+            else if (max == rgbColor.g)
+            {
+                h = 2f + (rgbColor.b - rgbColor.r) / delta;
+            }
+            else
+            {
+                h = 4f + (rgbColor.r - rgbColor.g) / delta;
+            }
+            h /= 6f;
+            H = h < 0f ? h + 1f : h;
+        }
+
+        public static Color HSVToRGB(float H, float S, float V) => HSVToRGB(H, S, V, true);
+
+        public static Color HSVToRGB(float H, float S, float V, bool hdr)
+        {
+            if (S <= 0f)
+            {
+                return new Color(V, V, V);
+            }
+            var h = (H - MathF.Floor(H)) * 6f;
+            var i = (int)MathF.Floor(h);
+            var f = h - i;
+            var p = V * (1f - S);
+            var q = V * (1f - S * f);
+            var t = V * (1f - S * (1f - f));
+            var c = i switch
+            {
+                0 => new Color(V, t, p),
+                1 => new Color(q, V, p),
+                2 => new Color(p, V, t),
+                3 => new Color(p, q, V),
+                4 => new Color(t, p, V),
+                _ => new Color(V, p, q),
+            };
+            if (!hdr)
+            {
+                c = new Color(Mathf.Clamp01(c.r), Mathf.Clamp01(c.g), Mathf.Clamp01(c.b));
+            }
+            return c;
+        }
+
+        public static Color operator +(Color a, Color b) => new(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
+        public static Color operator -(Color a, Color b) => new(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a);
+        public static Color operator *(Color a, Color b) => new(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
+        public static Color operator *(Color a, float b) => new(a.r * b, a.g * b, a.b * b, a.a * b);
+        public static Color operator *(float b, Color a) => new(a.r * b, a.g * b, a.b * b, a.a * b);
+        public static Color operator /(Color a, float b) => new(a.r / b, a.g / b, a.b / b, a.a / b);
+        public static bool operator ==(Color lhs, Color rhs) => (Vector4)lhs == (Vector4)rhs;
+        public static bool operator !=(Color lhs, Color rhs) => !(lhs == rhs);
+        public static implicit operator Vector4(Color c) => new(c.r, c.g, c.b, c.a);
+        public static implicit operator Color(Vector4 v) => new(v.x, v.y, v.z, v.w);
+
+        public bool Equals(Color other) => r.Equals(other.r) && g.Equals(other.g) && b.Equals(other.b) && a.Equals(other.a);
+
+        public override bool Equals(object obj) => obj is Color other && Equals(other);
+
+        public override int GetHashCode() => HashCode.Combine(r, g, b, a);
+
+        public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
+    }
+
+    public struct Color32 : IEquatable<Color32>
+    {
+        public byte r;
+        public byte g;
+        public byte b;
+        public byte a;
+
+        public Color32(byte r, byte g, byte b, byte a)
+        {
+            this.r = r;
+            this.g = g;
+            this.b = b;
+            this.a = a;
+        }
+
+        public static Color32 Lerp(Color32 a, Color32 b, float t)
+        {
+            t = Mathf.Clamp01(t);
+            return new Color32((byte)(a.r + (b.r - a.r) * t), (byte)(a.g + (b.g - a.g) * t), (byte)(a.b + (b.b - a.b) * t), (byte)(a.a + (b.a - a.a) * t));
+        }
+
+        public static implicit operator Color32(Color c) => new(
+            (byte)MathF.Round(Mathf.Clamp01(c.r) * 255f), (byte)MathF.Round(Mathf.Clamp01(c.g) * 255f),
+            (byte)MathF.Round(Mathf.Clamp01(c.b) * 255f), (byte)MathF.Round(Mathf.Clamp01(c.a) * 255f));
+
+        public static implicit operator Color(Color32 c) => new(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
+
+        public bool Equals(Color32 other) => r == other.r && g == other.g && b == other.b && a == other.a;
+
+        public override bool Equals(object obj) => obj is Color32 other && Equals(other);
+
+        public override int GetHashCode() => HashCode.Combine(r, g, b, a);
+
+        public override string ToString() => $"RGBA({r}, {g}, {b}, {a})";
+    }
+
+    public static class ColorUtility
+    {
+        public static bool TryParseHtmlString(string htmlString, out Color color)
+        {
+            color = default;
+            if (string.IsNullOrEmpty(htmlString))
+            {
+                return false;
+            }
+            var hex = htmlString.TrimStart('#');
+            if (hex.Length == 3 || hex.Length == 4)
+            {
+                hex = string.Concat(hex.Select(ch => new string(ch, 2)));
+            }
+            if ((hex.Length != 6 && hex.Length != 8) || !uint.TryParse(hex, System.Globalization.NumberStyles.HexNumber, null, out var value))
+            {
+                return false;
+            }
+            if (hex.Length == 6)
+            {
+                value = (value << 8) | 0xFF;
+            }
+            color = new Color32((byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value);
+            return true;
+        }
+
+        public static string ToHtmlStringRGB(Color color)
+        {
+            Color32 c = color;
+            return $"{c.r:X2}{c.g:X2}{c.b:X2}";
+        }
+
+        public static string ToHtmlStringRGBA(Color color)
+        {
+            Color32 c = color;
+            return $"{c.r:X2}{c.g:X2}{c.b:X2}{c.a:X2}";
+        }
+    }
+}

@@ -1,0 +1,91 @@
+// Stand-in for UnityEngine's joints (Joint, ConfigurableJoint, FixedJoint, HingeJoint, SoftJointLimit): they store their connection and limits; nothing is simulated.
+namespace UnityEngine
+{
+    public class Joint : Component
+    {
+        public Rigidbody connectedBody { get; set; }
+
+        public Vector3 anchor { get; set; }
+
+        public Vector3 connectedAnchor { get; set; }
+
+        public Vector3 axis { get; set; } = Vector3.right;
+
+        public bool autoConfigureConnectedAnchor { get; set; } = true;
+
+        public float breakForce { get; set; } = float.PositiveInfinity;
+
+        public float breakTorque { get; set; } = float.PositiveInfinity;
+
+        public bool enableCollision { get; set; }
+
+        public bool enablePreprocessing { get; set; } = true;
+    }
+
+    public class FixedJoint : Joint
+    {
+    }
+
+    public class HingeJoint : Joint
+    {
+        public bool useLimits { get; set; }
+
+        public JointLimits limits { get; set; }
+    }
+
+    public class ConfigurableJoint : Joint
+    {
+        public Vector3 secondaryAxis { get; set; } = Vector3.up;
+
+        public ConfigurableJointMotion xMotion { get; set; } = ConfigurableJointMotion.Free;
+
+        public ConfigurableJointMotion yMotion { get; set; } = ConfigurableJointMotion.Free;
+
+        public ConfigurableJointMotion zMotion { get; set; } = ConfigurableJointMotion.Free;
+
+        public ConfigurableJointMotion angularXMotion { get; set; } = ConfigurableJointMotion.Free;
+
+        public ConfigurableJointMotion angularYMotion { get; set; } = ConfigurableJointMotion.Free;
+
+        public ConfigurableJointMotion angularZMotion { get; set; } = ConfigurableJointMotion.Free;
+
+        public SoftJointLimit linearLimit { get; set; }
+
+        public SoftJointLimit lowAngularXLimit { get; set; }
+
+        public SoftJointLimit highAngularXLimit { get; set; }
+
+        public SoftJointLimit angularYLimit { get; set; }
+
+        public SoftJointLimit angularZLimit { get; set; }
+
+        public bool configuredInWorldSpace { get; set; }
+
+        public bool swapBodies { get; set; }
+    }
+
+    public enum ConfigurableJointMotion
+    {
+        Locked,
+        Limited,
+        Free,
+    }
+
+    public struct SoftJointLimit
+    {
+        public float limit { get; set; }
+
+        public float bounciness { get; set; }
+
+        public float contactDistance { get; set; }
+    }
+
+    public struct JointLimits
+    {
+        public float min { get; set; }
+
+        public float max { get; set; }
+
+        public float bounciness { get; set; }
+    }
+}

@@ -1,0 +1,231 @@
+// Stand-in for UnityEngine.ParticleSystem and ParticleSystemRenderer: settings and play state are stored; no particles are simulated.
+namespace UnityEngine
+{
+    public sealed class ParticleSystem : Component
+    {
+        public ParticleSystem()
+        {
+            main = new MainModule(this);
+            emission = new EmissionModule();
+        }
+
+        public MainModule main { get; private set; }
+
+        public EmissionModule emission { get; private set; }
+
+        public bool isPlaying { get; private set; }
+
+        public bool isEmitting => isPlaying;
+
+        public bool isStopped => !isPlaying;
+
+        public bool isPaused { get; private set; }
+
+        public int particleCount => 0;
+
+        public float time { get; set; }
+
+        public void Play() => Play(true);
+
+        public void Play(bool withChildren)
+        {
+            isPlaying = true;
+            isPaused = false;
+            if (withChildren)
+            {
+                foreach (var child in Children())
+                {
+                    child.Play(false);
+                }
+            }
+        }
+
+        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
+
+        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
+
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
+        {
+            isPlaying = false;
+            if (withChildren)
+            {
+                foreach (var child in Children())
+                {
+                    child.Stop(false, stopBehavior);
+                }
+            }
+        }
+
+        public void Pause() => Pause(true);
+
+        public void Pause(bool withChildren)
+        {
+            isPaused = true;
+            isPlaying = false;
+        }
+
+        public void Clear() => Clear(true);
+
+        public void Clear(bool withChildren)
+        {
+        }
+
+        public void Emit(int count)
+        {
+        }
+
+        public bool IsAlive() => isPlaying;
+
+        public bool IsAlive(bool withChildren) => isPlaying;
+
+        private System.Collections.Generic.IEnumerable<ParticleSystem> Children() =>
+            gameObject.GetComponentsInChildren<ParticleSystem>(true).Where(p => p != this);
+
+        internal override Object ShallowClone()
+        {
+            var copy = (ParticleSystem)base.ShallowClone();
+            copy.main = main.CopyFor(copy);
+            copy.emission = new EmissionModule { enabled = emission.enabled, rateOverTime = emission.rateOverTime };
+            return copy;
+        }
+
+        public sealed class MainModule : Il2CppSystem.Object
+        {
+            internal MainModule(ParticleSystem owner)
+            {
+                Owner = owner;
+            }
+
+            internal ParticleSystem Owner { get; }
+
+            public MinMaxGradient startColor { get; set; } = new(Color.white);
+
+            public MinMaxCurve startSize { get; set; } = new(1f);
+
+            public MinMaxCurve startSpeed { get; set; } = new(5f);
+
+            public MinMaxCurve startLifetime { get; set; } = new(5f);
+
+            public float duration { get; set; } = 5f;
+
+            public bool loop { get; set; } = true;
+
+            public bool playOnAwake { get; set; } = true;
+
+            public int maxParticles { get; set; } = 1000;
+
+            public float simulationSpeed { get; set; } = 1f;
+
+            public ParticleSystemSimulationSpace simulationSpace { get; set; }
+
+            internal MainModule CopyFor(ParticleSystem owner) => new(owner)
+            {
+                startColor = startColor,
+                startSize = startSize,
+                startSpeed = startSpeed,
+                startLifetime = startLifetime,
+                duration = duration,
+                loop = loop,
+                playOnAwake = playOnAwake,
+                maxParticles = maxParticles,
+                simulationSpeed = simulationSpeed,
+                simulationSpace = simulationSpace,
+            };
+        }
+
+        public sealed class EmissionModule : Il2CppSystem.Object
+        {
+            public bool enabled { get; set; } = true;
+
+            public MinMaxCurve rateOverTime { get; set; } = new(10f);
+        }
+
+        public struct MinMaxGradient
+        {
+            public MinMaxGradient(Color color)
+            {
+                mode = ParticleSystemGradientMode.Color;
+                this.color = color;
+                colorMin = color;
+                colorMax = color;
+            }
+
+            public MinMaxGradient(Color min, Color max)
+            {
+                mode = ParticleSystemGradientMode.TwoColors;
+                color = max;
+                colorMin = min;
+                colorMax = max;
+            }
+
+            public ParticleSystemGradientMode mode { get; set; }
+
+            public Color color { get; set; }
+
+            public Color colorMin { get; set; }
+
+            public Color colorMax { get; set; }
+
+            public static implicit operator MinMaxGradient(Color color) => new(color);
+        }
+
+        public struct MinMaxCurve
+        {
+            public MinMaxCurve(float constant)
+            {
+                this.constant = constant;
+                constantMin = constant;
+                constantMax = constant;
+            }
+
+            public float constant { get; set; }
+
+            public float constantMin { get; set; }
+
+            public float constantMax { get; set; }
+
+            public static implicit operator MinMaxCurve(float constant) => new(constant);
+        }
+    }
+
+    public enum ParticleSystemStopBehavior
+    {
+        StopEmittingAndClear,
+        StopEmitting,
+    }
+
+    public enum ParticleSystemGradientMode
+    {
+        Color,
+        Gradient,
+        TwoColors,
+        TwoGradients,
+        RandomColor,
+    }
+
+    public enum ParticleSystemSimulationSpace
+    {
+        Local,
+        World,
+        Custom,
+    }
+
+    public sealed class ParticleSystemRenderer : Renderer
+    {
+        public ParticleSystemRenderMode renderMode { get; set; }
+
+        public Mesh mesh { get; set; }
+
+        public Material trailMaterial { get; set; }
+    }
+
+    public enum ParticleSystemRenderMode
+    {
+        Billboard,
+        Stretch,
+        HorizontalBillboard,
+        VerticalBillboard,
+        Mesh,
+        None,
+    }
+}

@@ -1,0 +1,845 @@
+// Stand-in for UnityEngine.UI's controls (Selectable, Button, Toggle, ToggleGroup, Slider, Scrollbar, InputField, Dropdown, ScrollRect, ColorBlock, Navigation, SpriteState): they keep their state and fire their events when used.
+namespace UnityEngine.UI
+{
+    public class Selectable : EventSystems.UIBehaviour, EventSystems.IPointerEnterHandler, EventSystems.IPointerExitHandler, EventSystems.IPointerDownHandler, EventSystems.IPointerUpHandler, EventSystems.ISelectHandler, EventSystems.IDeselectHandler
+    {
+        public Selectable()
+        {
+        }
+
+        public Selectable(IntPtr pointer) : base(pointer)
+        {
+        }
+
+        public bool interactable { get; set; } = true;
+
+        public Transition transition { get; set; } = Transition.ColorTint;
+
+        public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
+
+        public SpriteState spriteState { get; set; }
+
+        public AnimationTriggers animationTriggers { get; set; } = new();
+
+        public Navigation navigation { get; set; } = Navigation.defaultNavigation;
+
+        public Graphic targetGraphic { get; set; }
+
+        public Image image
+        {
+            get => targetGraphic as Image;
+            set => targetGraphic = value;
+        }
+
+        public bool IsPointerInside { get; private set; }
+
+        public bool IsPointerDown { get; private set; }
+
+        internal override bool NeedsRectTransform => true;
+
+        public virtual bool IsInteractable()
+        {
+            if (!interactable)
+            {
+                return false;
+            }
+            for (var t = transform; t != null; t = t.parent)
+            {
+                var group = t.GetComponent<CanvasGroup>();
+                if (group != null && group.enabled)
+                {
+                    if (!group.interactable)
+                    {
+                        return false;
+                    }
+                    if (group.ignoreParentGroups)
+                    {
+                        break;
+                    }
+                }
+            }
+            return true;
+        }
+
+        public virtual void Select() => EventSystems.EventSystem.current?.SetSelectedGameObject(gameObject);
+
+        public virtual void OnPointerEnter(EventSystems.PointerEventData eventData) => IsPointerInside = true;
+
+        public virtual void OnPointerExit(EventSystems.PointerEventData eventData) => IsPointerInside = false;
+
+        public virtual void OnPointerDown(EventSystems.PointerEventData eventData) => IsPointerDown = true;
+
+        public virtual void OnPointerUp(EventSystems.PointerEventData eventData) => IsPointerDown = false;
+
+        public virtual void OnSelect(EventSystems.BaseEventData eventData)
+        {
+        }
+
+        public virtual void OnDeselect(EventSystems.BaseEventData eventData)
+        {
+        }
+
+        public Selectable FindSelectableOnUp() => navigation.selectOnUp;
+
+        public Selectable FindSelectableOnDown() => navigation.selectOnDown;
+
+        public Selectable FindSelectableOnLeft() => navigation.selectOnLeft;
+
+        public Selectable FindSelectableOnRight() => navigation.selectOnRight;
+
+        public enum Transition
+        {
+            None,
+            ColorTint,
+            SpriteSwap,
+            Animation,
+        }
+    }
+
+    public class AnimationTriggers : Il2CppSystem.Object
+    {
+        public string normalTrigger { get; set; } = "Normal";
+
+        public string highlightedTrigger { get; set; } = "Highlighted";
+
+        public string pressedTrigger { get; set; } = "Pressed";
+
+        public string selectedTrigger { get; set; } = "Selected";
+
+        public string disabledTrigger { get; set; } = "Disabled";
+    }
+
+    public struct ColorBlock
+    {
+        public Color normalColor { get; set; }
+
+        public Color highlightedColor { get; set; }
+
+        public Color pressedColor { get; set; }
+
+        public Color selectedColor { get; set; }
+
+        public Color disabledColor { get; set; }
+
+        public float colorMultiplier { get; set; }
+
+        public float fadeDuration { get; set; }
+
+        public static ColorBlock defaultColorBlock => new()
+        {
+            normalColor = new Color32(255, 255, 255, 255),
+            highlightedColor = new Color32(245, 245, 245, 255),
+            pressedColor = new Color32(200, 200, 200, 255),
+            selectedColor = new Color32(245, 245, 245, 255),
+            disabledColor = new Color32(200, 200, 200, 128),
+            colorMultiplier = 1f,
+            fadeDuration = 0.1f,
+        };
+    }
+
+    public struct SpriteState
+    {
+        public Sprite highlightedSprite { get; set; }
+
+        public Sprite pressedSprite { get; set; }
+
+        public Sprite selectedSprite { get; set; }
+
+        public Sprite disabledSprite { get; set; }
+    }
+
+    public struct Navigation
+    {
+        public Mode mode { get; set; }
+
+        public bool wrapAround { get; set; }
+
+        public Selectable selectOnUp { get; set; }
+
+        public Selectable selectOnDown { get; set; }
+
+        public Selectable selectOnLeft { get; set; }
+
+        public Selectable selectOnRight { get; set; }
+
+        public static Navigation defaultNavigation => new() { mode = Mode.Automatic };
+
+        [Flags]
+        public enum Mode
+        {
+            None = 0,
+            Horizontal = 1,
+            Vertical = 2,
+            Automatic = 3,
+            Explicit = 4,
+        }
+    }
+
+    public class Button : Selectable, EventSystems.IPointerClickHandler, EventSystems.ISubmitHandler
+    {
+        public Button()
+        {
+        }
+
+        public Button(IntPtr pointer) : base(pointer)
+        {
+        }
+
+        public ButtonClickedEvent onClick { get; set; } = new();
+
+        public virtual void OnPointerClick(EventSystems.PointerEventData eventData)
+        {
+            if (eventData != null && eventData.button != EventSystems.PointerEventData.InputButton.Left)
+            {
+                return;
+            }
+            Press();
+        }
+
+        public virtual void OnSubmit(EventSystems.BaseEventData eventData) => Press();
+
+        public void Press()
+        {
+            if (isActiveAndEnabled && IsInteractable())
+            {
+                onClick.Invoke();
+            }
+        }
+
+        public class ButtonClickedEvent : Events.UnityEvent
+        {
+        }
+    }
+
+    public class Toggle : Selectable, EventSystems.IPointerClickHandler, EventSystems.ISubmitHandler
+    {
+        private bool _isOn;
+        private ToggleGroup _group;
+
+        public Toggle()
+        {
+        }
+
+        public Toggle(IntPtr pointer) : base(pointer)
+        {
+        }
+
+        public ToggleEvent onValueChanged { get; set; } = new();
+
+        public Graphic graphic { get; set; }
+
+        public ToggleTransition toggleTransition { get; set; } = ToggleTransition.Fade;
+
+        public ToggleGroup group
+        {
+            get => _group;
+            set
+            {
+                _group?.UnregisterToggle(this);
+                _group = value;
+                _group?.RegisterToggle(this);
+                if (_isOn)
+                {
+                    _group?.NotifyToggleOn(this);
+                }
+            }
+        }
+
+        public bool isOn
+        {
+            get => _isOn;
+            set => Set(value, true);
+        }
+
+        public void SetIsOnWithoutNotify(bool value) => Set(value, false);
+
+        private void Set(bool value, bool notify)
+        {
+            if (_isOn == value)
+            {
+                return;
+            }
+            if (!value && _group != null && !_group.allowSwitchOff && _group.ActiveToggles().All(t => t == this))
+            {
+                return;
+            }
+            _isOn = value;
+            if (value)
+            {
+                _group?.NotifyToggleOn(this, notify);
+            }
+            if (graphic != null)
+            {
+                graphic.enabled = value;
+            }
+            if (notify)
+            {
+                onValueChanged.Invoke(value);
+            }
+        }
+
+        public virtual void OnPointerClick(EventSystems.PointerEventData eventData)
+        {
+            if (isActiveAndEnabled && IsInteractable())
+            {
+                isOn = !isOn;
+            }
+        }
+
+        public virtual void OnSubmit(EventSystems.BaseEventData eventData) => OnPointerClick(null);
+
+        public class ToggleEvent : Events.UnityEvent<bool>
+        {
+        }
+
+        public enum ToggleTransition
+        {
+            None,
+            Fade,
+        }
+    }
+
+    public class ToggleGroup : EventSystems.UIBehaviour
+    {
+        private readonly System.Collections.Generic.List<Toggle> _toggles = new();
+
+        public bool allowSwitchOff { get; set; }
+
+        internal void RegisterToggle(Toggle toggle)
+        {
+            if (!_toggles.Contains(toggle))
+            {
+                _toggles.Add(toggle);
+            }
+        }
+
+        internal void UnregisterToggle(Toggle toggle) => _toggles.Remove(toggle);
+
+        internal void NotifyToggleOn(Toggle toggle, bool sendCallback = true)
+        {
+            foreach (var other in _toggles.Where(t => t != toggle && t.isOn).ToList())
+            {
+                if (sendCallback)
+                {
+                    other.isOn = false;
+                }
+                else
+                {
+                    other.SetIsOnWithoutNotify(false);
+                }
+            }
+        }
+
+        public System.Collections.Generic.IEnumerable<Toggle> ActiveToggles() => _toggles.Where(t => t.isOn);
+
+        public bool AnyTogglesOn() => _toggles.Any(t => t.isOn);
+
+        public Toggle GetFirstActiveToggle() => _toggles.FirstOrDefault(t => t.isOn);
+
+        public void SetAllTogglesOff() => SetAllTogglesOff(true);
+
+        public void SetAllTogglesOff(bool sendCallback)
+        {
+            var previous = allowSwitchOff;
+            allowSwitchOff = true;
+            foreach (var t in _toggles.ToList())
+            {
+                if (sendCallback)
+                {
+                    t.isOn = false;
+                }
+                else
+                {
+                    t.SetIsOnWithoutNotify(false);
+                }
+            }
+            allowSwitchOff = previous;
+        }
+    }
+
+    public class Slider : Selectable
+    {
+        private float _value;
+
+        public float minValue { get; set; }
+
+        public float maxValue { get; set; } = 1f;
+
+        public bool wholeNumbers { get; set; }
+
+        public Direction direction { get; set; }
+
+        public RectTransform fillRect { get; set; }
+
+        public RectTransform handleRect { get; set; }
+
+        public SliderEvent onValueChanged { get; set; } = new();
+
+        public float value
+        {
+            get => _value;
+            set => Set(value, true);
+        }
+
+        public float normalizedValue
+        {
+            get => Mathf.Approximately(minValue, maxValue) ? 0f : Mathf.InverseLerp(minValue, maxValue, value);
+            set => this.value = Mathf.Lerp(minValue, maxValue, value);
+        }
+
+        public void SetValueWithoutNotify(float input) => Set(input, false);
+
+        private void Set(float input, bool notify)
+        {
+            var clamped = Mathf.Clamp(input, Mathf.Min(minValue, maxValue), Mathf.Max(minValue, maxValue));
+            if (wholeNumbers)
+            {
+                clamped = Mathf.Round(clamped);
+            }
+            if (_value == clamped)
+            {
+                return;
+            }
+            _value = clamped;
+            if (notify)
+            {
+                onValueChanged.Invoke(clamped);
+            }
+        }
+
+        public class SliderEvent : Events.UnityEvent<float>
+        {
+        }
+
+        public enum Direction
+        {
+            LeftToRight,
+            RightToLeft,
+            BottomToTop,
+            TopToBottom,
+        }
+    }
+
+    public class Scrollbar : Selectable
+    {
+        private float _value;
+
+        public RectTransform handleRect { get; set; }
+
+        public Direction direction { get; set; }
+
+        public float size { get; set; } = 0.2f;
+
+        public int numberOfSteps { get; set; }
+
+        public ScrollEvent onValueChanged { get; set; } = new();
+
+        public float value
+        {
+            get => _value;
+            set
+            {
+                var clamped = Mathf.Clamp01(value);
+                if (_value == clamped)
+                {
+                    return;
+                }
+                _value = clamped;
+                onValueChanged.Invoke(clamped);
+            }
+        }
+
+        public void SetValueWithoutNotify(float input) => _value = Mathf.Clamp01(input);
+
+        public class ScrollEvent : Events.UnityEvent<float>
+        {
+        }
+
+        public enum Direction
+        {
+            LeftToRight,
+            RightToLeft,
+            BottomToTop,
+            TopToBottom,
+        }
+    }
+
+    public class InputField : Selectable, EventSystems.IPointerClickHandler, EventSystems.ISubmitHandler
+    {
+        private string _text = string.Empty;
+
+        public InputField()
+        {
+        }
+
+        public InputField(IntPtr pointer) : base(pointer)
+        {
+        }
+
+        public Text textComponent { get; set; }
+
+        public Graphic placeholder { get; set; }
+
+        public int characterLimit { get; set; }
+
+        public ContentType contentType { get; set; } = ContentType.Standard;
+
+        public LineType lineType { get; set; } = LineType.SingleLine;
+
+        public InputType inputType { get; set; }
+
+        public CharacterValidation characterValidation { get; set; }
+
+        public TouchScreenKeyboardType keyboardType { get; set; }
+
+        public char asteriskChar { get; set; } = '*';
+
+        public bool readOnly { get; set; }
+
+        public bool richText { get; set; } = true;
+
+        public Color selectionColor { get; set; } = new(0.65882355f, 0.80784315f, 1f, 0.7529412f);
+
+        public bool customCaretColor { get; set; }
+
+        public Color caretColor { get; set; } = new(0.19607843f, 0.19607843f, 0.19607843f, 1f);
+
+        public int caretPosition { get; set; }
+
+        public float caretBlinkRate { get; set; } = 0.85f;
+
+        public int caretWidth { get; set; } = 1;
+
+        public bool isFocused { get; private set; }
+
+        public bool multiLine => lineType != LineType.SingleLine;
+
+        public OnChangeEvent onValueChanged { get; set; } = new();
+
+        public SubmitEvent onEndEdit { get; set; } = new();
+
+        public SubmitEvent onSubmit { get; set; } = new();
+
+        public string text
+        {
+            get => _text;
+            set => Set(value, true);
+        }
+
+        public void SetTextWithoutNotify(string input) => Set(input, false);
+
+        private void Set(string value, bool notify)
+        {
+            value ??= string.Empty;
+            if (characterLimit > 0 && value.Length > characterLimit)
+            {
+                value = value.Substring(0, characterLimit);
+            }
+            if (contentType == ContentType.IntegerNumber)
+            {
+                value = new string(value.Where((ch, i) => char.IsDigit(ch) || (i == 0 && ch == '-')).ToArray());
+            }
+            if (_text == value)
+            {
+                return;
+            }
+            _text = value;
+            if (textComponent != null)
+            {
+                textComponent.text = contentType == ContentType.Password ? new string(asteriskChar, value.Length) : value;
+            }
+            if (notify)
+            {
+                onValueChanged.Invoke(value);
+            }
+        }
+
+        public void ActivateInputField()
+        {
+            isFocused = true;
+            EventSystems.EventSystem.current?.SetSelectedGameObject(gameObject);
+        }
+
+        public void DeactivateInputField()
+        {
+            if (!isFocused)
+            {
+                return;
+            }
+            isFocused = false;
+            onEndEdit.Invoke(_text);
+        }
+
+        public void ForceLabelUpdate()
+        {
+        }
+
+        public void MoveTextEnd(bool shift) => caretPosition = _text.Length;
+
+        public void MoveTextStart(bool shift) => caretPosition = 0;
+
+        public virtual void OnPointerClick(EventSystems.PointerEventData eventData) => ActivateInputField();
+
+        public virtual void OnSubmit(EventSystems.BaseEventData eventData)
+        {
+            onSubmit.Invoke(_text);
+            DeactivateInputField();
+        }
+
+        public class OnChangeEvent : Events.UnityEvent<string>
+        {
+        }
+
+        public class SubmitEvent : Events.UnityEvent<string>
+        {
+        }
+
+        public class EndEditEvent : Events.UnityEvent<string>
+        {
+        }
+
+        public enum ContentType
+        {
+            Standard,
+            Autocorrected,
+            IntegerNumber,
+            DecimalNumber,
+            Alphanumeric,
+            Name,
+            EmailAddress,
+            Password,
+            Pin,
+            Custom,
+        }
+
+        public enum LineType
+        {
+            SingleLine,
+            MultiLineSubmit,
+            MultiLineNewline,
+        }
+
+        public enum InputType
+        {
+            Standard,
+            AutoCorrect,
+            Password,
+        }
+
+        public enum CharacterValidation
+        {
+            None,
+            Integer,
+            Decimal,
+            Alphanumeric,
+            Name,
+            EmailAddress,
+        }
+    }
+
+    public enum TouchScreenKeyboardType
+    {
+        Default,
+        ASCIICapable,
+        NumbersAndPunctuation,
+        URL,
+        NumberPad,
+        PhonePad,
+        NamePhonePad,
+        EmailAddress,
+    }
+
+    public class Dropdown : Selectable
+    {
+        private int _value;
+
+        public System.Collections.Generic.List<OptionData> options { get; set; } = new();
+
+        public Text captionText { get; set; }
+
+        public Image captionImage { get; set; }
+
+        public DropdownEvent onValueChanged { get; set; } = new();
+
+        public int value
+        {
+            get => _value;
+            set => Set(value, true);
+        }
+
+        public void SetValueWithoutNotify(int input) => Set(input, false);
+
+        private void Set(int input, bool notify)
+        {
+            var clamped = options.Count == 0 ? 0 : Math.Clamp(input, 0, options.Count - 1);
+            if (_value == clamped)
+            {
+                return;
+            }
+            _value = clamped;
+            RefreshShownValue();
+            if (notify)
+            {
+                onValueChanged.Invoke(clamped);
+            }
+        }
+
+        public void AddOptions(System.Collections.Generic.List<string> newOptions) => options.AddRange(newOptions.Select(o => new OptionData(o)));
+
+        public void AddOptions(System.Collections.Generic.List<OptionData> newOptions) => options.AddRange(newOptions);
+
+        public void ClearOptions()
+        {
+            options.Clear();
+            _value = 0;
+        }
+
+        public void RefreshShownValue()
+        {
+            if (captionText != null)
+            {
+                captionText.text = options.Count > _value ? options[_value].text : string.Empty;
+            }
+        }
+
+        public class OptionData : Il2CppSystem.Object
+        {
+            public OptionData()
+            {
+            }
+
+            public OptionData(string text)
+            {
+                this.text = text;
+            }
+
+            public string text { get; set; }
+
+            public Sprite image { get; set; }
+        }
+
+        public class DropdownEvent : Events.UnityEvent<int>
+        {
+        }
+    }
+
+    public class ScrollRect : EventSystems.UIBehaviour, EventSystems.IScrollHandler, EventSystems.IBeginDragHandler, EventSystems.IDragHandler, EventSystems.IEndDragHandler
+    {
+        private Vector2 _normalizedPosition = new(0f, 1f);
+
+        public ScrollRect()
+        {
+        }
+
+        public ScrollRect(IntPtr pointer) : base(pointer)
+        {
+        }
+
+        public RectTransform content { get; set; }
+
+        public RectTransform viewport { get; set; }
+
+        public bool horizontal { get; set; } = true;
+
+        public bool vertical { get; set; } = true;
+
+        public MovementType movementType { get; set; } = MovementType.Elastic;
+
+        public float elasticity { get; set; } = 0.1f;
+
+        public bool inertia { get; set; } = true;
+
+        public float decelerationRate { get; set; } = 0.135f;
+
+        public float scrollSensitivity { get; set; } = 1f;
+
+        public Scrollbar horizontalScrollbar { get; set; }
+
+        public Scrollbar verticalScrollbar { get; set; }
+
+        public ScrollbarVisibility horizontalScrollbarVisibility { get; set; }
+
+        public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
+
+        public float horizontalScrollbarSpacing { get; set; }
+
+        public float verticalScrollbarSpacing { get; set; }
+
+        public Vector2 velocity { get; set; }
+
+        public ScrollRectEvent onValueChanged { get; set; } = new();
+
+        internal override bool NeedsRectTransform => true;
+
+        public Vector2 normalizedPosition
+        {
+            get => _normalizedPosition;
+            set
+            {
+                var clamped = new Vector2(Mathf.Clamp01(value.x), Mathf.Clamp01(value.y));
+                if (_normalizedPosition == clamped)
+                {
+                    return;
+                }
+                _normalizedPosition = clamped;
+                onValueChanged.Invoke(clamped);
+            }
+        }
+
+        public float horizontalNormalizedPosition
+        {
+            get => _normalizedPosition.x;
+            set => normalizedPosition = new Vector2(value, _normalizedPosition.y);
+        }
+
+        public float verticalNormalizedPosition
+        {
+            get => _normalizedPosition.y;
+            set => normalizedPosition = new Vector2(_normalizedPosition.x, value);
+        }
+
+        public void StopMovement() => velocity = Vector2.zero;
+
+        public void Rebuild(CanvasUpdate executing)
+        {
+        }
+
+        public virtual void OnScroll(EventSystems.PointerEventData data)
+        {
+            if (vertical && data != null)
+            {
+                verticalNormalizedPosition += data.scrollDelta.y * scrollSensitivity * 0.01f;
+            }
+        }
+
+        public virtual void OnBeginDrag(EventSystems.PointerEventData eventData)
+        {
+        }
+
+        public virtual void OnDrag(EventSystems.PointerEventData eventData)
+        {
+        }
+
+        public virtual void OnEndDrag(EventSystems.PointerEventData eventData)
+        {
+        }
+
+        public enum MovementType
+        {
+            Unrestricted,
+            Elastic,
+            Clamped,
+        }
+
+        public enum ScrollbarVisibility
+        {
+            Permanent,
+            AutoHide,
+            AutoHideAndExpandViewport,
+        }
+
+        public class ScrollRectEvent : Events.UnityEvent<Vector2>
+        {
+        }
+    }
+}
