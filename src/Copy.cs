@@ -100,7 +100,7 @@ internal static class SonPhoneUi
         return rect;
     }
 
-    internal static void Stretch(RectTransform rect, float left = 0, float bottom = 0, float right = 0, float top = 0)
+    internal static void Stretch(this RectTransform rect, float left = 0, float bottom = 0, float right = 0, float top = 0)
     {
         rect.anchorMin = Vector2.zero;
         rect.anchorMax = Vector2.one;
@@ -115,7 +115,7 @@ internal static class SonPhoneUi
         return go.GetComponent<RectTransform>();
     }
 
-    internal static LayoutElement Size(Component component, float height, float width = -1, float flex = 1)
+    internal static LayoutElement Size(this Component component, float height, float width = -1, float flex = 1)
     {
         LayoutElement element = component.GetComponent<LayoutElement>() ?? component.gameObject.AddComponent<LayoutElement>();
         element.minHeight = height;
@@ -220,16 +220,16 @@ internal static class SonPhoneUi
         EventHelper.AddListener(SonPhoneAppRuntime.Bind(click), button.onClick);
     }
 
-    internal static Button Button(Transform parent, string title, Action click, float width = -1, bool enabled = true, Color? accent = null, float height = 40, bool bindToSave = true)
+    internal static Button Button(Transform parent, string title, Action click, float width = -1, bool enabled = true, Color? color = null, float height = 40, bool bindToSave = true)
     {
-        RectTransform root = Panel("SON_" + title, parent, accent ?? Surface);
+        RectTransform root = Panel("SON_" + title, parent, color ?? Surface);
         GameObject rootObject = root.gameObject;
         Button control = rootObject.AddComponent<Button>();
         control.targetGraphic = rootObject.GetComponent<Image>();
         Text? text = Label(root, title, 17, Ink, TextAnchor.MiddleCenter);
         SetLayer(rootObject.transform, parent.gameObject.layer);
         Size(rootObject.GetComponent<RectTransform>(), height, width, width < 0 ? 1 : 0);
-        rootObject.GetComponent<Image>().color = accent ?? Surface;
+        rootObject.GetComponent<Image>().color = color ?? Surface;
         text.supportRichText = false;
         text.raycastTarget = false;
         text.fontSize = 17;
@@ -240,7 +240,7 @@ internal static class SonPhoneUi
         text.color = Ink;
         Stretch(text.rectTransform, 7, 3, 7, 3);
         control.interactable = enabled;
-        StyleButton(control, accent ?? Surface);
+        StyleButton(control, color ?? Surface);
         EventHelper.AddListener(bindToSave ? SonPhoneAppRuntime.Bind(click) : click, control.onClick);
         return control;
     }

@@ -131,6 +131,31 @@ internal sealed class SonMessageVisibility(string senderId)
       _conversation = conversation; _entry = conversation.entry; _hidden = false;
    }
 
+   // The contact's row shows once it holds a SON text and stays hidden while the conversation is empty.
+   internal void Refresh(S1API.Entities.NPC? contact, bool force)
+   {
+      if (contact == null) { Forget(); return; }
+      if (!force && !_gate.TryEnter(UnityEngine.Time.unscaledTime)) return;
+      try
+      {
+         var conversation = contact.gameObject?.GetComponent<Il2CppScheduleOne.NPCs.NPC>()?.MSGConversation;
+         if (conversation is null || !Owns(conversation) || !conversation.uiCreated || conversation.entry == null)
+         {
+            Forget(); _gate.Succeeded(); return;
+         }
+         var shown = conversation._messageHistory?.Count > 0;
+         conversation.SetEntryVisibility(shown);
+         if (conversation.entry.gameObject.activeSelf != shown) conversation.entry.gameObject.SetActive(shown);
+         _conversation = conversation; _entry = conversation.entry; _hidden = !shown;
+         _gate.Succeeded();
+      }
+      catch (Exception exception)
+      {
+         if (_gate.Failed(UnityEngine.Time.unscaledTime, exception.Message))
+            BrateVoMod.Log.Warning("SON message row: " + exception.Message);
+      }
+   }
+
    private void Forget() { _conversation = null; _entry = null; _hidden = false; }
 
    internal void Clear()

@@ -38,6 +38,43 @@ internal static class SonShippingBadge
     private static bool Owns(MessageConversation conversation) =>
         string.Equals(conversation._sender?._npcId, "strainonator.sons.shipping", StringComparison.Ordinal);
 
+    // The shipping contact's row wears an orange "S" badge in place of its initial.
+    internal static void Refresh(MessageConversation conversation, bool force)
+    {
+        try
+        {
+            if (conversation == null || !Owns(conversation)) return;
+            var entry = conversation.entry;
+            if (entry == null) { Release(); return; }
+            if (!force && _applied && _owner == conversation && _entry == entry) return;
+            if (_owner != conversation || _entry != entry) Release();
+            _owner = conversation;
+            _entry = entry;
+            if (_label == null || _background == null)
+            {
+                foreach (var text in entry.GetComponentsInChildren<Text>(true))
+                {
+                    var image = text.transform.parent != null ? text.transform.parent.GetComponent<Image>() : null;
+                    if (image == null || text.text == null || text.text.Length > 2) continue;
+                    _label = text;
+                    _background = image;
+                    break;
+                }
+                if (_label == null || _background == null) return;
+                _originalColor = _background.color;
+                _originalText = _label.text;
+            }
+            _background.color = Orange;
+            _label.text = "S";
+            _applied = true;
+        }
+        catch (Exception e)
+        {
+            if (!_warned) BrateVoMod.Log.Warning("Shipping badge: " + e.Message);
+            _warned = true;
+        }
+    }
+
     private static void Restore()
     {
         if (!_applied) return;

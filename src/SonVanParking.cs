@@ -62,6 +62,49 @@ internal static partial class SonVanParking
             Inspect(choice, self)
         });
 
+    // One dock/spot as SON sees it: occupants, native deliveries heading there, other SON vans and physical clearance.
+    // The vehicle being checked (self) never blocks its own spot.
+    internal static SonParkingCandidate Inspect(Choice choice, LandVehicle? self)
+    {
+        bool Other(LandVehicle? vehicle) => vehicle != null && (self == null || vehicle.Pointer != self.Pointer);
+        LoadingDock dock = choice.Dock;
+        bool dockOccupied = Other(dock.StaticOccupant) || Other(dock.DynamicOccupant);
+        bool spotOccupied = Other(choice.Spot.OccupantVehicle);
+        var claims = Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.Delivery.DeliveryManager>.Instance.Deliveries
+            .ToArray().Where(d => d != null)
+            .Select(d => new SonNativeDeliveryClaim(d.DestinationCode, d.LoadingDockIndex,
+                d.Status == EDeliveryStatus.Completed, d.ActiveVehicle != null));
+        bool deliveryReserved = SonShippingParkingRules.ReservesDock(claims, choice.Property.PropertyCode, choice.DockIndex);
+        bool vehicleReserved = SonVanRuntime.All.Any(van => Other(van.Vehicle) && van.PropertyId == choice.Property.PropertyCode);
+        Bounds clearance = choice.Clearance;
+        Physics.SyncTransforms();
+        bool physicallyBlocked = Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.Vehicles.VehicleManager>.Instance.AllVehicles
+            .ToArray().Any(v => Other(v) && v.gameObject.activeInHierarchy && (v.boundingBox == null
+                ? (v.transform.position - clearance.center).sqrMagnitude < 100f
+                : clearance.Intersects(BoundsAt(v, v.transform.position, v.transform.rotation))))
+            || Physics.OverlapBox(clearance.center, clearance.extents, Quaternion.identity, ~0, QueryTriggerInteraction.Collide)
+                .Any(c => c != null && Other(c.GetComponentInParent<LandVehicle>()));
+        return new SonParkingCandidate(choice.DockIndex, choice.SpotIndex, true, dockOccupied, spotOccupied,
+            deliveryReserved, vehicleReserved, physicallyBlocked);
+    }
+
+    // Frees every dock and spot the SON van holds, leaving other occupants alone.
+    internal static void ExitOwnedSpot(LandVehicle vehicle)
+    {
+        if (vehicle == null) return;
+        var manager = Il2CppScheduleOne.DevUtilities.Singleton<PropertyManager>.Instance;
+        if (manager == null) return;
+        var properties = SonService.Properties().Select(p => manager.GetProperty(p.Id)).Where(p => p?.LoadingDocks != null);
+        foreach (LoadingDock dock in properties.SelectMany(p => p.LoadingDocks))
+        {
+            if (dock == null) continue;
+            if (dock.StaticOccupant != null && dock.StaticOccupant.Pointer == vehicle.Pointer) dock.SetStaticOccupant(null);
+            if (dock.Parking?.ParkingSpots == null) continue;
+            foreach (ParkingSpot spot in dock.Parking.ParkingSpots.ToArray())
+                if (spot?.OccupantVehicle != null && spot.OccupantVehicle.Pointer == vehicle.Pointer) spot.SetOccupant(null);
+        }
+    }
+
     internal static Bounds BoundsAt(LandVehicle vehicle, Vector3 position,
         Quaternion rotation)
     {

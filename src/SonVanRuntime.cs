@@ -396,6 +396,48 @@ internal sealed partial class SonVanRuntime : IDisposable
             p.PropertyId == PropertyId && p.Status == SonPickupStatus.Arrived && SonShippingRules.CanCollect(p.Visit, SonService.GameMinute) &&
             p.Samples.Any(s => !s.Collected && s.ItemId == item.Definition.ID));
 
+    // While the SON van holds the dock, employees see no dock slots and the dock takes no items.
+    internal void BlockEmployeeTransfers()
+    {
+        if (_disposed || _dock == null)
+        {
+            return;
+        }
+
+        _dock.InputSlots = new Il2CppSystem.Collections.Generic.List<ItemSlot>();
+        _dock.OutputSlots = new Il2CppSystem.Collections.Generic.List<ItemSlot>();
+        _dock.IsAcceptingItems = false;
+        _dockConfigured = true;
+    }
+
+    private void RestoreDock()
+    {
+        if (!_dockConfigured || _dock == null)
+        {
+            return;
+        }
+
+        _dock.InputSlots = _dockInputs;
+        _dock.OutputSlots = _dockOutputs;
+        _dock.IsAcceptingItems = _dockAccepting;
+        _dockConfigured = false;
+    }
+
+    // The van stands in its chosen spot and holds the dock; cargo is laid out on the next refresh.
+    private void FinishParking()
+    {
+        SonVanParking.Choice parking = _parking ??
+            throw new InvalidOperationException(ModText.T("The van has no parking spot."));
+        StopDrive();
+        Vehicle.transform.SetPositionAndRotation(parking.Position, parking.Rotation);
+        parking.Spot.SetOccupant(Vehicle);
+        _dock.SetStaticOccupant(Vehicle);
+        BlockEmployeeTransfers();
+        _parked = true;
+        _departing = false;
+        _manifestKey = null;
+    }
+
     internal static void DockRefreshed(LoadingDock dock) =>
         Vans.Values.FirstOrDefault(v => v._dock.Pointer == dock.Pointer)?.BlockEmployeeTransfers();
 

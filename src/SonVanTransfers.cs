@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 using Il2CppScheduleOne.ItemFramework;
+using Il2CppScheduleOne.UI;
 using Il2CppScheduleOne.UI.Items;
 using UnityEngine;
 using UnityEngine.UI;
@@ -92,7 +93,7 @@ internal static class SonVanTransfers
         var id = Guid.NewGuid();
         var samples = pickup.Samples.ToArray(); samples[i] = sample with { Collected = true, ReceiptId = id };
         var complete = pickup with { Samples = samples, Revision = pickup.Revision + 1,
-            Status = samples.All(s => s.Collected) ? SonPickupStatus.Complete : SonPickupStatus.CollectionIncomplete };
+            Status = samples.All(s => s.Collected) ? SonPickupStatus.Complete : SonPickupStatus.Arrived };
         var before = item.GetCopy(item.Quantity);
         var delivered = before.GetCopy(required);
         var edits = new[]

@@ -12,7 +12,7 @@ using S1API.Utils;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using StrainPersistence.Data;
+using static BrateVo.StrainPersistence;
 using UI = BrateVo.SonPhoneUi;
 
 namespace BrateVo

@@ -6,7 +6,7 @@ namespace BrateVo;
 
 internal static class StationIcon
 {
-    internal static Sprite Generate(Transform model, bool skinned)
+    internal static Sprite Generate(Transform model, bool skinned = false)
     {
         var generator = Singleton<IconGenerator>.Instance;
         if (generator?.CameraPosition == null || generator.ItemContainer == null) return null;

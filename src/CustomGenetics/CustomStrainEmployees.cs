@@ -139,6 +139,27 @@ static partial class CustomStrainEmployees
         Sync(utilities.Seeds, new Dictionary<string, SeedDefinition>());
         Sync(utilities.MushroomSpawns, new Dictionary<string, ShroomSpawnDefinition>());
     }
+
+    // Keeps the native option list to its own entries plus the registered strains' items.
+    static void Sync<T>(Il2CppSystem.Collections.Generic.List<T> options, Dictionary<string, T> wanted) where T : ItemDefinition
+    {
+        if (options == null)
+            return;
+        for (var i = options.Count - 1; i >= 0; i--)
+        {
+            var item = options[i];
+            if (item != null && Owned.Contains(item.Pointer) && !wanted.ContainsKey(item.ID))
+                options.RemoveAt(i);
+        }
+        foreach (var item in wanted.Values)
+        {
+            var present = false;
+            for (var i = 0; i < options.Count && !present; i++)
+                present = options[i] != null && options[i].ID == item.ID;
+            if (!present)
+                options.Add(item);
+        }
+    }
 }
 
 [HarmonyPatch(typeof(ItemFieldUI), nameof(ItemFieldUI.Clicked))]

@@ -1,9 +1,9 @@
 using System;
 using System.IO;
 using Il2CppScheduleOne.Effects;
-using Il2CppSystem.Collections.Generic;
 
 namespace BrateVo;
+using Il2CppSystem.Collections.Generic;
 
 static class EffectRecipes
 {

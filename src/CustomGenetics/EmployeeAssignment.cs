@@ -4,9 +4,9 @@ using Il2CppScheduleOne.Management;
 using Il2CppScheduleOne.ObjectScripts;
 using Il2CppScheduleOne.UI.Management;
 using HarmonyLib;
-using Il2CppSystem.Collections.Generic;
 
 namespace BrateVo;
+using Il2CppSystem.Collections.Generic;
 
 static class EmployeeAssignment
 {
@@ -64,6 +64,24 @@ static class EmployeeAssignment
                 filtered.Add(item);
         }
         return filtered ?? source;
+    }
+
+    // A chemist saved with a player-only station drops it before working.
+    internal static void Repair(Chemist chemist)
+    {
+        var stations = chemist?.configuration?.Stations;
+        if (stations?.SelectedObjects == null)
+            return;
+        var kept = WithoutPlayerOnly(stations.SelectedObjects, true);
+        if (kept == stations.SelectedObjects)
+            return;
+        for (var index = 0; index < stations.SelectedObjects.Count; index++)
+        {
+            var station = stations.SelectedObjects[index]?.TryCast<MixingStation>();
+            if (station != null)
+                Detach(station, chemist);
+        }
+        stations.SetList(kept, true);
     }
 
     static void Detach(MixingStation station, Chemist employee)

@@ -6,6 +6,7 @@ using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppScheduleOne.AvatarFramework;
 using Il2CppScheduleOne.Core.Items.Framework;
 using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.Employees;
 using Il2CppScheduleOne.EntityFramework;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Networking;
@@ -98,6 +99,71 @@ namespace BrateVo
                 ?.StationItem
                 ?.GetModule<CookableModule>()
                 ?.Product?.TryCast<ProductDefinition>();
+        }
+
+        // A chemist starts a pass only on an idle filter whose input is still below the configured target.
+        internal static bool CanStartEmployee(MixingStation station, Chemist chemist)
+        {
+            if (!IsFilter(station)
+                || chemist == null
+                || !StrainPersistence.Ready
+                || StrainPersistence.Failed
+                || !InstanceFinder.IsServer
+                || Busy
+                || RefineryPour.Active
+                || SonTransactions.StationBlockReason != null
+                || SonTransactions.Saving
+                || station.isGhost
+                || !station.Initialized
+                || station.IsDestroyed
+                || station.PlayerUserObject != null
+                || station.NPCUserObject != null)
+            {
+                return false;
+            }
+
+            try
+            {
+                RefineryRuntime runtime = RefineryRuntime.Get(station);
+                ItemSlot source = EmployeeInput(station);
+                if (runtime.Save.Batch != null
+                    || source.ItemInstance?.TryCast<QualityItemInstance>() is not { } input
+                    || !RefineryRules.BelowTarget((int)input.Quality, runtime.Save.TargetQuality))
+                    return false;
+                Plan(station, source);
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        // The refined output of one pass over the source slot (the product slot unless given).
+        private static QualityItemInstance Plan(MixingStation station, ItemSlot source)
+        {
+            source ??= station.ProductSlot;
+            if (!StrainPersistence.Ready || StrainPersistence.Failed)
+                throw new InvalidOperationException(ModText.T("Strain data is not ready."));
+            RefineryRuntime runtime = RefineryRuntime.Get(station);
+            if (runtime.Save.Batch != null || station.CurrentMixOperation != null || RefineryPour.Active || Busy)
+                throw new InvalidOperationException(ModText.T("Finish the current task first."));
+            if (runtime.Save.HasOutput && source.Pointer != station.OutputSlot.Pointer)
+                throw new InvalidOperationException(ModText.T("Collect the refined meth base first."));
+            if (!runtime.Save.Beaker)
+                throw new InvalidOperationException(ModText.T("Load an empty beaker into the dispenser."));
+            if (!GeneticsStations.CanFilter(source.ItemInstance))
+                throw new InvalidOperationException(ModText.T("Add meth base below Heavenly quality."));
+            if (station.MixerSlot.ItemInstance?.Definition.ID != "strainonator.refiningagent")
+                throw new InvalidOperationException(ModText.T("Add Cellurator."));
+            int quantity = Quantity(station, source);
+            if (quantity < 1)
+                throw new InvalidOperationException(ModText.T("Add meth base and Cellurator."));
+            QualityItemInstance input = source.ItemInstance.Cast<QualityItemInstance>();
+            return GeneticsStations.WithQuality(
+                input,
+                (EQuality)MethFiltrationRules.Improve((int)input.Quality),
+                quantity);
         }
 
         internal static bool CanStart(MixingStation station, out string reason)

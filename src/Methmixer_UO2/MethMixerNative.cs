@@ -9,6 +9,7 @@ using Il2CppScheduleOne.UI.Stations;
 using Il2CppTMPro;
 using System.Linq;
 using UnityEngine;
+using Object = UnityEngine.Object;
 using UnityEngine.UI;
 
 namespace BrateVo;
@@ -202,7 +203,7 @@ internal static class MethMixerPanel
         if (actionText) actionText.text = batch == null ? ModText.T("Finished") : ModText.T("Continue");
         var status = runtime.Status();
         _panel.BeginButton.interactable = status.Ready;
-        _panel.InstructionLabel.text = status.Text; _panel.InstructionLabel.fontSize = 16;
+        _panel.InstructionLabel.text = status.Detail; _panel.InstructionLabel.fontSize = 16;
         _panel.InstructionLabel.enableAutoSizing = false; _panel.InstructionLabel.enableWordWrapping = true;
         HideBeginButton(_panel);
         if (_actionButton != null) _actionButton.interactable = status.Ready;

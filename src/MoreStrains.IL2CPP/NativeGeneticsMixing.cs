@@ -8,7 +8,6 @@ using Il2CppScheduleOne.ObjectScripts;
 using Il2CppScheduleOne.Product;
 using Il2CppScheduleOne.UI;
 using Il2CppScheduleOne.UI.Stations;
-using Il2CppSystem.Collections.Generic;
 using Il2CppTMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -16,6 +15,7 @@ using System.Linq;
 using System.Reflection;
 
 namespace BrateVo;
+using Il2CppSystem.Collections.Generic;
 
 internal static class NativeItemLifetime
 {

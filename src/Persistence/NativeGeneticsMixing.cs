@@ -72,7 +72,7 @@ namespace BrateVo
             (MixerInput(operation.ProductID) ||
              CustomSyringe(operation.ProductID) ||
              StockSyringe(operation.ProductID) && (
-                operation.IngredientID == GeneticsItems.EmptySyringeId ||
+                operation.IngredientID == GeneticsItems.EmptySyringe ||
                 operation.IngredientID == operation.ProductID));
 
         internal static StrainRecord Source(string id)
@@ -161,6 +161,29 @@ namespace BrateVo
 
         static int Produced(string input, string ingredient, int quantity) =>
             NativeMixRules.OutputQuantity(quantity, Breeding(input, ingredient));
+
+        // The mix the station's inputs make: the resulting strain, units consumed, outputs made and the input quality.
+        static (StrainRecord Result, int Quantity, int Produced, EQuality Quality) Plan(MixingStation station)
+        {
+            if (!StrainPersistence.Ready || StrainPersistence.Failed)
+                throw new InvalidOperationException(ModText.T("Strain save is not ready."));
+            if (Busy || station.CurrentMixOperation != null)
+                throw new InvalidOperationException(ModText.T("The mixer is busy."));
+            var product = station.ProductSlot.ItemInstance;
+            var mixer = station.MixerSlot.ItemInstance;
+            if (product == null || !MixerInput(product.Definition.ID))
+                throw new InvalidOperationException(ModText.T("Add a custom seed or pseudo to the product slot."));
+            if (mixer == null)
+                throw new InvalidOperationException(ModText.T("Add a mixing ingredient."));
+            int quantity = Quantity(station);
+            if (quantity < 1)
+                throw new InvalidOperationException(ModText.T("Add a mixing ingredient."));
+            var result = Next(product.Definition.ID, mixer.Definition.ID, Chamber(station));
+            if (station.OutputSlot.Quantity > 0 && station.OutputSlot.ItemInstance?.Definition.ID != result.MixOutputId)
+                throw new InvalidOperationException(ModText.T("Collect the mixer output first."));
+            var quality = product.TryCast<QualityItemInstance>()?.Quality ?? EQuality.Standard;
+            return (result, quantity, Produced(product.Definition.ID, mixer.Definition.ID, quantity), quality);
+        }
 
         internal static bool CanStart(MixingStation station, out string reason)
         {

@@ -87,7 +87,7 @@ sealed class ProcessorIngredientPreview(Transform root, Transform mouth) : Syste
     _motion.Cancel();
   }
 
-  internal void Render(float delta, bool available)
+  internal void Render(float delta, bool available = true)
   {
     if (!available) SetEditing(false);
     if (_current is null && _queue.Count > 0) { _current = _queue.Dequeue(); _motion.Begin(_current.Removing); }

@@ -48,6 +48,21 @@ namespace BrateVo
             if (donor.ID == "cocaleaf" && leaf.ID.StartsWith("strainonator.", StringComparison.Ordinal) && leaf.ID.EndsWith(".leaf", StringComparison.Ordinal))
                 Leaves[leaf.ID] = leaf;
         }
+
+        // Custom coca leaves dry like the native leaf they were cloned from.
+        internal static void Allow(ItemInstance instance, ref bool result)
+        {
+            if (result || instance?.Definition == null) return;
+            try
+            {
+                result = Leaves.ContainsKey(instance.Definition.ID);
+            }
+            catch (Exception error)
+            {
+                if (!_warned) BrateVoMod.Log.Warning("Custom coca drying: " + error.Message);
+                _warned = true;
+            }
+        }
     }
 
     [HarmonyPatch(typeof(ItemFilter_Dryable), nameof(ItemFilter_Dryable.DoesItemMatchFilter))]

@@ -31,7 +31,7 @@ internal sealed class RefineryModel
     internal Transform Node(string name) => _nodes[name];
     internal float DripImpactAge(int index) => _drips[index].ImpactAge;
     internal bool ContainsLiquid(string suffix) => _liquidSources.TryGetValue(suffix, out var t) && t.gameObject.activeInHierarchy && RefineryRules.HasLiquid(t.localScale.y);
-    internal RefineryModel(Transform parent, bool premium)
+    internal RefineryModel(Transform parent, bool premium = false)
     {
         var template = Load(premium);
         Root = Object.Instantiate(template.Root, parent, false);

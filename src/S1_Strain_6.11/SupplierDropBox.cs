@@ -5,6 +5,7 @@ using Il2CppScheduleOne.Economy;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Core.Items.Framework;
 using Il2CppScheduleOne.NPCs;
+using Il2CppScheduleOne.NPCs.CharacterClasses;
 using Il2CppScheduleOne.UI.Shop;
 using UnityEngine;
 
@@ -20,6 +21,17 @@ internal static class SupplierDropBox
         supplier?.Stash?.Storage?.ItemSlots?.ToArray() is Il2CppArrayBase<ItemSlot> slots
             ? [.. slots]
             : [];
+
+    // The strain family a supplier registers: Salvador coca, Phil spores, otherwise the one family of bases he sells.
+    internal static StrainKind? Family(Supplier? supplier)
+    {
+        if (supplier == null) return null;
+        var sold = (supplier.Shop?.Listings?.ToArray().Select(l => l.Item?.ID) ?? [])
+            .Concat(supplier.SupplierData?.DeliveryShopListings?.ToArray().Select(l => l.Item?.ID) ?? [])
+            .Where(id => id != null).ToHashSet();
+        var kinds = GeneticsItems.Basics.Where(b => sold.Contains(b.BaseId)).Select(b => b.Kind);
+        return SupplierDropRules.Family(supplier.TryCast<Salvador>() != null, supplier.TryCast<Phil>() != null, kinds);
+    }
 
     internal static bool Pending(Supplier? supplier) => supplier != null && StrainPersistence.Ready &&
         StrainPersistence.Data.SupplierSubmissions.ContainsKey(supplier.ID);

@@ -22,17 +22,22 @@ namespace BrateVo
 
     public enum ReGenePhase
     {
+        Empty,
         Loading,
         Processor,
+        Fill,
         Pour,
         Reaction,
         Draw,
         Transfer,
         Inject,
+        Awaiting,
         SeedTreatment,
         Lift,
         Processing,
+        Ding,
         Return,
+        TrashRelease,
         Collect
     }
 
@@ -40,7 +45,7 @@ namespace BrateVo
     {
         Idle,
         Load,
-        Feed,
+        Unload,
         Restock
     }
 
@@ -128,15 +133,15 @@ namespace BrateVo
         Pump,
         Drip,
         Burner,
-        BoilReagent,
         BoilFirst,
+        BoilReagent,
         BoilCenter,
         Spore,
         MjLoop,
         CrankLoop,
         CokeLoop,
-        Boil_ProcessActive,
-        Boil
+        Boil,
+        Boil_ProcessActive = BoilFirst
     }
 
     public enum StrainKind
@@ -145,21 +150,21 @@ namespace BrateVo
         Coca,
         Meth,
         Spores,
-        MarryJane,
-        Regular,
-        Rare,
-        Supplier,
-        ImportedSupplier,
-        Hybrid,
-        Cocaine,
-        Synthetic,
-        Super,
-        Seed,
-        ReGene,
-        Lsd,
-        Ghost,
-        Conventional,
-        Clone,
-        Base
+        MarryJane = Weed,
+        Regular = Weed,
+        Supplier = Weed,
+        Hybrid = Weed,
+        Conventional = Weed,
+        Seed = Weed,
+        ReGene = Weed,
+        Lsd = Weed,
+        Rare = Coca,
+        ImportedSupplier = Coca,
+        Cocaine = Coca,
+        Synthetic = Coca,
+        Super = Coca,
+        Clone = Coca,
+        Ghost = Coca,
+        Base = Coca
     }
 }

@@ -7,7 +7,7 @@ internal static class SonProductDescriptions {
     internal const string FutureCokeStation = "Some of us down here complained about putting coca seeds in MarryJane-O-Nator, so we made this seed genetics lab especially for you. Who could have guessed?";
     internal const string FutureSnowcap = "A white reaction medium for coca seed cultures. Snow business, bottled. Do not shake.";
 
-    internal static string Fixed(string id, string fallback) => id switch {
+    internal static string Fixed(string id, string fallback = "") => id switch {
         "strainonator.regeneonator" => ModText.T("A seed genetics lab for custom weed and coca strains. Mary Jane has range."),
         "strainonator.cokeonator" => ModText.T(SonProductDescriptions.FutureCokeStation),
         "strainonator.methmixer" => ModText.T("Blends pseudo powder, Glucos and an ordered mixer queue into a meth prototype. Chaos prefers a recipe."),

@@ -235,6 +235,21 @@ static class SonMannySequence {
     _movementSnapshot = null;
     _externalMovementBlocked = false;
   }
+  // While the sequence holds the player still, another system's movement write is remembered for the release
+  // and kept from freeing the player now.
+  internal static void ObserveMovementWrite(PlayerMovement movement, ref bool canMove) {
+    if (_writingMovement || !_movementHeld || _movementSnapshot?.Movement == null ||
+        movement != _movementSnapshot.Movement) return;
+    _externalMovementBlocked = !canMove;
+    canMove = false;
+  }
+  // Manny's explanation has one choice, "Got it."; choosing it ends the explanation here instead of in the
+  // native dialogue graph, which has no node behind it.
+  internal static bool ConsumeChoice(DialogueHandler handler, int choiceIndex) {
+    if (_returnChoiceGuid == null || !OwnsDialogue(handler)) return false;
+    if (choiceIndex == 0) handler.EndDialogue();
+    return true;
+  }
   internal static bool HidesPrompt(InteractableObject target) =>
       OwnsPhone && _manny != null && target != null &&
       target.transform.IsChildOf(_manny.transform);

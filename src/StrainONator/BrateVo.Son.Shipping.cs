@@ -80,7 +80,7 @@ public static class SonDeliveryRules
             Transfers = [.. order.Transfers, transfer],
             Revision = checked(order.Revision + 1)
         };
-        updated.Status = cargo.All(l => l.Remaining == 0) ? SonDeliveryStatus.Complete : order.Status;
+        updated = updated with { Status = cargo.All(l => l.Remaining == 0) ? SonDeliveryStatus.Complete : order.Status };
         Validate(updated);
         return updated;
     }
@@ -136,7 +136,7 @@ public static class SonDeliveryRules
             || order.ArrivalDelaySecondsRemaining is < 0 or > 3600
             || order.Status is SonDeliveryStatus.Arrived or SonDeliveryStatus.Boxed
                 && order.ArrivalDelaySecondsRemaining > 0
-            || order.Status == SonDeliveryStatus.Boxed && order.Payment != SonPaymentMode.PayNow)
+            || order.Status == SonDeliveryStatus.Boxed && order.Payment != SonPaymentMode.BankAtPurchase)
             throw new InvalidDataException(ModText.T("Invalid delivery state."));
         SonShippingRules.Quote(order.Cargo.Select(l => l is null ? null!
             : new SonCartLine(l.ItemId, l.Ordered, l.UnitPriceCents)));

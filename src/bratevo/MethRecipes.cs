@@ -9,6 +9,7 @@ using Il2CppScheduleOne.StationFramework;
 using Il2CppScheduleOne.UI.Stations;
 using S1API.Stations;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 namespace BrateVo;
 
@@ -31,6 +32,28 @@ internal static partial class MethRecipes
         }
         var station=Singleton<ChemistryStationInterface>.Instance;
         if(station!=null)RefreshManagementOptions(station);
+    }
+
+    // The strain of this save that a registered native recipe stands for.
+    internal static StrainRecord? ActiveStrain(string id,StationRecipe recipe)
+    {
+        if(recipe==null)return null;
+        return StrainPersistence.Data.Strains.FirstOrDefault(s=>s.Kind==StrainKind.Meth&&s.Ingredients.Length>0&&MethRecipeRules.Id(s.Key)==id);
+    }
+
+    // The station's recipe list offers this save's custom recipes and no other save's.
+    internal static void RefreshManagementOptions(ChemistryStationInterface station)
+    {
+        if(station.Recipes==null)return;
+        foreach(var pair in NativeRecipes)
+        {
+            var recipe=pair.Value;
+            if(recipe==null)continue;
+            var listed=station.Recipes.ToArray().Any(r=>r!=null&&r.Pointer==recipe.Pointer);
+            var active=ActiveStrain(pair.Key,recipe)!=null;
+            if(active&&!listed)station.Recipes.Add(recipe);
+            else if(!active&&listed)station.Recipes.Remove(recipe);
+        }
     }
 
     internal static bool Allowed(string id)

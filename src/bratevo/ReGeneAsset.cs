@@ -1,6 +1,8 @@
 using MelonLoader;
 using SharpGLTF.Schema2;
 using UnityEngine;
+using Material = UnityEngine.Material;
+using Mesh = UnityEngine.Mesh;
 
 namespace BrateVo;
 

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using SharpGLTF.Schema2;
 using UnityEngine;
+using PrimitiveType = UnityEngine.PrimitiveType;
 using static BrateVo.ReGeneAsset;
 
 namespace BrateVo;

@@ -66,5 +66,25 @@ internal static class SonConsoleCommandLinks {
         }
     }
 
+    // A click is a press and release on the same command of the same bubble, without dragging or scrolling between.
+    internal static void Update() {
+        EventSystem events = EventSystem.current;
+        if (events == null) { _pressed = null; return; }
+        Vector2 position = Input.mousePosition;
+        if (Input.GetMouseButtonDown(0)) {
+            _pressPosition = position;
+            _pressed = Find(position, events);
+            return;
+        }
+        if (!Input.GetMouseButtonUp(0) || _pressed is null) return;
+        Hit pressed = _pressed;
+        _pressed = null;
+        if ((position - _pressPosition).sqrMagnitude > 100f) return;
+        Hit released = Find(position, events);
+        if (released is null || released.Bubble != pressed.Bubble || released.Link != pressed.Link
+            || Vector3.Distance(released.Origin, pressed.Origin) > 1f) return;
+        Activate(released.Link);
+    }
+
     internal static void Clear() { _pressed = null; }
 }

@@ -99,5 +99,11 @@ public sealed class SonConsoleContact : NPC {
         }
     }
 
+    internal static bool Owns(MSGConversation conversation) {
+        if (conversation is null) return false;
+        MSGConversation own = _conversation ?? _contact?.gameObject?.GetComponent<Il2CppScheduleOne.NPCs.NPC>()?.MSGConversation;
+        return own is not null && own.Pointer == conversation.Pointer;
+    }
+
     internal static void Clear() { Pending.Clear(); Visibility.Clear(); _conversation = null; _contact = null; UpdateGate.Reset(); }
 }

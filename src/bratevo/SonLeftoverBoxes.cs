@@ -30,7 +30,7 @@ public static class SonLeftoverBoxRules
         var boxed = save.Deliveries
             .Where(d => d.PropertyId == property
                 && d.Visit.DepartureMinute == departure
-                && d.Status is SonDeliveryStatus.PaidInAdvance or SonDeliveryStatus.Departed
+                && d.Status is SonDeliveryStatus.Complete or SonDeliveryStatus.Missed
                     or SonDeliveryStatus.Arrived or SonDeliveryStatus.Boxed)
             .ToArray();
         long delivered = boxed.Sum(d => d.Cargo.Sum(c => c.Ordered));

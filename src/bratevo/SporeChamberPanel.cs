@@ -12,12 +12,13 @@ using Il2CppScheduleOne.Tiles;
 using Il2CppScheduleOne.UI;
 using Il2CppScheduleOne.UI.Items;
 using Il2CppScheduleOne.UI.Stations;
-using Il2CppSystem.Collections.Generic;
 using Il2CppTMPro;
 using MelonLoader;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 namespace BrateVo;
+using Il2CppSystem.Collections.Generic;
 
 [HarmonyLib.HarmonyPatch(typeof(MixingStationInterface), nameof(MixingStationInterface.Close))]
 static class SporeChamberPanelClosePatch

@@ -147,7 +147,7 @@ internal static class ReGenePackaging {
             var cradle = vial.GetComponentsInChildren<Transform>(true).Single(t => t.name == "Seed rack cradle");
             CreateBracket(cradle);
             _seed = ReGeneTask.Draggable(seedRoot, _plane, Vector3.zero, new Vector3(size, size, size));
-            _entry.Attach(_seed);
+            _entry.Attach(_seed, size * .5f);
             foreach (var seedCollider in seedRoot.GetComponentsInChildren<Collider>(true))
                 foreach (var collider in _station.GetComponentsInChildren<Collider>(true))
                     if (!collider.transform.IsChildOf(_task.Root.transform))

@@ -115,6 +115,12 @@ internal sealed class StationAnimationCurve
         else _wideMorph = curve.GetMorphingSampler<float[]>().CreateCurveSampler(true);
     }
 
+    // The node's local pose at this time: animated channels sampled, the rest pose for the others.
+    internal SharpGLTF.Transforms.AffineTransform GetLocalTransform(float time) => new(
+        Scale?.GetPoint(time) ?? _rest.Scale,
+        Rotation?.GetPoint(time) ?? _rest.Rotation,
+        Translation?.GetPoint(time) ?? _rest.Translation);
+
     internal void SampleWeights(float time)
     {
         if (_morph != null) { var sparse = _morph.GetPoint(time); for (int i = 0; i < Weights.Length; i++) Weights[i] = sparse[i]; return; }

@@ -104,7 +104,7 @@ public static class SporeColorRules
         int hue = ((degrees % 360) + 360) % 360, dark = 32, bright = 230;
         int rising = dark + (bright - dark) * (hue % 60) / 60;
         int falling = bright - (bright - dark) * (hue % 60) / 60;
-        var (red, green, blue) = hue / 60 switch { 0 => (bright, rising, dark), 1 => (falling, bright, dark), 2 => (dark, bright, rising),
+        var (red, green, blue) = (hue / 60) switch { 0 => (bright, rising, dark), 1 => (falling, bright, dark), 2 => (dark, bright, rising),
             3 => (dark, falling, bright), 4 => (rising, dark, bright), _ => (bright, dark, falling) };
         return (red << 16) | (green << 8) | blue;
     }

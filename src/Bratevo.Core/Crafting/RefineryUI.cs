@@ -39,7 +39,7 @@ internal static class RefineryQualityUI
 				.FirstOrDefault(p => p.QualityUI != null)
 				?? throw new InvalidOperationException(ModText.T("Drying rack quality control is unavailable."));
 			UI = UnityEngine.Object.Instantiate(template.QualityUI, parent, false);
-			_changed = quality => UI.Refresh(quality);
+			_changed = (UnityAction<EQuality>)new Action<EQuality>(quality => UI.Refresh(quality));
 			try
 			{
 				UI.name = "RefineryTargetQuality";

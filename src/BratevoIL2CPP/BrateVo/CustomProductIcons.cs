@@ -51,6 +51,56 @@ internal static class CustomProductIcons
         }
     }
 
+    internal static void Track(ProductDefinition product, ProductDefinition donor)
+    {
+        if (product == null || donor == null || product.ID == donor.ID) return;
+        if (Entries.TryGetValue(product.ID, out var known) && known.Product.Pointer == product.Pointer && known.Donor == donor.ID) return;
+        Entries[product.ID] = new Entry(product, donor.ID);
+    }
+
+    internal static void Apply(ItemUI ui)
+    {
+        if (ui == null || ui.IconImg == null || ui.itemInstance?.TryCast<ProductItemInstance>() is not { } item) return;
+        var packaging = item.AppliedPackaging?.ID;
+        if (packaging == null || !Entries.TryGetValue(item.Definition.ID, out var entry) || item.Definition.Pointer != entry.Product.Pointer) return;
+        var manager = Manager();
+        if (manager == null) return;
+        Views[ui.Pointer] = new View(ui, entry.Product.ID, packaging);
+        var icon = Icon(entry, packaging, manager);
+        if (icon == null) return;
+        entry.Icons[packaging] = icon;
+        ui.IconImg.sprite = icon;
+    }
+
+    // Entries still showing a donor's art look for their own baked icon again, a few seconds apart.
+    internal static void Refresh()
+    {
+        var manager = Manager();
+        if (manager == null) return;
+        foreach (var entry in Entries.Values)
+        {
+            if (!entry.Pending || Time.unscaledTime < entry.RetryAt) continue;
+            entry.Pending = false;
+            entry.RetryAt = Time.unscaledTime + 5f;
+            try
+            {
+                foreach (var packaging in entry.Icons.Keys.ToArray())
+                {
+                    entry.Icons.Remove(packaging);
+                    if (Icon(entry, packaging, manager) is { } icon) entry.Icons[packaging] = icon;
+                }
+                RefreshViews(entry, manager);
+                entry.Failure = null;
+            }
+            catch (Exception error)
+            {
+                if (entry.Failure != error.Message) BrateVoMod.Log.Warning("Custom product icon " + entry.Product.ID + ": " + error.Message);
+                entry.Failure = error.Message;
+                entry.Pending = true;
+            }
+        }
+    }
+
     private static ProductIconManager Manager()
     {
         var manager = Singleton<ProductIconManager>.Instance;

@@ -5,6 +5,7 @@ using S1 = Il2CppScheduleOne;
 using SharpGLTF.Schema2;
 using Il2CppTMPro;
 using UnityEngine;
+using PrimitiveType = UnityEngine.PrimitiveType;
 
 namespace BrateVo;
 

@@ -4,6 +4,7 @@ using System.Linq;
 using S1API.Shops;
 using S1API.Rendering;
 using UnityEngine;
+using Object = UnityEngine.Object;
 using Il2CppInterop.Runtime.Attributes;
 using Il2CppDevUtilities = Il2CppScheduleOne.DevUtilities;
 using Il2CppEquipping = Il2CppScheduleOne.Equipping;

@@ -20,6 +20,25 @@ internal static partial class PackagingInventoryCompatibility
         _pending = panel; panel.BeginButton.interactable = false; return true;
     }
 
+    // A packaging station's output slot takes the mod's packaged and unpacked items, which its native filters do not know.
+    internal static bool OutputFilter(ItemSlot slot, ItemInstance item, out bool accepts)
+    {
+        accepts = false;
+        var station = slot?.SlotOwner?.TryCast<PackagingStation>();
+        if (station == null || station.OutputSlot?.Pointer != slot.Pointer || !CustomItem(item)) return false;
+        accepts = true; return true;
+    }
+
+    // Remembers a custom input the open station refused while SON blocks stations, to explain it after the drag.
+    internal static void ObserveInputFilter(ItemSlot slot, ItemInstance item, bool accepted)
+    {
+        if (accepted || SonTransactions.StationBlockReason == null || !CustomItem(item)) return;
+        var station = slot?.SlotOwner?.TryCast<PackagingStation>();
+        if (station == null || (station.ProductSlot?.Pointer != slot.Pointer && station.PackagingSlot?.Pointer != slot.Pointer)) return;
+        var panel = PackagingStationCanvas.Instance;
+        if (panel != null && panel.IsOpen && panel.Station == station) _blockedStation = station;
+    }
+
     static bool CustomItem(ItemInstance? item)
     {
         var definition = item?.Definition;

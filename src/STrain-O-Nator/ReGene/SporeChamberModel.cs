@@ -18,6 +18,8 @@ namespace BrateVo;
 sealed class SporeChamberModel : IDisposable
 {
     const string Filename = "Strain-o-nator-Spore-Chamber-Refined.glb";
+    // A syringe docks over the 27 animation frames that DockTime samples, at 24 frames a second.
+    internal const float DockSeconds = 27f / 24f;
     static Template? _template;
 
     internal readonly GameObject Root;

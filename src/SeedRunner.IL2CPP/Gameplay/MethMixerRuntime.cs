@@ -9,7 +9,7 @@ using Il2CppScheduleOne.ItemFramework; using Il2CppScheduleOne.Persistence;
 using Il2CppScheduleOne.PlayerScripts; using Il2CppScheduleOne.Storage; using Il2CppScheduleOne.UI.Shop; using Il2CppInterop.Runtime; using Il2CppScheduleOne; using Il2CppScheduleOne.UI; using Il2CppScheduleOne.UI.Items;
 using Il2CppScheduleOne.Tiles;
 using Il2CppTMPro; using Il2CppScheduleOne.Economy;
-using BrateVo.Genetics;
+using BrateVo;
 using UnityEngine;
 
 namespace BrateVo
@@ -115,7 +115,7 @@ namespace BrateVo
             return result;
         }
         internal static bool SlotBlocked(ItemSlot slot, bool output) => slot.IsLocked || slot.IsRemovalLocked || (!output && slot.IsAddLocked);
-        private bool CanWriteOutput() { var slot = Station.OutputSlot; var locks = _locks.TryGetValue(slot.Pointer, out var value) ? value : (slot, slot.IsAddLocked, slot.IsRemovalLocked); return slot.Quantity == 0 && !slot.IsLocked && !locks.RemoveLock; }
+        private bool CanWriteOutput() { var slot = Station.OutputSlot; var locks = _locks.TryGetValue(slot.Pointer, out var value) ? value : (Slot: slot, AddLock: slot.IsAddLocked, RemoveLock: slot.IsRemovalLocked); return slot.Quantity == 0 && !slot.IsLocked && !locks.RemoveLock; }
         internal (bool Ready, string Detail, string Status) Status()
         {
             if (SonTransactions.StationBlockReason is { } fault) return (false, fault, SonTransactions.Faulted || ReGeneRuntime.Faulted ? ModText.T("SAVE BLOCKED") : ModText.T("PLEASE WAIT"));
@@ -234,6 +234,17 @@ namespace BrateVo
                         if (item != null)
                             foreach (var renderer in item.GetComponentsInChildren<Renderer>(true)) renderer.enabled = false;
             MethMixerPanel.Refresh(this);
+        }
+        internal static MethMixerRuntime Get(MixingStation station)
+        {
+            if (!SonService.Ready || !MethMixerRegistration.IsStation(station)) throw new InvalidOperationException(ModText.T("Crank-O-Nator is not ready."));
+            var id = GeneticsStations.GuidFor(station);
+            if (Stations.TryGetValue(id, out var runtime))
+            {
+                if (runtime.Station != null && runtime.Station.Pointer == station.Pointer) return runtime;
+                runtime.Dispose(); Stations.Remove(id);
+            }
+            runtime = new MethMixerRuntime(station); Stations.Add(id, runtime); return runtime;
         }
         internal static bool Occupied(BuildableItem? item)
         {

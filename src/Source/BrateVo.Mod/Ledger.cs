@@ -31,7 +31,7 @@ public static class SonShippingStateRules {
   }
   public static bool Declined(SonSave save, Guid id) =>
     save.Journal.Any(j => j.WorkId == id && j.Kind == SonJournalKind.DeliveryRefund && j.Phase == SonJournalPhase.Committed);
-  public static bool CanDecline(SonDelivery order) => order.Status is SonDeliveryStatus.Ordered or SonDeliveryStatus.Missed;
+  public static bool CanDecline(SonDelivery order) => order.Status is SonDeliveryStatus.Scheduled or SonDeliveryStatus.Missed;
   public static long RemainingValue(SonDelivery order) => order.Cargo.Aggregate(0L, (sum, line) => checked(sum + line.Remaining * line.UnitPriceCents));
   public static long UnfulfilledFees(SonPickup pickup) => pickup.Samples.Where(s => !s.Collected).Aggregate(0L, (sum, line) => checked(sum + line.FeeCents));
   public static bool HasArrivedWork(SonSave save, string property, long now) =>
@@ -39,11 +39,11 @@ public static class SonShippingStateRules {
     save.Pickups.Any(p => p.PropertyId == property && p.Status == SonPickupStatus.Arrived && SonShippingRules.CanCollect(p.Visit, now));
   public static SonDelivery RescheduleUnavailable(SonDelivery order, long now, SonSettings settings) {
     SonDeliveryRules.Validate(order);
-    if (order.Status != SonDeliveryStatus.Ordered || now < order.Visit.DepartureMinute) throw new InvalidOperationException("Only an unavailable, expired delivery window can be rescheduled.");
+    if (order.Status != SonDeliveryStatus.Scheduled || now < order.Visit.DepartureMinute) throw new InvalidOperationException("Only an unavailable, expired delivery window can be rescheduled.");
     return order with { Visit = SonShippingRules.NextVisit(now, settings), Revision = checked(order.Revision + 1), WarningSent = false };
   }
   public static SonPickup RescheduleUnavailable(SonPickup pickup, long now, SonSettings settings) {
-    if (pickup.Status != SonPickupStatus.Ordered || now < pickup.Visit.DepartureMinute) throw new InvalidOperationException("Only an unavailable, expired pickup window can be rescheduled.");
+    if (pickup.Status != SonPickupStatus.Scheduled || now < pickup.Visit.DepartureMinute) throw new InvalidOperationException("Only an unavailable, expired pickup window can be rescheduled.");
     return pickup with { Visit = SonShippingRules.NextVisit(now, settings), Revision = checked(pickup.Revision + 1), WarningSent = false };
   }
   public static void Validate(SonSave save, IEnumerable<StrainRecord> strains) {
@@ -84,7 +84,7 @@ public static class SonShippingStateRules {
       }
       var refunds = save.Journal.Where(j => j.WorkId == order.Id && j.Kind == SonJournalKind.DeliveryRefund).ToArray();
       if (refunds.Length > 1 || refunds.Any(j => !CanDecline(order) || j.Revision != order.Revision ||
-          j.BankDeltaCents != (order.Payment == SonPaymentMethod.Bank ? RemainingValue(order) : 0) || j.CashDeltaCents != 0))
+          j.BankDeltaCents != (order.Payment == SonPaymentMode.BankAtPurchase ? RemainingValue(order) : 0) || j.CashDeltaCents != 0))
         throw new InvalidDataException("Invalid or duplicate delivery refund.");
       foreach (var refund in refunds) Consume(refund.Id, SonJournalKind.DeliveryRefund, order.Id);
     }

@@ -1,4 +1,4 @@
-using BrateVo.Registered_Strains.Custom_Products;
+using BrateVo;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -73,6 +73,21 @@ internal static class GeneticsItems
                 Singleton<Registry>.Instance.RemoveFromRegistry(Owned[id]); Owned.Remove(id); Inputs.Remove(id); Seeds.Remove(id); Parents.Remove(id); NativeIngredientFilters.Donors.Remove(id);
             }
             throw;
+        }
+    }
+    // The catalog's own weed and coca seeds and its pseudo are the bases every custom strain starts from.
+    internal static void EnsureBasics()
+    {
+        var basics = new[] { "ogkushseed", "sourdieselseed", "greencrackseed", "granddaddypurpleseed" }
+            .Select(id => new StrainRecord { Kind = StrainKind.Weed, BaseId = id, Name = StrainRules.CleanName(Get(id).Name.Replace(" Seed", "")) })
+            .Append(new StrainRecord { Kind = StrainKind.Coca, BaseId = "cocaseed", Name = StrainRules.CleanName(Get("cocaseed").Name.Replace(" Seed", "")) })
+            .Append(new StrainRecord { Kind = StrainKind.Meth, BaseId = "pseudo", Name = StrainRules.CleanName(Get("pseudo").Name) })
+            .ToArray();
+        Basics.Clear();
+        foreach (var basic in basics)
+        {
+            Ensure(basic);
+            Basics.Add(basic);
         }
     }
     private static void EnsureSporeSyringes(StrainRecord record, SporeSyringeDefinition donor, ShroomSpawnDefinition spawn)

@@ -1,7 +1,7 @@
 namespace BrateVo;
 public static class LiquidIconRules
 {
-    public static (int Width, int Height, int TrimX, int TrimY) Canvas(int width, int height, int trimX, int trimY, bool crystal)
+    public static (int Width, int Height, int X, int Y) Canvas(int width, int height, int trimX, int trimY, bool crystal)
     {
         if (width < 1 || height < 1 || trimX < 0 || trimY < 0 || trimX >= width || trimY >= height)
             throw new ArgumentOutOfRangeException(nameof(width), "Invalid native sprite canvas.");

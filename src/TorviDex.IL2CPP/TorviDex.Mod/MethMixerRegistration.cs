@@ -1,6 +1,7 @@
 using HarmonyLib;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Il2CppScheduleOne.Tiles;
 using Il2CppScheduleOne.Interaction;
 using Il2CppScheduleOne.PlayerScripts;
@@ -128,6 +129,73 @@ internal static partial class MethMixerRegistration
         GeneticsStations.ConfigurePlacementArrow(parent, FloorPoint(new Vector3(0, 0.01f, -0.7f)), false, true);
         if (_ghost == null) _ghost = new MethMixerModel(GeneticsItems.Root);
         return UnityEngine.Object.Instantiate(_ghost.Root, parent, false);
+    }
+
+    // Registers the Crank-O-Nator buildable: a mixing station clone with the machine's model, footprint and icon.
+    internal static void Ensure()
+    {
+        if (!_subscribed)
+        {
+            BuildEvents.OnBuildableItemInitialized += Initialized;
+            BuildEvents.OnGridItemCreated += Initialized;
+            _subscribed = true;
+        }
+        _definition ??= BuildableItemCreator.CloneFrom("mixingstation")
+            .WithBasicInfo("strainonator.methmixer", "Crank-O-Nator", SonProductDescriptions.Fixed("strainonator.methmixer"), ItemCategory.Furniture)
+            .WithPricing(SonService.Settings.MethMixerPrice, 0.5f)
+            .WithStackLimit(1)
+            .WithGhostVisual(CreateGhost, false)
+            .Build();
+        GeneticsItems.RetainStation("strainonator.methmixer", _definition);
+        var definition = GeneticsItems.Get("strainonator.methmixer").Cast<Il2CppScheduleOne.ItemFramework.BuildableItemDefinition>();
+        if (_prefab == null)
+        {
+            var prefab = UnityEngine.Object.Instantiate(definition.BuiltItem.Cast<MixingStation>(), GeneticsItems.Root, false);
+            try
+            {
+                prefab.name = "CrankONator";
+                var original = prefab.CoordinateFootprintTilePairs.ToArray();
+                var coordinates = new Il2CppSystem.Collections.Generic.List<CoordinateFootprintTilePair>();
+                var tiles = new GameObject("MethMixer_Footprint");
+                tiles.transform.SetParent(prefab.transform, false);
+                for (var x = 0; x < 4; x++)
+                for (var y = 0; y < 2; y++)
+                {
+                    var tile = UnityEngine.Object.Instantiate(original[0].footprintTile, tiles.transform, false);
+                    tile.X = x;
+                    tile.Y = y;
+                    tile.transform.localPosition = new Vector3(x * .5f, 0, y * .5f);
+                    tile.transform.localRotation = Quaternion.identity;
+                    tile.gameObject.SetActive(true);
+                    coordinates.Add(new CoordinateFootprintTilePair { coord = new Coordinate(x, y), footprintTile = tile });
+                }
+                foreach (var old in original) old.footprintTile.gameObject.SetActive(false);
+                prefab.CoordinateFootprintTilePairs = coordinates;
+                ConfigureGeometry(prefab);
+                HideDonor(prefab.transform);
+                if (_ghost == null) _ghost = new MethMixerModel(GeneticsItems.Root);
+                UnityEngine.Object.Instantiate(_ghost.Root, prefab.transform, false).name = PrefabVisual;
+                prefab.gameObject.SetActive(true);
+                _prefab = prefab;
+            }
+            catch
+            {
+                UnityEngine.Object.Destroy(prefab.gameObject);
+                throw;
+            }
+        }
+        definition.BuiltItem = _prefab;
+        if (_icon == null)
+        {
+            using var preview = new MethMixerModel(GeneticsItems.Root);
+            _icon = StationIcon.Generate(preview.Root.transform);
+            if (_icon != null)
+            {
+                UnityEngine.Object.DontDestroyOnLoad(_icon);
+                UnityEngine.Object.DontDestroyOnLoad(_icon.texture);
+            }
+        }
+        definition.Icon = _icon;
     }
 
     // Rebuild only if an asset or subscription disappeared; never rebuild every scan.

@@ -3,8 +3,8 @@ using Il2CppScheduleOne.EntityFramework;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.ObjectScripts;
 using Il2CppScheduleOne.UI.Stations;
-using BrateVo.ReGene;
-using BrateVo.Refinery;
+using BrateVo;
+using BrateVo;
 using UnityEngine;
 
 namespace BrateVo;

@@ -1,7 +1,7 @@
 using HarmonyLib;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.ObjectScripts;
-using BrateVo.ReGene;
+using BrateVo;
 using UnityEngine;
 
 namespace BrateVo;
@@ -42,6 +42,25 @@ internal static partial class SonTutorialChemistryOutput
         Pending[__instance.Pointer] = __state;
         Update();
     });
+
+    // Registered pseudo cooked into its liquid counts once the liquid lands in the station's output.
+    internal static void Update()
+    {
+        foreach (var (key, pending) in Pending.ToArray())
+        {
+            try
+            {
+                if (pending.Station == null || pending.Station.IsDestroyed || Time.time > pending.Expires) { Pending.Remove(key); continue; }
+                var slot = pending.Station.OutputSlot;
+                if (slot.Quantity <= pending.Before || slot.ItemInstance?.Definition.ID != pending.Id) continue;
+                Pending.Remove(key);
+                var strain = SonProgressionHooks.Strain(pending.Id);
+                if (strain != null && StrainPersistence.Data.Registered.Contains(strain.Key))
+                    SonProgression.NotifyStep("meth.liquid", strain.Kind);
+            }
+            catch (Exception e) { Pending.Remove(key); SonProgressionHooks.Report("chemistry output", e); }
+        }
+    }
 
     internal static void Clear() => Pending.Clear();
 }

@@ -2,7 +2,7 @@ using MelonLoader;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using TMPro;
+using Il2CppTMPro;
 
 namespace BrateVo;
 

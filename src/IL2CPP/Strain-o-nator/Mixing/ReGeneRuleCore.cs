@@ -14,7 +14,7 @@ public static class ReGeneRules
             int seedVials, int emptyVials, int maryJane, SonSettings settings)
     {
         settings.Validate();
-        if (input is not (ReGeneInputKind.PreparedRegular or ReGeneInputKind.PreparedRare))
+        if (input is not (ReGeneInputKind.PreparedWeedSeedVial or ReGeneInputKind.PreparedCocaSeedVial))
             throw new InvalidOperationException(ModText.T("Only a prepared supplier seed vial may start a cycle; prototypes cannot be reinserted."));
         if (string.IsNullOrWhiteSpace(baseId) || baseId.Length > 128)
             throw new ArgumentException(ModText.T("A known supplier seed base is required."), nameof(baseId));
@@ -24,7 +24,7 @@ public static class ReGeneRules
         string[] recipe = orderedIngredients.Take(17).ToArray();
         if (recipe.Length is < 1 or > 16 || recipe.Any(id => string.IsNullOrWhiteSpace(id) || id.Length > 128))
             throw new ArgumentException(ModText.T("Add 1..16 known mixing ingredients in the desired order."), nameof(orderedIngredients));
-        return new(input == ReGeneInputKind.PreparedRegular ? StrainKind.Regular : StrainKind.Rare,
+        return new(input == ReGeneInputKind.PreparedWeedSeedVial ? StrainKind.Regular : StrainKind.Rare,
             baseId, recipe, 1, 1, 1, 1, settings.ReGeneProcessingSeconds);
     }
 

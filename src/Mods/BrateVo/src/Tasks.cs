@@ -89,6 +89,11 @@ internal sealed partial class ReGeneTask : IDisposable {
     }
 
     internal bool Owns(Task? task) => Task != null && task?.Pointer == Task.Pointer;
+    // Lets go of whatever the player is dragging in this task.
+    internal void EndDrag()
+    {
+        if (Task?.draggable != null) Task.ForceEndClick(Task.draggable);
+    }
     internal void Complete()
     {
         if (!Alive) throw new InvalidOperationException(ModText.T("The native task ended before completion."));

@@ -13,7 +13,7 @@ namespace BrateVo {
             GeneticsStations.ConfigurePlacementArrow(
                 root,
                 ModelOffset + new Vector3(0f, 0.01f, -0.7f),
-                gridItem: true,
+                reversed: true,
                 show: show);
         }
 

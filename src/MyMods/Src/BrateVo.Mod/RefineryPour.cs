@@ -32,7 +32,7 @@ static partial class RefineryPour
     static bool _viewReady;
     internal static bool Active => _runtime != null;
     internal static bool IsFor(RefineryRuntime runtime) => ReferenceEquals(_runtime, runtime);
-    internal static bool Transferring(RefineryRuntime runtime, bool reagent) => IsFor(runtime) && _reagent == reagent && Time.time - _lastTransfer < .15f;
+    internal static bool Transferring(RefineryRuntime runtime, bool reagent = false) => IsFor(runtime) && _reagent == reagent && Time.time - _lastTransfer < .15f;
     static bool OwnsTask(Task? current) => RefineryRules.SameNativeTask(_task?.Pointer ?? IntPtr.Zero, current?.Pointer ?? IntPtr.Zero);
     static bool InNativeStack(Task task)
     {
@@ -123,6 +123,55 @@ static partial class RefineryPour
     }
 
     static Transform Target => _reagent ? _runtime!.Model.ReagentTarget : _runtime!.Model.PourTarget;
+
+    // Puts the batch's meth vessel, or after it the Cellurator bottle, on the table with a receiver at its funnel.
+    static void SetupVessel(bool reagent)
+    {
+        var runtime = _runtime!;
+        var batch = runtime.Save.Batch ?? throw new InvalidOperationException(ModText.T("No waiting refinery batch."));
+        if (_task?.draggable != null) _task.ForceEndClick(_task.draggable);
+        _stream?.Dispose(); _stream = null;
+        _flask?.Dispose(); _flask = null; _flaskHidden = [];
+        if (_vessel != null) { _vessel.SetActive(false); UnityEngine.Object.Destroy(_vessel); }
+        if (_receiver != null) { _receiver.SetActive(false); UnityEngine.Object.Destroy(_receiver); }
+        _vessel = null; _receiver = null; _pourable = null; _fillable = null; _sourceFillable = null;
+        _reagent = reagent;
+
+        string id = reagent ? "strainonator.refiningagent" : batch.InputId;
+        var item = GeneticsItems.Get(id).Cast<Il2CppScheduleOne.ItemFramework.StorableItemDefinition>();
+        var vessel = UnityEngine.Object.Instantiate(item.StationItem ?? throw new InvalidOperationException(ModText.T("Pouring vessel has no station model.")), _root!.transform, false);
+        _vessel = vessel.gameObject; _vessel.SetActive(true);
+        vessel.Initialize(item);
+        _pourable = vessel.GetModule<PourableModule>() ?? throw new InvalidOperationException(ModText.T("Pouring vessel has no pour module."));
+        _pourable.Draggable ??= vessel.GetComponentInChildren<Draggable>(true);
+        _sourceFillable = vessel.GetComponentInChildren<Fillable>(true);
+        _required = Math.Max(.1f, _pourable.LiquidCapacity_L);
+        _pourable.LiquidType = id;
+        _pourable.OnlyEmptyOverFillable = true;
+        _pourable.DefaultLiquid_L = RefineryRules.RemainingPourVolume(_required, reagent ? batch.ReagentFraction : batch.MethFraction);
+        if (RefineryRuntime.InputColor(id) is { } color) _pourable.LiquidColor = _pourable.PourParticlesColor = color;
+        if (!reagent && RefineryRuntime.TryFlask(id, out _))
+        {
+            // A Crank-O-Nator flask shows its own glass and level over the native vessel.
+            _flaskHidden = [.. _vessel.GetComponentsInChildren<Renderer>(true).Where(static r => r.enabled && (r.TryCast<MeshRenderer>() != null || r.TryCast<SkinnedMeshRenderer>() != null))];
+            var holder = _pourable.Draggable.transform;
+            _flask = new RefineryFlaskView(holder, RefineryFlaskView.BoundsIn(holder, _flaskHidden));
+            _flask.Tint(_pourable.LiquidColor);
+            foreach (var renderer in _flaskHidden) renderer.enabled = false;
+        }
+        vessel.ActivateModule<PourableModule>();
+
+        _receiver = new GameObject("Refinery_FunnelReceiver");
+        _receiver.transform.SetParent(_root.transform, false);
+        _receiver.transform.position = Target.position;
+        _fillable = _receiver.AddComponent<Fillable>();
+        _fillable.LiquidCapacity_L = _required;
+
+        _stream = new NativePourStream(_pourable);
+        PlaceOnTable(runtime, reagent);
+        ConfigureDragging();
+        if (_task != null) FocusFunnel();
+    }
 
     static void ConfigureDragging()
     {

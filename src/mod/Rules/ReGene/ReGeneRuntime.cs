@@ -293,7 +293,7 @@ internal sealed partial class ReGeneRuntime : IDisposable
         if (!Model.VialsSettled(Slots[0].Quantity > 0, Slots[1].Quantity > 0))
             throw new InvalidOperationException(
                 ModText.T("Wait for the vials to finish moving."));
-        ReGeneRecipePlan plan = ReGeneRules.Finish(seed.Kind == StrainKind.MarryJane ? ReGeneInputKind.MarryJane : ReGeneInputKind.Coke,
+        ReGeneRecipePlan plan = ReGeneRules.Finish(seed.Kind == StrainKind.MarryJane ? ReGeneInputKind.PreparedWeedSeedVial : ReGeneInputKind.PreparedCocaSeedVial,
             seed.BaseId,
             Save.Order.Select(i => Slots[i].ItemInstance.Definition.ID),
             Slots[0].Quantity, Slots[1].Quantity, Slots[2].Quantity,
@@ -340,6 +340,25 @@ internal sealed partial class ReGeneRuntime : IDisposable
         _editing = false;
         foreach (int door in Enumerable.Range(0, 4)) Model.Door(door, false);
         Update(0);
+    }
+    // One of each reserved input leaves its slot and the cycle starts at the processor, with a receipt for refunds.
+    private void ReserveBatch(StrainRecord record, string inputId, int[] indices, ItemInstance[] snapshots)
+    {
+        var receipt = StationInputReservation.Capture(Slots, indices, 1, Save.Order.ToArray());
+        foreach (int i in indices) Slots[i].ChangeQuantity(-1, true);
+        StationInputReservation.VerifyAfter(receipt, Slots);
+        Save.Order = Save.Order.Where(i => Slots[i].Quantity > 0).ToList();
+        Save.Batch = new ReGeneBatch
+        {
+            RecipeKey = record.Key,
+            InputId = inputId,
+            Phase = ReGenePhase.Processor,
+            Duration = SonService.Settings.ReGeneProcessingSeconds,
+            ReagentId = snapshots[2].Definition.ID,
+            Quality = (int)(snapshots[0].TryCast<QualityItemInstance>()?.Quality ?? EQuality.Standard),
+            Inputs = receipt
+        };
+        ReGeneStateRules.Validate(Save, StrainPersistence.Data.Strains);
     }
     internal static void Verify(ItemSlot slot, ItemInstance expected)
     {

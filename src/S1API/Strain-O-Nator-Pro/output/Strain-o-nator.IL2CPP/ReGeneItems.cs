@@ -145,7 +145,7 @@ namespace BrateVo
 			return stored;
 		}
 
-		internal static GameObject Vial(Transform parent, string seedId, Color? liquid)
+		internal static GameObject Vial(Transform parent, string seedId = null, Color? liquid = null)
 		{
 			var key = (seedId ?? "", liquid ?? Color.clear, liquid.HasValue);
 			if (Vials.TryGetValue(key, out var prefab)) return UnityEngine.Object.Instantiate(prefab, parent, false);
