@@ -11,18 +11,37 @@ namespace UnityEngine
         {
         }
 
-        public GameObject gameObject { get; internal set; }
+        private GameObject _gameObject;
+
+        public GameObject gameObject
+        {
+            get
+            {
+                if (_gameObject is null && !IsDestroyed && this is not Transform)
+                {
+                    var host = new GameObject(GetType().Name);
+                    host.AttachClone(this);
+                    if (NeedsRectTransform)
+                    {
+                        host.AddComponent<RectTransform>();
+                    }
+                    OnAttached();
+                }
+                return _gameObject;
+            }
+            internal set => _gameObject = value;
+        }
 
         public Transform transform => gameObject?.transform;
 
         public override string name
         {
-            get => gameObject != null ? gameObject.name : base.name;
+            get => _gameObject != null ? _gameObject.name : base.name;
             set
             {
-                if (gameObject != null)
+                if (_gameObject != null)
                 {
-                    gameObject.name = value;
+                    _gameObject.name = value;
                 }
                 else
                 {
@@ -88,7 +107,7 @@ namespace UnityEngine
                 gameObject?.OnDestroyRequested();
                 return;
             }
-            gameObject?.DetachComponent(this);
+            _gameObject?.DetachComponent(this);
             MarkDestroyed();
         }
     }
