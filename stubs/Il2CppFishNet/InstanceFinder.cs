@@ -33,9 +33,5 @@ namespace Il2CppFishNet
         public static bool IsHost => IsServer && IsClient;
 
         public static bool IsOffline => !IsServer && !IsClient;
-
-        public static bool IsServerOnly => IsServer && !IsClient;
-
-        public static bool IsClientOnly => IsClient && !IsServer;
     }
 }

@@ -3,9 +3,6 @@ namespace Il2CppInterop.Runtime.Injection
 {
     public class RegisterTypeOptions
     {
-        public bool LogSuccess { get; set; } = true;
-
-        public Il2CppInterfaceCollection Interfaces { get; set; }
     }
 
     public class Il2CppInterfaceCollection : List<System.Type>
@@ -20,8 +17,6 @@ namespace Il2CppInterop.Runtime.Injection
     public static class ClassInjector
     {
         private static readonly HashSet<System.Type> Registered = new();
-
-        public static IReadOnlyCollection<System.Type> RegisteredTypes => Registered;
 
         public static void RegisterTypeInIl2Cpp<T>() where T : class => RegisterTypeInIl2Cpp(typeof(T));
 
@@ -45,12 +40,6 @@ namespace Il2CppInterop.Runtime.Injection
             {
                 return Registered.Contains(type);
             }
-        }
-
-        public static IntPtr DerivedConstructorPointer<T>() => InteropTypes.Il2CppObjectBase.NewPointer();
-
-        public static void DerivedConstructorBody(InteropTypes.Il2CppObjectBase objectBase)
-        {
         }
     }
 }

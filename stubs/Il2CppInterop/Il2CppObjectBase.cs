@@ -7,10 +7,6 @@ namespace Il2CppInterop.Runtime.InteropTypes
 
         public IntPtr Pointer { get; private set; }
 
-        public bool WasCollected => false;
-
-        public IntPtr ObjectClass => Pointer;
-
         public Il2CppObjectBase()
         {
             Pointer = NewPointer();

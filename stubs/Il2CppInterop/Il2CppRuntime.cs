@@ -1,8 +1,7 @@
-// Stand-in for Il2CppInterop.Runtime.Runtime: low-level runtime access; only the class-pointer lookup the callers need.
+// Stand-in for Il2CppInterop.Runtime.Runtime: a namespace the mod imports; one empty type so the import resolves.
 namespace Il2CppInterop.Runtime.Runtime
 {
     public static class Il2CppClassPointerStore
     {
-        public static IntPtr GetNativeClassPointer(System.Type type) => Il2CppSystem.Type.From(type).Pointer;
     }
 }

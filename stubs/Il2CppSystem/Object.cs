@@ -11,8 +11,6 @@ namespace Il2CppSystem
         {
         }
 
-        public virtual Type GetIl2CppType() => Type.From(GetType());
-
         public virtual string ToString(string format) => ToString();
     }
 }

@@ -17,12 +17,6 @@ namespace Il2CppTMPro
 
         public UnityEngine.UI.Graphic placeholder { get; set; }
 
-        public UnityEngine.RectTransform textViewport { get; set; }
-
-        public TMP_FontAsset fontAsset { get; set; }
-
-        public float pointSize { get; set; } = 14f;
-
         public int characterLimit { get; set; }
 
         public ContentType contentType { get; set; } = ContentType.Standard;
@@ -37,15 +31,7 @@ namespace Il2CppTMPro
 
         public int caretPosition { get; set; }
 
-        public int stringPosition { get; set; }
-
         public char asteriskChar { get; set; } = '*';
-
-        public bool onFocusSelectAll { get; set; } = true;
-
-        public bool resetOnDeActivation { get; set; } = true;
-
-        public bool restoreOriginalTextOnEscape { get; set; } = true;
 
         public OnChangeEvent onValueChanged { get; set; } = new();
 

@@ -23,14 +23,6 @@ namespace Il2CppTMPro
 
         public TMP_FontAsset font { get; set; }
 
-        public Material fontSharedMaterial { get; set; }
-
-        public Material fontMaterial
-        {
-            get => fontSharedMaterial;
-            set => fontSharedMaterial = value;
-        }
-
         public float fontSize { get; set; } = 36f;
 
         public float fontSizeMin { get; set; } = 18f;
@@ -39,61 +31,21 @@ namespace Il2CppTMPro
 
         public bool enableAutoSizing { get; set; }
 
-        public bool autoSizeTextContainer { get; set; }
-
         public FontStyles fontStyle { get; set; }
-
-        public FontWeight fontWeight { get; set; } = FontWeight.Regular;
 
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
 
-        public HorizontalAlignmentOptions horizontalAlignment { get; set; } = HorizontalAlignmentOptions.Left;
-
-        public VerticalAlignmentOptions verticalAlignment { get; set; } = VerticalAlignmentOptions.Top;
-
         public bool enableWordWrapping { get; set; } = true;
-
-        public TextWrappingModes textWrappingMode
-        {
-            get => enableWordWrapping ? TextWrappingModes.Normal : TextWrappingModes.NoWrap;
-            set => enableWordWrapping = value != TextWrappingModes.NoWrap;
-        }
 
         public TextOverflowModes overflowMode { get; set; }
 
         public bool richText { get; set; } = true;
 
-        public bool isRightToLeftText { get; set; }
-
         public bool enableKerning { get; set; } = true;
-
-        public bool extraPadding { get; set; }
-
-        public bool parseCtrlCharacters { get; set; } = true;
-
-        public float characterSpacing { get; set; }
-
-        public float wordSpacing { get; set; }
 
         public float lineSpacing { get; set; }
 
-        public float paragraphSpacing { get; set; }
-
         public Vector4 margin { get; set; }
-
-        public Color faceColor { get; set; } = Color.white;
-
-        public Color outlineColor { get; set; } = Color.black;
-
-        public float outlineWidth { get; set; }
-
-        public bool enableVertexGradient { get; set; }
-
-        public int maxVisibleCharacters { get; set; } = 99999;
-
-        public int maxVisibleLines { get; set; } = 99999;
-
-        public int pageToDisplay { get; set; } = 1;
 
         public float alpha
         {
@@ -112,17 +64,7 @@ namespace Il2CppTMPro
 
         public float preferredHeight => GetParsedText().Split('\n').Length * fontSize * 1.2f;
 
-        public float renderedWidth => preferredWidth;
-
-        public float renderedHeight => preferredHeight;
-
         public Bounds bounds => new(Vector3.zero, new Vector3(preferredWidth, preferredHeight, 0f));
-
-        public Bounds textBounds => bounds;
-
-        public TMP_TextInfo textInfo => new(this);
-
-        public bool isTextOverflowing => false;
 
         public void SetText(string sourceText) => text = sourceText;
 
@@ -160,10 +102,6 @@ namespace Il2CppTMPro
         public void ForceMeshUpdate(bool ignoreActiveState, bool forceTextReparsing)
         {
         }
-
-        public void UpdateMeshPadding()
-        {
-        }
     }
 
     public class TMP_TextInfo : Il2CppSystem.Object
@@ -184,10 +122,6 @@ namespace Il2CppTMPro
         public int lineCount { get; }
 
         public int wordCount { get; }
-
-        public int linkCount => 0;
-
-        public int pageCount => 1;
     }
 
     public class TextMeshProUGUI : TMP_Text
@@ -231,29 +165,15 @@ namespace Il2CppTMPro
         }
 
         public Material material { get; set; }
-
-        public Font sourceFontFile { get; set; }
-
-        public System.Collections.Generic.List<TMP_FontAsset> fallbackFontAssetTable { get; set; } = new();
-
-        public static TMP_FontAsset CreateFontAsset(Font font) => new() { name = font?.name ?? string.Empty, sourceFontFile = font };
-
-        public bool HasCharacter(char character) => true;
-
-        public bool HasCharacters(string text) => true;
     }
 
     public static class TMP_Settings
     {
         public static TMP_FontAsset defaultFontAsset { get; set; }
 
-        public static float defaultFontSize { get; set; } = 36f;
-
         public static bool enableWordWrapping { get; set; } = true;
 
         public static bool enableKerning { get; set; } = true;
-
-        public static System.Collections.Generic.List<TMP_FontAsset> fallbackFontAssets { get; set; } = new();
     }
 
     [Flags]
@@ -270,19 +190,6 @@ namespace Il2CppTMPro
         Superscript = 128,
         Subscript = 256,
         Highlight = 512,
-    }
-
-    public enum FontWeight
-    {
-        Thin = 100,
-        ExtraLight = 200,
-        Light = 300,
-        Regular = 400,
-        Medium = 500,
-        SemiBold = 600,
-        Bold = 700,
-        Heavy = 800,
-        Black = 900,
     }
 
     public enum TextAlignmentOptions
@@ -317,26 +224,6 @@ namespace Il2CppTMPro
         Converted = 65535,
     }
 
-    public enum HorizontalAlignmentOptions
-    {
-        Left = 1,
-        Center = 2,
-        Right = 4,
-        Justified = 8,
-        Flush = 16,
-        Geometry = 32,
-    }
-
-    public enum VerticalAlignmentOptions
-    {
-        Top = 256,
-        Middle = 512,
-        Bottom = 1024,
-        Baseline = 2048,
-        Geometry = 4096,
-        Capline = 8192,
-    }
-
     public enum TextOverflowModes
     {
         Overflow,
@@ -346,13 +233,5 @@ namespace Il2CppTMPro
         ScrollRect,
         Page,
         Linked,
-    }
-
-    public enum TextWrappingModes
-    {
-        NoWrap,
-        Normal,
-        PreserveWhitespace,
-        PreserveWhitespaceNoWrap,
     }
 }

@@ -20,12 +20,6 @@ namespace MelonLoader
 
         public MelonInfoAttribute Info { get; set; }
 
-        public System.Reflection.Assembly MelonAssembly => GetType().Assembly;
-
-        public virtual void OnEarlyInitializeMelon()
-        {
-        }
-
         public virtual void OnInitializeMelon()
         {
         }
@@ -69,18 +63,10 @@ namespace MelonLoader
         public virtual void OnGUI()
         {
         }
-
-        public virtual void OnApplicationQuit()
-        {
-        }
     }
 
     public abstract class MelonMod : MelonBase
     {
-        public virtual void OnSceneWasLoaded(int buildIndex, string sceneName)
-        {
-        }
-
         public virtual void OnSceneWasInitialized(int buildIndex, string sceneName)
         {
         }

@@ -7,12 +7,6 @@ namespace UnityEngine
 
         public float speed { get; set; } = 1f;
 
-        public bool applyRootMotion { get; set; }
-
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-
-        public AnimatorCullingMode cullingMode { get; set; }
-
         public void SetBool(string name, bool value) => _parameters[name] = value;
 
         public bool GetBool(string name) => _parameters.TryGetValue(name, out var v) && v is bool b && b;
@@ -25,17 +19,11 @@ namespace UnityEngine
 
         public int GetInteger(string name) => _parameters.TryGetValue(name, out var v) && v is int i ? i : 0;
 
-        public void SetTrigger(string name) => _parameters[name] = true;
-
-        public void ResetTrigger(string name) => _parameters.Remove(name);
-
         public void Play(string stateName) => CurrentState = stateName;
 
         public void Play(string stateName, int layer) => CurrentState = stateName;
 
         public void Play(string stateName, int layer, float normalizedTime) => CurrentState = stateName;
-
-        public void CrossFade(string stateName, float normalizedTransitionDuration) => CurrentState = stateName;
 
         public string CurrentState { get; private set; }
 
@@ -48,32 +36,15 @@ namespace UnityEngine
         }
     }
 
-    public enum AnimatorCullingMode
-    {
-        AlwaysAnimate,
-        CullUpdateTransforms,
-        CullCompletely,
-    }
-
-    public class RuntimeAnimatorController : Object
-    {
-    }
-
     public sealed class Animation : Behaviour
     {
         private readonly System.Collections.Generic.Dictionary<string, AnimationClip> _clips = new();
 
         public AnimationClip clip { get; set; }
 
-        public bool playAutomatically { get; set; } = true;
-
         public bool isPlaying { get; private set; }
 
         public WrapMode wrapMode { get; set; }
-
-        public void AddClip(AnimationClip clip, string newName) => _clips[newName] = clip;
-
-        public AnimationClip GetClip(string name) => _clips.TryGetValue(name, out var c) ? c : null;
 
         public bool Play() => isPlaying = clip != null;
 
@@ -95,8 +66,6 @@ namespace UnityEngine
     public sealed class AnimationClip : Object
     {
         public float length { get; set; }
-
-        public float frameRate { get; set; } = 60f;
 
         public bool legacy { get; set; }
 
@@ -198,11 +167,6 @@ namespace UnityEngine
             var slope = timeEnd == timeStart ? 0f : (valueEnd - valueStart) / (timeEnd - timeStart);
             return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, slope), new Keyframe(timeEnd, valueEnd, slope, 0f));
         }
-
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
-            new(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => Linear(timeStart, value, timeEnd, value);
     }
 
     public sealed class LODGroup : Component
@@ -211,19 +175,9 @@ namespace UnityEngine
 
         public bool enabled { get; set; } = true;
 
-        public int lodCount => _lods.Length;
-
         public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<LOD> GetLODs() => _lods.ToArray();
 
-        public void SetLODs(Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<LOD> lods) => _lods = lods?.ToArray() ?? Array.Empty<LOD>();
-
-        public bool animateCrossFading { get; set; }
-
         public void RecalculateBounds()
-        {
-        }
-
-        public void ForceLOD(int index)
         {
         }
     }
@@ -242,8 +196,6 @@ namespace UnityEngine
 
         public float screenRelativeTransitionHeight { get; set; }
 
-        public float fadeTransitionWidth { get; set; }
-
         public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Renderer> renderers { get; set; } = new(0);
     }
 
@@ -252,12 +204,6 @@ namespace UnityEngine
         public GradientColorKey[] colorKeys { get; set; } = { new(Color.white, 0f), new(Color.white, 1f) };
 
         public GradientAlphaKey[] alphaKeys { get; set; } = { new(1f, 0f), new(1f, 1f) };
-
-        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
-        {
-            this.colorKeys = colorKeys;
-            this.alphaKeys = alphaKeys;
-        }
 
         public Color Evaluate(float time)
         {

@@ -13,10 +13,6 @@ namespace UnityEngine
 
         public float length => frequency == 0 ? 0f : (float)samples / frequency;
 
-        public bool preloadAudioData => true;
-
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
-
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => new()
         {
             name = name,
@@ -40,33 +36,6 @@ namespace UnityEngine
             }
             return true;
         }
-
-        public bool GetData(Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<float> data, int offsetSamples)
-        {
-            if (data == null || offsetSamples < 0)
-            {
-                return false;
-            }
-            var start = offsetSamples * channels;
-            var count = Math.Min(data.Length, _data.Length - start);
-            for (var i = 0; i < count; i++)
-            {
-                data[i] = _data[start + i];
-            }
-            return true;
-        }
-
-        public bool LoadAudioData() => true;
-
-        public bool UnloadAudioData() => true;
-    }
-
-    public enum AudioDataLoadState
-    {
-        Unloaded,
-        Loading,
-        Loaded,
-        Failed,
     }
 
     public sealed class AudioSource : Behaviour
@@ -81,15 +50,11 @@ namespace UnityEngine
 
         public bool loop { get; set; }
 
-        public bool mute { get; set; }
-
         public float volume { get; set; } = 1f;
 
         public float pitch { get; set; } = 1f;
 
         public float spatialBlend { get; set; }
-
-        public float panStereo { get; set; }
 
         public float minDistance { get; set; } = 1f;
 
@@ -97,15 +62,9 @@ namespace UnityEngine
 
         public float dopplerLevel { get; set; } = 1f;
 
-        public float spread { get; set; }
-
         public int priority { get; set; } = 128;
 
         public float reverbZoneMix { get; set; } = 1f;
-
-        public bool bypassEffects { get; set; }
-
-        public bool ignoreListenerPause { get; set; }
 
         public AudioRolloffMode rolloffMode { get; set; }
 
@@ -115,12 +74,6 @@ namespace UnityEngine
         {
             get => _time;
             set => _time = clip == null ? 0f : Mathf.Clamp(value, 0f, clip.length);
-        }
-
-        public int timeSamples
-        {
-            get => clip == null ? 0 : (int)(_time * clip.frequency);
-            set => time = clip == null || clip.frequency == 0 ? 0f : (float)value / clip.frequency;
         }
 
         public AudioClip LastOneShot { get; private set; }
@@ -135,8 +88,6 @@ namespace UnityEngine
 
         public void Play(ulong delay) => Play();
 
-        public void PlayDelayed(float delay) => Play();
-
         public void PlayOneShot(AudioClip clip) => LastOneShot = clip;
 
         public void PlayOneShot(AudioClip clip, float volumeScale) => LastOneShot = clip;
@@ -148,8 +99,6 @@ namespace UnityEngine
         }
 
         public void Pause() => isPlaying = false;
-
-        public void UnPause() => Play();
 
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position)
         {
@@ -165,12 +114,5 @@ namespace UnityEngine
         Logarithmic,
         Linear,
         Custom,
-    }
-
-    public sealed class AudioListener : Behaviour
-    {
-        public static float volume { get; set; } = 1f;
-
-        public static bool pause { get; set; }
     }
 }

@@ -7,13 +7,7 @@ namespace UnityEngine
 
         public static Camera current => main;
 
-        public static Camera[] allCameras => FindObjectsOfType<Camera>();
-
         public float fieldOfView { get; set; } = 60f;
-
-        public float nearClipPlane { get; set; } = 0.3f;
-
-        public float farClipPlane { get; set; } = 1000f;
 
         public bool orthographic { get; set; }
 
@@ -22,8 +16,6 @@ namespace UnityEngine
         public float depth { get; set; }
 
         public int cullingMask { get; set; } = -1;
-
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
 
         public Color backgroundColor { get; set; } = new(0.19f, 0.3f, 0.47f, 0f);
 
@@ -40,8 +32,6 @@ namespace UnityEngine
             {
             }
         }
-
-        public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * transform.worldToLocalMatrix;
 
         public Vector3 WorldToScreenPoint(Vector3 position)
         {
@@ -61,15 +51,6 @@ namespace UnityEngine
                 local.z);
         }
 
-        public Vector3 WorldToViewportPoint(Vector3 position)
-        {
-            var screen = WorldToScreenPoint(position);
-            return new Vector3(screen.x / Math.Max(1, pixelWidth), screen.y / Math.Max(1, pixelHeight), screen.z);
-        }
-
-        public Vector3 ViewportToWorldPoint(Vector3 position) =>
-            ScreenToWorldPoint(new Vector3(position.x * pixelWidth, position.y * pixelHeight, position.z));
-
         public Vector3 ScreenToWorldPoint(Vector3 position)
         {
             var nx = position.x / Math.Max(1, pixelWidth) * 2f - 1f;
@@ -82,11 +63,6 @@ namespace UnityEngine
             return transform.TransformPoint(new Vector3(nx * tan * aspect * position.z, ny * tan * position.z, position.z));
         }
 
-        public Vector3 ScreenToViewportPoint(Vector3 position) =>
-            new(position.x / Math.Max(1, pixelWidth), position.y / Math.Max(1, pixelHeight), position.z);
-
-        public Vector3 ViewportToScreenPoint(Vector3 position) => new(position.x * pixelWidth, position.y * pixelHeight, position.z);
-
         public Ray ScreenPointToRay(Vector3 position)
         {
             var far = ScreenToWorldPoint(new Vector3(position.x, position.y, 1f));
@@ -94,20 +70,9 @@ namespace UnityEngine
             return new Ray(origin, far - origin);
         }
 
-        public Ray ViewportPointToRay(Vector3 position) => ScreenPointToRay(ViewportToScreenPoint(position));
-
         public void Render()
         {
         }
-    }
-
-    public enum CameraClearFlags
-    {
-        Skybox = 1,
-        Color = 2,
-        SolidColor = 2,
-        Depth = 3,
-        Nothing = 4,
     }
 
     public sealed class Light : Behaviour
@@ -120,13 +85,7 @@ namespace UnityEngine
 
         public float intensity { get; set; } = 1f;
 
-        public float spotAngle { get; set; } = 30f;
-
         public Color color { get; set; } = Color.white;
-
-        public float bounceIntensity { get; set; } = 1f;
-
-        public float shadowStrength { get; set; } = 1f;
 
         public LightRenderMode renderMode { get; set; }
 

@@ -11,38 +11,11 @@ namespace UnityEngine
 
         public string sortingLayerName { get; set; } = "Default";
 
-        public bool overrideSorting { get; set; }
-
-        public bool pixelPerfect { get; set; }
-
         public Camera worldCamera { get; set; }
 
         public float scaleFactor { get; set; } = 1f;
 
         public float referencePixelsPerUnit { get; set; } = 100f;
-
-        public float planeDistance { get; set; } = 100f;
-
-        public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
-
-        public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
-
-        public Canvas rootCanvas
-        {
-            get
-            {
-                var root = this;
-                for (var t = transform.parent; t != null; t = t.parent)
-                {
-                    var c = t.GetComponent<Canvas>();
-                    if (c != null)
-                    {
-                        root = c;
-                    }
-                }
-                return root;
-            }
-        }
 
         internal override bool NeedsRectTransform => true;
 
@@ -67,17 +40,6 @@ namespace UnityEngine
         WorldSpace,
     }
 
-    [Flags]
-    public enum AdditionalCanvasShaderChannels
-    {
-        None = 0,
-        TexCoord1 = 1,
-        TexCoord2 = 2,
-        TexCoord3 = 4,
-        Normal = 8,
-        Tangent = 16,
-    }
-
     public sealed class CanvasGroup : Behaviour
     {
         public float alpha { get; set; } = 1f;
@@ -95,15 +57,9 @@ namespace UnityEngine
 
         public float Alpha { get; private set; } = 1f;
 
-        public bool cull { get; set; }
-
         public void SetColor(Color color) => Color = color;
 
         public Color GetColor() => Color;
-
-        public void SetAlpha(float alpha) => Alpha = alpha;
-
-        public float GetAlpha() => Alpha;
 
         public void Clear()
         {
@@ -122,12 +78,6 @@ namespace UnityEngine
         }
 
         public int fontSize { get; set; } = 14;
-
-        public bool dynamic => true;
-
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new(fontname) { fontSize = size };
-
-        public static string[] GetOSInstalledFontNames() => new[] { "Arial" };
     }
 
     public enum FontStyle
@@ -215,12 +165,6 @@ namespace UnityEngine
             }
             localPoint = rect.InverseTransformPoint(new Vector3(screenPoint.x, screenPoint.y, rect.position.z));
             return true;
-        }
-
-        public static bool ScreenPointToWorldPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector3 worldPoint)
-        {
-            worldPoint = new Vector3(screenPoint.x, screenPoint.y, rect != null ? rect.position.z : 0f);
-            return rect != null;
         }
 
         public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) =>

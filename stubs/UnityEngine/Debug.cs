@@ -3,8 +3,6 @@ namespace UnityEngine
 {
     public static class Debug
     {
-        public static bool isDebugBuild { get; set; }
-
         public static void Log(object message) => Console.WriteLine(message);
 
         public static void Log(object message, Object context) => Console.WriteLine(message);
@@ -20,12 +18,6 @@ namespace UnityEngine
         public static void LogException(Exception exception) => Console.WriteLine("[Exception] " + exception);
 
         public static void LogException(Exception exception, Object context) => LogException(exception);
-
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
-
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
 
         public static void DrawLine(Vector3 start, Vector3 end)
         {

@@ -9,8 +9,6 @@ namespace UnityEngine
 
         public static Color backgroundColor { get; set; } = Color.white;
 
-        public static Color contentColor { get; set; } = Color.white;
-
         public static bool enabled { get; set; } = true;
 
         public static int depth { get; set; }
@@ -25,10 +23,6 @@ namespace UnityEngine
         {
             LastDrawn = text;
             return false;
-        }
-
-        public static void DrawTexture(Rect position, Texture image)
-        {
         }
     }
 }

@@ -43,8 +43,6 @@ namespace UnityEngine
 
         public int layer { get; set; }
 
-        public bool isStatic { get; set; }
-
         public SceneManagement.Scene scene { get; internal set; }
 
         public string tag
@@ -275,13 +273,6 @@ namespace UnityEngine
             }
             return null;
         }
-
-        public static GameObject FindWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
-
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
-
-        public static Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<GameObject> FindGameObjectsWithTag(string tag) =>
-            LiveObjects().OfType<GameObject>().Where(g => g.activeInHierarchy && g.CompareTag(tag)).ToArray();
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {

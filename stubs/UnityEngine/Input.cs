@@ -6,19 +6,10 @@ namespace UnityEngine
         private static readonly System.Collections.Generic.HashSet<KeyCode> Held = new();
         private static readonly System.Collections.Generic.HashSet<KeyCode> Down = new();
         private static readonly System.Collections.Generic.HashSet<KeyCode> Up = new();
-        private static readonly System.Collections.Generic.Dictionary<string, float> Axes = new();
 
         public static Vector3 mousePosition { get; set; }
 
         public static Vector2 mouseScrollDelta { get; set; }
-
-        public static bool anyKey => Held.Count > 0;
-
-        public static bool anyKeyDown => Down.Count > 0;
-
-        public static string inputString { get; set; } = string.Empty;
-
-        public static bool mousePresent { get; set; } = true;
 
         public static bool GetKey(KeyCode key) => Held.Contains(key);
 
@@ -38,16 +29,6 @@ namespace UnityEngine
 
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
-        public static float GetAxis(string axisName) => Axes.TryGetValue(axisName, out var v) ? v : 0f;
-
-        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
-
-        public static bool GetButton(string buttonName) => GetAxis(buttonName) != 0f;
-
-        public static bool GetButtonDown(string buttonName) => false;
-
-        public static void SetAxis(string axisName, float value) => Axes[axisName] = value;
-
         public static void Press(KeyCode key)
         {
             if (Held.Add(key))
@@ -62,22 +43,6 @@ namespace UnityEngine
             {
                 Up.Add(key);
             }
-        }
-
-        public static void EndFrame()
-        {
-            Down.Clear();
-            Up.Clear();
-            mouseScrollDelta = Vector2.zero;
-            inputString = string.Empty;
-        }
-
-        public static void ResetInputAxes()
-        {
-            Held.Clear();
-            Down.Clear();
-            Up.Clear();
-            Axes.Clear();
         }
     }
 
@@ -197,10 +162,6 @@ namespace UnityEngine
         public static bool visible { get; set; } = true;
 
         public static CursorLockMode lockState { get; set; }
-
-        public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode)
-        {
-        }
     }
 
     public enum CursorLockMode
@@ -210,48 +171,10 @@ namespace UnityEngine
         Confined,
     }
 
-    public enum CursorMode
-    {
-        Auto,
-        ForceSoftware,
-    }
-
     public static class Screen
     {
         public static int width { get; set; } = 1920;
 
         public static int height { get; set; } = 1080;
-
-        public static float dpi { get; set; } = 96f;
-
-        public static bool fullScreen { get; set; } = true;
-
-        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
-
-        public static Resolution currentResolution => new() { width = width, height = height, refreshRate = 60 };
-
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            Screen.width = width;
-            Screen.height = height;
-            fullScreen = fullscreen;
-        }
-    }
-
-    public enum FullScreenMode
-    {
-        ExclusiveFullScreen,
-        FullScreenWindow,
-        MaximizedWindow,
-        Windowed,
-    }
-
-    public struct Resolution
-    {
-        public int width { get; set; }
-
-        public int height { get; set; }
-
-        public int refreshRate { get; set; }
     }
 }

@@ -12,14 +12,6 @@ namespace UnityEngine
         public Vector3 axis { get; set; } = Vector3.right;
 
         public bool autoConfigureConnectedAnchor { get; set; } = true;
-
-        public float breakForce { get; set; } = float.PositiveInfinity;
-
-        public float breakTorque { get; set; } = float.PositiveInfinity;
-
-        public bool enableCollision { get; set; }
-
-        public bool enablePreprocessing { get; set; } = true;
     }
 
     public class FixedJoint : Joint
@@ -28,15 +20,11 @@ namespace UnityEngine
 
     public class HingeJoint : Joint
     {
-        public bool useLimits { get; set; }
-
         public JointLimits limits { get; set; }
     }
 
     public class ConfigurableJoint : Joint
     {
-        public Vector3 secondaryAxis { get; set; } = Vector3.up;
-
         public ConfigurableJointMotion xMotion { get; set; } = ConfigurableJointMotion.Free;
 
         public ConfigurableJointMotion yMotion { get; set; } = ConfigurableJointMotion.Free;
@@ -51,17 +39,7 @@ namespace UnityEngine
 
         public SoftJointLimit linearLimit { get; set; }
 
-        public SoftJointLimit lowAngularXLimit { get; set; }
-
-        public SoftJointLimit highAngularXLimit { get; set; }
-
-        public SoftJointLimit angularYLimit { get; set; }
-
         public SoftJointLimit angularZLimit { get; set; }
-
-        public bool configuredInWorldSpace { get; set; }
-
-        public bool swapBodies { get; set; }
     }
 
     public enum ConfigurableJointMotion
@@ -76,8 +54,6 @@ namespace UnityEngine
         public float limit { get; set; }
 
         public float bounciness { get; set; }
-
-        public float contactDistance { get; set; }
     }
 
     public struct JointLimits

@@ -1,14 +1,10 @@
 // Stand-in for UnityEngine.Material, Shader and MaterialPropertyBlock: named property stores; nothing is drawn.
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
-
 namespace UnityEngine
 {
     public class Shader : Object
     {
         private static readonly System.Collections.Generic.Dictionary<string, Shader> Known = new();
         private static readonly System.Collections.Generic.Dictionary<string, int> PropertyIds = new();
-        private static readonly System.Collections.Generic.Dictionary<string, float> GlobalFloats = new();
-        private static readonly System.Collections.Generic.Dictionary<string, Color> GlobalColors = new();
 
         public Shader()
         {
@@ -39,19 +35,6 @@ namespace UnityEngine
             }
         }
 
-        public static int PropertyToID(string name)
-        {
-            lock (PropertyIds)
-            {
-                if (!PropertyIds.TryGetValue(name, out var id))
-                {
-                    id = PropertyIds.Count + 1;
-                    PropertyIds[name] = id;
-                }
-                return id;
-            }
-        }
-
         internal static string NameOf(int id)
         {
             lock (PropertyIds)
@@ -59,14 +42,6 @@ namespace UnityEngine
                 return PropertyIds.FirstOrDefault(p => p.Value == id).Key ?? "#" + id;
             }
         }
-
-        public static void SetGlobalFloat(string name, float value) => GlobalFloats[name] = value;
-
-        public static float GetGlobalFloat(string name) => GlobalFloats.TryGetValue(name, out var v) ? v : 0f;
-
-        public static void SetGlobalColor(string name, Color value) => GlobalColors[name] = value;
-
-        public static Color GetGlobalColor(string name) => GlobalColors.TryGetValue(name, out var v) ? v : default;
     }
 
     public class Material : Object
@@ -121,37 +96,9 @@ namespace UnityEngine
             set => SetTexture("_MainTex", value);
         }
 
-        public Vector2 mainTextureScale
-        {
-            get => GetTextureScale("_MainTex");
-            set => SetTextureScale("_MainTex", value);
-        }
-
-        public Vector2 mainTextureOffset
-        {
-            get => GetTextureOffset("_MainTex");
-            set => SetTextureOffset("_MainTex", value);
-        }
-
-        public bool enableInstancing { get; set; }
-
-        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
-
-        public Il2CppStringArray shaderKeywords
-        {
-            get => _keywords.ToArray();
-            set => _keywords = new(value ?? new Il2CppStringArray(0));
-        }
-
         public bool HasProperty(string name) => _properties.ContainsKey(name) || name == "_Color" || name == "_MainTex" || name == "_BaseColor" || name == "_BaseMap";
 
         public bool HasProperty(int nameID) => HasProperty(Shader.NameOf(nameID));
-
-        public bool HasFloat(string name) => _properties.TryGetValue(name, out var v) && v is float;
-
-        public bool HasColor(string name) => _properties.TryGetValue(name, out var v) && v is Color;
-
-        public bool HasTexture(string name) => _properties.TryGetValue(name, out var v) && v is Texture;
 
         private T Get<T>(string name, T fallback) => _properties.TryGetValue(name, out var value) && value is T t ? t : fallback;
 
@@ -185,8 +132,6 @@ namespace UnityEngine
 
         public void SetVector(int nameID, Vector4 value) => SetVector(Shader.NameOf(nameID), value);
 
-        public Vector4 GetVector(string name) => Get(name, Vector4.zero);
-
         public void SetTexture(string name, Texture value) => _properties[name] = value;
 
         public void SetTexture(int nameID, Texture value) => SetTexture(Shader.NameOf(nameID), value);
@@ -197,17 +142,11 @@ namespace UnityEngine
 
         public void SetTextureScale(string name, Vector2 value) => _properties[name + "_ST_Scale"] = value;
 
-        public Vector2 GetTextureScale(string name) => Get(name + "_ST_Scale", Vector2.one);
-
         public void SetTextureOffset(string name, Vector2 value) => _properties[name + "_ST_Offset"] = value;
-
-        public Vector2 GetTextureOffset(string name) => Get(name + "_ST_Offset", Vector2.zero);
 
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
 
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
 
         public void SetShaderPassEnabled(string passName, bool enabled)
         {
@@ -221,19 +160,11 @@ namespace UnityEngine
             }
         }
 
-        public bool GetShaderPassEnabled(string passName) => !_disabledPasses.Contains(passName);
-
         public void SetOverrideTag(string tag, string val) => _tags[tag] = val;
 
         public string GetTag(string tag, bool searchFallbacks) => _tags.TryGetValue(tag, out var v) ? v : string.Empty;
 
         public string GetTag(string tag, bool searchFallbacks, string defaultValue) => _tags.TryGetValue(tag, out var v) ? v : defaultValue;
-
-        public void CopyPropertiesFromMaterial(Material mat)
-        {
-            _properties = new(mat._properties);
-            _keywords = new(mat._keywords);
-        }
 
         internal override Object ShallowClone()
         {
@@ -244,16 +175,6 @@ namespace UnityEngine
             copy._disabledPasses = new(_disabledPasses);
             return copy;
         }
-    }
-
-    [Flags]
-    public enum MaterialGlobalIlluminationFlags
-    {
-        None = 0,
-        RealtimeEmissive = 1,
-        BakedEmissive = 2,
-        EmissiveIsBlack = 4,
-        AnyEmissive = 3,
     }
 
     public sealed class MaterialPropertyBlock : Il2CppSystem.Object

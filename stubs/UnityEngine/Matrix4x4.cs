@@ -63,24 +63,6 @@ namespace UnityEngine
 
         public Vector4 GetColumn(int index) => new(this[0, index], this[1, index], this[2, index], this[3, index]);
 
-        public Vector4 GetRow(int index) => new(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
-
-        public void SetColumn(int index, Vector4 column)
-        {
-            this[0, index] = column.x;
-            this[1, index] = column.y;
-            this[2, index] = column.z;
-            this[3, index] = column.w;
-        }
-
-        public void SetRow(int index, Vector4 row)
-        {
-            this[index, 0] = row.x;
-            this[index, 1] = row.y;
-            this[index, 2] = row.z;
-            this[index, 3] = row.w;
-        }
-
         public Vector3 GetPosition() => new(m03, m13, m23);
 
         public Vector3 lossyScale => new(((Vector3)GetColumn(0)).magnitude, ((Vector3)GetColumn(1)).magnitude, ((Vector3)GetColumn(2)).magnitude);
@@ -96,8 +78,6 @@ namespace UnityEngine
                 return Quaternion.FromAxes(r, u, f);
             }
         }
-
-        public bool isIdentity => this == identity;
 
         public Matrix4x4 transpose
         {
@@ -117,18 +97,6 @@ namespace UnityEngine
 
         public Matrix4x4 inverse => Inverse(this);
 
-        public float determinant => Determinant(this);
-
-        public Vector3 MultiplyPoint(Vector3 point)
-        {
-            var x = m00 * point.x + m01 * point.y + m02 * point.z + m03;
-            var y = m10 * point.x + m11 * point.y + m12 * point.z + m13;
-            var z = m20 * point.x + m21 * point.y + m22 * point.z + m23;
-            var w = m30 * point.x + m31 * point.y + m32 * point.z + m33;
-            w = w == 0f ? 1f : 1f / w;
-            return new Vector3(x * w, y * w, z * w);
-        }
-
         public Vector3 MultiplyPoint3x4(Vector3 point) => new(
             m00 * point.x + m01 * point.y + m02 * point.z + m03,
             m10 * point.x + m11 * point.y + m12 * point.z + m13,
@@ -138,8 +106,6 @@ namespace UnityEngine
             m00 * vector.x + m01 * vector.y + m02 * vector.z,
             m10 * vector.x + m11 * vector.y + m12 * vector.z,
             m20 * vector.x + m21 * vector.y + m22 * vector.z);
-
-        public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) => this = TRS(pos, q, s);
 
         public static Matrix4x4 Translate(Vector3 vector)
         {
@@ -168,12 +134,6 @@ namespace UnityEngine
         }
 
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) => Translate(pos) * Rotate(q) * Scale(s);
-
-        public static float Determinant(Matrix4x4 m)
-        {
-            var inv = Cofactors(m, out var det);
-            return det;
-        }
 
         public static Matrix4x4 Inverse(Matrix4x4 m)
         {

@@ -117,10 +117,6 @@ namespace UnityEngine
 
         public void MarkDynamic() => IsDynamic = true;
 
-        public void UploadMeshData(bool markNoLongerReadable)
-        {
-        }
-
         public void SetVertices(Il2CppStructArray<Vector3> inVertices) => vertices = inVertices;
 
         public void SetVertices(Il2CppStructArray<Vector3> inVertices, int start, int length) =>
@@ -196,23 +192,9 @@ namespace UnityEngine
             }
         }
 
-        public Il2CppStructArray<int> GetTriangles(int submesh) => (int[])_subMeshes[submesh].Clone();
-
         public Il2CppStructArray<int> GetIndices(int submesh) => (int[])_subMeshes[submesh].Clone();
 
         public MeshTopology GetTopology(int submesh) => _topologies[submesh];
-
-        public void GetVertices(System.Collections.Generic.List<Vector3> list)
-        {
-            list.Clear();
-            list.AddRange(_vertices);
-        }
-
-        public void GetNormals(System.Collections.Generic.List<Vector3> list)
-        {
-            list.Clear();
-            list.AddRange(_normals);
-        }
 
         public void RecalculateBounds()
         {
@@ -273,12 +255,6 @@ namespace UnityEngine
                 _blendShapes.Add(shapeName);
             }
         }
-
-        public string GetBlendShapeName(int shapeIndex) => _blendShapes[shapeIndex];
-
-        public int GetBlendShapeIndex(string blendShapeName) => _blendShapes.IndexOf(blendShapeName);
-
-        public void ClearBlendShapes() => _blendShapes.Clear();
 
         internal override Object ShallowClone()
         {

@@ -18,8 +18,6 @@ namespace UnityEngine
         {
         }
 
-        public bool useGUILayout { get; set; } = true;
-
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             var coroutine = new Coroutine(routine, this);
@@ -47,15 +45,6 @@ namespace UnityEngine
 
         public void StopCoroutine(IEnumerator routine) => _coroutines.RemoveAll(c => c.Routine == routine && (c.Finished = true));
 
-        public void StopAllCoroutines()
-        {
-            foreach (var c in _coroutines)
-            {
-                c.Finished = true;
-            }
-            _coroutines.Clear();
-        }
-
         public void Invoke(string methodName, float time) => CallMessage(methodName);
 
         public void CancelInvoke()
@@ -65,10 +54,6 @@ namespace UnityEngine
         public void CancelInvoke(string methodName)
         {
         }
-
-        public bool IsInvoking(string methodName) => false;
-
-        public static void print(object message) => Debug.Log(message);
 
         internal override Object ShallowClone()
         {
@@ -300,13 +285,5 @@ namespace UnityEngine
         }
 
         public override bool keepWaiting => _predicate();
-    }
-
-    public class WaitForEndOfFrame : YieldInstruction
-    {
-    }
-
-    public class WaitForFixedUpdate : YieldInstruction
-    {
     }
 }

@@ -15,13 +15,9 @@ namespace UnityEngine
 
         public bool isPlaying { get; private set; }
 
-        public bool isEmitting => isPlaying;
-
         public bool isStopped => !isPlaying;
 
         public bool isPaused { get; private set; }
-
-        public int particleCount => 0;
 
         public float time { get; set; }
 
@@ -215,8 +211,6 @@ namespace UnityEngine
         public ParticleSystemRenderMode renderMode { get; set; }
 
         public Mesh mesh { get; set; }
-
-        public Material trailMaterial { get; set; }
     }
 
     public enum ParticleSystemRenderMode

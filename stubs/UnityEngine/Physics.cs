@@ -17,8 +17,6 @@ namespace UnityEngine
 
         public bool isTrigger { get; set; }
 
-        public float contactOffset { get; set; } = 0.01f;
-
         public PhysicMaterial sharedMaterial { get; set; }
 
         public PhysicMaterial material
@@ -54,8 +52,6 @@ namespace UnityEngine
         }
 
         public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
-
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
 
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
@@ -114,17 +110,11 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
 
-        public bool convex { get; set; }
-
         internal override Bounds LocalBounds => sharedMesh != null ? sharedMesh.bounds : base.LocalBounds;
     }
 
     public class PhysicMaterial : Object
     {
-        public float dynamicFriction { get; set; } = 0.6f;
-
-        public float staticFriction { get; set; } = 0.6f;
-
         public float bounciness { get; set; }
     }
 
@@ -142,8 +132,6 @@ namespace UnityEngine
 
         public bool useGravity { get; set; } = true;
 
-        public bool detectCollisions { get; set; } = true;
-
         public float mass { get; set; } = 1f;
 
         public float drag { get; set; }
@@ -153,8 +141,6 @@ namespace UnityEngine
         public Vector3 velocity { get; set; }
 
         public Vector3 angularVelocity { get; set; }
-
-        public Vector3 centerOfMass { get; set; }
 
         public RigidbodyConstraints constraints { get; set; }
 
@@ -176,10 +162,6 @@ namespace UnityEngine
             set => transform.rotation = value;
         }
 
-        public void MovePosition(Vector3 position) => this.position = position;
-
-        public void MoveRotation(Quaternion rot) => rotation = rot;
-
         public void AddForce(Vector3 force)
         {
         }
@@ -195,12 +177,6 @@ namespace UnityEngine
         public void AddTorque(Vector3 torque, ForceMode mode)
         {
         }
-
-        public void Sleep() => IsSleeping = true;
-
-        public void WakeUp() => IsSleeping = false;
-
-        public bool IsSleepingNow() => IsSleeping;
     }
 
     [Flags]
@@ -265,42 +241,18 @@ namespace UnityEngine
 
     public struct LayerMask
     {
-        private static readonly System.Collections.Generic.List<string> Names = new() { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
-
         public int value { get; set; }
 
         public static implicit operator int(LayerMask mask) => mask.value;
 
         public static implicit operator LayerMask(int intVal) => new() { value = intVal };
-
-        public static int NameToLayer(string layerName)
-        {
-            lock (Names)
-            {
-                var index = Names.IndexOf(layerName);
-                if (index < 0 && !string.IsNullOrEmpty(layerName))
-                {
-                    Names.Add(layerName);
-                    index = Names.Count - 1;
-                }
-                return index;
-            }
-        }
-
-        public static string LayerToName(int layer) => layer >= 0 && layer < Names.Count ? Names[layer] : string.Empty;
-
-        public static int GetMask(params string[] layerNames) => layerNames.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (m, l) => m | (1 << l));
     }
 
     public static class Physics
     {
-        public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
-        public const int IgnoreRaycastLayer = 4;
 
         public static Vector3 gravity { get; set; } = new(0f, -9.81f, 0f);
-
-        public static bool autoSyncTransforms { get; set; }
 
         public static bool queriesHitTriggers { get; set; } = true;
 
@@ -396,8 +348,6 @@ namespace UnityEngine
 
         public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask) => OverlapBox(center, halfExtents, orientation, layerMask).Length > 0;
 
-        public static bool CheckSphere(Vector3 position, float radius) => OverlapSphere(position, radius).Length > 0;
-
         public static void IgnoreCollision(Collider collider1, Collider collider2) => IgnoreCollision(collider1, collider2, true);
 
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore)
@@ -416,12 +366,6 @@ namespace UnityEngine
                 collider1.Ignored.Remove(collider2);
                 collider2.Ignored.Remove(collider1);
             }
-        }
-
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => collider1 != null && collider1.Ignored.Contains(collider2);
-
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore)
-        {
         }
 
         public static void SyncTransforms()

@@ -50,16 +50,6 @@ namespace UnityEngine
             }
         }
 
-        public Vector3 anchoredPosition3D
-        {
-            get => new(anchoredPosition.x, anchoredPosition.y, localPosition.z);
-            set
-            {
-                anchoredPosition = new Vector2(value.x, value.y);
-                localPosition = new Vector3(localPosition.x, localPosition.y, value.z);
-            }
-        }
-
         public Vector2 offsetMin
         {
             get => anchoredPosition - Vector2.Scale(sizeDelta, pivot);
@@ -124,26 +114,6 @@ namespace UnityEngine
             sizeDelta = delta;
         }
 
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            var horizontal = edge == Edge.Left || edge == Edge.Right;
-            var end = edge == Edge.Right || edge == Edge.Top;
-            var axisIndex = horizontal ? 0 : 1;
-            var anchor = end ? 1f : 0f;
-            var min = anchorMin;
-            var max = anchorMax;
-            min[axisIndex] = anchor;
-            max[axisIndex] = anchor;
-            anchorMin = min;
-            anchorMax = max;
-            var delta = sizeDelta;
-            delta[axisIndex] = size;
-            sizeDelta = delta;
-            var position = anchoredPosition;
-            position[axisIndex] = end ? -inset - size * (1f - pivot[axisIndex]) : inset + size * pivot[axisIndex];
-            anchoredPosition = position;
-        }
-
         public void GetLocalCorners(Vector3[] fourCornersArray)
         {
             var r = rect;
@@ -178,14 +148,6 @@ namespace UnityEngine
         {
             Horizontal,
             Vertical,
-        }
-
-        public enum Edge
-        {
-            Left,
-            Right,
-            Top,
-            Bottom,
         }
     }
 }

@@ -19,8 +19,6 @@ namespace UnityEngine
 
         public bool enabled { get; set; } = true;
 
-        public bool isVisible => enabled && gameObject != null && gameObject.activeInHierarchy;
-
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
 
         public bool receiveShadows { get; set; } = true;
@@ -35,11 +33,7 @@ namespace UnityEngine
 
         public string sortingLayerName { get; set; } = "Default";
 
-        public uint renderingLayerMask { get; set; } = 1;
-
         public bool forceRenderingOff { get; set; }
-
-        public bool allowOcclusionWhenDynamic { get; set; } = true;
 
         public Material sharedMaterial
         {
@@ -152,12 +146,6 @@ namespace UnityEngine
 
         public bool HasPropertyBlock() => _blocks.Count > 0;
 
-        public void GetSharedMaterials(System.Collections.Generic.List<Material> list)
-        {
-            list.Clear();
-            list.AddRange(_materials);
-        }
-
         internal override Object ShallowClone()
         {
             var copy = (Renderer)base.ShallowClone();
@@ -178,8 +166,6 @@ namespace UnityEngine
         public MeshRenderer(IntPtr pointer) : base(pointer)
         {
         }
-
-        public Mesh additionalVertexStreams { get; set; }
 
         internal override Bounds LocalMeshBounds()
         {
@@ -334,11 +320,7 @@ namespace UnityEngine
 
         public float endWidth { get; set; } = 1f;
 
-        public float widthMultiplier { get; set; } = 1f;
-
         public Color startColor { get; set; } = Color.white;
-
-        public Color endColor { get; set; } = Color.white;
 
         public int numCapVertices { get; set; }
 
@@ -346,30 +328,9 @@ namespace UnityEngine
 
         public LineAlignment alignment { get; set; }
 
-        public LineTextureMode textureMode { get; set; }
-
         public void SetPosition(int index, Vector3 position) => _positions[index] = position;
 
         public Vector3 GetPosition(int index) => _positions[index];
-
-        public void SetPositions(Il2CppStructArray<Vector3> positions)
-        {
-            var count = Math.Min(positions.Length, _positions.Length);
-            for (var i = 0; i < count; i++)
-            {
-                _positions[i] = positions[i];
-            }
-        }
-
-        public int GetPositions(Il2CppStructArray<Vector3> positions)
-        {
-            var count = Math.Min(positions.Length, _positions.Length);
-            for (var i = 0; i < count; i++)
-            {
-                positions[i] = _positions[i];
-            }
-            return count;
-        }
 
         internal override Object ShallowClone()
         {
@@ -385,19 +346,9 @@ namespace UnityEngine
         TransformZ,
     }
 
-    public enum LineTextureMode
-    {
-        Stretch,
-        Tile,
-        DistributePerSegment,
-        RepeatPerSegment,
-    }
-
     public class TrailRenderer : Renderer
     {
         public float time { get; set; } = 5f;
-
-        public bool emitting { get; set; } = true;
 
         public float startWidth { get; set; } = 1f;
 

@@ -14,22 +14,10 @@ namespace UnityEngine
         public static Object Load(string path, Il2CppSystem.Type systemTypeInstance) =>
             Load(path) is { } asset && systemTypeInstance.Managed.IsInstanceOfType(asset) ? asset : null;
 
-        public static Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<T> LoadAll<T>(string path) where T : Object =>
-            new(Registered.Where(p => p.Key == path || p.Key.StartsWith(path.TrimEnd('/') + "/", StringComparison.Ordinal))
-                .Select(p => p.Value).OfType<T>().Where(a => a).ToArray());
-
         public static Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<T> FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType<T>(true);
 
         public static Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Object> FindObjectsOfTypeAll(Il2CppSystem.Type type) =>
             Object.LiveObjects().Where(type.Managed.IsInstanceOfType).ToArray();
-
-        public static void UnloadAsset(Object assetToUnload)
-        {
-        }
-
-        public static void UnloadUnusedAssets()
-        {
-        }
     }
 
     public class ScriptableObject : Object
@@ -91,17 +79,9 @@ namespace UnityEngine
 
         public static float GetFloat(string key, float defaultValue) => Values.TryGetValue(key, out var v) && v is float f ? f : defaultValue;
 
-        public static void SetString(string key, string value) => Values[key] = value;
-
         public static string GetString(string key) => GetString(key, string.Empty);
 
         public static string GetString(string key, string defaultValue) => Values.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
-
-        public static bool HasKey(string key) => Values.ContainsKey(key);
-
-        public static void DeleteKey(string key) => Values.Remove(key);
-
-        public static void DeleteAll() => Values.Clear();
 
         public static void Save()
         {
@@ -114,44 +94,10 @@ namespace UnityEngine
 
         public static float value => (float)_random.NextDouble();
 
-        public static Vector3 insideUnitSphere
-        {
-            get
-            {
-                Vector3 v;
-                do
-                {
-                    v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f));
-                }
-                while (v.sqrMagnitude > 1f);
-                return v;
-            }
-        }
-
-        public static Vector2 insideUnitCircle
-        {
-            get
-            {
-                Vector2 v;
-                do
-                {
-                    v = new Vector2(Range(-1f, 1f), Range(-1f, 1f));
-                }
-                while (v.sqrMagnitude > 1f);
-                return v;
-            }
-        }
-
-        public static Vector3 onUnitSphere => insideUnitSphere.normalized;
-
         public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
-
-        public static void InitState(int seed) => _random = new System.Random(seed);
 
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)_random.NextDouble() * (maxInclusive - minInclusive);
 
         public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : _random.Next(minInclusive, maxExclusive);
-
-        public static Color ColorHSV() => Color.HSVToRGB(value, value, value);
     }
 }

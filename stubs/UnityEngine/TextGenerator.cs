@@ -27,8 +27,6 @@ namespace UnityEngine
 
         public int resizeTextMaxSize { get; set; }
 
-        public bool updateBounds { get; set; }
-
         public VerticalWrapMode verticalOverflow { get; set; }
 
         public HorizontalWrapMode horizontalOverflow { get; set; }
@@ -36,8 +34,6 @@ namespace UnityEngine
         public Vector2 generationExtents { get; set; }
 
         public Vector2 pivot { get; set; }
-
-        public bool generateOutOfBounds { get; set; }
     }
 
     public struct UICharInfo
@@ -54,8 +50,6 @@ namespace UnityEngine
         public int height { get; set; }
 
         public float topY { get; set; }
-
-        public float leading { get; set; }
     }
 
     public sealed class TextGenerator : Il2CppSystem.Object, IDisposable
@@ -122,18 +116,6 @@ namespace UnityEngine
 
         public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<UILineInfo> GetLinesArray() => (UILineInfo[])_lines.Clone();
 
-        public float GetPreferredWidth(string str, TextGenerationSettings settings)
-        {
-            Populate(str, new TextGenerationSettings { fontSize = settings.fontSize, scaleFactor = settings.scaleFactor, lineSpacing = settings.lineSpacing });
-            return _characters.Length == 0 ? 0f : _characters.Max(c => c.cursorPos.x + c.charWidth);
-        }
-
-        public float GetPreferredHeight(string str, TextGenerationSettings settings)
-        {
-            Populate(str, settings);
-            return _lines.Sum(l => l.height);
-        }
-
         public void Invalidate()
         {
             _characters = Array.Empty<UICharInfo>();
@@ -148,9 +130,5 @@ namespace UnityEngine
     public static class GUIUtility
     {
         public static string systemCopyBuffer { get; set; } = string.Empty;
-
-        public static int hotControl { get; set; }
-
-        public static int keyboardControl { get; set; }
     }
 }

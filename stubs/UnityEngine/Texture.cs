@@ -78,19 +78,6 @@ namespace UnityEngine
 
         public byte[] EncodedBytes { get; internal set; }
 
-        public static Texture2D whiteTexture => Filled(Color.white);
-
-        public static Texture2D blackTexture => Filled(Color.black);
-
-        private static Texture2D Filled(Color color)
-        {
-            var t = new Texture2D(4, 4);
-            t.SetPixels(Enumerable.Repeat(color, 16).ToArray());
-            return t;
-        }
-
-        public Color GetPixel(int x, int y) => PixelAt(x, y);
-
         public Color GetPixelBilinear(float u, float v)
         {
             if (width <= 0 || height <= 0)
@@ -214,16 +201,6 @@ namespace UnityEngine
             }
         }
 
-        public Il2CppStructArray<byte> GetRawTextureData() => Pixels.SelectMany(p => new[] { p.r, p.g, p.b, p.a }).ToArray();
-
-        public void LoadRawTextureData(Il2CppStructArray<byte> data)
-        {
-            for (var i = 0; i < Pixels.Length && i * 4 + 3 < data.Length; i++)
-            {
-                Pixels[i] = new Color32(data[i * 4], data[i * 4 + 1], data[i * 4 + 2], data[i * 4 + 3]);
-            }
-        }
-
         internal void LoadPixels(int width, int height, Color32[] pixels)
         {
             this.width = width;
@@ -256,13 +233,9 @@ namespace UnityEngine
 
         public RenderTextureFormat format { get; set; }
 
-        public int antiAliasing { get; set; } = 1;
-
         public bool IsCreatedNow { get; private set; }
 
         public bool Create() => IsCreatedNow = true;
-
-        public bool IsCreated() => IsCreatedNow;
 
         public void Release() => IsCreatedNow = false;
 
@@ -321,11 +294,6 @@ namespace UnityEngine
         }
 
         public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
-
-        public static void CopyTexture(Texture src, Texture dst)
-        {
-            dst.Pixels = (Color32[])src.Pixels.Clone();
-        }
     }
 
     public static class ImageConversion
@@ -347,8 +315,6 @@ namespace UnityEngine
             tex.EncodedBytes = bytes;
             return true;
         }
-
-        public static Il2CppStructArray<byte> EncodeToPNG(Texture2D tex) => tex?.EncodedBytes ?? Array.Empty<byte>();
     }
 
     public sealed class Sprite : Object

@@ -4,22 +4,16 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; set; }
-        public static double timeAsDouble => time;
         public static float deltaTime { get; set; } = 1f / 60f;
         public static float unscaledTime { get; set; }
         public static double unscaledTimeAsDouble => unscaledTime;
         public static float unscaledDeltaTime { get; set; } = 1f / 60f;
         public static float fixedTime { get; set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
-        public static float smoothDeltaTime => deltaTime;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; set; }
         public static float realtimeSinceStartup { get; set; }
-        public static double realtimeSinceStartupAsDouble => realtimeSinceStartup;
         public static float timeSinceLevelLoad { get; set; }
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
-        public static bool inFixedTimeStep { get; set; }
 
         public static void Advance(float seconds)
         {

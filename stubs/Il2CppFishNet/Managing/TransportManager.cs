@@ -3,6 +3,5 @@ namespace Il2CppFishNet.Managing.Transporting
 {
     public class TransportManager : Il2CppSystem.Object
     {
-        public int GetMTU(byte channel) => 1200;
     }
 }

@@ -37,8 +37,6 @@ namespace Il2CppFishNet.Object
 
         public Managing.NetworkManager NetworkManager => InstanceFinder.NetworkManager;
 
-        public bool IsSceneObject { get; set; }
-
         internal void MarkSpawned(Connection.NetworkConnection owner)
         {
             IsSpawned = true;
@@ -56,10 +54,6 @@ namespace Il2CppFishNet.Object
             IsSpawned = false;
             InstanceFinder.NetworkManager.ManagedObjects.Spawned.Remove(ObjectId);
         }
-
-        public void GiveOwnership(Connection.NetworkConnection newOwner) => Owner = newOwner ?? new Connection.NetworkConnection();
-
-        public void RemoveOwnership() => Owner = new Connection.NetworkConnection();
 
         public void Despawn() => InstanceFinder.ServerManager.Despawn(this);
     }
@@ -98,8 +92,6 @@ namespace Il2CppFishNet.Object
 
         public bool IsOffline => InstanceFinder.IsOffline;
 
-        public Connection.NetworkConnection LocalConnection => InstanceFinder.ClientManager.Connection;
-
         public Managing.NetworkManager NetworkManager => InstanceFinder.NetworkManager;
 
         public Managing.Server.ServerManager ServerManager => InstanceFinder.ServerManager;
@@ -107,34 +99,6 @@ namespace Il2CppFishNet.Object
         public Managing.Client.ClientManager ClientManager => InstanceFinder.ClientManager;
 
         public virtual void OnStartServer()
-        {
-        }
-
-        public virtual void OnStartClient()
-        {
-        }
-
-        public virtual void OnStopServer()
-        {
-        }
-
-        public virtual void OnStopClient()
-        {
-        }
-
-        public virtual void OnSpawnServer(Connection.NetworkConnection connection)
-        {
-        }
-
-        public virtual void OnDespawnServer(Connection.NetworkConnection connection)
-        {
-        }
-
-        public virtual void OnOwnershipServer(Connection.NetworkConnection prevOwner)
-        {
-        }
-
-        public virtual void OnOwnershipClient(Connection.NetworkConnection prevOwner)
         {
         }
 

@@ -1,4 +1,4 @@
-// Stand-in for S1API.Lifecycle.GameLifecycle: the game's load, scene-change and save events, raised by the host.
+// Stand-in for S1API.Lifecycle.GameLifecycle: the game's load, scene-change and save events; the host raises load and scene-change.
 namespace S1API.Lifecycle
 {
     public static class GameLifecycle
@@ -29,7 +29,5 @@ namespace S1API.Lifecycle
             S1API.Quests.QuestManager.Clear();
             S1API.Entities.NPC.Clear();
         }
-
-        public static void RaiseSaveStart() => OnSaveStart?.Invoke();
     }
 }

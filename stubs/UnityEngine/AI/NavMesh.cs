@@ -29,28 +29,6 @@ namespace UnityEngine.AI
             hit = default;
             return false;
         }
-
-        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
-        {
-            path.status = NavMeshPathStatus.PathInvalid;
-            return false;
-        }
-    }
-
-    public class NavMeshPath : Il2CppSystem.Object
-    {
-        public NavMeshPathStatus status { get; set; } = NavMeshPathStatus.PathInvalid;
-
-        public Vector3[] corners { get; set; } = Array.Empty<Vector3>();
-
-        public void ClearCorners() => corners = Array.Empty<Vector3>();
-    }
-
-    public enum NavMeshPathStatus
-    {
-        PathComplete,
-        PathPartial,
-        PathInvalid,
     }
 
     public class NavMeshAgent : Behaviour
@@ -59,60 +37,19 @@ namespace UnityEngine.AI
 
         public float speed { get; set; } = 3.5f;
 
-        public float angularSpeed { get; set; } = 120f;
-
-        public float acceleration { get; set; } = 8f;
-
-        public float stoppingDistance { get; set; }
-
         public float radius { get; set; } = 0.5f;
 
         public float height { get; set; } = 2f;
 
         public bool isStopped { get; set; }
 
-        public bool updatePosition { get; set; } = true;
-
-        public bool updateRotation { get; set; } = true;
-
-        public bool autoBraking { get; set; } = true;
-
         public int areaMask { get; set; } = NavMesh.AllAreas;
 
-        public bool isOnNavMesh => false;
-
-        public bool hasPath => false;
-
-        public bool pathPending => false;
-
-        public float remainingDistance => transform == null ? 0f : Vector3.Distance(transform.position, destination);
-
         public Vector3 velocity { get; set; }
-
-        public bool SetDestination(Vector3 target)
-        {
-            destination = target;
-            return false;
-        }
-
-        public bool Warp(Vector3 newPosition)
-        {
-            if (transform != null)
-            {
-                transform.position = newPosition;
-            }
-            return true;
-        }
-
-        public void ResetPath()
-        {
-        }
     }
 
     public class NavMeshObstacle : Behaviour
     {
-        public bool carving { get; set; }
-
         public Vector3 center { get; set; }
 
         public Vector3 size { get; set; } = Vector3.one;

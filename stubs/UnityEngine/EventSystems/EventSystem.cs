@@ -28,10 +28,6 @@ namespace UnityEngine.EventSystems
 
         public virtual Camera eventCamera => null;
 
-        public virtual int sortOrderPriority => int.MinValue;
-
-        public virtual int renderOrderPriority => int.MinValue;
-
         public virtual void Raycast(PointerEventData eventData, Il2CppSystem.Collections.Generic.List<RaycastResult> resultAppendList)
         {
         }
@@ -57,12 +53,6 @@ namespace UnityEngine.EventSystems
         }
 
         public GameObject currentSelectedGameObject => _selected ? _selected : null;
-
-        public GameObject firstSelectedGameObject { get; set; }
-
-        public bool sendNavigationEvents { get; set; } = true;
-
-        public int pixelDragThreshold { get; set; } = 10;
 
         public bool alreadySelecting { get; private set; }
 
@@ -115,10 +105,6 @@ namespace UnityEngine.EventSystems
         public bool IsPointerOverGameObject() => false;
 
         public bool IsPointerOverGameObject(int pointerId) => false;
-
-        public void UpdateModules()
-        {
-        }
     }
 
     public abstract class BaseInputModule : UIBehaviour
@@ -130,10 +116,6 @@ namespace UnityEngine.EventSystems
         public BaseInputModule(IntPtr pointer) : base(pointer)
         {
         }
-    }
-
-    public class StandaloneInputModule : BaseInputModule
-    {
     }
 
     public abstract class AbstractEventData : Il2CppSystem.Object
@@ -155,12 +137,6 @@ namespace UnityEngine.EventSystems
         public EventSystem eventSystem { get; }
 
         public BaseInputModule currentInputModule => eventSystem?.currentInputModule;
-
-        public GameObject selectedObject
-        {
-            get => eventSystem?.currentSelectedGameObject;
-            set => eventSystem?.SetSelectedGameObject(value, this);
-        }
     }
 
     public class PointerEventData : BaseEventData
@@ -173,63 +149,25 @@ namespace UnityEngine.EventSystems
 
         public Vector2 delta { get; set; }
 
-        public Vector2 pressPosition { get; set; }
-
         public Vector2 scrollDelta { get; set; }
 
         public int pointerId { get; set; } = -1;
 
         public InputButton button { get; set; }
 
-        public int clickCount { get; set; }
-
-        public float clickTime { get; set; }
-
         public bool dragging { get; set; }
-
-        public bool eligibleForClick { get; set; }
-
-        public bool useDragThreshold { get; set; } = true;
-
-        public GameObject pointerEnter { get; set; }
-
-        public GameObject pointerPress { get; set; }
-
-        public GameObject rawPointerPress { get; set; }
-
-        public GameObject pointerDrag { get; set; }
-
-        public GameObject pointerClick { get; set; }
-
-        public GameObject lastPress { get; private set; }
-
-        public RaycastResult pointerCurrentRaycast { get; set; }
 
         public RaycastResult pointerPressRaycast { get; set; }
 
         public Il2CppSystem.Collections.Generic.List<GameObject> hovered { get; set; } = new();
 
-        public Camera enterEventCamera => pointerCurrentRaycast.module?.eventCamera;
-
         public Camera pressEventCamera => pointerPressRaycast.module?.eventCamera;
-
-        public bool IsPointerMoving() => delta.sqrMagnitude > 0f;
-
-        public bool IsScrolling() => scrollDelta.sqrMagnitude > 0f;
 
         public enum InputButton
         {
             Left,
             Right,
             Middle,
-        }
-
-        public enum FramePressState
-        {
-            Pressed,
-            Released,
-            PressedAndReleased,
-            NotChanged,
         }
     }
 
@@ -245,19 +183,11 @@ namespace UnityEngine.EventSystems
 
         public int depth { get; set; }
 
-        public int sortingLayer { get; set; }
-
         public int sortingOrder { get; set; }
 
         public Vector3 worldPosition { get; set; }
 
-        public Vector3 worldNormal { get; set; }
-
         public Vector2 screenPosition { get; set; }
-
-        public int displayIndex { get; set; }
-
-        public bool isValid => module != null && gameObject != null;
 
         public void Clear() => this = default;
     }
@@ -289,11 +219,6 @@ namespace UnityEngine.EventSystems
     public interface IPointerClickHandler : IEventSystemHandler
     {
         void OnPointerClick(PointerEventData eventData);
-    }
-
-    public interface IPointerMoveHandler : IEventSystemHandler
-    {
-        void OnPointerMove(PointerEventData eventData);
     }
 
     public interface IInitializePotentialDragHandler : IEventSystemHandler
@@ -449,30 +374,6 @@ namespace UnityEngine.EventSystems
     {
         public delegate void EventFunction<T1>(T1 handler, BaseEventData eventData);
 
-        public static EventFunction<IPointerEnterHandler> pointerEnterHandler => (h, d) => h.OnPointerEnter((PointerEventData)d);
-
-        public static EventFunction<IPointerExitHandler> pointerExitHandler => (h, d) => h.OnPointerExit((PointerEventData)d);
-
-        public static EventFunction<IPointerDownHandler> pointerDownHandler => (h, d) => h.OnPointerDown((PointerEventData)d);
-
-        public static EventFunction<IPointerUpHandler> pointerUpHandler => (h, d) => h.OnPointerUp((PointerEventData)d);
-
-        public static EventFunction<IPointerClickHandler> pointerClickHandler => (h, d) => h.OnPointerClick((PointerEventData)d);
-
-        public static EventFunction<IBeginDragHandler> beginDragHandler => (h, d) => h.OnBeginDrag((PointerEventData)d);
-
-        public static EventFunction<IDragHandler> dragHandler => (h, d) => h.OnDrag((PointerEventData)d);
-
-        public static EventFunction<IEndDragHandler> endDragHandler => (h, d) => h.OnEndDrag((PointerEventData)d);
-
-        public static EventFunction<IScrollHandler> scrollHandler => (h, d) => h.OnScroll((PointerEventData)d);
-
-        public static EventFunction<ISubmitHandler> submitHandler => (h, d) => h.OnSubmit(d);
-
-        public static EventFunction<ISelectHandler> selectHandler => (h, d) => h.OnSelect(d);
-
-        public static EventFunction<IDeselectHandler> deselectHandler => (h, d) => h.OnDeselect(d);
-
         public static bool Execute<T>(GameObject target, BaseEventData eventData, EventFunction<T> functor) where T : IEventSystemHandler
         {
             if (!target)
@@ -485,32 +386,6 @@ namespace UnityEngine.EventSystems
                 functor(handler, eventData);
             }
             return handlers.Count > 0;
-        }
-
-        public static GameObject ExecuteHierarchy<T>(GameObject root, BaseEventData eventData, EventFunction<T> callbackFunction) where T : IEventSystemHandler
-        {
-            for (var t = root ? root.transform : null; t != null; t = t.parent)
-            {
-                if (Execute(t.gameObject, eventData, callbackFunction))
-                {
-                    return t.gameObject;
-                }
-            }
-            return null;
-        }
-
-        public static bool CanHandleEvent<T>(GameObject go) where T : IEventSystemHandler => go && go.GetComponents<T>().Length > 0;
-
-        public static GameObject GetEventHandler<T>(GameObject root) where T : IEventSystemHandler
-        {
-            for (var t = root ? root.transform : null; t != null; t = t.parent)
-            {
-                if (CanHandleEvent<T>(t.gameObject))
-                {
-                    return t.gameObject;
-                }
-            }
-            return null;
         }
     }
 }

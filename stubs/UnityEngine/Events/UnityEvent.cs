@@ -64,12 +64,6 @@ namespace UnityEngine.Events
 
         public abstract int GetListenerCount();
 
-        public int GetPersistentEventCount() => m_PersistentCalls?.m_Calls?.Count ?? 0;
-
-        public Object GetPersistentTarget(int index) => m_PersistentCalls.m_Calls[index].m_Target;
-
-        public string GetPersistentMethodName(int index) => m_PersistentCalls.m_Calls[index].m_MethodName;
-
         public abstract void RemoveAllListeners();
 
         internal UnityEventBase CloneEmpty()
@@ -99,8 +93,6 @@ namespace UnityEngine.Events
     public class PersistentCall : Il2CppSystem.Object
     {
         public Object m_Target { get; set; }
-
-        public string m_TargetAssemblyTypeName { get; set; }
 
         public string m_MethodName { get; set; }
 
@@ -143,8 +135,6 @@ namespace UnityEngine.Events
     public class ArgumentCache : Il2CppSystem.Object
     {
         public Object m_ObjectArgument { get; set; }
-
-        public string m_ObjectArgumentAssemblyTypeName { get; set; }
 
         public int m_IntArgument { get; set; }
 

@@ -40,19 +40,6 @@ namespace UnityEngine.Rendering
         OneMinusSrcAlpha = 10,
     }
 
-    public enum CompareFunction
-    {
-        Disabled,
-        Never,
-        Less,
-        Equal,
-        LessEqual,
-        Greater,
-        NotEqual,
-        GreaterEqual,
-        Always,
-    }
-
     public enum CullMode
     {
         Off,

@@ -16,17 +16,7 @@ namespace UnityEngine.SceneManagement
 
         public int buildIndex { get; }
 
-        public bool isLoaded => handle != 0 && SceneManager.IsLoaded(this);
-
         public bool IsValid() => handle != 0;
-
-        public GameObject[] GetRootGameObjects()
-        {
-            var self = this;
-            return Object.LiveObjects().OfType<GameObject>().Where(g => g.transform.parent == null && g.scene == self).ToArray();
-        }
-
-        public int rootCount => GetRootGameObjects().Length;
 
         public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
 
@@ -57,12 +47,6 @@ namespace UnityEngine.SceneManagement
 
         public static event Action<Scene, Scene> activeSceneChanged;
 
-        public static int sceneCount => Loaded.Count;
-
-        public static int sceneCountInBuildSettings => Loaded.Count;
-
-        internal static bool IsLoaded(Scene scene) => Loaded.Contains(scene);
-
         public static Scene GetActiveScene() => _active;
 
         public static bool SetActiveScene(Scene scene)
@@ -76,8 +60,6 @@ namespace UnityEngine.SceneManagement
             activeSceneChanged?.Invoke(previous, scene);
             return true;
         }
-
-        public static Scene GetSceneAt(int index) => Loaded[index];
 
         public static Scene GetSceneByName(string name) => Loaded.FirstOrDefault(s => s.name == name);
 

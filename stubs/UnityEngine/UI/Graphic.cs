@@ -21,11 +21,7 @@ namespace UnityEngine.UI
 
         public bool raycastTarget { get; set; } = true;
 
-        public Vector4 raycastPadding { get; set; }
-
         public virtual Material material { get; set; }
-
-        public Material materialForRendering => material;
 
         public virtual Texture mainTexture => null;
 
@@ -33,34 +29,9 @@ namespace UnityEngine.UI
 
         public Canvas canvas => GetComponentInParent<Canvas>();
 
-        public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
-
         public int depth => transform.GetSiblingIndex();
 
         internal override bool NeedsRectTransform => true;
-
-        public virtual void SetAllDirty()
-        {
-        }
-
-        public virtual void SetVerticesDirty()
-        {
-        }
-
-        public virtual void SetMaterialDirty()
-        {
-        }
-
-        public virtual void SetLayoutDirty()
-        {
-        }
-
-        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale)
-        {
-            var c = color;
-            c.a = alpha;
-            color = c;
-        }
 
         public void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha)
         {
@@ -69,14 +40,6 @@ namespace UnityEngine.UI
 
         public virtual void Rebuild(CanvasUpdate update)
         {
-        }
-
-        public void SetNativeSize()
-        {
-            if (rectTransform != null && mainTexture != null)
-            {
-                rectTransform.sizeDelta = new Vector2(mainTexture.width, mainTexture.height);
-            }
         }
     }
 
@@ -98,10 +61,6 @@ namespace UnityEngine.UI
         public MaskableGraphic(IntPtr pointer) : base(pointer)
         {
         }
-
-        public bool maskable { get; set; } = true;
-
-        public bool isMaskingGraphic { get; set; }
     }
 
     public class Image : MaskableGraphic, ILayoutElement
@@ -121,22 +80,6 @@ namespace UnityEngine.UI
         public Type type { get; set; } = Type.Simple;
 
         public bool preserveAspect { get; set; }
-
-        public bool fillCenter { get; set; } = true;
-
-        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
-
-        public float fillAmount { get; set; } = 1f;
-
-        public bool fillClockwise { get; set; } = true;
-
-        public int fillOrigin { get; set; }
-
-        public bool useSpriteMesh { get; set; }
-
-        public float pixelsPerUnitMultiplier { get; set; } = 1f;
-
-        public float alphaHitTestMinimumThreshold { get; set; }
 
         public override Texture mainTexture => (overrideSprite ?? sprite)?.texture;
 
@@ -158,27 +101,6 @@ namespace UnityEngine.UI
             Sliced,
             Tiled,
             Filled,
-        }
-
-        public enum FillMethod
-        {
-            Horizontal,
-            Vertical,
-            Radial90,
-            Radial180,
-            Radial360,
-        }
-
-        public enum OriginHorizontal
-        {
-            Left,
-            Right,
-        }
-
-        public enum OriginVertical
-        {
-            Bottom,
-            Top,
         }
     }
 
@@ -300,8 +222,6 @@ namespace UnityEngine.UI
     {
         public Vector4 padding { get; set; }
 
-        public Vector2Int softness { get; set; }
-
         public RectTransform rectTransform => transform as RectTransform;
 
         internal override bool NeedsRectTransform => true;
@@ -312,8 +232,6 @@ namespace UnityEngine.UI
         public Color effectColor { get; set; } = new(0f, 0f, 0f, 0.5f);
 
         public Vector2 effectDistance { get; set; } = new(1f, -1f);
-
-        public bool useGraphicAlpha { get; set; } = true;
     }
 
     public class Outline : Shadow

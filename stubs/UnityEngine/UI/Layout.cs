@@ -17,14 +17,6 @@ namespace UnityEngine.UI
 
         internal override bool NeedsRectTransform => true;
 
-        public virtual void CalculateLayoutInputHorizontal()
-        {
-        }
-
-        public virtual void CalculateLayoutInputVertical()
-        {
-        }
-
         public virtual void SetLayoutHorizontal()
         {
         }
@@ -53,12 +45,6 @@ namespace UnityEngine.UI
         public bool childControlWidth { get; set; } = true;
 
         public bool childControlHeight { get; set; } = true;
-
-        public bool childScaleWidth { get; set; }
-
-        public bool childScaleHeight { get; set; }
-
-        public bool reverseArrangement { get; set; }
     }
 
     public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup
@@ -97,21 +83,11 @@ namespace UnityEngine.UI
 
         public Vector2 spacing { get; set; }
 
-        public Corner startCorner { get; set; }
-
         public Axis startAxis { get; set; }
 
         public Constraint constraint { get; set; }
 
         public int constraintCount { get; set; } = 2;
-
-        public enum Corner
-        {
-            UpperLeft,
-            UpperRight,
-            LowerLeft,
-            LowerRight,
-        }
 
         public enum Axis
         {
@@ -151,15 +127,11 @@ namespace UnityEngine.UI
 
         public float flexibleHeight { get; set; } = -1f;
 
-        public int layoutPriority { get; set; } = 1;
-
         internal override bool NeedsRectTransform => true;
     }
 
     public class ContentSizeFitter : EventSystems.UIBehaviour
     {
-        public FitMode horizontalFit { get; set; }
-
         public FitMode verticalFit { get; set; }
 
         internal override bool NeedsRectTransform => true;
@@ -182,20 +154,7 @@ namespace UnityEngine.UI
 
     public class AspectRatioFitter : EventSystems.UIBehaviour
     {
-        public AspectMode aspectMode { get; set; }
-
-        public float aspectRatio { get; set; } = 1f;
-
         internal override bool NeedsRectTransform => true;
-
-        public enum AspectMode
-        {
-            None,
-            WidthControlsHeight,
-            HeightControlsWidth,
-            FitInParent,
-            EnvelopeParent,
-        }
     }
 
     public class CanvasScaler : EventSystems.UIBehaviour
@@ -206,13 +165,7 @@ namespace UnityEngine.UI
 
         public Vector2 referenceResolution { get; set; } = new(800f, 600f);
 
-        public ScreenMatchMode screenMatchMode { get; set; }
-
-        public float matchWidthOrHeight { get; set; }
-
         public float referencePixelsPerUnit { get; set; } = 100f;
-
-        public float dynamicPixelsPerUnit { get; set; } = 1f;
 
         public enum ScaleMode
         {
@@ -220,19 +173,10 @@ namespace UnityEngine.UI
             ScaleWithScreenSize,
             ConstantPhysicalSize,
         }
-
-        public enum ScreenMatchMode
-        {
-            MatchWidthOrHeight,
-            Expand,
-            Shrink,
-        }
     }
 
     public class GraphicRaycaster : EventSystems.BaseRaycaster
     {
-        public bool ignoreReversedGraphics { get; set; } = true;
-
         public override Camera eventCamera
         {
             get
@@ -288,16 +232,6 @@ namespace UnityEngine.UI
             }
             return false;
         }
-
-        public BlockingObjects blockingObjects { get; set; }
-
-        public enum BlockingObjects
-        {
-            None,
-            TwoD,
-            ThreeD,
-            All,
-        }
     }
 
     public static class LayoutRebuilder
@@ -309,14 +243,5 @@ namespace UnityEngine.UI
         public static void MarkLayoutForRebuild(RectTransform rect)
         {
         }
-    }
-
-    public static class LayoutUtility
-    {
-        public static float GetPreferredWidth(RectTransform rect) =>
-            rect.gameObject.GetComponents<ILayoutElement>().Select(e => e.preferredWidth).DefaultIfEmpty(0f).Max();
-
-        public static float GetPreferredHeight(RectTransform rect) =>
-            rect.gameObject.GetComponents<ILayoutElement>().Select(e => e.preferredHeight).DefaultIfEmpty(0f).Max();
     }
 }

@@ -17,10 +17,6 @@ namespace UnityEngine.UI
 
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
 
-        public SpriteState spriteState { get; set; }
-
-        public AnimationTriggers animationTriggers { get; set; } = new();
-
         public Navigation navigation { get; set; } = Navigation.defaultNavigation;
 
         public Graphic targetGraphic { get; set; }
@@ -79,14 +75,6 @@ namespace UnityEngine.UI
         {
         }
 
-        public Selectable FindSelectableOnUp() => navigation.selectOnUp;
-
-        public Selectable FindSelectableOnDown() => navigation.selectOnDown;
-
-        public Selectable FindSelectableOnLeft() => navigation.selectOnLeft;
-
-        public Selectable FindSelectableOnRight() => navigation.selectOnRight;
-
         public enum Transition
         {
             None,
@@ -94,19 +82,6 @@ namespace UnityEngine.UI
             SpriteSwap,
             Animation,
         }
-    }
-
-    public class AnimationTriggers : Il2CppSystem.Object
-    {
-        public string normalTrigger { get; set; } = "Normal";
-
-        public string highlightedTrigger { get; set; } = "Highlighted";
-
-        public string pressedTrigger { get; set; } = "Pressed";
-
-        public string selectedTrigger { get; set; } = "Selected";
-
-        public string disabledTrigger { get; set; } = "Disabled";
     }
 
     public struct ColorBlock
@@ -139,28 +114,15 @@ namespace UnityEngine.UI
 
     public struct SpriteState
     {
-        public Sprite highlightedSprite { get; set; }
-
-        public Sprite pressedSprite { get; set; }
-
-        public Sprite selectedSprite { get; set; }
-
-        public Sprite disabledSprite { get; set; }
     }
 
     public struct Navigation
     {
         public Mode mode { get; set; }
 
-        public bool wrapAround { get; set; }
-
         public Selectable selectOnUp { get; set; }
 
         public Selectable selectOnDown { get; set; }
-
-        public Selectable selectOnLeft { get; set; }
-
-        public Selectable selectOnRight { get; set; }
 
         public static Navigation defaultNavigation => new() { mode = Mode.Automatic };
 
@@ -228,8 +190,6 @@ namespace UnityEngine.UI
 
         public Graphic graphic { get; set; }
 
-        public ToggleTransition toggleTransition { get; set; } = ToggleTransition.Fade;
-
         public ToggleGroup group
         {
             get => _group;
@@ -291,12 +251,6 @@ namespace UnityEngine.UI
         public class ToggleEvent : Events.UnityEvent<bool>
         {
         }
-
-        public enum ToggleTransition
-        {
-            None,
-            Fade,
-        }
     }
 
     public class ToggleGroup : EventSystems.UIBehaviour
@@ -332,10 +286,6 @@ namespace UnityEngine.UI
 
         public System.Collections.Generic.IEnumerable<Toggle> ActiveToggles() => _toggles.Where(t => t.isOn);
 
-        public bool AnyTogglesOn() => _toggles.Any(t => t.isOn);
-
-        public Toggle GetFirstActiveToggle() => _toggles.FirstOrDefault(t => t.isOn);
-
         public void SetAllTogglesOff() => SetAllTogglesOff(true);
 
         public void SetAllTogglesOff(bool sendCallback)
@@ -369,8 +319,6 @@ namespace UnityEngine.UI
 
         public Direction direction { get; set; }
 
-        public RectTransform fillRect { get; set; }
-
         public RectTransform handleRect { get; set; }
 
         public SliderEvent onValueChanged { get; set; } = new();
@@ -379,12 +327,6 @@ namespace UnityEngine.UI
         {
             get => _value;
             set => Set(value, true);
-        }
-
-        public float normalizedValue
-        {
-            get => Mathf.Approximately(minValue, maxValue) ? 0f : Mathf.InverseLerp(minValue, maxValue, value);
-            set => this.value = Mathf.Lerp(minValue, maxValue, value);
         }
 
         public void SetValueWithoutNotify(float input) => Set(input, false);
@@ -429,8 +371,6 @@ namespace UnityEngine.UI
         public Direction direction { get; set; }
 
         public float size { get; set; } = 0.2f;
-
-        public int numberOfSteps { get; set; }
 
         public ScrollEvent onValueChanged { get; set; } = new();
 
@@ -486,12 +426,6 @@ namespace UnityEngine.UI
 
         public LineType lineType { get; set; } = LineType.SingleLine;
 
-        public InputType inputType { get; set; }
-
-        public CharacterValidation characterValidation { get; set; }
-
-        public TouchScreenKeyboardType keyboardType { get; set; }
-
         public char asteriskChar { get; set; } = '*';
 
         public bool readOnly { get; set; }
@@ -506,13 +440,9 @@ namespace UnityEngine.UI
 
         public int caretPosition { get; set; }
 
-        public float caretBlinkRate { get; set; } = 0.85f;
-
         public int caretWidth { get; set; } = 1;
 
         public bool isFocused { get; private set; }
-
-        public bool multiLine => lineType != LineType.SingleLine;
 
         public OnChangeEvent onValueChanged { get; set; } = new();
 
@@ -594,10 +524,6 @@ namespace UnityEngine.UI
         {
         }
 
-        public class EndEditEvent : Events.UnityEvent<string>
-        {
-        }
-
         public enum ContentType
         {
             Standard,
@@ -618,35 +544,6 @@ namespace UnityEngine.UI
             MultiLineSubmit,
             MultiLineNewline,
         }
-
-        public enum InputType
-        {
-            Standard,
-            AutoCorrect,
-            Password,
-        }
-
-        public enum CharacterValidation
-        {
-            None,
-            Integer,
-            Decimal,
-            Alphanumeric,
-            Name,
-            EmailAddress,
-        }
-    }
-
-    public enum TouchScreenKeyboardType
-    {
-        Default,
-        ASCIICapable,
-        NumbersAndPunctuation,
-        URL,
-        NumberPad,
-        PhonePad,
-        NamePhonePad,
-        EmailAddress,
     }
 
     public class Dropdown : Selectable
@@ -656,8 +553,6 @@ namespace UnityEngine.UI
         public System.Collections.Generic.List<OptionData> options { get; set; } = new();
 
         public Text captionText { get; set; }
-
-        public Image captionImage { get; set; }
 
         public DropdownEvent onValueChanged { get; set; } = new();
 
@@ -687,12 +582,6 @@ namespace UnityEngine.UI
         public void AddOptions(System.Collections.Generic.List<string> newOptions) => options.AddRange(newOptions.Select(o => new OptionData(o)));
 
         public void AddOptions(System.Collections.Generic.List<OptionData> newOptions) => options.AddRange(newOptions);
-
-        public void ClearOptions()
-        {
-            options.Clear();
-            _value = 0;
-        }
 
         public void RefreshShownValue()
         {
@@ -745,25 +634,9 @@ namespace UnityEngine.UI
 
         public MovementType movementType { get; set; } = MovementType.Elastic;
 
-        public float elasticity { get; set; } = 0.1f;
-
         public bool inertia { get; set; } = true;
 
-        public float decelerationRate { get; set; } = 0.135f;
-
         public float scrollSensitivity { get; set; } = 1f;
-
-        public Scrollbar horizontalScrollbar { get; set; }
-
-        public Scrollbar verticalScrollbar { get; set; }
-
-        public ScrollbarVisibility horizontalScrollbarVisibility { get; set; }
-
-        public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
-
-        public float horizontalScrollbarSpacing { get; set; }
-
-        public float verticalScrollbarSpacing { get; set; }
 
         public Vector2 velocity { get; set; }
 
@@ -786,19 +659,11 @@ namespace UnityEngine.UI
             }
         }
 
-        public float horizontalNormalizedPosition
-        {
-            get => _normalizedPosition.x;
-            set => normalizedPosition = new Vector2(value, _normalizedPosition.y);
-        }
-
         public float verticalNormalizedPosition
         {
             get => _normalizedPosition.y;
             set => normalizedPosition = new Vector2(_normalizedPosition.x, value);
         }
-
-        public void StopMovement() => velocity = Vector2.zero;
 
         public void Rebuild(CanvasUpdate executing)
         {
@@ -829,13 +694,6 @@ namespace UnityEngine.UI
             Unrestricted,
             Elastic,
             Clamped,
-        }
-
-        public enum ScrollbarVisibility
-        {
-            Permanent,
-            AutoHide,
-            AutoHideAndExpandViewport,
         }
 
         public class ScrollRectEvent : Events.UnityEvent<Vector2>

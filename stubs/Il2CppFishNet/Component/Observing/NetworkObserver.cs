@@ -3,6 +3,5 @@ namespace Il2CppFishNet.Component.Observing
 {
     public class NetworkObserver : UnityEngine.MonoBehaviour
     {
-        public bool UpdateHostVisibility { get; set; } = true;
     }
 }

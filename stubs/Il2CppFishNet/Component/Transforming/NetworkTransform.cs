@@ -3,10 +3,5 @@ namespace Il2CppFishNet.Component.Transforming
 {
     public class NetworkTransform : Il2CppFishNet.Object.NetworkBehaviour
     {
-        public bool SynchronizePosition { get; set; } = true;
-
-        public bool SynchronizeRotation { get; set; } = true;
-
-        public bool SynchronizeScale { get; set; } = true;
     }
 }

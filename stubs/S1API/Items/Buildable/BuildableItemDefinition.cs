@@ -14,7 +14,5 @@ namespace S1API.Items.Buildable
 
         public Func<Transform, GameObject> GhostVisual { get; }
         public bool HideDonorGhost { get; }
-
-        public GameObject CreateGhostVisual(Transform parent) => GhostVisual?.Invoke(parent);
     }
 }

@@ -13,14 +13,10 @@ namespace Il2CppScheduleOne.Effects
 
         public int Tier { get; set; } = 1;
 
-        public float Addictiveness { get; set; }
-
         public float ValueMultiplier { get; set; }
 
         public float ValueChange { get; set; }
 
         public Color ProductColor { get; set; } = Color.white;
-
-        public Color LabelColor { get; set; } = Color.white;
     }
 }

@@ -135,8 +135,6 @@ namespace Il2CppScheduleOne.ItemFramework
             return true;
         }
 
-        public void SetPlayerFilter(SlotFilter filter) => PlayerFilter = filter ?? new SlotFilter();
-
         public virtual bool DoesItemMatchPlayerFilters(ItemInstance item) => PlayerFilter == null || PlayerFilter.DoesItemMatchFilter(item);
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -11,8 +11,6 @@ namespace Il2CppScheduleOne.ItemFramework
 
         public bool RequiresLevelToPurchase { get; set; }
 
-        public Il2CppScheduleOne.Levelling.FullRank RequiredRank { get; set; }
-
         public StoredItem StoredItem { get; set; }
 
         public Il2CppScheduleOne.StationFramework.StationItem StationItem { get; set; }

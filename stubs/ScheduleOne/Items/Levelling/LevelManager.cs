@@ -19,8 +19,6 @@ namespace Il2CppScheduleOne.Levelling
 
         public static int GetXPForTier(ERank rank) => 200 + 100 * (int)rank;
 
-        public FullRank GetFullRank() => new FullRank(Rank, Tier);
-
         public int GetTotalXPForRank(FullRank fullRank)
         {
             var total = 0;

@@ -13,10 +13,6 @@ namespace Il2CppScheduleOne.Money
 
         public bool HasChanged { get; set; }
 
-        public float onlineBalance => _onlineBalance;
-
-        public float LifetimeEarnings => _lifetimeEarnings;
-
         public float cashBalance => PlayerSingleton<PlayerInventory>.Instance?.cashInstance?.Balance ?? 0f;
 
         public float sync___get_value_onlineBalance() => _onlineBalance;

@@ -32,10 +32,5 @@ namespace Il2CppScheduleOne.Product
             }
             return null;
         }
-
-        public void AddIcon(string productID, string packagingID, Sprite icon)
-        {
-            icons.Add(new ProductIcon { ProductID = productID, PackagingID = packagingID, Icon = icon });
-        }
     }
 }

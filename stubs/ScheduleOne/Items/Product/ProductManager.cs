@@ -31,8 +31,6 @@ namespace Il2CppScheduleOne.Product
 
         public MethDefinition DefaultMeth { get; set; }
 
-        public ShroomDefinition DefaultShroom { get; set; }
-
         public static float CalculateProductValue(float basePrice, Il2CppSystem.Collections.Generic.List<Effect> properties)
         {
             var multiplier = 1f;

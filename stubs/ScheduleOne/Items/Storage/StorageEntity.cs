@@ -1,4 +1,4 @@
-// Stand-in for Il2CppScheduleOne.Storage.StorageEntity: a storage container that owns item slots and can be opened and closed.
+// Stand-in for Il2CppScheduleOne.Storage.StorageEntity: a storage container that makes and owns its item slots on Awake and can be opened and closed.
 using Il2CppScheduleOne.ItemFramework;
 using UnityEngine;
 
@@ -28,6 +28,20 @@ namespace Il2CppScheduleOne.Storage
         public Il2CppSystem.Collections.Generic.List<ItemSlot> ItemSlots { get; set; } = new();
 
         public bool IsOpened { get; private set; }
+
+        protected virtual void Awake()
+        {
+            var own = new Il2CppSystem.Collections.Generic.List<ItemSlot>();
+            foreach (var slot in ItemSlots.ToArray().Where(s => ReferenceEquals(s.SlotOwner, this)))
+            {
+                own.Add(slot);
+            }
+            ItemSlots = own;
+            while (ItemSlots.Count < SlotCount)
+            {
+                new ItemSlot().SetSlotOwner(this);
+            }
+        }
 
         public void Open() => IsOpened = true;
 

@@ -5,7 +5,6 @@ namespace Il2CppScheduleOne.Management;
 
 public class ItemField : ConfigField
 {
-    public ItemDefinition SelectedItem;
     public Il2CppSystem.Collections.Generic.List<ItemDefinition> Options = new Il2CppSystem.Collections.Generic.List<ItemDefinition>();
 
     public ItemField()

@@ -29,12 +29,6 @@ public class Task : Il2CppScheduleOne.State.State
         TaskActive = true;
     }
 
-    public string CurrentInstruction
-    {
-        get => _CurrentInstruction_k__BackingField;
-        set => _CurrentInstruction_k__BackingField = value;
-    }
-
     public bool TaskActive
     {
         get => _TaskActive_k__BackingField;

@@ -21,8 +21,6 @@ namespace Il2CppScheduleOne.Delivery
 
         public LandVehicle StaticOccupant { get; private set; }
 
-        public bool IsInUse => DynamicOccupant != null || StaticOccupant != null;
-
         public void SetStaticOccupant(LandVehicle vehicle)
         {
             StaticOccupant = vehicle;

@@ -43,7 +43,6 @@ namespace Il2CppScheduleOne.Dialogue
 
     public class NodeLinkData : Il2CppSystem.Object
     {
-        public string BaseDialogueOrBranchNodeGuid;
         public string BaseChoiceOrOptionGUID;
         public string TargetNodeGuid;
     }
@@ -51,7 +50,6 @@ namespace Il2CppScheduleOne.Dialogue
     public class BranchNodeData : Il2CppSystem.Object
     {
         public string Guid;
-        public string BranchLabel;
     }
 
     public class DialogueNodeData : Il2CppSystem.Object

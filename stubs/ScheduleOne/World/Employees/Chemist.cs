@@ -6,10 +6,6 @@ namespace Il2CppScheduleOne.Employees
 {
     public class Employee : Il2CppScheduleOne.NPCs.NPC
     {
-        public Il2CppScheduleOne.Property.Property AssignedProperty { get; protected set; }
-
-        public void SetAssignedProperty(Il2CppScheduleOne.Property.Property property) => AssignedProperty = property;
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void UpdateBehaviour()
         {

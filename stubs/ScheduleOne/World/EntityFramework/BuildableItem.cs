@@ -34,22 +34,7 @@ namespace Il2CppScheduleOne.EntityFramework
 
         public UnityEngine.BoxCollider BoundingCollider;
 
-        public UnityEngine.GameObject buildHandler;
-
         public event Action onDestroyed;
-
-        public void SetLocallyBuilt() => Initialized = true;
-
-        public void InitializeBuildableItem(ItemInstance instance, string guid, string parentPropertyCode)
-        {
-            ItemInstance = instance;
-            if (Guid.TryParse(guid, out var parsed))
-            {
-                GUID = parsed;
-            }
-            ParentProperty = Il2CppScheduleOne.Property.PropertyManager.Instance?.GetProperty(parentPropertyCode);
-            Initialized = true;
-        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual bool CanBePickedUp(out string reason)

@@ -9,26 +9,8 @@ namespace Il2CppScheduleOne.EntityFramework
 
         public Grid OwnerGrid { get; set; }
 
-        public Vector2Coordinate OriginCoordinate { get; set; }
-
         public int Rotation { get; set; }
 
         public UnityEngine.Transform BuildPoint;
-
-        public Il2CppSystem.Collections.Generic.List<FootprintTile> GetFootprintTiles()
-        {
-            var tiles = new Il2CppSystem.Collections.Generic.List<FootprintTile>();
-            foreach (var pair in CoordinateFootprintTilePairs)
-            {
-                tiles.Add(pair.footprintTile);
-            }
-            return tiles;
-        }
-    }
-
-    public struct Vector2Coordinate
-    {
-        public int x;
-        public int y;
     }
 }

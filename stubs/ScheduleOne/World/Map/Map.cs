@@ -46,8 +46,6 @@ namespace Il2CppScheduleOne.Map
 
     public class DarkMarket : Il2CppScheduleOne.DevUtilities.NetworkSingleton<DarkMarket>
     {
-        public bool Unlocked { get; protected set; }
-
-        public void SetUnlocked(bool unlocked) => Unlocked = unlocked;
+        public bool Unlocked { get; internal set; }
     }
 }

@@ -75,30 +75,6 @@ namespace Il2CppScheduleOne.Messaging
 
         public void ClearResponses(bool network = false) => currentResponses = new Il2CppSystem.Collections.Generic.List<Response>();
 
-        public void ResponseChosen(Response response, bool network = true)
-        {
-            if (response == null || !currentResponses.Contains(response))
-            {
-                return;
-            }
-            if (!response.disableDefaultResponseBehaviour)
-            {
-                SendMessage(new Message(response.text, Message.ESenderType.Player, true, -1), false, network);
-            }
-            ClearResponses(network);
-            response.callback?.Invoke();
-        }
-
-        public void SendPlayerMessage(SendableMessage sendable)
-        {
-            if (sendable == null || !_sendables.Contains(sendable) || !sendable.ShouldShow())
-            {
-                return;
-            }
-            SendMessage(new Message(sendable.Text, Message.ESenderType.Player, true, -1), false, true);
-            sendable.onSent?.Invoke();
-        }
-
         public void SetIsKnown(bool known) => isKnown = known;
 
         public void SetEntryVisibility(bool visible) => EntryVisible = visible;

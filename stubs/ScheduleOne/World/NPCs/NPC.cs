@@ -64,18 +64,6 @@ namespace Il2CppScheduleOne.NPCs
     public class NPCManager : Il2CppScheduleOne.DevUtilities.NetworkSingleton<NPCManager>
     {
         public static Il2CppSystem.Collections.Generic.List<NPC> NPCRegistry = new();
-
-        public static NPC GetNPC(string id)
-        {
-            foreach (var npc in NPCRegistry)
-            {
-                if (npc != null && npc.ID == id)
-                {
-                    return npc;
-                }
-            }
-            return null;
-        }
     }
 
     public class NPCBehaviour : UnityEngine.MonoBehaviour

@@ -109,13 +109,5 @@ namespace Il2CppScheduleOne.Persistence
             IsGameLoaded = true;
             onLoadComplete?.Invoke();
         }
-
-        public void ExitToMenu()
-        {
-            onPreSceneChange?.Invoke();
-            IsGameLoaded = false;
-            ActiveSaveInfo = null;
-            LoadedGameFolderPath = string.Empty;
-        }
     }
 }

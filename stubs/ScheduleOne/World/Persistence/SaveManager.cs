@@ -12,8 +12,6 @@ namespace Il2CppScheduleOne.Persistence
         }
 
         public Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase Target { get; }
-
-        public virtual string SaveFolderName => Target?.GetType().Name ?? string.Empty;
     }
 
     public class SaveRequest : Il2CppSystem.Object

@@ -1,4 +1,4 @@
-// Stand-in for Il2CppScheduleOne.PlayerScripts.Player: the local player, with health, arrest state, inventory and camera.
+// Stand-in for Il2CppScheduleOne.PlayerScripts.Player: the local player, with health, arrest state and inventory.
 namespace Il2CppScheduleOne.PlayerScripts
 {
     public class Player : Il2CppFishNet.Object.NetworkBehaviour
@@ -37,8 +37,6 @@ namespace Il2CppScheduleOne.PlayerScripts
             }
         }
 
-        public string PlayerName = "Player";
-
         public bool IsArrested { get; set; }
 
         public bool IsSleeping { get; set; }
@@ -48,7 +46,5 @@ namespace Il2CppScheduleOne.PlayerScripts
         public PlayerInventory Inventory => PlayerInventory.Instance;
 
         public PlayerMovement Movement => PlayerMovement.Instance;
-
-        public PlayerCamera CameraController => PlayerCamera.Instance;
     }
 }

@@ -27,14 +27,6 @@ namespace Il2CppScheduleOne.PlayerScripts
 
         public void SetCanLook(bool c) => CanLook = c;
 
-        public void AddActiveUIElement(string name)
-        {
-            if (!activeUIElements.Contains(name))
-            {
-                activeUIElements.Add(name);
-            }
-        }
-
         public void RemoveActiveUIElement(string name) => activeUIElements.Remove(name);
 
         public void FreeMouse(bool freeMouse = true)

@@ -8,9 +8,5 @@ namespace Il2CppScheduleOne.PlayerScripts
         public float CurrentHealth { get; set; } = MAX_HEALTH;
 
         public bool IsAlive => CurrentHealth > 0f;
-
-        public void TakeDamage(float damage) => CurrentHealth = Math.Max(0f, CurrentHealth - damage);
-
-        public void RestoreHealth() => CurrentHealth = MAX_HEALTH;
     }
 }

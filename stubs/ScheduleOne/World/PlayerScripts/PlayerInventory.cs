@@ -122,6 +122,5 @@ namespace Il2CppScheduleOne.PlayerScripts
 
     public class HotbarSlot : ItemSlot
     {
-        public bool IsEquipped { get; set; }
     }
 }

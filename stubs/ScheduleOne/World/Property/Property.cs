@@ -45,12 +45,6 @@ namespace Il2CppScheduleOne.Property
             }
         }
 
-        public void SetUnowned()
-        {
-            IsOwned = false;
-            OwnedProperties.Remove(this);
-        }
-
         protected virtual void OnDestroy()
         {
             Properties.Remove(this);

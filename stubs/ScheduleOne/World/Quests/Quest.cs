@@ -1,4 +1,4 @@
-// Stand-in for Il2CppScheduleOne.Quests.Quest: a mission with a state, entries and lifecycle events; all live quests are listed.
+// Stand-in for Il2CppScheduleOne.Quests.Quest: a mission with a state, entries and lifecycle events; all live quests are listed; completing the warehouse mission unlocks the dark market.
 using UnityEngine.Events;
 
 namespace Il2CppScheduleOne.Quests
@@ -176,5 +176,13 @@ namespace Il2CppScheduleOne.Quests
 
     public class Quest_Warehouse : Quest
     {
+        public override void Complete(bool network = true)
+        {
+            base.Complete(network);
+            if (Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.Map.DarkMarket>.Instance is { } market)
+            {
+                market.Unlocked = true;
+            }
+        }
     }
 }

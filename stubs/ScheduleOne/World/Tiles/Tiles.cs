@@ -29,7 +29,6 @@ namespace Il2CppScheduleOne.Tiles
     {
         public int X;
         public int Y;
-        public Tile MatchedStandardTile;
     }
 
     public class Tile : UnityEngine.MonoBehaviour
@@ -37,23 +36,10 @@ namespace Il2CppScheduleOne.Tiles
         public int x;
         public int y;
         public Grid OwnerGrid;
-        public Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.EntityFramework.GridItem> BuildableOccupants = new();
     }
 
     public class Grid : UnityEngine.MonoBehaviour
     {
         public Il2CppSystem.Collections.Generic.List<Tile> Tiles = new();
-
-        public Tile GetTile(Coordinate coord)
-        {
-            foreach (var tile in Tiles)
-            {
-                if (tile.x == coord.x && tile.y == coord.y)
-                {
-                    return tile;
-                }
-            }
-            return null;
-        }
     }
 }

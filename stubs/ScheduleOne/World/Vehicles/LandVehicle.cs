@@ -1,4 +1,4 @@
-// Stand-in for Il2CppScheduleOne.Vehicles.LandVehicle: a vehicle with a code, storage, bounds, paint, a driving agent and visibility.
+// Stand-in for Il2CppScheduleOne.Vehicles.LandVehicle: a vehicle with a code, storage, bounds, paint, a driving agent and visibility; the vehicle manager spawns live (active) copies of its prefabs.
 using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.Vehicles.AI;
 
@@ -94,6 +94,7 @@ namespace Il2CppScheduleOne.Vehicles
                 return null;
             }
             var vehicle = UnityEngine.Object.Instantiate(prefab, position, rotation);
+            vehicle.gameObject.SetActive(true);
             vehicle.IsPlayerOwned = playerOwned;
             AllVehicles.Add(vehicle);
             if (playerOwned)

@@ -64,16 +64,6 @@ namespace Il2CppScheduleOne.NPCs.Behaviour
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool CanCookStart() => targetStation != null && Active;
 
-        public void StartCook()
-        {
-            if (!CanCookStart())
-            {
-                return;
-            }
-            var routine = new ObjectCompilerGeneratedNPrivateSealedIEnumerator1ObjectIEnumeratorIDisposableInObStQuItInObInObUnique { __4__this = this };
-            startRoutine = StartCoroutine(routine);
-        }
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void StopCook()
         {
@@ -105,8 +95,6 @@ namespace Il2CppScheduleOne.NPCs.Behaviour
         public Cauldron Station { get; protected set; }
 
         public bool _WorkInProgress_k__BackingField;
-
-        public bool WorkInProgress => _WorkInProgress_k__BackingField;
 
         public UnityEngine.Coroutine workRoutine;
 
@@ -153,18 +141,6 @@ namespace Il2CppScheduleOne.NPCs.Behaviour
             public void Reset() => __1__state = 0;
 
             public void Dispose() => __1__state = -1;
-        }
-
-        public void AssignStation(Cauldron station) => Station = station;
-
-        public void BeginCauldron()
-        {
-            if (Station == null || WorkInProgress)
-            {
-                return;
-            }
-            _WorkInProgress_k__BackingField = true;
-            workRoutine = StartCoroutine(new ObjectCompilerGeneratedNPrivateSealedIEnumerator1ObjectIEnumeratorIDisposableInObStSiSiObObUnique { __4__this = this });
         }
 
         public void StopCauldron()

@@ -1,4 +1,4 @@
-// Stand-in for Il2CppScheduleOne.NPCs.Relation.NPCRelationData: an NPC's relationship with the player (whether and how it was unlocked).
+// Stand-in for Il2CppScheduleOne.NPCs.Relation.NPCRelationData: an NPC's relationship with the player (its friendship value, whether and how it was unlocked, its connections).
 namespace Il2CppScheduleOne.NPCs.Relation
 {
     public class NPCRelationData : Il2CppSystem.Object
@@ -9,7 +9,15 @@ namespace Il2CppScheduleOne.NPCs.Relation
             DirectApproach,
         }
 
+        public const float MAX_REL_DELTA = 5f;
+
+        public float RelationDelta { get; protected set; } = 2f;
+
+        public Il2CppSystem.Collections.Generic.List<NPC> Connections = new();
+
         public bool Unlocked { get; protected set; }
+
+        public void SetRelationship(float delta) => RelationDelta = Math.Clamp(delta, 0f, MAX_REL_DELTA);
 
         public EUnlockType UnlockType { get; protected set; }
 
