@@ -115,12 +115,12 @@ public static class SonShippingRules
         return new(quantity, payment == SonPaymentMode.CashOnCollection ? checked(quantity * unitPriceCents) : 0);
     }
 
-    // Only CashOnCollection orders carry a debit of the quoted total.
+    // Only BankAtPurchase orders carry a debit of the quoted total.
     public static long CheckoutDebit(SonPaymentMode payment, IEnumerable<SonCartLine> lines)
     {
         if (!Enum.IsDefined(typeof(SonPaymentMode), payment))
             throw new ArgumentOutOfRangeException(nameof(payment));
         long quote = Quote(lines);
-        return payment == SonPaymentMode.CashOnCollection ? quote : 0;
+        return payment == SonPaymentMode.BankAtPurchase ? quote : 0;
     }
 }
