@@ -1,0 +1,95 @@
+using System.IO;
+using BrateVo;
+using Xunit;
+
+namespace StrainONator.Tests;
+
+// Job 6: the Heisenberg-O-Nator refines liquid meth one quality level up with one Cellurator per unit.
+public class RefineryTests
+{
+    private static RefineryBatch Poured(float meth = 1, float reagent = 1) => new()
+    {
+        InputId = "liquidmeth", OutputId = "liquidmeth", Quality = 3, Quantity = 4,
+        MethFraction = meth, ReagentFraction = reagent, RemainingSeconds = 150, DurationSeconds = 150,
+    };
+
+    [Fact]
+    public void EachPassRaisesQualityByOneButNeverPastHeavenly()
+    {
+        Assert.Equal(1, MethFiltrationRules.Improve(0));
+        Assert.Equal(4, MethFiltrationRules.Improve(3));
+        Assert.False(MethFiltrationRules.CanImprove(4));
+        Assert.Throws<ArgumentOutOfRangeException>(() => MethFiltrationRules.Improve(4));
+
+        Assert.True(RefineryRules.BelowTarget(3, 4));
+        Assert.False(RefineryRules.BelowTarget(4, 4));
+        Assert.False(RefineryRules.BelowTarget(2, 5));
+    }
+
+    [Fact]
+    public void ABatchIsLimitedByMethCelluratorAndStationMaximum()
+    {
+        Assert.Equal(3, MethFiltrationRules.BatchQuantity(5, 3, 10));
+        Assert.Equal(10, MethFiltrationRules.BatchQuantity(20, 20, 10));
+        Assert.Equal(0, MethFiltrationRules.BatchQuantity(5, 0, 10));
+    }
+
+    [Fact]
+    public void ProcessingStartsOnlyAfterBothPoursAndPausesWhileBlocked()
+    {
+        var state = new RefinerySave { Beaker = true, Batch = Poured(meth: .5f) };
+        Assert.Throws<InvalidOperationException>(() => RefineryRules.BeginProcessing(state));
+        Assert.False(RefineryRules.TryBeginProcessing(state, blocked: false));
+
+        state.Batch = Poured();
+        Assert.False(RefineryRules.TryBeginProcessing(state, blocked: true));
+        Assert.True(RefineryRules.TryBeginProcessing(state, blocked: false));
+        Assert.True(state.Batch.Processing);
+        Assert.Equal(150, state.Batch.RemainingSeconds);
+        Assert.Equal(150, RefineryRules.Tick(150, 1, paused: true));
+        Assert.Equal(0, RefineryRules.Tick(.5f, 1, paused: false));
+    }
+
+    [Fact]
+    public void TheEmptyBeakerStackCountsTheReceiverUntilItHoldsOutput()
+    {
+        var state = new RefinerySave();
+        RefineryRules.SetBeakerQuantity(state, 3);
+        Assert.Equal(3, RefineryRules.BeakerSlotQuantity(state));
+        Assert.Equal(7, RefineryRules.BeakerCapacity(state, 3, true, false));
+        Assert.Throws<InvalidOperationException>(() => RefineryRules.SetBeakerQuantity(state, 11));
+
+        state.HasOutput = true;
+        Assert.Equal(2, RefineryRules.BeakerSlotQuantity(state));
+        Assert.Equal(0, RefineryRules.BeakerCapacity(state, 2, true, false));
+        Assert.Throws<InvalidOperationException>(() => RefineryRules.SetBeakerQuantity(state, 1));
+
+        RefineryRules.RemoveBeaker(state);
+        Assert.False(state.HasOutput);
+        Assert.Equal(2, RefineryRules.BeakerSlotQuantity(state));
+    }
+
+    [Fact]
+    public void OldTwentySecondCountdownsScaleToTheNewDuration()
+    {
+        RefineryBatch running = Poured();
+        running.Processing = true; running.RemainingSeconds = 10; running.DurationSeconds = 20;
+        RefineryRules.UpgradeLegacyTiming(running);
+        Assert.Equal(75, running.RemainingSeconds);
+        Assert.Equal(RefineryRules.Duration, running.DurationSeconds);
+
+        RefineryBatch waiting = Poured(.5f);
+        waiting.RemainingSeconds = 10;
+        Assert.Throws<InvalidDataException>(() => RefineryRules.UpgradeLegacyTiming(waiting));
+    }
+
+    [Fact]
+    public void InconsistentSavedRefineriesAreRefused()
+    {
+        Assert.Throws<InvalidDataException>(() => RefineryRules.Validate(new RefinerySave { Batch = Poured() }));
+        Assert.Throws<InvalidDataException>(() => RefineryRules.Validate(new RefinerySave { Beaker = true, HasOutput = true, Batch = Poured() }));
+        RefineryBatch half = Poured(.5f);
+        half.Processing = true;
+        Assert.Throws<InvalidDataException>(() => RefineryRules.Validate(new RefinerySave { Beaker = true, Batch = half }));
+    }
+}
