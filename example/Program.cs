@@ -1,6 +1,7 @@
 // The example host: does MelonLoader's and the game's part for Strain-O-Nator, then reads console lines on stdin.
 using BrateVo;
 using Il2CppScheduleOne.Delivery;
+using Il2CppScheduleOne.Economy;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.EntityFramework;
 using Il2CppScheduleOne.Equipping;
@@ -10,6 +11,7 @@ using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Levelling;
 using Il2CppScheduleOne.Map;
 using Il2CppScheduleOne.Money;
+using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.ObjectScripts;
 using Il2CppScheduleOne.Persistence;
 using Il2CppScheduleOne.Product;
@@ -136,6 +138,8 @@ manny.LastName = "Oakfield";
 manny.DialogueHandler = manny.gameObject.AddComponent<Il2CppScheduleOne.Dialogue.DialogueHandler>();
 manny.DialogueHandler.NPC = manny;
 manny.gameObject.AddComponent<Il2CppScheduleOne.Dialogue.DialogueController>();
+Contact<Dealer>("benji_coleman", "Benji", "Coleman").RelationData.Connections.Add(Contact<NPC>("kyle_cooley", "Kyle", "Cooley"));
+Contact<Supplier>("albert_hoover", "Albert", "Hoover").RelationData.Connections.Add(Contact<NPC>("peter_file", "Peter", "File"));
 world.AddComponent<DarkMarket>();
 string save = Path.Combine(MelonEnvironment.UserDataDirectory, "..", "Saves", "SaveGame_1");
 Directory.CreateDirectory(save);
@@ -170,6 +174,15 @@ GameObject Child(Component parent, string path)
         at = child.transform;
     }
     return at.gameObject;
+}
+
+T Contact<T>(string id, string first, string last) where T : NPC
+{
+    var npc = Child(world.transform, first + " " + last).AddComponent<T>();
+    npc.ID = id;
+    npc.FirstName = first;
+    npc.LastName = last;
+    return npc;
 }
 
 T Mission<T>(string title) where T : Quest
