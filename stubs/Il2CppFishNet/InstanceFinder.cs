@@ -1,4 +1,4 @@
-// Stand-in for Il2CppFishNet.InstanceFinder: where the network managers are found; a single-player host is server and client at once.
+// Stand-in for Il2CppFishNet.InstanceFinder: where the network manager is found; a single-player host is the server.
 namespace Il2CppFishNet
 {
     public static class InstanceFinder
@@ -22,16 +22,6 @@ namespace Il2CppFishNet
 
         public static Managing.Server.ServerManager ServerManager => NetworkManager.ServerManager;
 
-        public static Managing.Client.ClientManager ClientManager => NetworkManager.ClientManager;
-
-        public static Managing.Transporting.TransportManager TransportManager => NetworkManager.TransportManager;
-
         public static bool IsServer => NetworkManager.IsServer;
-
-        public static bool IsClient => NetworkManager.IsClient;
-
-        public static bool IsHost => IsServer && IsClient;
-
-        public static bool IsOffline => !IsServer && !IsClient;
     }
 }

@@ -116,7 +116,5 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public Il2CppStringArray(IntPtr pointer) : base(pointer)
         {
         }
-
-        public static implicit operator Il2CppStringArray(string[] items) => items == null ? null : new Il2CppStringArray(items);
     }
 }

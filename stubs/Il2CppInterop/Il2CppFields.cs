@@ -1,4 +1,4 @@
-// Stand-in for Il2CppInterop.Runtime.InteropTypes.Fields: fields of injected classes that the runtime can see; here they hold a value.
+// Stand-in for Il2CppInterop.Runtime.InteropTypes.Fields: fields of injected classes that the runtime can see; here they only keep their field name.
 namespace Il2CppInterop.Runtime.InteropTypes.Fields
 {
     public sealed class Il2CppValueField<T> where T : unmanaged
@@ -13,14 +13,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Fields
         }
 
         public string FieldName { get; }
-
-        public T Value { get; set; }
-
-        public T Get() => Value;
-
-        public void Set(T value) => Value = value;
-
-        public static implicit operator T(Il2CppValueField<T> field) => field.Value;
     }
 
     public sealed class Il2CppReferenceField<T> where T : Il2CppObjectBase
@@ -35,13 +27,5 @@ namespace Il2CppInterop.Runtime.InteropTypes.Fields
         }
 
         public string FieldName { get; }
-
-        public T Value { get; set; }
-
-        public T Get() => Value;
-
-        public void Set(T value) => Value = value;
-
-        public static implicit operator T(Il2CppReferenceField<T> field) => field?.Value;
     }
 }

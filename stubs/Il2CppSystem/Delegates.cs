@@ -10,8 +10,6 @@ namespace Il2CppSystem
 
         public System.Delegate Managed { get; protected set; }
 
-        public object DynamicInvoke(params object[] args) => Managed?.DynamicInvoke(args);
-
         public static Delegate Combine(Delegate a, Delegate b)
         {
             if (a == null)
@@ -80,8 +78,6 @@ namespace Il2CppSystem
         {
         }
 
-        public void Invoke(T obj) => ((System.Action<T>)Managed)?.Invoke(obj);
-
         public static implicit operator Action<T>(System.Action<T> action) => action == null ? null : new Action<T>(action);
 
         public static Action<T> operator +(Action<T> a, Action<T> b) => (Action<T>)Combine(a, b);
@@ -98,14 +94,6 @@ namespace Il2CppSystem
         public Action(System.Delegate action) : base(action as System.Action<T1, T2> ?? ((a, b) => action.DynamicInvoke(a, b)))
         {
         }
-
-        public void Invoke(T1 arg1, T2 arg2) => ((System.Action<T1, T2>)Managed)?.Invoke(arg1, arg2);
-
-        public static implicit operator Action<T1, T2>(System.Action<T1, T2> action) => action == null ? null : new Action<T1, T2>(action);
-
-        public static Action<T1, T2> operator +(Action<T1, T2> a, Action<T1, T2> b) => (Action<T1, T2>)Combine(a, b);
-
-        public static Action<T1, T2> operator -(Action<T1, T2> a, Action<T1, T2> b) => (Action<T1, T2>)Remove(a, b);
     }
 
     public class Action<T1, T2, T3> : MulticastDelegate
@@ -117,14 +105,6 @@ namespace Il2CppSystem
         public Action(System.Delegate action) : base(action as System.Action<T1, T2, T3> ?? ((a, b, c) => action.DynamicInvoke(a, b, c)))
         {
         }
-
-        public void Invoke(T1 arg1, T2 arg2, T3 arg3) => ((System.Action<T1, T2, T3>)Managed)?.Invoke(arg1, arg2, arg3);
-
-        public static implicit operator Action<T1, T2, T3>(System.Action<T1, T2, T3> action) => action == null ? null : new Action<T1, T2, T3>(action);
-
-        public static Action<T1, T2, T3> operator +(Action<T1, T2, T3> a, Action<T1, T2, T3> b) => (Action<T1, T2, T3>)Combine(a, b);
-
-        public static Action<T1, T2, T3> operator -(Action<T1, T2, T3> a, Action<T1, T2, T3> b) => (Action<T1, T2, T3>)Remove(a, b);
     }
 
     public class Func<TResult> : MulticastDelegate
@@ -136,10 +116,6 @@ namespace Il2CppSystem
         public Func(System.Delegate func) : base(func as System.Func<TResult> ?? (() => (TResult)func.DynamicInvoke()))
         {
         }
-
-        public TResult Invoke() => ((System.Func<TResult>)Managed).Invoke();
-
-        public static implicit operator Func<TResult>(System.Func<TResult> func) => func == null ? null : new Func<TResult>(func);
     }
 
     public class Func<T, TResult> : MulticastDelegate
@@ -151,10 +127,6 @@ namespace Il2CppSystem
         public Func(System.Delegate func) : base(func as System.Func<T, TResult> ?? (a => (TResult)func.DynamicInvoke(a)))
         {
         }
-
-        public TResult Invoke(T arg) => ((System.Func<T, TResult>)Managed).Invoke(arg);
-
-        public static implicit operator Func<T, TResult>(System.Func<T, TResult> func) => func == null ? null : new Func<T, TResult>(func);
     }
 
     public class Predicate<T> : MulticastDelegate
@@ -166,11 +138,5 @@ namespace Il2CppSystem
         public Predicate(System.Delegate predicate) : base(predicate as System.Predicate<T> ?? (a => (bool)predicate.DynamicInvoke(a)))
         {
         }
-
-        public bool Invoke(T obj) => ((System.Predicate<T>)Managed).Invoke(obj);
-
-        public static implicit operator Predicate<T>(System.Predicate<T> predicate) => predicate == null ? null : new Predicate<T>(predicate);
-
-        public static implicit operator Predicate<T>(System.Func<T, bool> predicate) => predicate == null ? null : new Predicate<T>(new System.Predicate<T>(predicate));
     }
 }

@@ -10,7 +10,5 @@ namespace Il2CppSystem
         public Object(IntPtr pointer) : base(pointer)
         {
         }
-
-        public virtual string ToString(string format) => ToString();
     }
 }

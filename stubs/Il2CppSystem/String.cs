@@ -13,7 +13,5 @@ namespace Il2CppSystem
         public override string ToString() => Value;
 
         public static implicit operator String(string value) => value == null ? null : new String(value);
-
-        public static implicit operator string(String value) => value?.Value;
     }
 }

@@ -31,8 +31,6 @@ namespace Il2CppTMPro
 
         public bool enableAutoSizing { get; set; }
 
-        public FontStyles fontStyle { get; set; }
-
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
 
         public bool enableWordWrapping { get; set; } = true;
@@ -41,65 +39,11 @@ namespace Il2CppTMPro
 
         public bool richText { get; set; } = true;
 
-        public bool enableKerning { get; set; } = true;
-
-        public float lineSpacing { get; set; }
-
         public Vector4 margin { get; set; }
-
-        public float alpha
-        {
-            get => color.a;
-            set
-            {
-                var c = color;
-                c.a = value;
-                color = c;
-            }
-        }
 
         public string GetParsedText() => richText ? System.Text.RegularExpressions.Regex.Replace(_text, "<[^>]+>", string.Empty) : _text;
 
-        public float preferredWidth => GetParsedText().Split('\n').Select(l => l.Length).DefaultIfEmpty(0).Max() * fontSize * 0.5f;
-
-        public float preferredHeight => GetParsedText().Split('\n').Length * fontSize * 1.2f;
-
-        public Bounds bounds => new(Vector3.zero, new Vector3(preferredWidth, preferredHeight, 0f));
-
-        public void SetText(string sourceText) => text = sourceText;
-
-        public void SetText(string sourceText, bool syncTextInputBox) => text = sourceText;
-
-        public void SetText(string sourceText, float arg0) => text = FormatTmp(sourceText, arg0);
-
-        public void SetText(string sourceText, float arg0, float arg1) => text = FormatTmp(sourceText, arg0, arg1);
-
-        private static string FormatTmp(string format, params float[] args) =>
-            System.Text.RegularExpressions.Regex.Replace(format ?? string.Empty, @"\{(\d)(?::(\d+))?\}", m =>
-            {
-                var index = int.Parse(m.Groups[1].Value);
-                if (index >= args.Length)
-                {
-                    return m.Value;
-                }
-                return m.Groups[2].Success ? args[index].ToString("F" + m.Groups[2].Value) : args[index].ToString();
-            });
-
-        public Vector2 GetPreferredValues() => new(preferredWidth, preferredHeight);
-
-        public Vector2 GetPreferredValues(string text)
-        {
-            var plain = richText ? System.Text.RegularExpressions.Regex.Replace(text ?? string.Empty, "<[^>]+>", string.Empty) : text ?? string.Empty;
-            return new Vector2(plain.Split('\n').Select(l => l.Length).DefaultIfEmpty(0).Max() * fontSize * 0.5f, plain.Split('\n').Length * fontSize * 1.2f);
-        }
-
-        public Vector2 GetPreferredValues(float width, float height) => GetPreferredValues();
-
         public void ForceMeshUpdate()
-        {
-        }
-
-        public void ForceMeshUpdate(bool ignoreActiveState, bool forceTextReparsing)
         {
         }
     }
@@ -145,12 +89,6 @@ namespace Il2CppTMPro
         {
         }
 
-        public int sortingOrder { get; set; }
-
-        public int sortingLayerID { get; set; }
-
-        public Renderer renderer => GetComponent<MeshRenderer>() ?? gameObject.AddComponent<MeshRenderer>();
-
         internal override bool NeedsRectTransform => true;
     }
 
@@ -163,33 +101,11 @@ namespace Il2CppTMPro
         public TMP_FontAsset(IntPtr pointer) : base(pointer)
         {
         }
-
-        public Material material { get; set; }
     }
 
     public static class TMP_Settings
     {
         public static TMP_FontAsset defaultFontAsset { get; set; }
-
-        public static bool enableWordWrapping { get; set; } = true;
-
-        public static bool enableKerning { get; set; } = true;
-    }
-
-    [Flags]
-    public enum FontStyles
-    {
-        Normal = 0,
-        Bold = 1,
-        Italic = 2,
-        Underline = 4,
-        LowerCase = 8,
-        UpperCase = 16,
-        SmallCaps = 32,
-        Strikethrough = 64,
-        Superscript = 128,
-        Subscript = 256,
-        Highlight = 512,
     }
 
     public enum TextAlignmentOptions

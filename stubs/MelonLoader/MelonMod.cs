@@ -32,19 +32,7 @@ namespace MelonLoader
         {
         }
 
-        public virtual void OnPreferencesSaved()
-        {
-        }
-
         public virtual void OnPreferencesSaved(string filepath)
-        {
-        }
-
-        public virtual void OnPreferencesLoaded()
-        {
-        }
-
-        public virtual void OnPreferencesLoaded(string filepath)
         {
         }
 

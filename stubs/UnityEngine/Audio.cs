@@ -52,8 +52,6 @@ namespace UnityEngine
 
         public float volume { get; set; } = 1f;
 
-        public float pitch { get; set; } = 1f;
-
         public float spatialBlend { get; set; }
 
         public float minDistance { get; set; } = 1f;
@@ -76,8 +74,6 @@ namespace UnityEngine
             set => _time = clip == null ? 0f : Mathf.Clamp(value, 0f, clip.length);
         }
 
-        public AudioClip LastOneShot { get; private set; }
-
         public void Play()
         {
             if (clip != null)
@@ -86,26 +82,10 @@ namespace UnityEngine
             }
         }
 
-        public void Play(ulong delay) => Play();
-
-        public void PlayOneShot(AudioClip clip) => LastOneShot = clip;
-
-        public void PlayOneShot(AudioClip clip, float volumeScale) => LastOneShot = clip;
-
         public void Stop()
         {
             isPlaying = false;
             _time = 0f;
-        }
-
-        public void Pause() => isPlaying = false;
-
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position)
-        {
-        }
-
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
-        {
         }
     }
 

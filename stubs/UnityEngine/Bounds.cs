@@ -58,45 +58,10 @@ namespace UnityEngine
 
         public void Expand(float amount) => _extents += new Vector3(amount, amount, amount) * 0.5f;
 
-        public void Expand(Vector3 amount) => _extents += amount * 0.5f;
-
-        public bool Contains(Vector3 point) =>
-            point.x >= min.x && point.x <= max.x && point.y >= min.y && point.y <= max.y && point.z >= min.z && point.z <= max.z;
-
         public bool Intersects(Bounds other) =>
             min.x <= other.max.x && max.x >= other.min.x && min.y <= other.max.y && max.y >= other.min.y && min.z <= other.max.z && max.z >= other.min.z;
 
         public Vector3 ClosestPoint(Vector3 point) => Vector3.Min(Vector3.Max(point, min), max);
-
-        public float SqrDistance(Vector3 point) => (ClosestPoint(point) - point).sqrMagnitude;
-
-        public bool IntersectRay(Ray ray) => IntersectRay(ray, out _);
-
-        public bool IntersectRay(Ray ray, out float distance)
-        {
-            var tMin = float.NegativeInfinity;
-            var tMax = float.PositiveInfinity;
-            for (var i = 0; i < 3; i++)
-            {
-                var o = ray.origin[i];
-                var d = ray.direction[i];
-                if (MathF.Abs(d) < 1E-12f)
-                {
-                    if (o < min[i] || o > max[i])
-                    {
-                        distance = 0f;
-                        return false;
-                    }
-                    continue;
-                }
-                var t1 = (min[i] - o) / d;
-                var t2 = (max[i] - o) / d;
-                tMin = MathF.Max(tMin, MathF.Min(t1, t2));
-                tMax = MathF.Min(tMax, MathF.Max(t1, t2));
-            }
-            distance = MathF.Max(tMin, 0f);
-            return tMax >= MathF.Max(tMin, 0f);
-        }
 
         public static bool operator ==(Bounds a, Bounds b) => a.center == b.center && a.extents == b.extents;
 

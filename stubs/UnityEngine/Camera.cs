@@ -5,19 +5,11 @@ namespace UnityEngine
     {
         public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
 
-        public static Camera current => main;
-
         public float fieldOfView { get; set; } = 60f;
 
         public bool orthographic { get; set; }
 
         public float orthographicSize { get; set; } = 5f;
-
-        public float depth { get; set; }
-
-        public int cullingMask { get; set; } = -1;
-
-        public Color backgroundColor { get; set; } = new(0.19f, 0.3f, 0.47f, 0f);
 
         public RenderTexture targetTexture { get; set; }
 
@@ -31,24 +23,6 @@ namespace UnityEngine
             set
             {
             }
-        }
-
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            var local = transform.InverseTransformPoint(position);
-            if (orthographic)
-            {
-                return new Vector3(
-                    (local.x / (orthographicSize * aspect) + 1f) * 0.5f * pixelWidth,
-                    (local.y / orthographicSize + 1f) * 0.5f * pixelHeight,
-                    local.z);
-            }
-            var tan = MathF.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            var z = local.z == 0f ? 1E-05f : local.z;
-            return new Vector3(
-                (local.x / (z * tan * aspect) + 1f) * 0.5f * pixelWidth,
-                (local.y / (z * tan) + 1f) * 0.5f * pixelHeight,
-                local.z);
         }
 
         public Vector3 ScreenToWorldPoint(Vector3 position)
@@ -69,10 +43,6 @@ namespace UnityEngine
             var origin = orthographic ? ScreenToWorldPoint(new Vector3(position.x, position.y, 0f)) : transform.position;
             return new Ray(origin, far - origin);
         }
-
-        public void Render()
-        {
-        }
     }
 
     public sealed class Light : Behaviour
@@ -86,10 +56,6 @@ namespace UnityEngine
         public float intensity { get; set; } = 1f;
 
         public Color color { get; set; } = Color.white;
-
-        public LightRenderMode renderMode { get; set; }
-
-        public int cullingMask { get; set; } = -1;
     }
 
     public enum LightType
@@ -107,12 +73,5 @@ namespace UnityEngine
         None,
         Hard,
         Soft,
-    }
-
-    public enum LightRenderMode
-    {
-        Auto,
-        ForcePixel,
-        ForceVertex,
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's UI base pieces (Canvas, CanvasGroup, CanvasRenderer, Font, FontStyle, TextAnchor, RectOffset, RectTransformUtility): they store their settings; nothing is laid out on screen.
+// Stand-in for UnityEngine's UI base pieces (Canvas, CanvasGroup, Font, FontStyle, TextAnchor, RectOffset, RectTransformUtility): they store their settings; nothing is laid out on screen.
 namespace UnityEngine
 {
     public sealed class Canvas : Behaviour
@@ -7,15 +7,7 @@ namespace UnityEngine
 
         public int sortingOrder { get; set; }
 
-        public int sortingLayerID { get; set; }
-
-        public string sortingLayerName { get; set; } = "Default";
-
         public Camera worldCamera { get; set; }
-
-        public float scaleFactor { get; set; } = 1f;
-
-        public float referencePixelsPerUnit { get; set; } = 100f;
 
         internal override bool NeedsRectTransform => true;
 
@@ -51,21 +43,6 @@ namespace UnityEngine
         public bool ignoreParentGroups { get; set; }
     }
 
-    public sealed class CanvasRenderer : Component
-    {
-        public Color Color { get; private set; } = Color.white;
-
-        public float Alpha { get; private set; } = 1f;
-
-        public void SetColor(Color color) => Color = color;
-
-        public Color GetColor() => Color;
-
-        public void Clear()
-        {
-        }
-    }
-
     public class Font : Object
     {
         public Font()
@@ -76,8 +53,6 @@ namespace UnityEngine
         {
             this.name = name;
         }
-
-        public int fontSize { get; set; } = 14;
     }
 
     public enum FontStyle
@@ -144,9 +119,6 @@ namespace UnityEngine
 
     public static class RectTransformUtility
     {
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) =>
-            RectangleContainsScreenPoint(rect, screenPoint, null);
-
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
         {
             if (rect == null)
@@ -166,11 +138,6 @@ namespace UnityEngine
             localPoint = rect.InverseTransformPoint(new Vector3(screenPoint.x, screenPoint.y, rect.position.z));
             return true;
         }
-
-        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) =>
-            cam != null ? (Vector2)cam.WorldToScreenPoint(worldPoint) : new Vector2(worldPoint.x, worldPoint.y);
-
-        public static Bounds CalculateRelativeRectTransformBounds(Transform trans) => CalculateRelativeRectTransformBounds(trans, trans);
 
         public static Bounds CalculateRelativeRectTransformBounds(Transform root, Transform child)
         {

@@ -50,12 +50,6 @@ namespace UnityEngine
             }
         }
 
-        public string tag
-        {
-            get => gameObject?.tag;
-            set => gameObject.tag = value;
-        }
-
         internal virtual bool NeedsRectTransform => false;
 
         internal virtual void OnAttached()
@@ -66,39 +60,17 @@ namespace UnityEngine
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
 
-        public Component GetComponent(Il2CppSystem.Type type) => gameObject.GetComponent(type);
-
-        public Component GetComponent(string type) => gameObject.GetComponent(type);
-
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
-
         public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<T> GetComponents<T>() => gameObject.GetComponents<T>();
 
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
 
         public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
 
-        public Component GetComponentInChildren(Il2CppSystem.Type type) => gameObject.GetComponentInChildren(type);
-
-        public Component GetComponentInChildren(Il2CppSystem.Type type, bool includeInactive) => gameObject.GetComponentInChildren(type, includeInactive);
-
         public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<T> GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
 
         public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
 
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
-
-        public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
-
-        public Component GetComponentInParent(Il2CppSystem.Type type) => gameObject.GetComponentInParent(type);
-
-        public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<T> GetComponentsInParent<T>() => gameObject.GetComponentsInParent<T>();
-
-        public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<T> GetComponentsInParent<T>(bool includeInactive) => gameObject.GetComponentsInParent<T>(includeInactive);
-
-        public void SendMessage(string methodName) => gameObject?.SendMessage(methodName);
-
-        public void SendMessage(string methodName, object value) => gameObject?.SendMessage(methodName, value);
 
         internal override void OnDestroyRequested()
         {

@@ -156,21 +156,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() => _components.OfType<T>().FirstOrDefault();
 
-        public Component GetComponent(Il2CppSystem.Type type) => GetComponent(type.Managed);
-
-        public Component GetComponent(System.Type type) => _components.FirstOrDefault(type.IsInstanceOfType);
-
-        public Component GetComponent(string type) => _components.FirstOrDefault(c => c.GetType().Name == type);
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<T> GetComponents<T>() => new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<T>(_components.OfType<T>().ToArray());
-
-        public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<Component> GetComponents(Il2CppSystem.Type type) => new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<Component>(_components.Where(type.Managed.IsInstanceOfType).ToArray());
 
         private System.Collections.Generic.IEnumerable<GameObject> SelfAndDescendants(bool includeInactive)
         {
@@ -203,11 +189,6 @@ namespace UnityEngine
 
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 
-        public Component GetComponentInChildren(Il2CppSystem.Type type) => GetComponentInChildren(type, false);
-
-        public Component GetComponentInChildren(Il2CppSystem.Type type, bool includeInactive) =>
-            SelfAndDescendants(includeInactive).SelectMany(g => g._components).FirstOrDefault(type.Managed.IsInstanceOfType);
-
         public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<T> GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
         public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive) =>
@@ -217,29 +198,8 @@ namespace UnityEngine
 
         public T GetComponentInParent<T>(bool includeInactive) => GetComponentsInParent<T>(includeInactive).FirstOrDefault();
 
-        public Component GetComponentInParent(Il2CppSystem.Type type) =>
-            SelfAndAncestors(false).SelectMany(g => g._components).FirstOrDefault(type.Managed.IsInstanceOfType);
-
-        public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<T> GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-
         public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<T> GetComponentsInParent<T>(bool includeInactive) =>
             new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<T>(SelfAndAncestors(includeInactive).SelectMany(g => g._components.OfType<T>()).ToArray());
-
-        public void SendMessage(string methodName)
-        {
-            foreach (var mb in _components.OfType<MonoBehaviour>().ToList())
-            {
-                mb.CallMessage(methodName);
-            }
-        }
-
-        public void SendMessage(string methodName, object value)
-        {
-            foreach (var mb in _components.OfType<MonoBehaviour>().ToList())
-            {
-                mb.CallMessage(methodName, value);
-            }
-        }
 
         public static GameObject Find(string name)
         {

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Input, KeyCode, Cursor and Screen: input state the host sets (nothing is pressed unless it says so), cursor and screen settings stored.
+// Stand-in for UnityEngine.Input, KeyCode, Cursor and Screen: no key or button is pressed; mouse, cursor and screen settings stored.
 namespace UnityEngine
 {
     public static class Input
@@ -17,33 +17,11 @@ namespace UnityEngine
 
         public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
 
-        public static bool GetKey(string name) => Enum.TryParse<KeyCode>(name, true, out var key) && GetKey(key);
-
-        public static bool GetKeyDown(string name) => Enum.TryParse<KeyCode>(name, true, out var key) && GetKeyDown(key);
-
-        public static bool GetKeyUp(string name) => Enum.TryParse<KeyCode>(name, true, out var key) && GetKeyUp(key);
-
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
 
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
 
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-
-        public static void Press(KeyCode key)
-        {
-            if (Held.Add(key))
-            {
-                Down.Add(key);
-            }
-        }
-
-        public static void Release(KeyCode key)
-        {
-            if (Held.Remove(key))
-            {
-                Up.Add(key);
-            }
-        }
     }
 
     public enum KeyCode

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's joints (Joint, ConfigurableJoint, FixedJoint, HingeJoint, SoftJointLimit): they store their connection and limits; nothing is simulated.
+// Stand-in for UnityEngine's joints (Joint, ConfigurableJoint, SoftJointLimit): they store their connection and limits; nothing is simulated.
 namespace UnityEngine
 {
     public class Joint : Component
@@ -9,18 +9,7 @@ namespace UnityEngine
 
         public Vector3 connectedAnchor { get; set; }
 
-        public Vector3 axis { get; set; } = Vector3.right;
-
         public bool autoConfigureConnectedAnchor { get; set; } = true;
-    }
-
-    public class FixedJoint : Joint
-    {
-    }
-
-    public class HingeJoint : Joint
-    {
-        public JointLimits limits { get; set; }
     }
 
     public class ConfigurableJoint : Joint
@@ -52,16 +41,5 @@ namespace UnityEngine
     public struct SoftJointLimit
     {
         public float limit { get; set; }
-
-        public float bounciness { get; set; }
-    }
-
-    public struct JointLimits
-    {
-        public float min { get; set; }
-
-        public float max { get; set; }
-
-        public float bounciness { get; set; }
     }
 }

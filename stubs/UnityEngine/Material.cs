@@ -4,7 +4,6 @@ namespace UnityEngine
     public class Shader : Object
     {
         private static readonly System.Collections.Generic.Dictionary<string, Shader> Known = new();
-        private static readonly System.Collections.Generic.Dictionary<string, int> PropertyIds = new();
 
         public Shader()
         {
@@ -32,14 +31,6 @@ namespace UnityEngine
                     Known[name] = shader;
                 }
                 return shader;
-            }
-        }
-
-        internal static string NameOf(int id)
-        {
-            lock (PropertyIds)
-            {
-                return PropertyIds.FirstOrDefault(p => p.Value == id).Key ?? "#" + id;
             }
         }
     }
@@ -98,47 +89,19 @@ namespace UnityEngine
 
         public bool HasProperty(string name) => _properties.ContainsKey(name) || name == "_Color" || name == "_MainTex" || name == "_BaseColor" || name == "_BaseMap";
 
-        public bool HasProperty(int nameID) => HasProperty(Shader.NameOf(nameID));
-
         private T Get<T>(string name, T fallback) => _properties.TryGetValue(name, out var value) && value is T t ? t : fallback;
 
         public void SetFloat(string name, float value) => _properties[name] = value;
 
-        public void SetFloat(int nameID, float value) => SetFloat(Shader.NameOf(nameID), value);
-
-        public float GetFloat(string name) => Get(name, 0f);
-
-        public float GetFloat(int nameID) => GetFloat(Shader.NameOf(nameID));
-
         public void SetInt(string name, int value) => _properties[name] = (float)value;
-
-        public void SetInt(int nameID, int value) => SetInt(Shader.NameOf(nameID), value);
-
-        public void SetInteger(string name, int value) => SetInt(name, value);
-
-        public int GetInt(string name) => (int)GetFloat(name);
-
-        public int GetInteger(string name) => GetInt(name);
 
         public void SetColor(string name, Color value) => _properties[name] = value;
 
-        public void SetColor(int nameID, Color value) => SetColor(Shader.NameOf(nameID), value);
-
         public Color GetColor(string name) => Get(name, name == "_Color" || name == "_BaseColor" ? Color.white : default);
-
-        public Color GetColor(int nameID) => GetColor(Shader.NameOf(nameID));
-
-        public void SetVector(string name, Vector4 value) => _properties[name] = value;
-
-        public void SetVector(int nameID, Vector4 value) => SetVector(Shader.NameOf(nameID), value);
 
         public void SetTexture(string name, Texture value) => _properties[name] = value;
 
-        public void SetTexture(int nameID, Texture value) => SetTexture(Shader.NameOf(nameID), value);
-
         public Texture GetTexture(string name) => Get<Texture>(name, null);
-
-        public Texture GetTexture(int nameID) => GetTexture(Shader.NameOf(nameID));
 
         public void SetTextureScale(string name, Vector2 value) => _properties[name + "_ST_Scale"] = value;
 
@@ -162,10 +125,6 @@ namespace UnityEngine
 
         public void SetOverrideTag(string tag, string val) => _tags[tag] = val;
 
-        public string GetTag(string tag, bool searchFallbacks) => _tags.TryGetValue(tag, out var v) ? v : string.Empty;
-
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue) => _tags.TryGetValue(tag, out var v) ? v : defaultValue;
-
         internal override Object ShallowClone()
         {
             var copy = (Material)base.ShallowClone();
@@ -184,24 +143,6 @@ namespace UnityEngine
         public bool isEmpty => _properties.Count == 0;
 
         public void Clear() => _properties.Clear();
-
-        public void SetFloat(string name, float value) => _properties[name] = value;
-
-        public void SetFloat(int nameID, float value) => SetFloat(Shader.NameOf(nameID), value);
-
-        public float GetFloat(string name) => _properties.TryGetValue(name, out var v) && v is float f ? f : 0f;
-
-        public void SetColor(string name, Color value) => _properties[name] = value;
-
-        public void SetColor(int nameID, Color value) => SetColor(Shader.NameOf(nameID), value);
-
-        public Color GetColor(string name) => _properties.TryGetValue(name, out var v) && v is Color c ? c : default;
-
-        public void SetVector(string name, Vector4 value) => _properties[name] = value;
-
-        public void SetTexture(string name, Texture value) => _properties[name] = value;
-
-        public void SetInt(string name, int value) => _properties[name] = (float)value;
 
         internal void CopyFrom(MaterialPropertyBlock other)
         {

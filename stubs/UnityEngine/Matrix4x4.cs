@@ -63,22 +63,6 @@ namespace UnityEngine
 
         public Vector4 GetColumn(int index) => new(this[0, index], this[1, index], this[2, index], this[3, index]);
 
-        public Vector3 GetPosition() => new(m03, m13, m23);
-
-        public Vector3 lossyScale => new(((Vector3)GetColumn(0)).magnitude, ((Vector3)GetColumn(1)).magnitude, ((Vector3)GetColumn(2)).magnitude);
-
-        public Quaternion rotation
-        {
-            get
-            {
-                var s = lossyScale;
-                var r = s.x == 0f ? Vector3.right : (Vector3)GetColumn(0) / s.x;
-                var u = s.y == 0f ? Vector3.up : (Vector3)GetColumn(1) / s.y;
-                var f = s.z == 0f ? Vector3.forward : (Vector3)GetColumn(2) / s.z;
-                return Quaternion.FromAxes(r, u, f);
-            }
-        }
-
         public Matrix4x4 transpose
         {
             get
@@ -201,12 +185,6 @@ namespace UnityEngine
             }
             return result;
         }
-
-        public static Vector4 operator *(Matrix4x4 m, Vector4 v) => new(
-            m.m00 * v.x + m.m01 * v.y + m.m02 * v.z + m.m03 * v.w,
-            m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
-            m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
-            m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
 
         public static bool operator ==(Matrix4x4 a, Matrix4x4 b)
         {

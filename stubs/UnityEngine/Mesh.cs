@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Mesh: stores vertices, normals, uvs, colours, submesh indices and blend shapes; bounds computed from the vertices.
+// Stand-in for UnityEngine.Mesh: stores vertices, normals, uvs, submesh indices and blend shapes; bounds computed from the vertices.
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine
@@ -9,8 +9,6 @@ namespace UnityEngine
         private Vector3[] _normals = Array.Empty<Vector3>();
         private Vector4[] _tangents = Array.Empty<Vector4>();
         private Vector2[] _uv = Array.Empty<Vector2>();
-        private Vector2[] _uv2 = Array.Empty<Vector2>();
-        private Color[] _colors = Array.Empty<Color>();
         private System.Collections.Generic.List<int[]> _subMeshes = new() { Array.Empty<int>() };
         private System.Collections.Generic.List<MeshTopology> _topologies = new() { MeshTopology.Triangles };
         private readonly System.Collections.Generic.List<string> _blendShapes = new();
@@ -23,8 +21,6 @@ namespace UnityEngine
         public Rendering.IndexFormat indexFormat { get; set; }
 
         public Bounds bounds { get; set; }
-
-        public bool isReadable => true;
 
         public bool IsDynamic { get; private set; }
 
@@ -78,18 +74,6 @@ namespace UnityEngine
             set => _uv = value?.ToArray() ?? Array.Empty<Vector2>();
         }
 
-        public Il2CppStructArray<Vector2> uv2
-        {
-            get => (Vector2[])_uv2.Clone();
-            set => _uv2 = value?.ToArray() ?? Array.Empty<Vector2>();
-        }
-
-        public Il2CppStructArray<Color> colors
-        {
-            get => (Color[])_colors.Clone();
-            set => _colors = value?.ToArray() ?? Array.Empty<Color>();
-        }
-
         public Il2CppStructArray<int> triangles
         {
             get => _subMeshes.SelectMany(s => s).ToArray();
@@ -108,19 +92,12 @@ namespace UnityEngine
             _normals = Array.Empty<Vector3>();
             _tangents = Array.Empty<Vector4>();
             _uv = Array.Empty<Vector2>();
-            _uv2 = Array.Empty<Vector2>();
-            _colors = Array.Empty<Color>();
             _subMeshes = new() { Array.Empty<int>() };
             _topologies = new() { MeshTopology.Triangles };
             bounds = default;
         }
 
         public void MarkDynamic() => IsDynamic = true;
-
-        public void SetVertices(Il2CppStructArray<Vector3> inVertices) => vertices = inVertices;
-
-        public void SetVertices(Il2CppStructArray<Vector3> inVertices, int start, int length) =>
-            SetVertices(inVertices, start, length, Rendering.MeshUpdateFlags.Default);
 
         public void SetVertices(Il2CppStructArray<Vector3> inVertices, int start, int length, Rendering.MeshUpdateFlags flags)
         {
@@ -131,49 +108,15 @@ namespace UnityEngine
             }
         }
 
-        public void SetVertices(System.Collections.Generic.List<Vector3> inVertices) => vertices = inVertices.ToArray();
-
-        public void SetNormals(Il2CppStructArray<Vector3> inNormals) => normals = inNormals;
-
-        public void SetNormals(Il2CppStructArray<Vector3> inNormals, int start, int length) =>
-            SetNormals(inNormals, start, length, Rendering.MeshUpdateFlags.Default);
-
         public void SetNormals(Il2CppStructArray<Vector3> inNormals, int start, int length, Rendering.MeshUpdateFlags flags) =>
             _normals = inNormals.Skip(start).Take(length).ToArray();
 
-        public void SetNormals(System.Collections.Generic.List<Vector3> inNormals) => normals = inNormals.ToArray();
-
-        public void SetUVs(int channel, Il2CppStructArray<Vector2> uvs)
-        {
-            if (channel == 0)
-            {
-                uv = uvs;
-            }
-            else if (channel == 1)
-            {
-                uv2 = uvs;
-            }
-        }
-
-        public void SetUVs(int channel, System.Collections.Generic.List<Vector2> uvs) => SetUVs(channel, uvs.ToArray());
-
-        public void SetColors(Il2CppStructArray<Color> inColors) => colors = inColors;
-
-        public void SetColors(System.Collections.Generic.List<Color> inColors) => colors = inColors.ToArray();
-
         public void SetTriangles(Il2CppStructArray<int> triangles, int submesh) => SetTriangles(triangles, submesh, true, 0);
-
-        public void SetTriangles(Il2CppStructArray<int> triangles, int submesh, bool calculateBounds) => SetTriangles(triangles, submesh, calculateBounds, 0);
 
         public void SetTriangles(Il2CppStructArray<int> triangles, int submesh, bool calculateBounds, int baseVertex) =>
             SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds, baseVertex);
 
-        public void SetTriangles(System.Collections.Generic.List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh);
-
         public void SetIndices(Il2CppStructArray<int> indices, MeshTopology topology, int submesh) => SetIndices(indices, topology, submesh, true, 0);
-
-        public void SetIndices(Il2CppStructArray<int> indices, MeshTopology topology, int submesh, bool calculateBounds) =>
-            SetIndices(indices, topology, submesh, calculateBounds, 0);
 
         public void SetIndices(Il2CppStructArray<int> indices, MeshTopology topology, int submesh, bool calculateBounds, int baseVertex) =>
             SetIndices(indices, 0, indices?.Length ?? 0, topology, submesh, calculateBounds, baseVertex);

@@ -43,18 +43,6 @@ namespace UnityEngine
             }
         }
 
-        public void StopCoroutine(IEnumerator routine) => _coroutines.RemoveAll(c => c.Routine == routine && (c.Finished = true));
-
-        public void Invoke(string methodName, float time) => CallMessage(methodName);
-
-        public void CancelInvoke()
-        {
-        }
-
-        public void CancelInvoke(string methodName)
-        {
-        }
-
         internal override Object ShallowClone()
         {
             var clone = (MonoBehaviour)base.ShallowClone();

@@ -95,11 +95,7 @@ namespace UnityEngine
             }
         }
 
-        public static void Destroy(Object obj, float t) => Destroy(obj);
-
         public static void DestroyImmediate(Object obj) => Destroy(obj);
-
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Destroy(obj);
 
         public static void DontDestroyOnLoad(Object target)
         {
@@ -126,16 +122,6 @@ namespace UnityEngine
         public static Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<T> FindObjectsOfType<T>(bool includeInactive) where T : Object =>
             new(LiveObjects().OfType<T>().Where(o => includeInactive || IsActiveObject(o)).ToArray());
 
-        public static Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<T> FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>();
-
-        public static Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<T> FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object =>
-            FindObjectsOfType<T>(findObjectsInactive == FindObjectsInactive.Include);
-
-        public static Object FindObjectOfType(Il2CppSystem.Type type) => FindObjectsOfType(type).FirstOrDefault();
-
-        public static Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Object> FindObjectsOfType(Il2CppSystem.Type type) =>
-            LiveObjects().Where(o => type.Managed.IsInstanceOfType(o) && IsActiveObject(o)).ToArray();
-
         internal static bool IsActiveObject(Object o) => o switch
         {
             GameObject go => go.activeInHierarchy,
@@ -152,13 +138,6 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             (T)CloneObject(original, null, false, position, rotation);
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            (T)CloneObject(original, parent, false, position, rotation);
-
-        public static Object Instantiate(Object original) => CloneObject(original, null, false, null, null);
-
-        public static Object Instantiate(Object original, Transform parent) => CloneObject(original, parent, false, null, null);
 
         private static Object CloneObject(Object original, Transform parent, bool worldPositionStays, Vector3? position, Quaternion? rotation)
         {
@@ -361,17 +340,5 @@ namespace UnityEngine
         DontUnloadUnusedAsset = 32,
         DontSave = 52,
         HideAndDontSave = 61,
-    }
-
-    public enum FindObjectsSortMode
-    {
-        None,
-        InstanceID,
-    }
-
-    public enum FindObjectsInactive
-    {
-        Exclude,
-        Include,
     }
 }

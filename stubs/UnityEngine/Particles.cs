@@ -15,13 +15,7 @@ namespace UnityEngine
 
         public bool isPlaying { get; private set; }
 
-        public bool isStopped => !isPlaying;
-
         public bool isPaused { get; private set; }
-
-        public float time { get; set; }
-
-        public void Play() => Play(true);
 
         public void Play(bool withChildren)
         {
@@ -36,10 +30,6 @@ namespace UnityEngine
             }
         }
 
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
-
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             isPlaying = false;
@@ -51,28 +41,6 @@ namespace UnityEngine
                 }
             }
         }
-
-        public void Pause() => Pause(true);
-
-        public void Pause(bool withChildren)
-        {
-            isPaused = true;
-            isPlaying = false;
-        }
-
-        public void Clear() => Clear(true);
-
-        public void Clear(bool withChildren)
-        {
-        }
-
-        public void Emit(int count)
-        {
-        }
-
-        public bool IsAlive() => isPlaying;
-
-        public bool IsAlive(bool withChildren) => isPlaying;
 
         private System.Collections.Generic.IEnumerable<ParticleSystem> Children() =>
             gameObject.GetComponentsInChildren<ParticleSystem>(true).Where(p => p != this);
@@ -161,8 +129,6 @@ namespace UnityEngine
             public Color colorMin { get; set; }
 
             public Color colorMax { get; set; }
-
-            public static implicit operator MinMaxGradient(Color color) => new(color);
         }
 
         public struct MinMaxCurve
@@ -179,8 +145,6 @@ namespace UnityEngine
             public float constantMin { get; set; }
 
             public float constantMax { get; set; }
-
-            public static implicit operator MinMaxCurve(float constant) => new(constant);
         }
     }
 
@@ -208,18 +172,5 @@ namespace UnityEngine
 
     public sealed class ParticleSystemRenderer : Renderer
     {
-        public ParticleSystemRenderMode renderMode { get; set; }
-
-        public Mesh mesh { get; set; }
-    }
-
-    public enum ParticleSystemRenderMode
-    {
-        Billboard,
-        Stretch,
-        HorizontalBillboard,
-        VerticalBillboard,
-        Mesh,
-        None,
     }
 }

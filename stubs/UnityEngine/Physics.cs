@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's physics pieces (Collider kinds, Rigidbody, Physics, RaycastHit, LayerMask): shapes store their values; raycasts hit nothing.
+// Stand-in for UnityEngine's physics pieces (Collider kinds, Rigidbody, Physics, RaycastHit): shapes store their values; raycasts hit nothing.
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine
@@ -16,16 +16,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
 
         public bool isTrigger { get; set; }
-
-        public PhysicMaterial sharedMaterial { get; set; }
-
-        public PhysicMaterial material
-        {
-            get => sharedMaterial;
-            set => sharedMaterial = value;
-        }
-
-        public Rigidbody attachedRigidbody => gameObject?.GetComponentInParent<Rigidbody>();
 
         internal System.Collections.Generic.HashSet<Collider> Ignored { get; private set; } = new();
 
@@ -113,11 +103,6 @@ namespace UnityEngine
         internal override Bounds LocalBounds => sharedMesh != null ? sharedMesh.bounds : base.LocalBounds;
     }
 
-    public class PhysicMaterial : Object
-    {
-        public float bounciness { get; set; }
-    }
-
     public class Rigidbody : Component
     {
         public Rigidbody()
@@ -148,8 +133,6 @@ namespace UnityEngine
 
         public CollisionDetectionMode collisionDetectionMode { get; set; }
 
-        public bool IsSleeping { get; private set; }
-
         public Vector3 position
         {
             get => transform.position;
@@ -160,22 +143,6 @@ namespace UnityEngine
         {
             get => transform.rotation;
             set => transform.rotation = value;
-        }
-
-        public void AddForce(Vector3 force)
-        {
-        }
-
-        public void AddForce(Vector3 force, ForceMode mode)
-        {
-        }
-
-        public void AddTorque(Vector3 torque)
-        {
-        }
-
-        public void AddTorque(Vector3 torque, ForceMode mode)
-        {
         }
     }
 
@@ -209,14 +176,6 @@ namespace UnityEngine
         ContinuousSpeculative,
     }
 
-    public enum ForceMode
-    {
-        Force = 0,
-        Impulse = 1,
-        VelocityChange = 2,
-        Acceleration = 5,
-    }
-
     public enum QueryTriggerInteraction
     {
         UseGlobal,
@@ -230,98 +189,20 @@ namespace UnityEngine
 
         public Vector3 normal { get; set; }
 
-        public float distance { get; set; }
-
         public Collider collider { get; set; }
-
-        public Transform transform => collider != null ? collider.transform : null;
-
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
-    }
-
-    public struct LayerMask
-    {
-        public int value { get; set; }
-
-        public static implicit operator int(LayerMask mask) => mask.value;
-
-        public static implicit operator LayerMask(int intVal) => new() { value = intVal };
     }
 
     public static class Physics
     {
-        public const int AllLayers = -1;
-
-        public static Vector3 gravity { get; set; } = new(0f, -9.81f, 0f);
-
         public static bool queriesHitTriggers { get; set; } = true;
 
-        public static bool Raycast(Vector3 origin, Vector3 direction) => false;
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance) => false;
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => false;
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => false;
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo) => NoHit(out hitInfo);
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance) => NoHit(out hitInfo);
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) => NoHit(out hitInfo);
-
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => NoHit(out hitInfo);
-
-        public static bool Raycast(Ray ray) => false;
-
-        public static bool Raycast(Ray ray, float maxDistance) => false;
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo) => NoHit(out hitInfo);
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) => NoHit(out hitInfo);
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask) => NoHit(out hitInfo);
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => NoHit(out hitInfo);
-
-        public static RaycastHit[] RaycastAll(Ray ray) => Array.Empty<RaycastHit>();
-
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance) => Array.Empty<RaycastHit>();
-
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask) => Array.Empty<RaycastHit>();
-
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance) => Array.Empty<RaycastHit>();
-
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => Array.Empty<RaycastHit>();
-
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance) => NoHit(out hitInfo);
-
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) => NoHit(out hitInfo);
-
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance) => NoHit(out hitInfo);
-
-        public static bool Linecast(Vector3 start, Vector3 end) => false;
-
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask) => false;
-
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo) => NoHit(out hitInfo);
-
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask) => NoHit(out hitInfo);
 
         private static bool NoHit(out RaycastHit hitInfo)
         {
             hitInfo = default;
             return false;
         }
-
-        public static Il2CppReferenceArray<Collider> OverlapBox(Vector3 center, Vector3 halfExtents) =>
-            OverlapBox(center, halfExtents, Quaternion.identity, AllLayers, QueryTriggerInteraction.UseGlobal);
-
-        public static Il2CppReferenceArray<Collider> OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation) =>
-            OverlapBox(center, halfExtents, orientation, AllLayers, QueryTriggerInteraction.UseGlobal);
-
-        public static Il2CppReferenceArray<Collider> OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask) =>
-            OverlapBox(center, halfExtents, orientation, layerMask, QueryTriggerInteraction.UseGlobal);
 
         public static Il2CppReferenceArray<Collider> OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
@@ -336,17 +217,6 @@ namespace UnityEngine
                 .Where(c => c.enabled && (includeTriggers || !c.isTrigger) && (layerMask & (1 << c.gameObject.layer)) != 0 && c.bounds.Intersects(box))
                 .ToArray();
         }
-
-        public static Il2CppReferenceArray<Collider> OverlapSphere(Vector3 position, float radius) => OverlapSphere(position, radius, AllLayers);
-
-        public static Il2CppReferenceArray<Collider> OverlapSphere(Vector3 position, float radius, int layerMask) =>
-            Object.FindObjectsOfType<Collider>()
-                .Where(c => c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0 && c.bounds.SqrDistance(position) <= radius * radius)
-                .ToArray();
-
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents) => OverlapBox(center, halfExtents).Length > 0;
-
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask) => OverlapBox(center, halfExtents, orientation, layerMask).Length > 0;
 
         public static void IgnoreCollision(Collider collider1, Collider collider2) => IgnoreCollision(collider1, collider2, true);
 

@@ -20,18 +20,6 @@ namespace UnityEngine
         public float width { get; set; }
         public float height { get; set; }
 
-        public static Rect zero => new(0f, 0f, 0f, 0f);
-
-        public Vector2 position
-        {
-            get => new(x, y);
-            set
-            {
-                x = value.x;
-                y = value.y;
-            }
-        }
-
         public Vector2 size
         {
             get => new(width, height);
@@ -42,28 +30,12 @@ namespace UnityEngine
             }
         }
 
-        public Vector2 center
-        {
-            get => new(x + width / 2f, y + height / 2f);
-            set
-            {
-                x = value.x - width / 2f;
-                y = value.y - height / 2f;
-            }
-        }
-
-        public Vector2 min => new(xMin, yMin);
-        public Vector2 max => new(xMax, yMax);
         public float xMin => MathF.Min(x, x + width);
         public float xMax => MathF.Max(x, x + width);
         public float yMin => MathF.Min(y, y + height);
         public float yMax => MathF.Max(y, y + height);
 
         public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-
-        public bool Contains(Vector3 point) => Contains((Vector2)point);
-
-        public bool Overlaps(Rect other) => other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
 
         public static bool operator ==(Rect a, Rect b) => a.x == b.x && a.y == b.y && a.width == b.width && a.height == b.height;
 

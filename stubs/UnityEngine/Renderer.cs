@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Renderer and its kinds (MeshRenderer, SkinnedMeshRenderer, MeshFilter, LineRenderer, TrailRenderer): they hold meshes and materials and draw nothing.
+// Stand-in for UnityEngine.Renderer and its kinds (MeshRenderer, SkinnedMeshRenderer, MeshFilter, LineRenderer): they hold meshes and materials and draw nothing.
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine
@@ -30,8 +30,6 @@ namespace UnityEngine
         public int sortingOrder { get; set; }
 
         public int sortingLayerID { get; set; }
-
-        public string sortingLayerName { get; set; } = "Default";
 
         public bool forceRenderingOff { get; set; }
 
@@ -68,20 +66,6 @@ namespace UnityEngine
             set
             {
                 sharedMaterial = value;
-                _instanced = true;
-            }
-        }
-
-        public Il2CppReferenceArray<Material> materials
-        {
-            get
-            {
-                InstanceMaterials();
-                return (Material[])_materials.Clone();
-            }
-            set
-            {
-                sharedMaterials = value;
                 _instanced = true;
             }
         }
@@ -262,8 +246,6 @@ namespace UnityEngine
 
     public class MeshFilter : Component
     {
-        private Mesh _instance;
-
         public MeshFilter()
         {
         }
@@ -273,25 +255,6 @@ namespace UnityEngine
         }
 
         public Mesh sharedMesh { get; set; }
-
-        public Mesh mesh
-        {
-            get
-            {
-                if (sharedMesh != null && _instance != sharedMesh)
-                {
-                    _instance = Instantiate(sharedMesh);
-                    _instance.name = sharedMesh.name + " Instance";
-                    sharedMesh = _instance;
-                }
-                return sharedMesh;
-            }
-            set
-            {
-                sharedMesh = value;
-                _instance = value;
-            }
-        }
     }
 
     public class LineRenderer : Renderer
@@ -320,42 +283,17 @@ namespace UnityEngine
 
         public float endWidth { get; set; } = 1f;
 
-        public Color startColor { get; set; } = Color.white;
-
         public int numCapVertices { get; set; }
 
         public int numCornerVertices { get; set; }
 
-        public LineAlignment alignment { get; set; }
-
         public void SetPosition(int index, Vector3 position) => _positions[index] = position;
-
-        public Vector3 GetPosition(int index) => _positions[index];
 
         internal override Object ShallowClone()
         {
             var copy = (LineRenderer)base.ShallowClone();
             copy._positions = (Vector3[])_positions.Clone();
             return copy;
-        }
-    }
-
-    public enum LineAlignment
-    {
-        View,
-        TransformZ,
-    }
-
-    public class TrailRenderer : Renderer
-    {
-        public float time { get; set; } = 5f;
-
-        public float startWidth { get; set; } = 1f;
-
-        public float endWidth { get; set; } = 1f;
-
-        public void Clear()
-        {
         }
     }
 }

@@ -57,10 +57,6 @@ namespace UnityEngine
         private UICharInfo[] _characters = Array.Empty<UICharInfo>();
         private UILineInfo[] _lines = Array.Empty<UILineInfo>();
 
-        public int characterCount => _characters.Length;
-
-        public int lineCount => _lines.Length;
-
         public bool Populate(string str, TextGenerationSettings settings)
         {
             str ??= string.Empty;

@@ -105,19 +105,6 @@ namespace UnityEngine
 
         public Il2CppStructArray<Color> GetPixels() => Pixels.Select(p => (Color)p).ToArray();
 
-        public Il2CppStructArray<Color> GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            var result = new Color[blockWidth * blockHeight];
-            for (var row = 0; row < blockHeight; row++)
-            {
-                for (var column = 0; column < blockWidth; column++)
-                {
-                    result[row * blockWidth + column] = PixelAt(x + column, y + row);
-                }
-            }
-            return result;
-        }
-
         public Il2CppStructArray<Color32> GetPixels32() => (Color32[])Pixels.Clone();
 
         public void SetPixels(Il2CppStructArray<Color> colors)
@@ -126,17 +113,6 @@ namespace UnityEngine
             for (var i = 0; i < count; i++)
             {
                 Pixels[i] = colors[i];
-            }
-        }
-
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Il2CppStructArray<Color> colors)
-        {
-            for (var row = 0; row < blockHeight; row++)
-            {
-                for (var column = 0; column < blockWidth; column++)
-                {
-                    SetPixel(x + column, y + row, colors[row * blockWidth + column]);
-                }
             }
         }
 
@@ -153,10 +129,6 @@ namespace UnityEngine
         {
         }
 
-        public void Apply(bool updateMipmaps)
-        {
-        }
-
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
             if (makeNoLongerReadable)
@@ -164,24 +136,6 @@ namespace UnityEngine
                 isReadable = false;
             }
         }
-
-        public bool Resize(int width, int height)
-        {
-            this.width = width;
-            this.height = height;
-            Pixels = new Color32[width * height];
-            return true;
-        }
-
-        public bool Resize(int width, int height, TextureFormat format, bool hasMipMap)
-        {
-            this.format = format;
-            return Resize(width, height);
-        }
-
-        public bool Reinitialize(int width, int height) => Resize(width, height);
-
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap) => Resize(width, height, format, hasMipMap);
 
         public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
 
@@ -233,16 +187,6 @@ namespace UnityEngine
 
         public RenderTextureFormat format { get; set; }
 
-        public bool IsCreatedNow { get; private set; }
-
-        public bool Create() => IsCreatedNow = true;
-
-        public void Release() => IsCreatedNow = false;
-
-        public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0, RenderTextureFormat.Default);
-
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default);
-
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format)
         {
             lock (Pool)
@@ -292,8 +236,6 @@ namespace UnityEngine
             }
             dest.Pixels = pixels;
         }
-
-        public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
     }
 
     public static class ImageConversion
@@ -333,20 +275,10 @@ namespace UnityEngine
 
         public Vector4 border { get; private set; }
 
-        public Bounds bounds => new(
-            new Vector3((rect.width / 2f - pivot.x) / pixelsPerUnit, (rect.height / 2f - pivot.y) / pixelsPerUnit, 0f),
-            new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
-
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
             Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude) =>
-            Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero);
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) =>
-            Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
         {

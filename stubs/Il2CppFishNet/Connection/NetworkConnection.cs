@@ -16,12 +16,6 @@ namespace Il2CppFishNet.Connection
 
         public bool IsLocalClient { get; set; }
 
-        public bool IsActive => ClientId >= 0;
-
-        public bool IsValid => ClientId >= 0;
-
-        public bool IsHost => IsLocalClient;
-
         public override string ToString() => $"Id [{ClientId}]";
     }
 }

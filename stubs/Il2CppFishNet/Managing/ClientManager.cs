@@ -1,12 +1,7 @@
-// Stand-in for Il2CppFishNet.Managing.Client.ClientManager: the local client's connection.
+// Stand-in for Il2CppFishNet.Managing.Client.ClientManager: a type of a namespace the mod imports without using its members (the import needs one type to resolve).
 namespace Il2CppFishNet.Managing.Client
 {
     public class ClientManager : Il2CppSystem.Object
     {
-        public bool Started { get; set; } = true;
-
-        public Connection.NetworkConnection Connection { get; set; } = new(0) { IsLocalClient = true };
-
-        public Il2CppSystem.Collections.Generic.Dictionary<int, Connection.NetworkConnection> Clients { get; } = new();
     }
 }

@@ -1,8 +1,7 @@
-// Stand-in for Il2CppFishNet.Managing.Object.ManagedObjects: the objects a network manager tracks by id.
+// Stand-in for Il2CppFishNet.Managing.Object.ManagedObjects: a type of a namespace the mod imports without using its members (the import needs one type to resolve).
 namespace Il2CppFishNet.Managing.Object
 {
     public class ManagedObjects : Il2CppSystem.Object
     {
-        public Il2CppSystem.Collections.Generic.Dictionary<int, Il2CppFishNet.Object.NetworkObject> Spawned { get; } = new();
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Il2CppFishNet.Managing.NetworkManager: holds the server, client and transport managers; started as server and client by default.
+// Stand-in for Il2CppFishNet.Managing.NetworkManager: holds the server manager; started as server by default.
 namespace Il2CppFishNet.Managing
 {
     public class NetworkManager : UnityEngine.MonoBehaviour
@@ -13,26 +13,10 @@ namespace Il2CppFishNet.Managing
 
         public Server.ServerManager ServerManager { get; set; } = new();
 
-        public Client.ClientManager ClientManager { get; set; } = new();
-
-        public Transporting.TransportManager TransportManager { get; set; } = new();
-
-        public Object.ManagedObjects ManagedObjects { get; set; } = new();
-
         public bool IsServer
         {
             get => ServerManager.Started;
             set => ServerManager.Started = value;
         }
-
-        public bool IsClient
-        {
-            get => ClientManager.Started;
-            set => ClientManager.Started = value;
-        }
-
-        public bool IsHost => IsServer && IsClient;
-
-        public bool IsOffline => !IsServer && !IsClient;
     }
 }

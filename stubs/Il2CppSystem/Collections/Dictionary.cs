@@ -27,8 +27,6 @@ namespace Il2CppSystem.Collections.Generic
             set => _items[key] = value;
         }
 
-        public global::System.Collections.Generic.Dictionary<TKey, TValue>.KeyCollection Keys => _items.Keys;
-
         public global::System.Collections.Generic.Dictionary<TKey, TValue>.ValueCollection Values => _items.Values;
 
         ICollection<TKey> IDictionary<TKey, TValue>.Keys => _items.Keys;
@@ -41,13 +39,9 @@ namespace Il2CppSystem.Collections.Generic
 
         public void Add(TKey key, TValue value) => _items.Add(key, value);
 
-        public bool TryAdd(TKey key, TValue value) => _items.TryAdd(key, value);
-
         public bool Remove(TKey key) => _items.Remove(key);
 
         public bool ContainsKey(TKey key) => _items.ContainsKey(key);
-
-        public bool ContainsValue(TValue value) => _items.ContainsValue(value);
 
         public bool TryGetValue(TKey key, out TValue value) => _items.TryGetValue(key, out value);
 

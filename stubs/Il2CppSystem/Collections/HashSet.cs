@@ -27,13 +27,9 @@ namespace Il2CppSystem.Collections.Generic
 
         public bool Remove(T item) => _items.Remove(item);
 
-        public int RemoveWhere(System.Predicate<T> match) => _items.RemoveWhere(match);
-
         public void Clear() => _items.Clear();
 
         public bool Contains(T item) => _items.Contains(item);
-
-        public T[] ToArray() => global::System.Linq.Enumerable.ToArray(_items);
 
         public void CopyTo(T[] array, int arrayIndex) => _items.CopyTo(array, arrayIndex);
 

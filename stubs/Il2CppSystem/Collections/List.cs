@@ -24,12 +24,6 @@ namespace Il2CppSystem.Collections.Generic
 
         public int Count => _items.Count;
 
-        public int Capacity
-        {
-            get => _items.Capacity;
-            set => _items.Capacity = value;
-        }
-
         public bool IsReadOnly => false;
 
         public T this[int index]
@@ -40,15 +34,11 @@ namespace Il2CppSystem.Collections.Generic
 
         public void Add(T item) => _items.Add(item);
 
-        public void AddRange(IEnumerable<T> items) => _items.AddRange(items);
-
         public void Insert(int index, T item) => _items.Insert(index, item);
 
         public bool Remove(T item) => _items.Remove(item);
 
         public void RemoveAt(int index) => _items.RemoveAt(index);
-
-        public void RemoveRange(int index, int count) => _items.RemoveRange(index, count);
 
         public int RemoveAll(System.Predicate<T> match) => _items.RemoveAll(match);
 
@@ -60,16 +50,6 @@ namespace Il2CppSystem.Collections.Generic
 
         public T Find(System.Predicate<T> match) => _items.Find(match);
 
-        public int FindIndex(System.Predicate<T> match) => _items.FindIndex(match);
-
-        public bool Exists(System.Predicate<T> match) => _items.Exists(match);
-
-        public void Sort() => _items.Sort();
-
-        public void Sort(System.Comparison<T> comparison) => _items.Sort(comparison);
-
-        public void Reverse() => _items.Reverse();
-
         public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<T> ToArray() => new(_items.ToArray());
 
         public void CopyTo(T[] array, int arrayIndex) => _items.CopyTo(array, arrayIndex);
@@ -77,7 +57,5 @@ namespace Il2CppSystem.Collections.Generic
         public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
-
-        public static implicit operator List<T>(global::System.Collections.Generic.List<T> items) => items == null ? null : new List<T>(items);
     }
 }

@@ -1,5 +1,4 @@
 // Stand-in for S1API.Entities.NPC: a mod or base-game character backed by a native NPC component, found by class.
-using S1API.Entities.Schedule;
 using S1API.Internal.Utils;
 using S1API.Messaging;
 using UnityEngine;
@@ -44,9 +43,7 @@ namespace S1API.Entities
         public GameObject gameObject { get; }
         public NPCPrefabBuilder Prefab { get; }
         public NPCRelationship Relationship { get; }
-        public NPCSchedule Schedule { get; } = new();
         public virtual bool IsPhysical => true;
-        public string ID => S1NPC.ID;
 
         protected virtual void ConfigurePrefab(NPCPrefabBuilder builder)
         {

@@ -22,7 +22,5 @@ namespace S1API.Leveling
         public static bool operator >(FullRank a, FullRank b) => a.CompareTo(b) > 0;
         public static bool operator <=(FullRank a, FullRank b) => a.CompareTo(b) <= 0;
         public static bool operator >=(FullRank a, FullRank b) => a.CompareTo(b) >= 0;
-        public static bool operator ==(FullRank a, FullRank b) => a.Equals(b);
-        public static bool operator !=(FullRank a, FullRank b) => !a.Equals(b);
     }
 }

@@ -9,13 +9,6 @@ namespace S1API.PhoneCalls
 
         public static int PendingCount => Pending.Count;
 
-        public static void QueueCall(PhoneCallData call)
-        {
-            if (call == null) throw new ArgumentNullException(nameof(call));
-            Pending.Enqueue(call);
-            TryProcessQueue();
-        }
-
         private static void TryProcessQueue()
         {
             var manager = Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.Calling.CallManager>.Instance;

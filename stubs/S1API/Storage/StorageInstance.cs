@@ -1,5 +1,4 @@
-// Stand-in for S1API.Storage.StorageInstance: a mod-facing handle on a native storage entity and its slots.
-using Il2CppScheduleOne.ItemFramework;
+// Stand-in for S1API.Storage.StorageInstance: a mod-facing handle on a native storage entity.
 using Il2CppScheduleOne.Storage;
 
 namespace S1API.Storage
@@ -9,7 +8,5 @@ namespace S1API.Storage
         public StorageInstance(StorageEntity storage) => S1Storage = storage ?? throw new ArgumentNullException(nameof(storage));
 
         internal StorageEntity S1Storage { get; }
-
-        public ItemSlot[] Slots => S1Storage.ItemSlots.ToArray();
     }
 }

@@ -10,10 +10,6 @@ namespace UnityEngine.EventSystems
         public UIBehaviour(IntPtr pointer) : base(pointer)
         {
         }
-
-        public virtual bool IsActive() => isActiveAndEnabled;
-
-        public bool IsDestroyed() => !this;
     }
 
     public abstract class BaseRaycaster : UIBehaviour
@@ -56,10 +52,6 @@ namespace UnityEngine.EventSystems
 
         public bool alreadySelecting { get; private set; }
 
-        public bool isFocused => Application.isFocused;
-
-        public BaseInputModule currentInputModule => GetComponent<BaseInputModule>();
-
         private void Awake()
         {
             if (_current == null)
@@ -101,10 +93,6 @@ namespace UnityEngine.EventSystems
                 }
             }
         }
-
-        public bool IsPointerOverGameObject() => false;
-
-        public bool IsPointerOverGameObject(int pointerId) => false;
     }
 
     public abstract class BaseInputModule : UIBehaviour
@@ -120,11 +108,6 @@ namespace UnityEngine.EventSystems
 
     public abstract class AbstractEventData : Il2CppSystem.Object
     {
-        public bool used { get; protected set; }
-
-        public virtual void Use() => used = true;
-
-        public virtual void Reset() => used = false;
     }
 
     public class BaseEventData : AbstractEventData
@@ -135,8 +118,6 @@ namespace UnityEngine.EventSystems
         }
 
         public EventSystem eventSystem { get; }
-
-        public BaseInputModule currentInputModule => eventSystem?.currentInputModule;
     }
 
     public class PointerEventData : BaseEventData
@@ -147,19 +128,13 @@ namespace UnityEngine.EventSystems
 
         public Vector2 position { get; set; }
 
-        public Vector2 delta { get; set; }
-
         public Vector2 scrollDelta { get; set; }
-
-        public int pointerId { get; set; } = -1;
 
         public InputButton button { get; set; }
 
         public bool dragging { get; set; }
 
         public RaycastResult pointerPressRaycast { get; set; }
-
-        public Il2CppSystem.Collections.Generic.List<GameObject> hovered { get; set; } = new();
 
         public Camera pressEventCamera => pointerPressRaycast.module?.eventCamera;
 
@@ -177,19 +152,13 @@ namespace UnityEngine.EventSystems
 
         public BaseRaycaster module { get; set; }
 
-        public float distance { get; set; }
-
         public float index { get; set; }
 
         public int depth { get; set; }
 
-        public int sortingOrder { get; set; }
-
         public Vector3 worldPosition { get; set; }
 
         public Vector2 screenPosition { get; set; }
-
-        public void Clear() => this = default;
     }
 
     public interface IEventSystemHandler
@@ -198,57 +167,46 @@ namespace UnityEngine.EventSystems
 
     public interface IPointerEnterHandler : IEventSystemHandler
     {
-        void OnPointerEnter(PointerEventData eventData);
     }
 
     public interface IPointerExitHandler : IEventSystemHandler
     {
-        void OnPointerExit(PointerEventData eventData);
     }
 
     public interface IPointerDownHandler : IEventSystemHandler
     {
-        void OnPointerDown(PointerEventData eventData);
     }
 
     public interface IPointerUpHandler : IEventSystemHandler
     {
-        void OnPointerUp(PointerEventData eventData);
     }
 
     public interface IPointerClickHandler : IEventSystemHandler
     {
-        void OnPointerClick(PointerEventData eventData);
     }
 
     public interface IInitializePotentialDragHandler : IEventSystemHandler
     {
-        void OnInitializePotentialDrag(PointerEventData eventData);
     }
 
     public interface IBeginDragHandler : IEventSystemHandler
     {
-        void OnBeginDrag(PointerEventData eventData);
     }
 
     public interface IDragHandler : IEventSystemHandler
     {
-        void OnDrag(PointerEventData eventData);
     }
 
     public interface IEndDragHandler : IEventSystemHandler
     {
-        void OnEndDrag(PointerEventData eventData);
     }
 
     public interface IDropHandler : IEventSystemHandler
     {
-        void OnDrop(PointerEventData eventData);
     }
 
     public interface IScrollHandler : IEventSystemHandler
     {
-        void OnScroll(PointerEventData eventData);
     }
 
     public interface ISelectHandler : IEventSystemHandler
@@ -263,17 +221,14 @@ namespace UnityEngine.EventSystems
 
     public interface ISubmitHandler : IEventSystemHandler
     {
-        void OnSubmit(BaseEventData eventData);
     }
 
     public interface ICancelHandler : IEventSystemHandler
     {
-        void OnCancel(BaseEventData eventData);
     }
 
     public interface IUpdateSelectedHandler : IEventSystemHandler
     {
-        void OnUpdateSelected(BaseEventData eventData);
     }
 
     public enum EventTriggerType
@@ -309,12 +264,6 @@ namespace UnityEngine.EventSystems
 
         public Il2CppSystem.Collections.Generic.List<Entry> triggers { get; set; } = new();
 
-        public Il2CppSystem.Collections.Generic.List<Entry> delegates
-        {
-            get => triggers;
-            set => triggers = value;
-        }
-
         private void Execute(EventTriggerType id, BaseEventData eventData)
         {
             foreach (var entry in triggers.ToArray())
@@ -326,37 +275,9 @@ namespace UnityEngine.EventSystems
             }
         }
 
-        public virtual void OnPointerEnter(PointerEventData eventData) => Execute(EventTriggerType.PointerEnter, eventData);
-
-        public virtual void OnPointerExit(PointerEventData eventData) => Execute(EventTriggerType.PointerExit, eventData);
-
-        public virtual void OnPointerDown(PointerEventData eventData) => Execute(EventTriggerType.PointerDown, eventData);
-
-        public virtual void OnPointerUp(PointerEventData eventData) => Execute(EventTriggerType.PointerUp, eventData);
-
-        public virtual void OnPointerClick(PointerEventData eventData) => Execute(EventTriggerType.PointerClick, eventData);
-
-        public virtual void OnBeginDrag(PointerEventData eventData) => Execute(EventTriggerType.BeginDrag, eventData);
-
-        public virtual void OnDrag(PointerEventData eventData) => Execute(EventTriggerType.Drag, eventData);
-
-        public virtual void OnEndDrag(PointerEventData eventData) => Execute(EventTriggerType.EndDrag, eventData);
-
-        public virtual void OnDrop(PointerEventData eventData) => Execute(EventTriggerType.Drop, eventData);
-
-        public virtual void OnScroll(PointerEventData eventData) => Execute(EventTriggerType.Scroll, eventData);
-
         public virtual void OnSelect(BaseEventData eventData) => Execute(EventTriggerType.Select, eventData);
 
         public virtual void OnDeselect(BaseEventData eventData) => Execute(EventTriggerType.Deselect, eventData);
-
-        public virtual void OnSubmit(BaseEventData eventData) => Execute(EventTriggerType.Submit, eventData);
-
-        public virtual void OnCancel(BaseEventData eventData) => Execute(EventTriggerType.Cancel, eventData);
-
-        public virtual void OnUpdateSelected(BaseEventData eventData) => Execute(EventTriggerType.UpdateSelected, eventData);
-
-        public virtual void OnInitializePotentialDrag(PointerEventData eventData) => Execute(EventTriggerType.InitializePotentialDrag, eventData);
 
         public class TriggerEvent : Events.UnityEvent<BaseEventData>
         {

@@ -54,8 +54,6 @@ namespace UnityEngine.Events
         public Action<T0, T1> Action { get; }
 
         public void Invoke(T0 arg0, T1 arg1) => Action?.Invoke(arg0, arg1);
-
-        public static implicit operator UnityAction<T0, T1>(Action<T0, T1> action) => action == null ? null : new UnityAction<T0, T1>(action);
     }
 
     public abstract class UnityEventBase : Il2CppSystem.Object
@@ -101,14 +99,6 @@ namespace UnityEngine.Events
         public ArgumentCache m_Arguments { get; set; } = new();
 
         public UnityEventCallState m_CallState { get; set; } = UnityEventCallState.RuntimeOnly;
-
-        public Object target => m_Target;
-
-        public string methodName => m_MethodName;
-
-        public PersistentListenerMode mode => m_Mode;
-
-        public ArgumentCache arguments => m_Arguments;
 
         internal void Invoke(object[] eventArgs)
         {
@@ -186,8 +176,6 @@ namespace UnityEngine.Events
             }
         }
 
-        public void RemoveListener(Action call) => RemoveListener(new UnityAction(call));
-
         public override void RemoveAllListeners() => _listeners.Clear();
 
         public override int GetListenerCount() => _listeners.Count;
@@ -225,8 +213,6 @@ namespace UnityEngine.Events
             }
         }
 
-        public void RemoveListener(Action<T0> call) => RemoveListener(new UnityAction<T0>(call));
-
         public override void RemoveAllListeners() => _listeners.Clear();
 
         public override int GetListenerCount() => _listeners.Count;
@@ -245,36 +231,8 @@ namespace UnityEngine.Events
     {
         private readonly System.Collections.Generic.List<UnityAction<T0, T1>> _listeners = new();
 
-        public void AddListener(UnityAction<T0, T1> call)
-        {
-            if (call != null)
-            {
-                _listeners.Add(call);
-            }
-        }
-
-        public void AddListener(Action<T0, T1> call) => AddListener(new UnityAction<T0, T1>(call));
-
-        public void RemoveListener(UnityAction<T0, T1> call)
-        {
-            var index = _listeners.FindIndex(l => ReferenceEquals(l, call) || (call != null && l.Action == call.Action));
-            if (index >= 0)
-            {
-                _listeners.RemoveAt(index);
-            }
-        }
-
         public override void RemoveAllListeners() => _listeners.Clear();
 
         public override int GetListenerCount() => _listeners.Count;
-
-        public void Invoke(T0 arg0, T1 arg1)
-        {
-            InvokePersistent(arg0, arg1);
-            foreach (var listener in _listeners.ToList())
-            {
-                listener.Invoke(arg0, arg1);
-            }
-        }
     }
 }

@@ -21,15 +21,9 @@ namespace UnityEngine.UI
 
         public bool raycastTarget { get; set; } = true;
 
-        public virtual Material material { get; set; }
-
         public virtual Texture mainTexture => null;
 
         public RectTransform rectTransform => transform as RectTransform;
-
-        public Canvas canvas => GetComponentInParent<Canvas>();
-
-        public int depth => transform.GetSiblingIndex();
 
         internal override bool NeedsRectTransform => true;
 
@@ -37,19 +31,6 @@ namespace UnityEngine.UI
         {
             color = useAlpha ? targetColor : new Color(targetColor.r, targetColor.g, targetColor.b, color.a);
         }
-
-        public virtual void Rebuild(CanvasUpdate update)
-        {
-        }
-    }
-
-    public enum CanvasUpdate
-    {
-        Prelayout,
-        Layout,
-        PostLayout,
-        PreRender,
-        LatePreRender,
     }
 
     public abstract class MaskableGraphic : Graphic
@@ -82,18 +63,6 @@ namespace UnityEngine.UI
         public bool preserveAspect { get; set; }
 
         public override Texture mainTexture => (overrideSprite ?? sprite)?.texture;
-
-        public float preferredWidth => (overrideSprite ?? sprite)?.rect.width ?? 0f;
-
-        public float preferredHeight => (overrideSprite ?? sprite)?.rect.height ?? 0f;
-
-        public float minWidth => 0f;
-
-        public float minHeight => 0f;
-
-        public float flexibleWidth => -1f;
-
-        public float flexibleHeight => -1f;
 
         public enum Type
         {
@@ -159,14 +128,6 @@ namespace UnityEngine.UI
 
         public float preferredHeight => PlainText().Split('\n').Length * fontSize * lineSpacing * 1.15f;
 
-        public float minWidth => 0f;
-
-        public float minHeight => 0f;
-
-        public float flexibleWidth => -1f;
-
-        public float flexibleHeight => -1f;
-
         public float pixelsPerUnit => 1f;
 
         public TextGenerationSettings GetGenerationSettings(Vector2 extents) => new()
@@ -194,36 +155,17 @@ namespace UnityEngine.UI
 
     public interface ILayoutElement
     {
-        float preferredWidth { get; }
-
-        float preferredHeight { get; }
-
-        float minWidth { get; }
-
-        float minHeight { get; }
-
-        float flexibleWidth { get; }
-
-        float flexibleHeight { get; }
     }
 
     public class Mask : EventSystems.UIBehaviour
     {
         public bool showMaskGraphic { get; set; } = true;
 
-        public Graphic graphic => GetComponent<Graphic>();
-
-        public RectTransform rectTransform => transform as RectTransform;
-
         internal override bool NeedsRectTransform => true;
     }
 
     public class RectMask2D : EventSystems.UIBehaviour
     {
-        public Vector4 padding { get; set; }
-
-        public RectTransform rectTransform => transform as RectTransform;
-
         internal override bool NeedsRectTransform => true;
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UI's layout components (layout groups, LayoutElement, ContentSizeFitter, AspectRatioFitter, CanvasScaler, GraphicRaycaster, LayoutRebuilder): they store their settings; no layout pass runs.
+// Stand-in for UnityEngine.UI's layout components (layout groups, LayoutElement, ContentSizeFitter, CanvasScaler, GraphicRaycaster, LayoutRebuilder): they store their settings; no layout pass runs.
 namespace UnityEngine.UI
 {
     public abstract class LayoutGroup : EventSystems.UIBehaviour
@@ -16,14 +16,6 @@ namespace UnityEngine.UI
         public TextAnchor childAlignment { get; set; }
 
         internal override bool NeedsRectTransform => true;
-
-        public virtual void SetLayoutHorizontal()
-        {
-        }
-
-        public virtual void SetLayoutVertical()
-        {
-        }
     }
 
     public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
@@ -136,14 +128,6 @@ namespace UnityEngine.UI
 
         internal override bool NeedsRectTransform => true;
 
-        public void SetLayoutHorizontal()
-        {
-        }
-
-        public void SetLayoutVertical()
-        {
-        }
-
         public enum FitMode
         {
             Unconstrained,
@@ -152,20 +136,11 @@ namespace UnityEngine.UI
         }
     }
 
-    public class AspectRatioFitter : EventSystems.UIBehaviour
-    {
-        internal override bool NeedsRectTransform => true;
-    }
-
     public class CanvasScaler : EventSystems.UIBehaviour
     {
         public ScaleMode uiScaleMode { get; set; }
 
-        public float scaleFactor { get; set; } = 1f;
-
         public Vector2 referenceResolution { get; set; } = new(800f, 600f);
-
-        public float referencePixelsPerUnit { get; set; } = 100f;
 
         public enum ScaleMode
         {

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UI's controls (Selectable, Button, Toggle, ToggleGroup, Slider, Scrollbar, InputField, Dropdown, ScrollRect, ColorBlock, Navigation, SpriteState): they keep their state and fire their events when used.
+// Stand-in for UnityEngine.UI's controls (Selectable, Button, Toggle, ToggleGroup, InputField, Dropdown, ScrollRect, ColorBlock, Navigation): they keep their state and fire their events when used.
 namespace UnityEngine.UI
 {
     public class Selectable : EventSystems.UIBehaviour, EventSystems.IPointerEnterHandler, EventSystems.IPointerExitHandler, EventSystems.IPointerDownHandler, EventSystems.IPointerUpHandler, EventSystems.ISelectHandler, EventSystems.IDeselectHandler
@@ -21,51 +21,7 @@ namespace UnityEngine.UI
 
         public Graphic targetGraphic { get; set; }
 
-        public Image image
-        {
-            get => targetGraphic as Image;
-            set => targetGraphic = value;
-        }
-
-        public bool IsPointerInside { get; private set; }
-
-        public bool IsPointerDown { get; private set; }
-
         internal override bool NeedsRectTransform => true;
-
-        public virtual bool IsInteractable()
-        {
-            if (!interactable)
-            {
-                return false;
-            }
-            for (var t = transform; t != null; t = t.parent)
-            {
-                var group = t.GetComponent<CanvasGroup>();
-                if (group != null && group.enabled)
-                {
-                    if (!group.interactable)
-                    {
-                        return false;
-                    }
-                    if (group.ignoreParentGroups)
-                    {
-                        break;
-                    }
-                }
-            }
-            return true;
-        }
-
-        public virtual void Select() => EventSystems.EventSystem.current?.SetSelectedGameObject(gameObject);
-
-        public virtual void OnPointerEnter(EventSystems.PointerEventData eventData) => IsPointerInside = true;
-
-        public virtual void OnPointerExit(EventSystems.PointerEventData eventData) => IsPointerInside = false;
-
-        public virtual void OnPointerDown(EventSystems.PointerEventData eventData) => IsPointerDown = true;
-
-        public virtual void OnPointerUp(EventSystems.PointerEventData eventData) => IsPointerDown = false;
 
         public virtual void OnSelect(EventSystems.BaseEventData eventData)
         {
@@ -112,10 +68,6 @@ namespace UnityEngine.UI
         };
     }
 
-    public struct SpriteState
-    {
-    }
-
     public struct Navigation
     {
         public Mode mode { get; set; }
@@ -149,25 +101,6 @@ namespace UnityEngine.UI
 
         public ButtonClickedEvent onClick { get; set; } = new();
 
-        public virtual void OnPointerClick(EventSystems.PointerEventData eventData)
-        {
-            if (eventData != null && eventData.button != EventSystems.PointerEventData.InputButton.Left)
-            {
-                return;
-            }
-            Press();
-        }
-
-        public virtual void OnSubmit(EventSystems.BaseEventData eventData) => Press();
-
-        public void Press()
-        {
-            if (isActiveAndEnabled && IsInteractable())
-            {
-                onClick.Invoke();
-            }
-        }
-
         public class ButtonClickedEvent : Events.UnityEvent
         {
         }
@@ -189,21 +122,6 @@ namespace UnityEngine.UI
         public ToggleEvent onValueChanged { get; set; } = new();
 
         public Graphic graphic { get; set; }
-
-        public ToggleGroup group
-        {
-            get => _group;
-            set
-            {
-                _group?.UnregisterToggle(this);
-                _group = value;
-                _group?.RegisterToggle(this);
-                if (_isOn)
-                {
-                    _group?.NotifyToggleOn(this);
-                }
-            }
-        }
 
         public bool isOn
         {
@@ -238,16 +156,6 @@ namespace UnityEngine.UI
             }
         }
 
-        public virtual void OnPointerClick(EventSystems.PointerEventData eventData)
-        {
-            if (isActiveAndEnabled && IsInteractable())
-            {
-                isOn = !isOn;
-            }
-        }
-
-        public virtual void OnSubmit(EventSystems.BaseEventData eventData) => OnPointerClick(null);
-
         public class ToggleEvent : Events.UnityEvent<bool>
         {
         }
@@ -258,16 +166,6 @@ namespace UnityEngine.UI
         private readonly System.Collections.Generic.List<Toggle> _toggles = new();
 
         public bool allowSwitchOff { get; set; }
-
-        internal void RegisterToggle(Toggle toggle)
-        {
-            if (!_toggles.Contains(toggle))
-            {
-                _toggles.Add(toggle);
-            }
-        }
-
-        internal void UnregisterToggle(Toggle toggle) => _toggles.Remove(toggle);
 
         internal void NotifyToggleOn(Toggle toggle, bool sendCallback = true)
         {
@@ -285,123 +183,6 @@ namespace UnityEngine.UI
         }
 
         public System.Collections.Generic.IEnumerable<Toggle> ActiveToggles() => _toggles.Where(t => t.isOn);
-
-        public void SetAllTogglesOff() => SetAllTogglesOff(true);
-
-        public void SetAllTogglesOff(bool sendCallback)
-        {
-            var previous = allowSwitchOff;
-            allowSwitchOff = true;
-            foreach (var t in _toggles.ToList())
-            {
-                if (sendCallback)
-                {
-                    t.isOn = false;
-                }
-                else
-                {
-                    t.SetIsOnWithoutNotify(false);
-                }
-            }
-            allowSwitchOff = previous;
-        }
-    }
-
-    public class Slider : Selectable
-    {
-        private float _value;
-
-        public float minValue { get; set; }
-
-        public float maxValue { get; set; } = 1f;
-
-        public bool wholeNumbers { get; set; }
-
-        public Direction direction { get; set; }
-
-        public RectTransform handleRect { get; set; }
-
-        public SliderEvent onValueChanged { get; set; } = new();
-
-        public float value
-        {
-            get => _value;
-            set => Set(value, true);
-        }
-
-        public void SetValueWithoutNotify(float input) => Set(input, false);
-
-        private void Set(float input, bool notify)
-        {
-            var clamped = Mathf.Clamp(input, Mathf.Min(minValue, maxValue), Mathf.Max(minValue, maxValue));
-            if (wholeNumbers)
-            {
-                clamped = Mathf.Round(clamped);
-            }
-            if (_value == clamped)
-            {
-                return;
-            }
-            _value = clamped;
-            if (notify)
-            {
-                onValueChanged.Invoke(clamped);
-            }
-        }
-
-        public class SliderEvent : Events.UnityEvent<float>
-        {
-        }
-
-        public enum Direction
-        {
-            LeftToRight,
-            RightToLeft,
-            BottomToTop,
-            TopToBottom,
-        }
-    }
-
-    public class Scrollbar : Selectable
-    {
-        private float _value;
-
-        public RectTransform handleRect { get; set; }
-
-        public Direction direction { get; set; }
-
-        public float size { get; set; } = 0.2f;
-
-        public ScrollEvent onValueChanged { get; set; } = new();
-
-        public float value
-        {
-            get => _value;
-            set
-            {
-                var clamped = Mathf.Clamp01(value);
-                if (_value == clamped)
-                {
-                    return;
-                }
-                _value = clamped;
-                onValueChanged.Invoke(clamped);
-            }
-        }
-
-        public void SetValueWithoutNotify(float input) => _value = Mathf.Clamp01(input);
-
-        public class ScrollEvent : Events.UnityEvent<float>
-        {
-        }
-
-        public enum Direction
-        {
-            LeftToRight,
-            RightToLeft,
-            BottomToTop,
-            TopToBottom,
-        }
     }
 
     public class InputField : Selectable, EventSystems.IPointerClickHandler, EventSystems.ISubmitHandler
@@ -418,8 +199,6 @@ namespace UnityEngine.UI
 
         public Text textComponent { get; set; }
 
-        public Graphic placeholder { get; set; }
-
         public int characterLimit { get; set; }
 
         public ContentType contentType { get; set; } = ContentType.Standard;
@@ -430,15 +209,11 @@ namespace UnityEngine.UI
 
         public bool readOnly { get; set; }
 
-        public bool richText { get; set; } = true;
-
         public Color selectionColor { get; set; } = new(0.65882355f, 0.80784315f, 1f, 0.7529412f);
 
         public bool customCaretColor { get; set; }
 
         public Color caretColor { get; set; } = new(0.19607843f, 0.19607843f, 0.19607843f, 1f);
-
-        public int caretPosition { get; set; }
 
         public int caretWidth { get; set; } = 1;
 
@@ -447,8 +222,6 @@ namespace UnityEngine.UI
         public OnChangeEvent onValueChanged { get; set; } = new();
 
         public SubmitEvent onEndEdit { get; set; } = new();
-
-        public SubmitEvent onSubmit { get; set; } = new();
 
         public string text
         {
@@ -504,18 +277,6 @@ namespace UnityEngine.UI
         {
         }
 
-        public void MoveTextEnd(bool shift) => caretPosition = _text.Length;
-
-        public void MoveTextStart(bool shift) => caretPosition = 0;
-
-        public virtual void OnPointerClick(EventSystems.PointerEventData eventData) => ActivateInputField();
-
-        public virtual void OnSubmit(EventSystems.BaseEventData eventData)
-        {
-            onSubmit.Invoke(_text);
-            DeactivateInputField();
-        }
-
         public class OnChangeEvent : Events.UnityEvent<string>
         {
         }
@@ -548,49 +309,6 @@ namespace UnityEngine.UI
 
     public class Dropdown : Selectable
     {
-        private int _value;
-
-        public System.Collections.Generic.List<OptionData> options { get; set; } = new();
-
-        public Text captionText { get; set; }
-
-        public DropdownEvent onValueChanged { get; set; } = new();
-
-        public int value
-        {
-            get => _value;
-            set => Set(value, true);
-        }
-
-        public void SetValueWithoutNotify(int input) => Set(input, false);
-
-        private void Set(int input, bool notify)
-        {
-            var clamped = options.Count == 0 ? 0 : Math.Clamp(input, 0, options.Count - 1);
-            if (_value == clamped)
-            {
-                return;
-            }
-            _value = clamped;
-            RefreshShownValue();
-            if (notify)
-            {
-                onValueChanged.Invoke(clamped);
-            }
-        }
-
-        public void AddOptions(System.Collections.Generic.List<string> newOptions) => options.AddRange(newOptions.Select(o => new OptionData(o)));
-
-        public void AddOptions(System.Collections.Generic.List<OptionData> newOptions) => options.AddRange(newOptions);
-
-        public void RefreshShownValue()
-        {
-            if (captionText != null)
-            {
-                captionText.text = options.Count > _value ? options[_value].text : string.Empty;
-            }
-        }
-
         public class OptionData : Il2CppSystem.Object
         {
             public OptionData()
@@ -603,12 +321,6 @@ namespace UnityEngine.UI
             }
 
             public string text { get; set; }
-
-            public Sprite image { get; set; }
-        }
-
-        public class DropdownEvent : Events.UnityEvent<int>
-        {
         }
     }
 
@@ -665,28 +377,12 @@ namespace UnityEngine.UI
             set => normalizedPosition = new Vector2(_normalizedPosition.x, value);
         }
 
-        public void Rebuild(CanvasUpdate executing)
-        {
-        }
-
         public virtual void OnScroll(EventSystems.PointerEventData data)
         {
             if (vertical && data != null)
             {
                 verticalNormalizedPosition += data.scrollDelta.y * scrollSensitivity * 0.01f;
             }
-        }
-
-        public virtual void OnBeginDrag(EventSystems.PointerEventData eventData)
-        {
-        }
-
-        public virtual void OnDrag(EventSystems.PointerEventData eventData)
-        {
-        }
-
-        public virtual void OnEndDrag(EventSystems.PointerEventData eventData)
-        {
         }
 
         public enum MovementType

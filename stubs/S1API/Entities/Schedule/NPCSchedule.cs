@@ -1,8 +1,7 @@
-// Stand-in for S1API.Entities.Schedule.NPCSchedule: an NPC's daily plan; a mod NPC's starts empty and can be switched off.
+// Stand-in for S1API.Entities.Schedule.NPCSchedule: a type of a namespace the mod imports without using its members (the import needs one type to resolve).
 namespace S1API.Entities.Schedule
 {
     public class NPCSchedule
     {
-        public bool Enabled { get; set; } = true;
     }
 }

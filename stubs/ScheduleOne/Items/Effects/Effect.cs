@@ -1,4 +1,4 @@
-// Stand-in for Il2CppScheduleOne.Effects.Effect: a product effect (property) with its tier and value modifiers.
+// Stand-in for Il2CppScheduleOne.Effects.Effect: a product effect (property) with its id, name and value modifiers.
 using UnityEngine;
 
 namespace Il2CppScheduleOne.Effects
@@ -9,14 +9,8 @@ namespace Il2CppScheduleOne.Effects
 
         public string Name { get; set; } = string.Empty;
 
-        public string Description { get; set; } = string.Empty;
-
-        public int Tier { get; set; } = 1;
-
         public float ValueMultiplier { get; set; }
 
         public float ValueChange { get; set; }
-
-        public Color ProductColor { get; set; } = Color.white;
     }
 }

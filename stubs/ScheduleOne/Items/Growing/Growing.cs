@@ -43,8 +43,6 @@ namespace Il2CppScheduleOne.Growing
     public class ShroomColony : MonoBehaviour
     {
         public ShroomSpawnDefinition _spawnDefinition;
-
-        public ShroomSpawnDefinition SpawnDefinition => _spawnDefinition;
     }
 
     public class ShroomSpawnDefinition : StorableItemDefinition

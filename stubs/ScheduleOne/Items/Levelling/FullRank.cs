@@ -37,17 +37,5 @@ namespace Il2CppScheduleOne.Levelling
         public override int GetHashCode() => HashCode.Combine(Rank, Tier);
 
         public override string ToString() => $"{Rank.ToString().Replace('_', ' ')} {Tier}";
-
-        public static bool operator <(FullRank a, FullRank b) => a.CompareTo(b) < 0;
-
-        public static bool operator >(FullRank a, FullRank b) => a.CompareTo(b) > 0;
-
-        public static bool operator <=(FullRank a, FullRank b) => a.CompareTo(b) <= 0;
-
-        public static bool operator >=(FullRank a, FullRank b) => a.CompareTo(b) >= 0;
-
-        public static bool operator ==(FullRank a, FullRank b) => a.Equals(b);
-
-        public static bool operator !=(FullRank a, FullRank b) => !a.Equals(b);
     }
 }

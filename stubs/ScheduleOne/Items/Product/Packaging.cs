@@ -1,10 +1,9 @@
-// Stand-in for Il2CppScheduleOne.Product.Packaging.PackagingDefinition: a packaging item kind and how many product units it holds.
+// Stand-in for Il2CppScheduleOne.Product.Packaging.PackagingDefinition: a packaging item kind.
 using Il2CppScheduleOne.ItemFramework;
 
 namespace Il2CppScheduleOne.Product.Packaging
 {
     public class PackagingDefinition : StorableItemDefinition
     {
-        public int Quantity { get; set; } = 1;
     }
 }

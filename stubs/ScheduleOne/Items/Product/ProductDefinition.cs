@@ -15,8 +15,6 @@ namespace Il2CppScheduleOne.Product
 
         public Il2CppSystem.Collections.Generic.List<StationRecipe> _Recipes_k__BackingField = new();
 
-        public Il2CppSystem.Collections.Generic.List<StationRecipe> Recipes => _Recipes_k__BackingField;
-
         public EDrugType DrugType => DrugTypes.Count > 0 ? DrugTypes[0] : EDrugType.Marijuana;
 
         public virtual void Initialize(Il2CppSystem.Collections.Generic.List<Effect> properties, Il2CppSystem.Collections.Generic.List<EDrugType> drugTypes)

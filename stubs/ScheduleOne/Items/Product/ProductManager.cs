@@ -46,9 +46,6 @@ namespace Il2CppScheduleOne.Product
             return Math.Max(1f, basePrice * multiplier + change);
         }
 
-        public static float CalculateProductValue(ProductDefinition product, float basePrice) =>
-            CalculateProductValue(basePrice, product?.Properties ?? new());
-
         public ProductDefinition GetProduct(string id) => AllProducts.Find(p => p != null && p.ID == id);
 
         public ProductDefinition GetKnownProduct(EDrugType type, Il2CppSystem.Collections.Generic.List<Effect> properties)

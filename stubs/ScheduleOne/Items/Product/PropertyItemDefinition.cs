@@ -7,7 +7,5 @@ namespace Il2CppScheduleOne.Product
     public class PropertyItemDefinition : StorableItemDefinition
     {
         public Il2CppSystem.Collections.Generic.List<Effect> Properties { get; set; } = new();
-
-        public bool HasProperty(Effect property) => property != null && Properties.ToArray().Any(p => p != null && p.ID == property.ID);
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Il2CppScheduleOne.Storage.StorageEntity: a storage container that makes and owns its item slots on Awake and can be opened and closed.
+// Stand-in for Il2CppScheduleOne.Storage.StorageEntity: a storage container that makes and owns its item slots on Awake.
 using Il2CppScheduleOne.ItemFramework;
 using UnityEngine;
 
@@ -42,9 +42,5 @@ namespace Il2CppScheduleOne.Storage
                 new ItemSlot().SetSlotOwner(this);
             }
         }
-
-        public void Open() => IsOpened = true;
-
-        public void Close() => IsOpened = false;
     }
 }

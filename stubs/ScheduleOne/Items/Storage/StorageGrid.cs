@@ -33,8 +33,6 @@ namespace Il2CppScheduleOne.Storage
 
         public StorageGrid ownerGrid;
 
-        public StoredItem occupant;
-
         public void InitializeStorageTile(int _x, int _y, float _available_Offset, StorageGrid _ownerGrid)
         {
             x = _x;

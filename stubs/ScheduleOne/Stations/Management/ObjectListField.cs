@@ -46,14 +46,4 @@ public class ObjectListField : ConfigField
         ParentConfig?.InvokeChanged();
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RemoveItem(BuildableItem item)
-    {
-        if (SelectedObjects.Remove(item))
-        {
-            onListChanged?.Invoke(SelectedObjects);
-            ParentConfig?.InvokeChanged();
-            }
-    }
-
 }

@@ -6,7 +6,6 @@ namespace Il2CppScheduleOne.Management;
 public class StationRecipeField : ConfigField
 {
     public StationRecipe SelectedRecipe;
-    public Il2CppSystem.Collections.Generic.List<StationRecipe> Options = new Il2CppSystem.Collections.Generic.List<StationRecipe>();
 
     public StationRecipeField()
     {

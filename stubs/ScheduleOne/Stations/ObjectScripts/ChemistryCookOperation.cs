@@ -1,4 +1,4 @@
-// Stand-in for Il2CppScheduleOne.ObjectScripts.ChemistryCookOperation: a chemistry station cook: recipe id, product quality, start color and progress.
+// Stand-in for Il2CppScheduleOne.ObjectScripts.ChemistryCookOperation: a chemistry station cook: recipe, product quality, start color, liquid level and elapsed time.
 using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.StationFramework;
@@ -48,8 +48,6 @@ public class ChemistryCookOperation : Il2CppSystem.Object
             return recipe;
         }
     }
-
-    public void Progress(int mins) => CurrentTime += mins;
 
     public bool IsComplete() => Recipe != null && CurrentTime >= Recipe.CookTime_Mins;
 }

@@ -1,6 +1,5 @@
 // Stand-in for Il2CppScheduleOne.ObjectScripts.ChemistryStation: a placed chemistry station with ingredient slots, an output slot and its cook operation.
 using System.Runtime.CompilerServices;
-using Il2CppFishNet.Object;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Management;
 using Il2CppScheduleOne.StationFramework;
@@ -16,7 +15,6 @@ public class ChemistryStation : Il2CppScheduleOne.EntityFramework.GridItem, IIte
     public GameObject BeakerPrefab;
     public ChemistryCookOperation CurrentCookOperation;
     public ChemistryStationConfiguration stationConfiguration;
-    public NetworkObject PlayerUserObject;
 
     public ChemistryStation()
     {
@@ -26,11 +24,6 @@ public class ChemistryStation : Il2CppScheduleOne.EntityFramework.GridItem, IIte
         AddSlot(OutputSlot);
         stationConfiguration = new ChemistryStationConfiguration(this);
     }
-
-    public EntityConfiguration Configuration => stationConfiguration;
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetPlayerUser(NetworkObject playerObject) => PlayerUserObject = playerObject;
 
     public Il2CppSystem.Collections.Generic.List<ItemInstance> GetIngredients()
     {

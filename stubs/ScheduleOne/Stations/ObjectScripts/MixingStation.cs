@@ -57,11 +57,6 @@ public class MixingStation : Il2CppScheduleOne.EntityFramework.GridItem, IItemSl
         set => _CurrentMixTime_k__BackingField = value;
     }
 
-    public EntityConfiguration Configuration => stationConfiguration;
-
-    public bool IsOpen => MixingStationInterface.Instance != null && MixingStationInterface.Instance.IsOpen
-        && MixingStationInterface.Instance.Station == this;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Use()
     {

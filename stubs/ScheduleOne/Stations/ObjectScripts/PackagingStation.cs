@@ -33,7 +33,6 @@ public class PackagingStation : Il2CppScheduleOne.EntityFramework.GridItem, IIte
     public ItemSlot PackagingSlot = new ItemSlot();
     public ItemSlot ProductSlot = new ItemSlot();
     public ItemSlot OutputSlot = new ItemSlot();
-    public Transform CameraPosition;
     public Transform CameraPosition_Task;
     public Transform ActivePackagingAlignent;
     public Transform[] ActiveProductAlignments = new Transform[0];

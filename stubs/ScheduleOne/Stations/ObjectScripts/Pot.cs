@@ -21,8 +21,6 @@ public class Pot : Il2CppScheduleOne.EntityFramework.GridItem
         potConfiguration = new PotConfiguration(this);
     }
 
-    public EntityConfiguration Configuration => potConfiguration;
-
     public float NormalizedSoilAmount => SoilCapacity <= 0f ? 0f : SoilLevel / SoilCapacity;
 
     public float NormalizedMoistureAmount => WaterCapacity <= 0f ? 0f : WaterLevel / WaterCapacity;

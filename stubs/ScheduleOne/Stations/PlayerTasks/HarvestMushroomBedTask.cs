@@ -1,12 +1,10 @@
 // Stand-in for Il2CppScheduleOne.PlayerTasks.HarvestMushroomBedTask: the task that picks the grown mushrooms of a bed.
 using System.Runtime.CompilerServices;
-using Il2CppScheduleOne.ObjectScripts;
 
 namespace Il2CppScheduleOne.PlayerTasks;
 
 public class HarvestMushroomBedTask : Task
 {
-    public MushroomBed Bed;
     public int _harvestCount;
 
     public HarvestMushroomBedTask()

@@ -1,12 +1,10 @@
 // Stand-in for Il2CppScheduleOne.PlayerTasks.HarvestPlant: the task that harvests a grown plant from a pot.
 using System.Runtime.CompilerServices;
-using Il2CppScheduleOne.ObjectScripts;
 
 namespace Il2CppScheduleOne.PlayerTasks;
 
 public class HarvestPlant : Task
 {
-    public Pot pot;
     public int HarvestCount;
 
     public HarvestPlant()

@@ -1,14 +1,12 @@
 // Stand-in for Il2CppScheduleOne.PlayerTasks.SowSeedTask: the task that sows a seed into a pot.
 using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.ItemFramework;
-using Il2CppScheduleOne.ObjectScripts;
 using Il2CppScheduleOne.StationFramework;
 
 namespace Il2CppScheduleOne.PlayerTasks;
 
 public class SowSeedTask : Task
 {
-    public Pot pot;
     public Il2CppScheduleOne.Growing.SeedDefinition definition;
 
     public SowSeedTask()

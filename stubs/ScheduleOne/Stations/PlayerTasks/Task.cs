@@ -17,7 +17,6 @@ public class Task : Il2CppScheduleOne.State.State
     public bool _TaskActive_k__BackingField;
     public EOutcome Outcome = EOutcome.Cancelled;
     public Il2CppSystem.Action onTaskSuccess;
-    public Il2CppSystem.Action onTaskFail;
     public Il2CppSystem.Action onTaskStop;
     public Clickable clickable;
     public Draggable draggable;
@@ -66,14 +65,6 @@ public class Task : Il2CppScheduleOne.State.State
     {
         Outcome = EOutcome.Success;
         onTaskSuccess?.Invoke();
-        StopTask();
-    }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public virtual void Fail()
-    {
-        Outcome = EOutcome.Fail;
-        onTaskFail?.Invoke();
         StopTask();
     }
 

@@ -8,7 +8,6 @@ public class CookableModule : ItemModule
 {
     public StorableItemDefinition Product;
     public GameObject ProductShardPrefab;
-    public int CookTime = 360;
     public Color LiquidColor = Color.white;
     public Color SolidColor = Color.white;
 }

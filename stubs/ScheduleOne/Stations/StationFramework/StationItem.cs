@@ -45,6 +45,4 @@ public class StationItem : MonoBehaviour
         }
         return GetComponentInChildren<T>(true);
     }
-
-    public void Destroy() => UnityEngine.Object.Destroy(gameObject);
 }

@@ -12,7 +12,6 @@ public class ItemSlotUI : MonoBehaviour
     public ItemSlot assignedSlot;
     public RectTransform Rect;
     public Image Background;
-    public RectTransform ItemContainer;
     public GameObject LockContainer;
     public ItemUI ItemUI;
     public bool IsBeingDragged;

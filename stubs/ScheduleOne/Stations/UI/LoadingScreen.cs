@@ -7,9 +7,4 @@ public class LoadingScreen : Il2CppScheduleOne.DevUtilities.Singleton<LoadingScr
 {
     public StringDatabase LoadingMessagesDatabase;
     public Il2CppStringArray loadingMessages = new Il2CppStringArray(0);
-    public bool IsOpen;
-
-    public void Open(bool loadingTutorial = false) => IsOpen = true;
-
-    public void Close() => IsOpen = false;
 }

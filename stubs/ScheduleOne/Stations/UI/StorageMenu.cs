@@ -29,12 +29,6 @@ public class StorageMenu : Il2CppScheduleOne.DevUtilities.Singleton<StorageMenu>
     public MenuState State = new MenuState();
     public Il2CppSystem.Action onClosed;
 
-    public void Open(StorageEntity entity)
-    {
-        OpenedStorageEntity = entity;
-        Open(entity?.StorageEntityName, entity?.StorageEntitySubtitle, (object)entity as IItemSlotOwner, null);
-    }
-
     public void Open(string title, string subtitle, IItemSlotOwner owner, Il2CppSystem.Action onClosed = null)
     {
         OpenedOwner = owner;

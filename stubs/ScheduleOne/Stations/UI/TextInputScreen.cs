@@ -1,4 +1,4 @@
-// Stand-in for Il2CppScheduleOne.UI.TextInputScreen: the screen that asks for a line of text and hands it to a submit callback.
+// Stand-in for Il2CppScheduleOne.UI.TextInputScreen: the screen that asks for a line of text, with its submit callback.
 namespace Il2CppScheduleOne.UI;
 
 public class TextInputScreen : Il2CppScheduleOne.DevUtilities.Singleton<TextInputScreen>
@@ -30,13 +30,6 @@ public class TextInputScreen : Il2CppScheduleOne.DevUtilities.Singleton<TextInpu
         this.onSubmit = onSubmit;
         MaxChars = maxChars;
         IsOpen = true;
-    }
-
-    public void Submit()
-    {
-        var callback = onSubmit;
-        Close(true);
-        callback?.Invoke(MaxChars > 0 && Text.Length > MaxChars ? Text.Substring(0, MaxChars) : Text);
     }
 
     public void Close(bool enablePlayerControl = true)

@@ -1,17 +1,6 @@
-// Stand-in for Il2CppScheduleOne.UI.UITrigger: a UI element that fires its event when clicked while enabled.
-using UnityEngine.Events;
-
+// Stand-in for Il2CppScheduleOne.UI.UITrigger: a clickable UI element; nothing fires here.
 namespace Il2CppScheduleOne.UI;
 
 public class UITrigger : UnityEngine.MonoBehaviour
 {
-    public UnityEvent onClick = new UnityEvent();
-
-    public void Trigger()
-    {
-        if (enabled)
-        {
-            onClick?.Invoke();
-        }
-    }
 }

@@ -19,8 +19,6 @@ namespace Il2CppScheduleOne.DevUtilities
             set => _instance = value;
         }
 
-        public static bool InstanceExists => Instance != null;
-
         protected virtual void Awake()
         {
             if (this is T self)

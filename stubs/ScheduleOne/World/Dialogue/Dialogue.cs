@@ -49,7 +49,6 @@ namespace Il2CppScheduleOne.Dialogue
 
     public class BranchNodeData : Il2CppSystem.Object
     {
-        public string Guid;
     }
 
     public class DialogueNodeData : Il2CppSystem.Object
@@ -165,15 +164,11 @@ namespace Il2CppScheduleOne.Dialogue
 
             public bool ShowWorldspaceDialogue = true;
 
-            public Conversation Conversation;
-
             public UnityEngine.Events.UnityEvent onChoosen = new();
 
             public int Priority;
 
             public ShouldShowCheck shouldShowCheck;
-
-            public bool ShouldShow() => Enabled && (shouldShowCheck == null || shouldShowCheck(Enabled));
         }
 
         public Conversation _genericConversation;

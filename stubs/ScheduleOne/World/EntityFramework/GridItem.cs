@@ -6,11 +6,5 @@ namespace Il2CppScheduleOne.EntityFramework
     public class GridItem : BuildableItem
     {
         public Il2CppSystem.Collections.Generic.List<CoordinateFootprintTilePair> CoordinateFootprintTilePairs = new();
-
-        public Grid OwnerGrid { get; set; }
-
-        public int Rotation { get; set; }
-
-        public UnityEngine.Transform BuildPoint;
     }
 }

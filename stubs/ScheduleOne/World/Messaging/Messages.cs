@@ -56,8 +56,6 @@ namespace Il2CppScheduleOne.Messaging
         {
             Text = text;
         }
-
-        public bool ShouldShow() => ShouldShowCheck == null || ShouldShowCheck.Invoke(this);
     }
 
     public class Response : Il2CppSystem.Object

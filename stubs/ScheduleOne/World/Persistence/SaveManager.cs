@@ -47,8 +47,6 @@ namespace Il2CppScheduleOne.Persistence
             }
         }
 
-        public void Save() => Save(Il2CppScheduleOne.DevUtilities.Singleton<LoadManager>.Instance?.LoadedGameFolderPath ?? string.Empty);
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Save(string saveFolderPath)
         {

@@ -1,4 +1,4 @@
-// Stand-in for Il2CppScheduleOne.PlayerScripts.Player: the local player, with health, arrest state and inventory.
+// Stand-in for Il2CppScheduleOne.PlayerScripts.Player: the local player and all live players, with health and arrest state.
 namespace Il2CppScheduleOne.PlayerScripts
 {
     public class Player : Il2CppFishNet.Object.NetworkBehaviour
@@ -39,12 +39,6 @@ namespace Il2CppScheduleOne.PlayerScripts
 
         public bool IsArrested { get; set; }
 
-        public bool IsSleeping { get; set; }
-
         public PlayerHealth Health { get; set; } = new PlayerHealth();
-
-        public PlayerInventory Inventory => PlayerInventory.Instance;
-
-        public PlayerMovement Movement => PlayerMovement.Instance;
     }
 }

@@ -6,7 +6,5 @@ namespace Il2CppScheduleOne.PlayerScripts
         public const float MAX_HEALTH = 100f;
 
         public float CurrentHealth { get; set; } = MAX_HEALTH;
-
-        public bool IsAlive => CurrentHealth > 0f;
     }
 }

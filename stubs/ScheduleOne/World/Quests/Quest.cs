@@ -131,8 +131,6 @@ namespace Il2CppScheduleOne.Quests
 
         public void Begin() => SetState(EQuestState.Active);
 
-        public void Complete() => SetState(EQuestState.Completed);
-
         public void SetState(EQuestState state, bool network = true)
         {
             var previous = State;

@@ -146,10 +146,6 @@ namespace Il2CppScheduleOne
 
         public static void Log(string message, UnityEngine.Object context = null) => Write(message);
 
-        public static void LogWarning(Il2CppSystem.Object message, UnityEngine.Object context = null) => Write("Warning: " + message);
-
-        public static void LogError(Il2CppSystem.Object message, UnityEngine.Object context = null) => Write("Error: " + message);
-
         public static void LogCommandError(string error) => Write("Command error: " + error);
 
         private static void Write(string text)

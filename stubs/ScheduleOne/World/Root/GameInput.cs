@@ -46,27 +46,11 @@ namespace Il2CppScheduleOne
         {
             exitListeners.RemoveAll(l => l.listenerFunction == listener);
         }
-
-        public static void Exit(ExitType type = ExitType.Escape)
-        {
-            var action = new ExitAction { exitType = type };
-            foreach (var listener in exitListeners.ToArray())
-            {
-                listener.listenerFunction?.Invoke(action);
-            }
-        }
-    }
-
-    public enum ExitType
-    {
-        Escape,
-        RightClick,
     }
 
     public class ExitAction : Il2CppSystem.Object
     {
         public bool Used;
-        public ExitType exitType;
     }
 
     public class UISelectable : UnityEngine.MonoBehaviour

@@ -14,8 +14,6 @@ namespace Il2CppScheduleOne.State
     {
         public StateParent _defaultParent = StateParent.Default;
 
-        public string Name = string.Empty;
-
         public StateProperties Properties = new();
 
         public Il2CppSystem.Action OnAddedToStack;

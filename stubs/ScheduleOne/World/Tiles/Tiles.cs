@@ -30,16 +30,4 @@ namespace Il2CppScheduleOne.Tiles
         public int X;
         public int Y;
     }
-
-    public class Tile : UnityEngine.MonoBehaviour
-    {
-        public int x;
-        public int y;
-        public Grid OwnerGrid;
-    }
-
-    public class Grid : UnityEngine.MonoBehaviour
-    {
-        public Il2CppSystem.Collections.Generic.List<Tile> Tiles = new();
-    }
 }

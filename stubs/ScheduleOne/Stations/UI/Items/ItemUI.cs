@@ -9,7 +9,6 @@ namespace Il2CppScheduleOne.UI.Items;
 public class ItemUI : MonoBehaviour
 {
     public ItemInstance itemInstance;
-    public RectTransform Rect;
     public Image IconImg;
     public Il2CppTMPro.TextMeshProUGUI QuantityLabel;
 

@@ -4,5 +4,4 @@ namespace Il2CppScheduleOne.UI.Management;
 public class DryingRackConfigPanel : ConfigPanel
 {
     public QualityFieldUI QualityUI;
-    public ObjectFieldUI DestinationUI;
 }

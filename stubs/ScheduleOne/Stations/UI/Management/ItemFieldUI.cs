@@ -9,8 +9,6 @@ public class ItemFieldUI : UnityEngine.MonoBehaviour
     public Il2CppSystem.Collections.Generic.List<ItemField> Fields = new Il2CppSystem.Collections.Generic.List<ItemField>();
     public bool SelectorOpen;
 
-    public void Bind(Il2CppSystem.Collections.Generic.List<ItemField> fields) => Fields = fields;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Clicked() => SelectorOpen = true;
 }

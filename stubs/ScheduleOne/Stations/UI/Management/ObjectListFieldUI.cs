@@ -9,8 +9,6 @@ public class ObjectListFieldUI : UnityEngine.MonoBehaviour
 {
     public Il2CppSystem.Collections.Generic.List<ObjectListField> Fields = new Il2CppSystem.Collections.Generic.List<ObjectListField>();
 
-    public void Bind(Il2CppSystem.Collections.Generic.List<ObjectListField> fields) => Fields = fields;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool ObjectValid(BuildableItem obj, out string reason)
     {

@@ -19,15 +19,6 @@ public class QualityFieldUI : UnityEngine.MonoBehaviour
         set => _Fields_k__BackingField = value;
     }
 
-    public void Bind(Il2CppSystem.Collections.Generic.List<QualityField> fields)
-    {
-        Fields = fields;
-        if (fields != null && fields.Count > 0)
-        {
-            Refresh(fields[0].Value);
-        }
-    }
-
     public void Refresh(EQuality value) => ShownValue = value;
 
     public void ValueChanged(EQuality value)

@@ -1,4 +1,4 @@
-// Stand-in for Il2CppScheduleOne.UI.Phone.PhoneShopInterface: the phone ordering screen: a supplier's listings and the chosen cart entries.
+// Stand-in for Il2CppScheduleOne.UI.Phone.PhoneShopInterface: the phone ordering screen and its cart entries (listing and quantity).
 using Il2CppScheduleOne.UI.Shop;
 
 namespace Il2CppScheduleOne.UI.Phone;
@@ -20,8 +20,4 @@ public class PhoneShopInterface : UnityEngine.MonoBehaviour
             Quantity = quantity;
         }
     }
-
-    public Il2CppSystem.Collections.Generic.List<ShopListing> items = new Il2CppSystem.Collections.Generic.List<ShopListing>();
-    public Il2CppSystem.Collections.Generic.List<CartEntry> _cart = new Il2CppSystem.Collections.Generic.List<CartEntry>();
-    public bool IsOpen;
 }

@@ -9,10 +9,4 @@ public class ProductEntry : UnityEngine.MonoBehaviour
     public bool destroyed;
 
     public void Initialize(ProductDefinition definition) => Definition = definition;
-
-    public void Destroy()
-    {
-        destroyed = true;
-        UnityEngine.Object.Destroy(gameObject);
-    }
 }

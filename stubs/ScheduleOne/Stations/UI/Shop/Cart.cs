@@ -11,30 +11,6 @@ public class Cart : UnityEngine.MonoBehaviour
     public ShopInterface Shop;
     public Il2CppSystem.Collections.Generic.Dictionary<ShopListing, int> cartDictionary = new Il2CppSystem.Collections.Generic.Dictionary<ShopListing, int>();
 
-    public void AddItem(ShopListing listing, int quantity)
-    {
-        if (listing == null || quantity <= 0)
-        {
-            return;
-        }
-        cartDictionary[listing] = GetAmountOfItem(listing) + quantity;
-    }
-
-    public void RemoveItem(ShopListing listing, int quantity)
-    {
-        var remaining = GetAmountOfItem(listing) - quantity;
-        if (remaining > 0)
-        {
-            cartDictionary[listing] = remaining;
-        }
-        else
-        {
-            cartDictionary.Remove(listing);
-        }
-    }
-
-    public int GetAmountOfItem(ShopListing listing) => listing != null && cartDictionary.ContainsKey(listing) ? cartDictionary[listing] : 0;
-
     public float GetTotal()
     {
         var total = 0f;

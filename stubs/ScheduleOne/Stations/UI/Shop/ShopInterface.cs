@@ -6,6 +6,5 @@ namespace Il2CppScheduleOne.UI.Shop;
 public class ShopInterface : UnityEngine.MonoBehaviour
 {
     public Il2CppSystem.Collections.Generic.List<ShopListing> Listings = new Il2CppSystem.Collections.Generic.List<ShopListing>();
-    public Cart Cart;
     public UnityEvent onOrderCompleted = new UnityEvent();
 }

@@ -15,11 +15,4 @@ public class MushroomSpawnStationInterface : Il2CppScheduleOne.DevUtilities.Sing
         Station = station;
         IsOpen = true;
     }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Close()
-    {
-        Station = null;
-        IsOpen = false;
-    }
 }

@@ -6,7 +6,5 @@ namespace Il2CppScheduleOne.AvatarFramework.Animation
         private readonly Dictionary<string, bool> _bools = new();
 
         public void SetBool(string id, bool value) => _bools[id] = value;
-
-        public bool GetBool(string id) => _bools.TryGetValue(id, out var value) && value;
     }
 }
