@@ -1,42 +1,7 @@
-// Stand-in for Il2CppScheduleOne.DevUtilities.PlayerSingleton<T>: a component of the local player with one Instance.
+// Stand-in for Il2CppScheduleOne.DevUtilities.PlayerSingleton<T>: a component of the local player with one Instance, kept as Singleton<T> keeps it.
 namespace Il2CppScheduleOne.DevUtilities
 {
-    public class PlayerSingleton<T> : UnityEngine.MonoBehaviour where T : class
+    public class PlayerSingleton<T> : Singleton<T> where T : class
     {
-        private static T _instance;
-
-        public PlayerSingleton()
-        {
-            if (this is T self)
-            {
-                _instance = self;
-            }
-        }
-
-        public static T Instance
-        {
-            get => _instance is UnityEngine.Object o && !o ? null : _instance;
-            set => _instance = value;
-        }
-
-        protected virtual void Awake()
-        {
-            if (this is T self)
-            {
-                _instance = self;
-            }
-        }
-
-        protected virtual void Start()
-        {
-        }
-
-        protected virtual void OnDestroy()
-        {
-            if (ReferenceEquals(_instance, this))
-            {
-                _instance = null;
-            }
-        }
     }
 }
