@@ -1,5 +1,6 @@
 using System.IO;
 using BrateVo;
+using MelonLoader.Utils;
 using Xunit;
 
 namespace StrainONator.Tests;
@@ -63,5 +64,34 @@ public class SettingsTests : System.IDisposable
 
         File.WriteAllText(Cfg, SettingsFile.WithBypassSONRequirements(previous, true));
         Assert.True(SettingsFile.AcceptOrRestore(Cfg, previous).BypassSONRequirements);
+    }
+
+    [Fact]
+    public void ASettingsManagerSaveAppliesTheBypassAtOnceAndABadEditIsRestored()
+    {
+        string previous = MelonEnvironment.UserDataDirectory;
+        try
+        {
+            MelonEnvironment.UserDataDirectory = _folder;
+            ModConfig.Load();
+            string loaded = File.ReadAllText(Cfg);
+            var mod = new BrateVoMod();
+
+            File.WriteAllText(Cfg, loaded.Replace("BypassSONRequirements = false", "BypassSONRequirements = true"));
+            mod.OnPreferencesSaved(Cfg);
+            Assert.True(ModConfig.Settings.BypassSONRequirements);
+
+            string accepted = File.ReadAllText(Cfg);
+            Assert.Contains("DeliveryHour = 22", accepted);
+            File.WriteAllText(Cfg, accepted.Replace("DeliveryHour = 22", "DeliveryHour = 24"));
+            mod.OnPreferencesSaved(Cfg);
+            Assert.Equal(accepted, File.ReadAllText(Cfg));
+            Assert.True(ModConfig.Settings.BypassSONRequirements);
+        }
+        finally
+        {
+            MelonEnvironment.UserDataDirectory = previous;
+            ModConfig.Settings = new ModSettings();
+        }
     }
 }
