@@ -1,0 +1,56 @@
+using System.IO;
+using BrateVo;
+using Xunit;
+using GameConsole = Il2CppScheduleOne.Console;
+
+namespace StrainONator.Tests;
+
+// Tests that run in one process with the world: one collection, run one at a time.
+[CollectionDefinition(Name, DisableParallelization = true)]
+public sealed class InWorldCollection
+{
+    public const string Name = "In the example world";
+}
+
+// Loads example/'s world in this process as example/ does: the mod is started once (developer console and verbose
+// log on), each test loads the Main scene with a save folder of its own and leaves it; Log is what the console got.
+internal sealed class InWorld : System.IDisposable
+{
+    private static readonly string Root = Directory.CreateTempSubdirectory("son-world-").FullName;
+    private static BrateVoMod _mod;
+    private readonly StringWriter _log = new();
+    private readonly TextWriter _console = System.Console.Out;
+
+    public InWorld()
+    {
+        System.Console.SetOut(_log);
+        if (_mod == null)
+        {
+            Directory.CreateDirectory(Path.Combine(Root, "UserData"));
+            File.WriteAllText(Path.Combine(Root, "UserData", SettingsFile.Filename), SettingsFile.Render(ExampleHost.Developer));
+            _mod = ExampleWorld.StartMod(Path.Combine(Root, "UserData"));
+        }
+        Save = Directory.CreateTempSubdirectory("son-save-").FullName;
+        World = ExampleWorld.Load(_mod, Save);
+    }
+
+    public ExampleWorld World { get; }
+
+    public string Save { get; }
+
+    public string Log => _log.ToString();
+
+    // A console line, as the game's console takes it, then a second of frames.
+    public void Command(string line)
+    {
+        GameConsole.SubmitCommand(line);
+        World.RunFrames(60);
+    }
+
+    public void Dispose()
+    {
+        World.Leave();
+        System.Console.SetOut(_console);
+        Directory.Delete(Save, true);
+    }
+}
