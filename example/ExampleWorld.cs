@@ -26,7 +26,7 @@ using MelonLoader.Utils;
 using S1API.Lifecycle;
 using UnityEngine;
 
-public sealed class ExampleWorld
+public sealed partial class ExampleWorld
 {
     private readonly BrateVoMod _mod;
 
