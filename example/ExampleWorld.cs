@@ -37,11 +37,12 @@ public sealed partial class ExampleWorld
 
     public GameObject World { get; private set; }
 
-    // Like MelonLoader: the UserData folder, the mod, its patches and its init callbacks.
+    // Like MelonLoader: the UserData folder, S1API's patches, the mod, its patches and its init callbacks.
     public static BrateVoMod StartMod(string userData)
     {
         MelonEnvironment.UserDataDirectory = Path.GetFullPath(userData);
         Directory.CreateDirectory(MelonEnvironment.UserDataDirectory);
+        new HarmonyLib.Harmony("S1API").PatchAll(typeof(S1API.Building.BuildEvents).Assembly);
         var mod = new BrateVoMod();
         mod.HarmonyInstance.PatchAll(typeof(BrateVoMod).Assembly);
         mod.OnInitializeMelon();
@@ -153,6 +154,7 @@ public sealed partial class ExampleWorld
         dock.Parking.ParkingSpots.Add(spot);
         barn.LoadingDocks = new[] { dock };
         barn.SetOwned();
+        Placing(world, barn, mixer);
         var rv = new GameObject("RV").AddComponent<RV>();
         rv.PropertyName = "RV";
         rv.PropertyCode = "rv";

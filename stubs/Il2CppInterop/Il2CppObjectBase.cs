@@ -21,6 +21,13 @@ namespace Il2CppInterop.Runtime.InteropTypes
 
         protected void RenewPointer() => Pointer = NewPointer();
 
+        internal Il2CppObjectBase CopyPlain()
+        {
+            var copy = (Il2CppObjectBase)MemberwiseClone();
+            copy.RenewPointer();
+            return copy;
+        }
+
         public T TryCast<T>() where T : Il2CppObjectBase => this as T;
 
         public T Cast<T>() where T : Il2CppObjectBase =>

@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine.Object: a named engine object; destroyed objects compare equal to null.
+// Stand-in for UnityEngine.Object: a named engine object; destroyed objects compare equal to null; Instantiate copies a tree
+// with the game's plain data (slots, configurations) of its own, as Unity's serialization does.
 using System.Reflection;
 
 namespace UnityEngine
@@ -145,7 +146,7 @@ namespace UnityEngine
             {
                 throw new ArgumentException("The Object you want to instantiate is null.");
             }
-            var map = new System.Collections.Generic.Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
+            var map = new System.Collections.Generic.Dictionary<object, object>(ReferenceEqualityComparer.Instance);
             Object result;
             if (original is GameObject go)
             {
@@ -160,7 +161,7 @@ namespace UnityEngine
                 result = original.ShallowClone();
                 map[original] = result;
             }
-            foreach (var clone in map.Values.ToList())
+            foreach (var clone in map.Values.OfType<Object>().ToList())
             {
                 RemapFields(clone, map);
             }
@@ -193,7 +194,7 @@ namespace UnityEngine
             return result;
         }
 
-        private static GameObject CloneTree(GameObject source, System.Collections.Generic.Dictionary<Object, Object> map)
+        private static GameObject CloneTree(GameObject source, System.Collections.Generic.Dictionary<object, object> map)
         {
             var copy = new GameObject(source.name);
             map[source] = copy;
@@ -245,13 +246,13 @@ namespace UnityEngine
         {
         }
 
-        private static void RemapFields(Object clone, System.Collections.Generic.Dictionary<Object, Object> map)
+        private static void RemapFields(object clone, System.Collections.Generic.Dictionary<object, object> map, bool plain = false)
         {
             if (clone is Transform || clone is GameObject)
             {
                 return;
             }
-            for (var type = clone.GetType(); type != null && type != typeof(Object); type = type.BaseType)
+            for (var type = clone.GetType(); type != null && type != typeof(Object) && type != typeof(Il2CppSystem.Object); type = type.BaseType)
             {
                 foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
@@ -260,7 +261,7 @@ namespace UnityEngine
                         continue;
                     }
                     var value = field.GetValue(clone);
-                    var mapped = RemapValue(value, map);
+                    var mapped = plain && value is Il2CppSystem.Delegate or System.Delegate ? null : RemapValue(value, map);
                     if (!ReferenceEquals(mapped, value))
                     {
                         field.SetValue(clone, mapped);
@@ -269,7 +270,7 @@ namespace UnityEngine
             }
         }
 
-        private static object RemapValue(object value, System.Collections.Generic.Dictionary<Object, Object> map)
+        private static object RemapValue(object value, System.Collections.Generic.Dictionary<object, object> map)
         {
             switch (value)
             {
@@ -277,6 +278,17 @@ namespace UnityEngine
                     return null;
                 case Object o:
                     return map.TryGetValue(o, out var m) ? m : o;
+                case Il2CppSystem.Object plain when plain.GetType().Namespace?.StartsWith("Il2CppScheduleOne", StringComparison.Ordinal) == true:
+                    // The game's plain data (an ItemSlot, a configuration and its fields) is copied, each object once;
+                    // its callbacks are not (Unity serializes no delegates).
+                    if (map.TryGetValue(plain, out var copied))
+                    {
+                        return copied;
+                    }
+                    var own = plain.CopyPlain();
+                    map[plain] = own;
+                    RemapFields(own, map, true);
+                    return own;
                 case Events.UnityEventBase e:
                     return e.CloneEmpty();
                 case Array array when !array.GetType().GetElementType().IsValueType:
@@ -286,6 +298,8 @@ namespace UnityEngine
                         copy.SetValue(RemapValue(copy.GetValue(i), map), i);
                     }
                     return copy;
+                case Il2CppSystem.Object when value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(Il2CppSystem.Collections.Generic.Dictionary<,>):
+                    return Activator.CreateInstance(value.GetType());
                 case System.Collections.IEnumerable list when IsListType(value.GetType()):
                     var newList = Activator.CreateInstance(value.GetType());
                     var add = value.GetType().GetMethod("Add", new[] { value.GetType().GetGenericArguments()[0] });

@@ -1,4 +1,5 @@
-// Stand-in for Il2CppScheduleOne.Building: starting a grid build (the ghost of the item) and the per-frame placement with its rotation.
+// Stand-in for Il2CppScheduleOne.Building: starting a grid build (the ghost of the item), the per-frame placement with its rotation,
+// and BuildManager placing a built item on a grid.
 using System.Runtime.CompilerServices;
 
 namespace Il2CppScheduleOne.Building
@@ -9,6 +10,24 @@ namespace Il2CppScheduleOne.Building
 
     public class OverrideGhostMaterial : UnityEngine.MonoBehaviour
     {
+    }
+
+    public class BuildManager : Il2CppScheduleOne.DevUtilities.Singleton<BuildManager>
+    {
+        // The player's build action: a copy of the definition's built item on the grid, initialized with the item, GUID and property.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public Il2CppScheduleOne.EntityFramework.GridItem CreateGridItem(Il2CppScheduleOne.ItemFramework.ItemInstance item,
+            Il2CppScheduleOne.Tiles.Grid grid, UnityEngine.Vector2 originCoordinate, int rotation, string guid = "")
+        {
+            var built = item.Definition.Cast<Il2CppScheduleOne.ItemFramework.BuildableItemDefinition>().BuiltItem;
+            var gridItem = UnityEngine.Object.Instantiate(built.gameObject, grid.Container ?? grid.transform, false)
+                .GetComponent<Il2CppScheduleOne.EntityFramework.GridItem>();
+            gridItem.transform.localPosition = new UnityEngine.Vector3(originCoordinate.x * 0.5f, 0f, originCoordinate.y * 0.5f);
+            gridItem.transform.localRotation = UnityEngine.Quaternion.Euler(0f, rotation, 0f);
+            gridItem.gameObject.SetActive(true);
+            gridItem.InitializeGridItem(item, grid, originCoordinate, rotation, string.IsNullOrEmpty(guid) ? Guid.NewGuid().ToString() : guid);
+            return gridItem;
+        }
     }
 
     public class BuildStart_Grid : UnityEngine.MonoBehaviour

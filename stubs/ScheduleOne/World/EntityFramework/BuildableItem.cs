@@ -1,4 +1,5 @@
-// Stand-in for Il2CppScheduleOne.EntityFramework.BuildableItem: a placed object with its item, GUID and owning property; can be picked up or destroyed.
+// Stand-in for Il2CppScheduleOne.EntityFramework.BuildableItem: a placed object with its item, GUID and owning property, set when it
+// is initialized; can be picked up or destroyed.
 using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.ItemFramework;
 
@@ -35,6 +36,15 @@ namespace Il2CppScheduleOne.EntityFramework
         public UnityEngine.BoxCollider BoundingCollider;
 
         public event Action onDestroyed;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void InitializeBuildableItem(ItemInstance instance, string GUID, string parentPropertyCode)
+        {
+            ItemInstance = instance;
+            this.GUID = new Guid(GUID);
+            ParentProperty = Il2CppScheduleOne.Property.Property.Properties.Find(p => p.PropertyCode == parentPropertyCode);
+            Initialized = true;
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual bool CanBePickedUp(out string reason)

@@ -1,4 +1,5 @@
-// Stand-in for Il2CppScheduleOne.Property.Property: a named property with a code, a spawn point, its loading docks and ownership.
+// Stand-in for Il2CppScheduleOne.Property.Property: a named property with a code, a spawn point, its building grids, loading docks
+// and ownership.
 using Il2CppScheduleOne.Delivery;
 
 namespace Il2CppScheduleOne.Property
@@ -18,6 +19,8 @@ namespace Il2CppScheduleOne.Property
         public Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.EntityFramework.BuildableItem> BuildableItems = new();
 
         public UnityEngine.Transform SpawnPoint;
+
+        public Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.Tiles.Grid> Grids = new();
 
         public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<LoadingDock> LoadingDocks = new(0);
 

@@ -1,4 +1,5 @@
-// Stand-in for Il2CppScheduleOne.Tiles: grid coordinates, footprint tiles and the coordinate/tile pairs of a grid item's footprint.
+// Stand-in for Il2CppScheduleOne.Tiles: a property's building grid, grid coordinates, footprint tiles and the coordinate/tile pairs
+// of a grid item's footprint.
 namespace Il2CppScheduleOne.Tiles
 {
     public class Coordinate : Il2CppSystem.Object
@@ -23,6 +24,13 @@ namespace Il2CppScheduleOne.Tiles
     {
         public Coordinate coord;
         public FootprintTile footprintTile;
+    }
+
+    public class Grid : UnityEngine.MonoBehaviour
+    {
+        public Il2CppScheduleOne.Property.Property ParentProperty;
+
+        public UnityEngine.Transform Container;
     }
 
     public class FootprintTile : UnityEngine.MonoBehaviour
