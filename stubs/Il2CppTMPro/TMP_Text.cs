@@ -1,4 +1,4 @@
-// Stand-in for Il2CppTMPro (TMP_Text, TextMeshProUGUI, TextMeshPro, TMP_FontAsset, TMP_Settings, TMP_InputField and the text enums): text components that store their text and the properties set on them.
+// Stand-in for Il2CppTMPro (TMP_Text, TextMeshProUGUI, TextMeshPro, TMP_FontAsset, TMP_Settings, TMP_InputField and the text enums): text components that store their text and the properties set on them; a TextMeshPro brings its MeshRenderer.
 using UnityEngine;
 
 namespace Il2CppTMPro
@@ -90,6 +90,15 @@ namespace Il2CppTMPro
         }
 
         internal override bool NeedsRectTransform => true;
+
+        internal override void OnAttached()
+        {
+            base.OnAttached();
+            if (gameObject.GetComponent<MeshRenderer>() == null)
+            {
+                gameObject.AddComponent<MeshRenderer>();
+            }
+        }
     }
 
     public class TMP_FontAsset : UnityEngine.ScriptableObject
