@@ -256,6 +256,7 @@ public sealed partial class ExampleWorld
     {
         var prefab = new GameObject(name);
         prefab.SetActive(false);
+        UnityEngine.Object.DontDestroyOnLoad(prefab); // a prefab is an asset: it outlives the scene
         var station = prefab.AddComponent<T>();
         station.BoundingCollider = prefab.AddComponent<BoxCollider>();
         station.BoundingCollider.size = new Vector3(width * 0.5f, 1f, length * 0.5f);

@@ -21,6 +21,8 @@ public class Pot : Il2CppScheduleOne.EntityFramework.GridItem
         potConfiguration = new PotConfiguration(this);
     }
 
+    public void AddSoil(float amount) => SoilLevel = Math.Clamp(SoilLevel + amount, 0f, SoilCapacity);
+
     public float NormalizedSoilAmount => SoilCapacity <= 0f ? 0f : SoilLevel / SoilCapacity;
 
     public float NormalizedMoistureAmount => WaterCapacity <= 0f ? 0f : WaterLevel / WaterCapacity;

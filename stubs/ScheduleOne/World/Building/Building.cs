@@ -1,5 +1,5 @@
-// Stand-in for Il2CppScheduleOne.Building: starting a grid build (the ghost of the item), the per-frame placement with its rotation,
-// and BuildManager placing a built item on a grid.
+// Stand-in for Il2CppScheduleOne.Building: BuildManager starting a build (its handler shows the ghost of the item) and placing a
+// built item on a grid, and the per-frame placement with its rotation.
 using System.Runtime.CompilerServices;
 
 namespace Il2CppScheduleOne.Building
@@ -14,6 +14,20 @@ namespace Il2CppScheduleOne.Building
 
     public class BuildManager : Il2CppScheduleOne.DevUtilities.Singleton<BuildManager>
     {
+        public UnityEngine.GameObject currentBuildHandler;
+
+        // The player equipping a buildable: a build handler that shows the item's ghost where it would go.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void StartBuilding(Il2CppScheduleOne.ItemFramework.ItemInstance item)
+        {
+            if (currentBuildHandler != null)
+            {
+                UnityEngine.Object.Destroy(currentBuildHandler);
+            }
+            currentBuildHandler = new UnityEngine.GameObject("BuildHandler");
+            currentBuildHandler.AddComponent<BuildStart_Grid>().StartBuilding(item);
+        }
+
         // The player's build action: a copy of the definition's built item on the grid, initialized with the item, GUID and property.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public Il2CppScheduleOne.EntityFramework.GridItem CreateGridItem(Il2CppScheduleOne.ItemFramework.ItemInstance item,
@@ -32,6 +46,16 @@ namespace Il2CppScheduleOne.Building
 
     public class BuildStart_Grid : UnityEngine.MonoBehaviour
     {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void StartBuilding(Il2CppScheduleOne.ItemFramework.ItemInstance item)
+        {
+            var ghost = CreateGhostModel(item.Definition.Cast<Il2CppScheduleOne.ItemFramework.BuildableItemDefinition>());
+            ghost.transform.SetParent(transform, false);
+            var update = gameObject.AddComponent<BuildUpdate_Grid>();
+            update.ItemInstance = item;
+            update.GhostModel = ghost.gameObject;
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual Il2CppScheduleOne.EntityFramework.GridItem CreateGhostModel(Il2CppScheduleOne.ItemFramework.BuildableItemDefinition itemDefinition)
         {
