@@ -19,13 +19,12 @@ public class GrowTentTests
     public void TheTwinTentShowsItsArrowTracksBothBaysAndPacksOnlyWhenEmpty()
     {
         using var game = new InWorld();
-        BuildManager.Instance.StartBuilding(Registry.GetItem("bratevo.breedingtent").GetDefaultInstance());
-        game.World.RunFrames(1);
-        var arrow = BuildManager.Instance.currentBuildHandler.GetComponent<BuildUpdate_Grid>().GhostModel.transform.Find("Arrow");
+        var left = PlacingTests.Place("bratevo.breedingtent", 0, Left);
+        var ghost = BuildManager.Instance.currentBuildHandler.GetComponent<BuildUpdate_Grid>().GhostModel.transform;
+        Assert.NotNull(ghost.Find("BrateVo_RightPreview"));
+        var arrow = ghost.Find("Arrow");
         Assert.True(arrow.gameObject.activeSelf);
         Assert.Equal(0.25f, arrow.localPosition.x);
-
-        var left = PlacingTests.Place("bratevo.breedingtent", 0, Left);
         var right = PlacingTests.Place("bratevo.breedingtent.right", 1, Right);
         Assert.Equal(new[] { (0, 0), (1, 0) }, left.Cast<Pot>().CoordinateFootprintTilePairs.ToArray().Select(p => (p.coord.x, p.coord.y)));
         var planted = PlacingTests.Place("bratevo.breedingtent", 4).Cast<Pot>();
