@@ -48,8 +48,8 @@ public class PlacingTests
         {
             Assert.Same(station, station.ProductSlot.SlotOwner);
             Assert.Same(station, station.OutputSlot.SlotOwner);
+            Assert.Same(station, station.stationConfiguration.station);
         }
-        Assert.NotSame(refinery.stationConfiguration, second.stationConfiguration);
         Assert.DoesNotContain("Exception", game.Log);
         Assert.DoesNotContain("[WARNING]", game.Log);
     }
