@@ -16,9 +16,9 @@ public class PlacingTests
     // The player's build: equip the item (its ghost shows), then place it on the barn's grid.
     internal static GridItem Place(string id, int x, string guid = "")
     {
-        BuildManager.Instance.StartBuilding(Registry.GetItem(id).GetDefaultInstance());
-        return BuildManager.Instance.CreateGridItem(Registry.GetItem(id).GetDefaultInstance(), PropertyManager.Instance.GetProperty("barn").Grids[0],
-            new Vector2(x, 0), 0, guid);
+        var item = Registry.GetItem(id).GetDefaultInstance();
+        BuildManager.Instance.StartBuilding(item);
+        return BuildManager.Instance.CreateGridItem(item, PropertyManager.Instance.GetProperty("barn").Grids[0], new Vector2(x, 0), 0, guid);
     }
 
     private static bool Has(Component station, string name) => station.GetComponentsInChildren<Transform>(true).Any(t => t.name == name);
