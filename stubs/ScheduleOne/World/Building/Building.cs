@@ -1,4 +1,5 @@
-// Stand-in for Il2CppScheduleOne.Building: starting a grid build (the ghost of the item) and the per-frame placement with its rotation.
+// Stand-in for Il2CppScheduleOne.Building: BuildManager starting a build (its handler shows the ghost of the item) and placing a
+// built item on a grid, and the per-frame placement with its rotation.
 using System.Runtime.CompilerServices;
 
 namespace Il2CppScheduleOne.Building
@@ -11,8 +12,50 @@ namespace Il2CppScheduleOne.Building
     {
     }
 
+    public class BuildManager : Il2CppScheduleOne.DevUtilities.Singleton<BuildManager>
+    {
+        public UnityEngine.GameObject currentBuildHandler;
+
+        // The player equipping a buildable: a build handler that shows the item's ghost where it would go.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void StartBuilding(Il2CppScheduleOne.ItemFramework.ItemInstance item)
+        {
+            if (currentBuildHandler != null)
+            {
+                UnityEngine.Object.Destroy(currentBuildHandler);
+            }
+            currentBuildHandler = new UnityEngine.GameObject("BuildHandler");
+            currentBuildHandler.AddComponent<BuildStart_Grid>().StartBuilding(item);
+        }
+
+        // The player's build action: a copy of the definition's built item on the grid, initialized with the item, GUID and property.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public Il2CppScheduleOne.EntityFramework.GridItem CreateGridItem(Il2CppScheduleOne.ItemFramework.ItemInstance item,
+            Il2CppScheduleOne.Tiles.Grid grid, UnityEngine.Vector2 originCoordinate, int rotation, string guid = "")
+        {
+            var built = item.Definition.Cast<Il2CppScheduleOne.ItemFramework.BuildableItemDefinition>().BuiltItem;
+            var gridItem = UnityEngine.Object.Instantiate(built.gameObject, grid.Container ?? grid.transform, false)
+                .GetComponent<Il2CppScheduleOne.EntityFramework.GridItem>();
+            gridItem.transform.localPosition = new UnityEngine.Vector3(originCoordinate.x * 0.5f, 0f, originCoordinate.y * 0.5f);
+            gridItem.transform.localRotation = UnityEngine.Quaternion.Euler(0f, rotation, 0f);
+            gridItem.gameObject.SetActive(true);
+            gridItem.InitializeGridItem(item, grid, originCoordinate, rotation, string.IsNullOrEmpty(guid) ? Guid.NewGuid().ToString() : guid);
+            return gridItem;
+        }
+    }
+
     public class BuildStart_Grid : UnityEngine.MonoBehaviour
     {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void StartBuilding(Il2CppScheduleOne.ItemFramework.ItemInstance item)
+        {
+            var ghost = CreateGhostModel(item.Definition.Cast<Il2CppScheduleOne.ItemFramework.BuildableItemDefinition>());
+            ghost.transform.SetParent(transform, false);
+            var update = gameObject.AddComponent<BuildUpdate_Grid>();
+            update.ItemInstance = item;
+            update.GhostModel = ghost.gameObject;
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual Il2CppScheduleOne.EntityFramework.GridItem CreateGhostModel(Il2CppScheduleOne.ItemFramework.BuildableItemDefinition itemDefinition)
         {
