@@ -92,7 +92,6 @@ namespace S1API.PhoneApp
             containerRect.offsetMin = Vector2.zero;
             containerRect.offsetMax = Vector2.zero;
             _container = container;
-            _container.SetActive(false);
 
             var iconObject = new GameObject(AppName);
             iconObject.AddComponent<RectTransform>().SetParent(home.transform, false);
@@ -111,6 +110,7 @@ namespace S1API.PhoneApp
             _phoneClosed = new Il2CppSystem.Action(PhoneClosed);
             phone.onPhoneClosed += _phoneClosed;
             OnCreatedUI(_container);
+            _container.SetActive(false);
             return true;
         }
 

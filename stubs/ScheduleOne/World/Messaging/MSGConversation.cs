@@ -1,4 +1,4 @@
-// Stand-in for Il2CppScheduleOne.Messaging.MSGConversation: an NPC's phone conversation keeping its message history, sendable messages and replies.
+// Stand-in for Il2CppScheduleOne.Messaging.MSGConversation: an NPC's phone conversation keeping its message history, sendable messages and replies, its UI made in the Messages app.
 using System.Runtime.CompilerServices;
 
 namespace Il2CppScheduleOne.Messaging
@@ -90,8 +90,17 @@ namespace Il2CppScheduleOne.Messaging
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void CreateUI()
         {
-            uiCreated = true;
+            var app = Il2CppScheduleOne.DevUtilities.PlayerSingleton<Il2CppScheduleOne.UI.Phone.Messages.MessagesApp>.Instance;
+            if (app == null || app.conversationContainer == null || app.conversationContainerPrefab == null)
+            {
+                return;
+            }
+            container = UnityEngine.Object.Instantiate(app.conversationContainerPrefab, app.conversationContainer, false).GetComponent<UnityEngine.RectTransform>();
+            container.name = contactName;
+            bubbleContainer = container.Find("Bubbles") as UnityEngine.RectTransform;
+            responseContainer = container.Find("Responses") as UnityEngine.RectTransform;
             responseRects ??= new Il2CppSystem.Collections.Generic.List<UnityEngine.RectTransform>();
+            uiCreated = true;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
