@@ -1,5 +1,5 @@
 // The example world's phone: the player's phone with its home screen, the Messages app, the call manager, the
-// dialogue canvas, the missions' quest icon, and the phone conversations of Manny and the supplier.
+// dialogue canvas, the missions' quest icon, the phone conversations of Manny and the supplier, and Manny's talk.
 using Il2CppScheduleOne.Calling;
 using Il2CppScheduleOne.Dialogue;
 using Il2CppScheduleOne.NPCs;
@@ -35,5 +35,9 @@ public sealed partial class ExampleWorld
         foreach (var quest in QuestManager.Instance.DefaultQuests) quest.IconPrefab = icon;
         foreach (var npc in NPCManager.NPCRegistry.ToArray())
             if (npc.ID is "manny_oakfield" or "albert_hoover") npc.CreateAndAssignDefaultMessageConversation();
+        var talk = ScriptableObject.CreateInstance<Conversation>();
+        talk.name = "Manny";
+        talk.DialogueNodeData.Add(new DialogueNodeData { Guid = "manny-entry", DialogueNodeLabel = "ENTRY", DialogueText = "What do you want?" });
+        NPCManager.NPCRegistry.ToArray().First(n => n.ID == "manny_oakfield").GetComponent<DialogueController>()._genericConversation = talk;
     }
 }
