@@ -93,7 +93,7 @@ public sealed partial class ExampleWorld
         }
         var coca = new GameObject("Coca Plant").AddComponent<CocaPlant>();
         coca.Harvestable = coca.gameObject.AddComponent<PlantHarvestable>();
-        coca.Harvestable.Product = Define<StorableItemDefinition>("cocaleaf", "Coca Leaf");
+        coca.Harvestable.Product = Define<QualityItemDefinition>("cocaleaf", "Coca Leaf");
         Seed("cocaseed", "Coca Seed", coca);
         products.DefaultCocaine = Define<CocaineDefinition>("cocaine", "Cocaine");
         products.DefaultMeth = Define<MethDefinition>("meth", "Meth");
@@ -119,6 +119,7 @@ public sealed partial class ExampleWorld
         Station<Pot>("growtent", "Grow Tent", 1, 1);
         Station<LabOven>("laboven", "Lab Oven", 1, 1);
         Station<PackagingStation>("packagingstation", "Packaging Station", 2, 1);
+        BuildMixing();
         var player = new GameObject("Player");
         Player.Local = player.AddComponent<Player>();
         player.AddComponent<PlayerInventory>().cashSlot.SetStoredItem(Define<CashDefinition>("cash", "Cash").GetDefaultInstance(), false);

@@ -29,7 +29,7 @@ public sealed record StrainRecord
     public string ProductId => Key + ".product";
     public string InputId => Key + (Kind is StrainKind.Weed or StrainKind.Meth ? ".male" : ".input");
     public string SeedId => Key + ".seed";
-    public string MixOutputId => Kind is StrainKind.Weed or StrainKind.Meth ? SeedId : InputId;
+    public string MixOutputId => Kind is StrainKind.Weed ? SeedId : InputId;
 }
 
 public sealed class StrainSave

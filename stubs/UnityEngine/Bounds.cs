@@ -63,6 +63,38 @@ namespace UnityEngine
 
         public Vector3 ClosestPoint(Vector3 point) => Vector3.Min(Vector3.Max(point, min), max);
 
+        // Where the ray enters the box (slab by slab), and the axis of the face it enters through; a ray that starts
+        // inside or misses answers false.
+        public bool IntersectRay(Ray ray, out float distance) => IntersectRay(ray, out distance, out _);
+
+        internal bool IntersectRay(Ray ray, out float distance, out int axis)
+        {
+            float near = float.NegativeInfinity, far = float.PositiveInfinity;
+            axis = -1;
+            for (var i = 0; i < 3; i++)
+            {
+                if (MathF.Abs(ray.direction[i]) < 1e-8f)
+                {
+                    if (ray.origin[i] < min[i] || ray.origin[i] > max[i])
+                    {
+                        distance = 0f;
+                        return false;
+                    }
+                    continue;
+                }
+                var a = (min[i] - ray.origin[i]) / ray.direction[i];
+                var b = (max[i] - ray.origin[i]) / ray.direction[i];
+                if (MathF.Min(a, b) > near)
+                {
+                    near = MathF.Min(a, b);
+                    axis = i;
+                }
+                far = MathF.Min(far, MathF.Max(a, b));
+            }
+            distance = near;
+            return axis >= 0 && near >= 0f && near <= far;
+        }
+
         public static bool operator ==(Bounds a, Bounds b) => a.center == b.center && a.extents == b.extents;
 
         public static bool operator !=(Bounds a, Bounds b) => !(a == b);

@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine's physics pieces (Collider kinds, Rigidbody, Physics, RaycastHit): shapes store their values; raycasts hit nothing.
+// Stand-in for UnityEngine's physics pieces (Collider kinds, Rigidbody, Physics, RaycastHit): shapes store their values; a ray hits
+// a collider where it enters its bounding box.
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine
@@ -46,7 +47,14 @@ namespace UnityEngine
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
-            return false;
+            if (!enabled || !bounds.IntersectRay(ray, out var distance, out var axis) || distance > maxDistance)
+            {
+                return false;
+            }
+            var normal = Vector3.zero;
+            normal[axis] = ray.direction[axis] > 0f ? -1f : 1f;
+            hitInfo = new RaycastHit { point = ray.GetPoint(distance), normal = normal, collider = this, distance = distance };
+            return true;
         }
 
         internal override Object ShallowClone()
@@ -190,18 +198,32 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
 
         public Collider collider { get; set; }
+
+        public float distance { get; set; }
     }
 
     public static class Physics
     {
         public static bool queriesHitTriggers { get; set; } = true;
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => NoHit(out hitInfo);
-
-        private static bool NoHit(out RaycastHit hitInfo)
+        // The nearest collider on the ray's layers that the ray enters within maxDistance.
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             hitInfo = default;
-            return false;
+            var includeTriggers = queryTriggerInteraction == QueryTriggerInteraction.Collide
+                || (queryTriggerInteraction == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+            var ray = new Ray(origin, direction);
+            var found = false;
+            foreach (var collider in Object.FindObjectsOfType<Collider>())
+            {
+                if ((includeTriggers || !collider.isTrigger) && (layerMask & (1 << collider.gameObject.layer)) != 0
+                    && collider.Raycast(ray, out var hit, maxDistance) && (!found || hit.distance < hitInfo.distance))
+                {
+                    hitInfo = hit;
+                    found = true;
+                }
+            }
+            return found;
         }
 
         public static Il2CppReferenceArray<Collider> OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask, QueryTriggerInteraction queryTriggerInteraction)

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.AI (NavMesh, NavMeshHit): no navigation mesh is baked, so sampling finds nothing.
+// Stand-in for UnityEngine.AI (NavMesh, NavMeshHit): the whole ground is walkable, so sampling answers with the point itself.
 namespace UnityEngine.AI
 {
     public struct NavMeshHit
@@ -12,8 +12,8 @@ namespace UnityEngine.AI
     {
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
-            hit = new NavMeshHit { position = new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity), distance = float.PositiveInfinity };
-            return false;
+            hit = new NavMeshHit { position = sourcePosition, distance = 0f };
+            return true;
         }
     }
 }

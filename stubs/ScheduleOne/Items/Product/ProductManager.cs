@@ -3,6 +3,7 @@ using System.Runtime.CompilerServices;
 using Il2CppFishNet.Connection;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Effects;
+using Il2CppScheduleOne.ObjectScripts;
 using Il2CppScheduleOne.StationFramework;
 
 namespace Il2CppScheduleOne.Product
@@ -150,6 +151,34 @@ namespace Il2CppScheduleOne.Product
             recipe.Product = new StationRecipe.ItemQuantity { Item = output, Quantity = 1 };
             mixRecipes.Add(recipe);
             output.AddRecipe(recipe);
+        }
+
+        // A newly named mix: a product like the input with the mix's effects, listed and discovered, and its recipe.
+        public void FinishAndNameMix(string productID, string ingredientID, string mixName)
+        {
+            var input = Registry.GetItem(productID)?.TryCast<ProductDefinition>();
+            var mixer = Registry.GetItem(ingredientID)?.TryCast<PropertyItemDefinition>();
+            if (input == null || mixer == null || string.IsNullOrWhiteSpace(mixName) || GetRecipe(productID, ingredientID) != null)
+            {
+                return;
+            }
+            var id = new string(mixName.ToLowerInvariant().Where(char.IsLetterOrDigit).ToArray());
+            if (Registry.GetItem(id) == null)
+            {
+                var product = UnityEngine.Object.Instantiate(input);
+                product.ID = product.name = id;
+                product.Name = mixName;
+                var drugTypes = new Il2CppSystem.Collections.Generic.List<EDrugType>();
+                drugTypes.Add(input.DrugType);
+                new MixOperation(productID, ItemFramework.EQuality.Standard, ingredientID, 1).GetOutput(out var properties);
+                product.Initialize(properties, drugTypes);
+                product._Recipes_k__BackingField = new();
+                Registry.Instance.AddToRegistry(product);
+                AllProducts.Add(product);
+                ProductNames.Add(mixName);
+                SetProductDiscovered(null, id, true);
+            }
+            CreateMixRecipe(null, productID, ingredientID, id);
         }
 
         private static Il2CppSystem.Collections.Generic.List<ItemFramework.ItemDefinition> ToList(ItemFramework.ItemDefinition item)

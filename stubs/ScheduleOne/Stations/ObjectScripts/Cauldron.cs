@@ -1,4 +1,5 @@
-// Stand-in for Il2CppScheduleOne.ObjectScripts.Cauldron: a placed cauldron: coca leaf and gasoline inputs, a timed cook and an output slot.
+// Stand-in for Il2CppScheduleOne.ObjectScripts.Cauldron: a placed cauldron: coca leaf and gasoline inputs, a cook begun by the player that
+// counts down its game minutes to FinishCookOperation, and an output slot.
 using System.Runtime.CompilerServices;
 using Il2CppFishNet.Connection;
 using Il2CppScheduleOne.ItemFramework;
@@ -106,6 +107,44 @@ public class Cauldron : Il2CppScheduleOne.EntityFramework.GridItem, IItemSlotOwn
         RemainingCookTime = remainingCookTime;
         InputQuality = quality;
     }
+
+    // The cauldron's Begin: with the leaves, the gasoline and room for the base, the ingredients go in and the cook starts.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Begin()
+    {
+        if (isCooking || !HasIngredients() || !HasOutputSpace())
+        {
+            return;
+        }
+        StartCookOperation(null, CookTime, RemoveIngredients());
+    }
+
+    private int _lastMinute = -1;
+
+    private void Update()
+    {
+        for (var minutes = Il2CppScheduleOne.GameTime.MinutePass.Since(ref _lastMinute); minutes > 0; minutes--)
+        {
+            OnMinPass();
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnMinPass()
+    {
+        if (!isCooking)
+        {
+            return;
+        }
+        RemainingCookTime--;
+        if (RemainingCookTime <= 0)
+        {
+            FinishCookOperation();
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void FinishCookOperation() => RpcReader___Observers_FinishCookOperation_2166136261();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RpcReader___Observers_FinishCookOperation_2166136261()

@@ -1,4 +1,5 @@
-// Stand-in for Il2CppScheduleOne.ObjectScripts.LabOven: a placed lab oven with ingredient and output slots and its cook operation.
+// Stand-in for Il2CppScheduleOne.ObjectScripts.LabOven: a placed lab oven with ingredient and output slots and its cook operation, which
+// cooks a game minute at a time.
 using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.ItemFramework;
 using UnityEngine;
@@ -20,6 +21,33 @@ public class LabOven : Il2CppScheduleOne.EntityFramework.GridItem, IItemSlotOwne
     {
         AddSlot(IngredientSlot);
         AddSlot(OutputSlot);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SendCookOperation(OvenCookOperation operation)
+    {
+        CurrentOperation = operation;
+        UpdateOvenAppearance();
+        UpdateLiquid();
+    }
+
+    private int _lastMinute = -1;
+
+    private void Update()
+    {
+        for (var minutes = Il2CppScheduleOne.GameTime.MinutePass.Since(ref _lastMinute); minutes > 0; minutes--)
+        {
+            OnMinPass();
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnMinPass()
+    {
+        if (CurrentOperation != null && !CurrentOperation.IsComplete())
+        {
+            CurrentOperation.CookProgress++;
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,7 +1,8 @@
-// Stand-in for Il2CppScheduleOne.ObjectScripts.MixingStation: a placed mixing station with product, mixer and output slots and its current mix operation.
+// Stand-in for Il2CppScheduleOne.ObjectScripts.MixingStation: a placed mixing station with product, mixer and output slots and its current mix operation; the mix runs a game minute at a time and yields the mix's product.
 using System.Runtime.CompilerServices;
 using Il2CppFishNet.Connection;
 using Il2CppFishNet.Object;
+using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Interaction;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Management;
@@ -101,6 +102,30 @@ public class MixingStation : Il2CppScheduleOne.EntityFramework.GridItem, IItemSl
         CurrentMixTime = mixTime;
     }
 
+    private int _lastMinute = -1;
+
+    private void Update()
+    {
+        for (var minutes = Il2CppScheduleOne.GameTime.MinutePass.Since(ref _lastMinute); minutes > 0; minutes--)
+        {
+            OnMinPass();
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnMinPass()
+    {
+        if (CurrentMixOperation == null || IsCurrentMixingOperationComplete())
+        {
+            return;
+        }
+        CurrentMixTime++;
+        if (IsCurrentMixingOperationComplete())
+        {
+            MixingDone();
+        }
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void MixingDone()
     {
@@ -121,7 +146,13 @@ public class MixingStation : Il2CppScheduleOne.EntityFramework.GridItem, IItemSl
         {
             return;
         }
-        var definition = Il2CppScheduleOne.Registry.GetItem(operation.ProductID);
+        // The mix's product: ProductManager's recipe for the two, else the known product with the mix's effects; an unknown
+        // mix waits for its name.
+        var definition = NetworkSingleton<ProductManager>.Instance?.GetRecipe(operation.ProductID, operation.IngredientID)?.Product?.Item;
+        if (definition == null && operation.IsOutputKnown(out var known))
+        {
+            definition = known;
+        }
         if (definition == null)
         {
             return;

@@ -38,6 +38,14 @@ public class StartLabOvenTask : Task
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Success()
     {
+        var product = ingredient?.Definition?.TryCast<StorableItemDefinition>()?.StationItem?.GetModule<CookableModule>()?.Product;
+        if (Oven != null && Oven.CurrentOperation == null && product != null && Oven.IngredientSlot.ItemInstance == ingredient)
+        {
+            var quality = ingredient.TryCast<QualityItemInstance>()?.Quality ?? EQuality.Standard;
+            var quantity = ingredient.Quantity;
+            Oven.IngredientSlot.ChangeQuantity(-quantity, false);
+            Oven.SendCookOperation(new OvenCookOperation(ingredient.Definition.ID, quality, quantity, product.ID, 360));
+        }
         base.Success();
     }
 }

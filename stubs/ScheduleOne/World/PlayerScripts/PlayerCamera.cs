@@ -1,4 +1,5 @@
-// Stand-in for Il2CppScheduleOne.PlayerScripts.PlayerCamera: look permission, cursor mode, UI locks and camera/FOV overrides.
+// Stand-in for Il2CppScheduleOne.PlayerScripts.PlayerCamera: look permission, cursor mode, UI locks, camera/FOV overrides and the ray
+// along the player's look.
 using Il2CppScheduleOne.DevUtilities;
 
 namespace Il2CppScheduleOne.PlayerScripts
@@ -75,6 +76,11 @@ namespace Il2CppScheduleOne.PlayerScripts
 
         public void StopFOVOverride(float lerpTime = 0f) => fovOverriden = false;
 
-        public bool LookRaycast(float range, ref UnityEngine.RaycastHit hit, int layerMask, bool includeTriggers = true, float radius = 0f) => false;
+        public bool LookRaycast(float range, ref UnityEngine.RaycastHit hit, int layerMask, bool includeTriggers = true, float radius = 0f)
+        {
+            var eye = Camera != null ? Camera.transform : transform;
+            return UnityEngine.Physics.Raycast(eye.position, eye.forward, out hit, range, layerMask,
+                includeTriggers ? UnityEngine.QueryTriggerInteraction.Collide : UnityEngine.QueryTriggerInteraction.Ignore);
+        }
     }
 }

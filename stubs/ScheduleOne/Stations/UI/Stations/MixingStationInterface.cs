@@ -1,4 +1,4 @@
-// Stand-in for Il2CppScheduleOne.UI.Stations.MixingStationInterface: the mixing station screen: slots, preview, instruction and begin button.
+// Stand-in for Il2CppScheduleOne.UI.Stations.MixingStationInterface: the mixing station screen: slots, preview, instruction and begin button; an unknown mix opens the naming screen, and its name makes the new product.
 using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.Effects;
 using Il2CppScheduleOne.ObjectScripts;
@@ -181,12 +181,41 @@ public class MixingStationInterface : Il2CppScheduleOne.DevUtilities.Singleton<M
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CheckForUnknownMix()
     {
+        var product = Station?.GetProduct();
+        var mixer = Station?.GetMixer();
+        var products = Il2CppScheduleOne.DevUtilities.NetworkSingleton<ProductManager>.Instance;
+        var screen = NewMixScreen.Instance;
+        if (product == null || mixer == null || products == null || screen == null || products.GetRecipe(product.ID, mixer.ID) != null)
+        {
+            return;
+        }
+        var properties = GetOutputProperties(product, mixer);
+        if (products.GetKnownProduct(product.DrugType, properties) != null)
+        {
+            return;
+        }
+        screen.onMixNamed += (System.Action<string>)MixNamed;
+        screen.Open(properties, product.DrugType, ProductManager.CalculateProductValue(product.BasePrice, properties));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void MixNamed(string mixName)
     {
         LastMixName = mixName;
+        if (NewMixScreen.Instance != null)
+        {
+            NewMixScreen.Instance.onMixNamed -= (System.Action<string>)MixNamed;
+        }
+        var operation = Station?.CurrentMixOperation;
+        if (operation == null)
+        {
+            return;
+        }
+        Il2CppScheduleOne.DevUtilities.NetworkSingleton<ProductManager>.Instance?.FinishAndNameMix(operation.ProductID, operation.IngredientID, mixName);
+        if (Station.IsCurrentMixingOperationComplete())
+        {
+            Station.MixingDone_Networked();
+        }
     }
 
     public Il2CppSystem.Collections.Generic.List<Effect> GetOutputProperties(ProductDefinition product, PropertyItemDefinition mixer)
