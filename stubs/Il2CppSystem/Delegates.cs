@@ -78,6 +78,8 @@ namespace Il2CppSystem
         {
         }
 
+        public void Invoke(T arg) => ((System.Action<T>)Managed)?.Invoke(arg);
+
         public static implicit operator Action<T>(System.Action<T> action) => action == null ? null : new Action<T>(action);
 
         public static Action<T> operator +(Action<T> a, Action<T> b) => (Action<T>)Combine(a, b);

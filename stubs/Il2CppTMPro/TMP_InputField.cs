@@ -1,4 +1,4 @@
-// Stand-in for Il2CppTMPro.TMP_InputField: a text input field (a Selectable); no text is kept here.
+// Stand-in for Il2CppTMPro.TMP_InputField: a text input field (a Selectable) that keeps the text typed into it.
 namespace Il2CppTMPro
 {
     public class TMP_InputField : UnityEngine.UI.Selectable
@@ -10,5 +10,7 @@ namespace Il2CppTMPro
         public TMP_InputField(IntPtr pointer) : base(pointer)
         {
         }
+
+        public string text { get; set; } = string.Empty;
     }
 }

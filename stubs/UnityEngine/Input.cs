@@ -1,21 +1,35 @@
-// Stand-in for UnityEngine.Input, KeyCode, Cursor and Screen: no key or button is pressed; mouse, cursor and screen settings stored.
+// Stand-in for UnityEngine.Input, KeyCode, Cursor and Screen: keys and buttons the host presses and releases (down or up for the next frame); mouse, cursor and screen settings stored.
 namespace UnityEngine
 {
     public static class Input
     {
         private static readonly System.Collections.Generic.HashSet<KeyCode> Held = new();
-        private static readonly System.Collections.Generic.HashSet<KeyCode> Down = new();
-        private static readonly System.Collections.Generic.HashSet<KeyCode> Up = new();
+        private static readonly System.Collections.Generic.Dictionary<KeyCode, int> Down = new();
+        private static readonly System.Collections.Generic.Dictionary<KeyCode, int> Up = new();
 
         public static Vector3 mousePosition { get; set; }
 
         public static Vector2 mouseScrollDelta { get; set; }
 
+        // The player presses a key or button: held from now, down during the next frame.
+        public static void Press(KeyCode key)
+        {
+            Held.Add(key);
+            Down[key] = Time.frameCount + 1;
+        }
+
+        // The player lets it go: up during the next frame.
+        public static void Release(KeyCode key)
+        {
+            Held.Remove(key);
+            Up[key] = Time.frameCount + 1;
+        }
+
         public static bool GetKey(KeyCode key) => Held.Contains(key);
 
-        public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => Down.TryGetValue(key, out var frame) && frame == Time.frameCount;
 
-        public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
+        public static bool GetKeyUp(KeyCode key) => Up.TryGetValue(key, out var frame) && frame == Time.frameCount;
 
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
 

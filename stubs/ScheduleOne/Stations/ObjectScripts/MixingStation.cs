@@ -1,4 +1,4 @@
-// Stand-in for Il2CppScheduleOne.ObjectScripts.MixingStation: a placed mixing station with product, mixer and output slots and its current mix operation.
+// Stand-in for Il2CppScheduleOne.ObjectScripts.MixingStation: a placed mixing station with product, mixer and output slots and its current mix operation; its button and Use open its screen under an interaction state.
 using System.Runtime.CompilerServices;
 using Il2CppFishNet.Connection;
 using Il2CppFishNet.Object;
@@ -39,6 +39,7 @@ public class MixingStation : Il2CppScheduleOne.EntityFramework.GridItem, IItemSl
     public int _CurrentMixTime_k__BackingField;
     public NetworkObject PlayerUserObject;
     public NetworkObject NPCUserObject;
+    public Il2CppScheduleOne.State.State InteractionState = new() { Properties = { Movement = Il2CppScheduleOne.State.StateProperties.EMovementState.Locked } };
 
     public MixingStation()
     {
@@ -60,7 +61,14 @@ public class MixingStation : Il2CppScheduleOne.EntityFramework.GridItem, IItemSl
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Use()
     {
+        SetPlayerUser(Il2CppScheduleOne.PlayerScripts.Player.Local?.NetworkObject);
+        InteractionState.PushToDefaultParent();
         MixingStationInterface.Instance?.Open(this);
+    }
+
+    private void Start()
+    {
+        IntObj?.onInteractStart.AddListener((System.Action)Use);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,4 +1,4 @@
-// Stand-in for Il2CppScheduleOne.ObjectScripts.PackagingStation: a placed packaging station with packaging, product and output slots.
+// Stand-in for Il2CppScheduleOne.ObjectScripts.PackagingStation: a placed packaging station with packaging, product and output slots; Use opens its screen under an interaction state.
 using System.Runtime.CompilerServices;
 using Il2CppFishNet.Object;
 using Il2CppScheduleOne.ItemFramework;
@@ -38,6 +38,7 @@ public class PackagingStation : Il2CppScheduleOne.EntityFramework.GridItem, IIte
     public Transform[] ActiveProductAlignments = new Transform[0];
     public NetworkObject PlayerUserObject;
     public NetworkObject NPCUserObject;
+    public Il2CppScheduleOne.State.State InteractionState = new() { Properties = { Movement = Il2CppScheduleOne.State.StateProperties.EMovementState.Locked } };
     public bool visualsLocked;
 
     public PackagingStation()
@@ -50,6 +51,8 @@ public class PackagingStation : Il2CppScheduleOne.EntityFramework.GridItem, IIte
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Use()
     {
+        SetPlayerUser(Il2CppScheduleOne.PlayerScripts.Player.Local?.NetworkObject);
+        InteractionState.PushToDefaultParent();
         PackagingStationCanvas.Instance?.Open(this);
     }
 

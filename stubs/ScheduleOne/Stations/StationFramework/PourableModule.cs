@@ -1,4 +1,4 @@
-// Stand-in for Il2CppScheduleOne.StationFramework.PourableModule: a vessel module that pours its liquid into the fillable under its pour point.
+// Stand-in for Il2CppScheduleOne.StationFramework.PourableModule: a vessel module that pours its liquid into the fillable under its pour point, each physics step.
 using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.PlayerTasks;
 using UnityEngine;
@@ -45,6 +45,11 @@ public class PourableModule : ItemModule
     public void Start()
     {
         SetLiquidLevel(DefaultLiquid_L);
+    }
+
+    public void FixedUpdate()
+    {
+        UpdatePouring();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,4 +1,4 @@
-// Stand-in for Il2CppScheduleOne.UI.NewMixScreen: the screen that names a newly discovered mix and reports the chosen name.
+// Stand-in for Il2CppScheduleOne.UI.NewMixScreen: the screen that names a newly discovered mix; its confirm button reports the typed name and closes it.
 using Il2CppScheduleOne.Effects;
 using Il2CppScheduleOne.Product;
 
@@ -11,6 +11,24 @@ public class NewMixScreen : Il2CppScheduleOne.DevUtilities.Singleton<NewMixScree
     public EDrugType DrugType;
     public float MarketValue;
     public Il2CppSystem.Action<string> onMixNamed;
+    public Il2CppTMPro.TMP_InputField nameInputField;
+    public UnityEngine.UI.Button confirmButton;
+
+    protected override void Awake()
+    {
+        base.Awake();
+        confirmButton?.onClick.AddListener((System.Action)ConfirmButtonClicked);
+    }
+
+    public void ConfirmButtonClicked()
+    {
+        if (!IsOpen || string.IsNullOrWhiteSpace(nameInputField?.text))
+        {
+            return;
+        }
+        onMixNamed?.Invoke(nameInputField.text);
+        Close();
+    }
 
     public void Open(Il2CppSystem.Collections.Generic.List<Effect> properties, EDrugType drugType, float productMarketValue)
     {

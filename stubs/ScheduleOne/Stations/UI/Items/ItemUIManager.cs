@@ -1,4 +1,4 @@
-// Stand-in for Il2CppScheduleOne.UI.Items.ItemUIManager: the manager of slot clicks, drags and quick moves between item slots.
+// Stand-in for Il2CppScheduleOne.UI.Items.ItemUIManager: the manager of slot clicks, drags and quick moves between item slots, as far as the target slot takes the item.
 using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.ItemFramework;
 using UnityEngine;
@@ -81,24 +81,9 @@ public class ItemUIManager : Il2CppScheduleOne.DevUtilities.Singleton<ItemUIMana
     {
         var source = draggedSlot?.assignedSlot;
         var target = HoveredSlot?.assignedSlot;
-        if (source?.ItemInstance != null && target != null && target != source && draggedAmount > 0
-            && !target.IsLocked && !target.IsAddLocked)
+        if (source?.ItemInstance != null && target != null && target != source && draggedAmount > 0)
         {
-            var amount = Math.Min(draggedAmount, source.Quantity);
-            if (target.ItemInstance == null)
-            {
-                target.SetStoredItem(source.ItemInstance.GetCopy(amount), false);
-                source.ChangeQuantity(-amount, false);
-            }
-            else if (target.ItemInstance.CanStackWith(source.ItemInstance, false))
-            {
-                amount = Math.Min(amount, target.ItemInstance.Definition.StackLimit - target.Quantity);
-                if (amount > 0)
-                {
-                    target.ChangeQuantity(amount, false);
-                    source.ChangeQuantity(-amount, false);
-                }
-            }
+            Move(source, target, Math.Min(draggedAmount, source.Quantity));
         }
         if (draggedSlot != null)
         {
@@ -173,27 +158,27 @@ public class ItemUIManager : Il2CppScheduleOne.DevUtilities.Singleton<ItemUIMana
             {
                 break;
             }
-            int moved;
-            if (target.ItemInstance == null)
-            {
-                moved = remaining;
-                target.SetStoredItem(source.ItemInstance.GetCopy(moved), false);
-            }
-            else if (target.ItemInstance.CanStackWith(source.ItemInstance, false))
-            {
-                moved = Math.Min(remaining, target.ItemInstance.Definition.StackLimit - target.Quantity);
-                if (moved <= 0)
-                {
-                    continue;
-                }
-                target.ChangeQuantity(moved, false);
-            }
-            else
-            {
-                continue;
-            }
-            source.ChangeQuantity(-moved, false);
-            remaining -= moved;
+            remaining -= Move(source, target, remaining);
         }
+    }
+
+    // Moves up to amount from source into target, as many as the target's filters and capacity take.
+    private static int Move(ItemSlot source, ItemSlot target, int amount)
+    {
+        amount = Math.Min(amount, target.GetCapacityForItem(source.ItemInstance));
+        if (amount <= 0)
+        {
+            return 0;
+        }
+        if (target.ItemInstance == null)
+        {
+            target.SetStoredItem(source.ItemInstance.GetCopy(amount), false);
+        }
+        else
+        {
+            target.ChangeQuantity(amount, false);
+        }
+        source.ChangeQuantity(-amount, false);
+        return amount;
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Il2CppScheduleOne.UI.Stations.MixingStationInterface: the mixing station screen: slots, preview, instruction and begin button.
+// Stand-in for Il2CppScheduleOne.UI.Stations.MixingStationInterface: the mixing station screen: slots, preview, instruction and begin button; closing ends the station's interaction state.
 using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.Effects;
 using Il2CppScheduleOne.ObjectScripts;
@@ -45,6 +45,11 @@ public class MixingStationInterface : Il2CppScheduleOne.DevUtilities.Singleton<M
     public void Close(bool enablePlayerControl = true)
     {
         IsOpen = false;
+        if (Station != null)
+        {
+            Station.InteractionState.RemoveFromDefaultParent();
+            Station.SetPlayerUser(null);
+        }
         ProductSlotUI?.ClearSlot();
         IngredientSlotUI?.ClearSlot();
         OutputSlotUI?.ClearSlot();

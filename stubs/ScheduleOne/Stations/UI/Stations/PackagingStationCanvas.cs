@@ -1,4 +1,4 @@
-// Stand-in for Il2CppScheduleOne.UI.Stations.PackagingStationCanvas: the packaging station screen: slots, mode and begin button.
+// Stand-in for Il2CppScheduleOne.UI.Stations.PackagingStationCanvas: the packaging station screen: slots, mode and begin button; closing ends the station's interaction state.
 using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.ObjectScripts;
 using Il2CppTMPro;
@@ -34,6 +34,11 @@ public class PackagingStationCanvas : Il2CppScheduleOne.DevUtilities.Singleton<P
     public void Close(bool enablePlayerControl = true)
     {
         IsOpen = false;
+        if (Station != null)
+        {
+            Station.InteractionState.RemoveFromDefaultParent();
+            Station.SetPlayerUser(null);
+        }
         PackagingSlotUI?.ClearSlot();
         ProductSlotUI?.ClearSlot();
         OutputSlotUI?.ClearSlot();
