@@ -122,6 +122,7 @@ public sealed partial class ExampleWorld
         var player = new GameObject("Player");
         Player.Local = player.AddComponent<Player>();
         player.AddComponent<PlayerInventory>().cashSlot.SetStoredItem(Define<CashDefinition>("cash", "Cash").GetDefaultInstance(), false);
+        StationUse(player);
         world.AddComponent<MoneyManager>().ChangeCashBalance(5000f, false);
         MoneyManager.Instance.CreateOnlineTransaction("Opening balance", 20000f, 1f, string.Empty);
         world.AddComponent<LevelManager>().AddXP(2000);
