@@ -180,6 +180,7 @@ public sealed partial class ExampleWorld
         Contact<Dealer>("benji_coleman", "Benji", "Coleman").RelationData.Connections.Add(Contact<NPC>("kyle_cooley", "Kyle", "Cooley"));
         Contact<Supplier>("albert_hoover", "Albert", "Hoover").RelationData.Connections.Add(Contact<NPC>("peter_file", "Peter", "File"));
         world.AddComponent<DarkMarket>();
+        BuildShipping();
         Directory.CreateDirectory(save);
         world.AddComponent<SaveManager>();
         world.AddComponent<LoadManager>().QueueLoadRequest(new SaveInfo { SavePath = Path.GetFullPath(save) });

@@ -1,4 +1,4 @@
-// Stand-in for Il2CppScheduleOne.Storage.StorageEntity: a storage container that makes and owns its item slots on Awake.
+// Stand-in for Il2CppScheduleOne.Storage.StorageEntity: a storage container that makes and owns its item slots on Awake; opened and closed in the storage menu.
 using Il2CppScheduleOne.ItemFramework;
 using UnityEngine;
 
@@ -28,6 +28,31 @@ namespace Il2CppScheduleOne.Storage
         public Il2CppSystem.Collections.Generic.List<ItemSlot> ItemSlots { get; set; } = new();
 
         public bool IsOpened { get; private set; }
+
+        // The player opens it: the storage menu shows its slots.
+        public void Open()
+        {
+            if (IsOpened)
+            {
+                return;
+            }
+            IsOpened = true;
+            Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.UI.StorageMenu>.Instance?.Open(this);
+        }
+
+        public void Close()
+        {
+            if (!IsOpened)
+            {
+                return;
+            }
+            IsOpened = false;
+            var menu = Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.UI.StorageMenu>.Instance;
+            if (menu != null && menu.OpenedStorageEntity == this)
+            {
+                menu.Close();
+            }
+        }
 
         protected virtual void Awake()
         {

@@ -1,4 +1,4 @@
-// Stand-in for Il2CppScheduleOne.UI.StorageMenu: the storage menu that shows a slot owner's slots with a title and close callback.
+// Stand-in for Il2CppScheduleOne.UI.StorageMenu: the storage menu that shows a slot owner's or an opened storage's slots with a title and close callback.
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Storage;
 using Il2CppTMPro;
@@ -45,12 +45,30 @@ public class StorageMenu : Il2CppScheduleOne.DevUtilities.Singleton<StorageMenu>
         gameObject?.SetActive(true);
     }
 
+    // An opened storage entity: its name, its slots in the slot UIs, quick moves between it and the player's inventory.
+    public void Open(StorageEntity entity)
+    {
+        Open(entity.StorageEntityName, entity.StorageEntitySubtitle, entity);
+        OpenedStorageEntity = entity;
+        for (var i = 0; i < SlotsUIs.Length; i++)
+        {
+            SlotsUIs[i].gameObject.SetActive(i < entity.ItemSlots.Count);
+            if (i < entity.ItemSlots.Count)
+            {
+                SlotsUIs[i].AssignSlot(entity.ItemSlots[i]);
+            }
+        }
+        var player = Il2CppScheduleOne.DevUtilities.PlayerSingleton<Il2CppScheduleOne.PlayerScripts.PlayerInventory>.Instance;
+        Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.UI.Items.ItemUIManager>.Instance?.EnableQuickMove(player?.GetAllInventorySlots(), entity.ItemSlots);
+    }
+
     public void Close()
     {
         if (!IsOpen)
         {
             return;
         }
+        var entity = OpenedStorageEntity;
         IsOpen = false;
         foreach (var ui in SlotsUIs)
         {
@@ -62,5 +80,6 @@ public class StorageMenu : Il2CppScheduleOne.DevUtilities.Singleton<StorageMenu>
         var callback = onClosed;
         onClosed = null;
         callback?.Invoke();
+        entity?.Close();
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Il2CppScheduleOne.Employees: employees working at a property; a chemist picks the stations from its configuration that are ready.
+// Stand-in for Il2CppScheduleOne.Employees: employees working at a property, their behaviour updated each game minute; a chemist picks the stations from its configuration that are ready; a botanist.
 using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.ObjectScripts;
 
@@ -6,6 +6,22 @@ namespace Il2CppScheduleOne.Employees
 {
     public class Employee : Il2CppScheduleOne.NPCs.NPC
     {
+        // The employee tick: the behaviour is updated as each game minute passes.
+        protected virtual void Start()
+        {
+            var clock = Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.GameTime.TimeManager>.Instance;
+            if (clock != null)
+            {
+                clock.onMinutePass += () =>
+                {
+                    if (this)
+                    {
+                        UpdateBehaviour();
+                    }
+                };
+            }
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void UpdateBehaviour()
         {
@@ -84,5 +100,10 @@ namespace Il2CppScheduleOne.Employees
             }
             return ready;
         }
+    }
+
+    public class Botanist : Employee
+    {
+        public Il2CppScheduleOne.Management.BotanistConfiguration configuration;
     }
 }

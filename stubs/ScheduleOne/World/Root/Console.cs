@@ -1,4 +1,4 @@
-// Stand-in for Il2CppScheduleOne.Console: splits a command line into words, runs its own and registered commands, and logs.
+// Stand-in for Il2CppScheduleOne.Console: splits a command line into words, runs its own (give, help, settime) and registered commands, and logs.
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.PlayerScripts;
 
@@ -80,6 +80,32 @@ namespace Il2CppScheduleOne
             }
         }
 
+        public class SetTimeCommand : ConsoleCommand
+        {
+            public override string CommandWord => "settime";
+
+            public override string CommandDescription => "Sets the time of day to the given 24-hour time";
+
+            public override string ExampleUsage => "settime 1530";
+
+            public override void Execute(Il2CppSystem.Collections.Generic.List<string> args)
+            {
+                var clock = NetworkSingleton<Il2CppScheduleOne.GameTime.TimeManager>.Instance;
+                if (args == null || args.Count == 0 || !int.TryParse(args[0], out var time) || time < 0 || time > 2359 || time % 100 > 59)
+                {
+                    LogCommandError("Unrecognized command format. Correct format example(s): 'settime 1530'");
+                    return;
+                }
+                if (clock == null)
+                {
+                    LogCommandError("The clock is not available");
+                    return;
+                }
+                clock.SetTime(time);
+                Log("Time set to " + time.ToString("0000"));
+            }
+        }
+
         public static Il2CppSystem.Collections.Generic.List<ConsoleCommand> Commands = new();
 
         public static Il2CppSystem.Collections.Generic.Dictionary<string, ConsoleCommand> commands = new();
@@ -92,6 +118,7 @@ namespace Il2CppScheduleOne
         {
             AddCommand(new AddItemToInventoryCommand());
             AddCommand(new HelpCommand());
+            AddCommand(new SetTimeCommand());
         }
 
         public static void AddCommand(ConsoleCommand command)

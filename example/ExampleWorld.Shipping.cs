@@ -1,0 +1,39 @@
+// The scene's parts that shipping and employees use: the HUD's inventory slots, the storage menu, the item UI, and
+// a chemist and a botanist working at the barn.
+using Il2CppScheduleOne.Employees;
+using Il2CppScheduleOne.Management;
+using Il2CppScheduleOne.PlayerScripts;
+using Il2CppScheduleOne.UI;
+using Il2CppScheduleOne.UI.Items;
+using UnityEngine;
+
+public sealed partial class ExampleWorld
+{
+    private void BuildShipping()
+    {
+        var canvas = Child(World.transform, "UI").AddComponent<Canvas>();
+        var items = canvas.gameObject.AddComponent<ItemUIManager>();
+        items.Canvas = canvas;
+        items.ItemSlotUIPrefab = new GameObject("ItemSlotUI").AddComponent<ItemSlotUI>();
+        var hud = Child(canvas, "HUD").AddComponent<HUD>();
+        var carried = Player.Local.GetComponent<PlayerInventory>().GetAllInventorySlots().ToArray();
+        hud.SlotUIs = carried.Select(slot =>
+        {
+            var ui = Child(hud, "Slot").AddComponent<ItemSlotUI>();
+            ui.AssignSlot(slot);
+            return ui;
+        }).ToArray();
+        var menu = Child(canvas, "StorageMenu").AddComponent<StorageMenu>();
+        menu.SlotsUIs = Enumerable.Range(0, 20).Select(_ => Child(menu, "Slot").AddComponent<ItemSlotUI>()).ToArray();
+        menu.gameObject.SetActive(false);
+        var barn = GameObject.Find("Barn").transform;
+        var chemist = Child(barn, "Chemist").AddComponent<Chemist>();
+        chemist.ID = "chemist_barn";
+        chemist.FirstName = "Walt";
+        chemist.configuration = new ChemistConfiguration();
+        var botanist = Child(barn, "Botanist").AddComponent<Botanist>();
+        botanist.ID = "botanist_barn";
+        botanist.FirstName = "Rosa";
+        botanist.configuration = new BotanistConfiguration();
+    }
+}
