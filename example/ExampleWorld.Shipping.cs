@@ -1,5 +1,6 @@
-// The scene's parts that shipping and employees use: the HUD's inventory slots, the storage menu, the item UI, and
+// The scene's parts that shipping and employees use: the HUD's inventory slots and the storage menu on the UI, and
 // a chemist and a botanist working at the barn.
+using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Employees;
 using Il2CppScheduleOne.Management;
 using Il2CppScheduleOne.PlayerScripts;
@@ -11,20 +12,17 @@ public sealed partial class ExampleWorld
 {
     private void BuildShipping()
     {
-        var canvas = Child(World.transform, "UI").AddComponent<Canvas>();
-        var items = canvas.gameObject.AddComponent<ItemUIManager>();
-        items.Canvas = canvas;
-        items.ItemSlotUIPrefab = new GameObject("ItemSlotUI").AddComponent<ItemSlotUI>();
+        var canvas = Singleton<ItemUIManager>.Instance.Canvas;
         var hud = Child(canvas, "HUD").AddComponent<HUD>();
         var carried = Player.Local.GetComponent<PlayerInventory>().GetAllInventorySlots().ToArray();
         hud.SlotUIs = carried.Select(slot =>
         {
-            var ui = Child(hud, "Slot").AddComponent<ItemSlotUI>();
+            var ui = SlotUI(hud.transform, "Slot");
             ui.AssignSlot(slot);
             return ui;
         }).ToArray();
         var menu = Child(canvas, "StorageMenu").AddComponent<StorageMenu>();
-        menu.SlotsUIs = Enumerable.Range(0, 20).Select(_ => Child(menu, "Slot").AddComponent<ItemSlotUI>()).ToArray();
+        menu.SlotsUIs = Enumerable.Range(0, 20).Select(_ => SlotUI(menu.transform, "Slot")).ToArray();
         menu.gameObject.SetActive(false);
         var barn = GameObject.Find("Barn").transform;
         var chemist = Child(barn, "Chemist").AddComponent<Chemist>();
