@@ -1,11 +1,12 @@
-// The scene's parts that shipping and employees use: the HUD's inventory slots and the storage menu on the UI, and
-// a chemist and a botanist working at the barn.
+// The scene's parts that shipping and employees use: the HUD's inventory slots and the storage menu on the UI, a chemist
+// and a botanist working at the barn, the management clipboard's rows and the option lists employees are offered.
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Employees;
 using Il2CppScheduleOne.Management;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.UI;
 using Il2CppScheduleOne.UI.Items;
+using Il2CppScheduleOne.UI.Management;
 using UnityEngine;
 
 public sealed partial class ExampleWorld
@@ -33,5 +34,9 @@ public sealed partial class ExampleWorld
         botanist.ID = "botanist_barn";
         botanist.FirstName = "Rosa";
         botanist.configuration = new BotanistConfiguration();
+        World.AddComponent<ManagementUtilities>();
+        var clipboard = Child(canvas, "Clipboard").AddComponent<ManagementInterface>();
+        Child(clipboard, "Stations").AddComponent<ObjectListFieldUI>();
+        Child(clipboard, "Seed").AddComponent<ItemFieldUI>();
     }
 }
