@@ -185,6 +185,7 @@ public sealed partial class ExampleWorld
         Contact<Supplier>("albert_hoover", "Albert", "Hoover").RelationData.Connections.Add(Contact<NPC>("peter_file", "Peter", "File"));
         world.AddComponent<DarkMarket>();
         BuildPhone();
+        BuildShipping();
         Directory.CreateDirectory(save);
         world.AddComponent<SaveManager>();
         world.AddComponent<LoadManager>().QueueLoadRequest(new SaveInfo { SavePath = Path.GetFullPath(save) });
