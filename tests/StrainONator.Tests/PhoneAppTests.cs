@@ -40,7 +40,7 @@ public class PhoneAppTests
         app.Click("All Products");
         app.Add("Heisenberg-O-Nator");
         app.Click("View Cart");
-        app.Type("1", "9");
+        app.Type(0, "9");
         app.Click("Proceed to Checkout");
         app.Click("Place Order");
         Assert.True(app.Shows("Insufficient bank balance."));
@@ -93,10 +93,10 @@ internal sealed class SonApp
         Press(Buttons(_root.GetComponentsInChildren<HorizontalLayoutGroup>().Select(g => g.transform)
             .First(row => row.GetComponentsInChildren<Text>().Any(t => t.text == product))).First(b => Label(b) == "Add"));
 
-    // Focus an input field that shows a value, type another, leave it.
-    public void Type(string shown, string typed)
+    // Focus the screen's n-th input field, type, leave it.
+    public void Type(int index, string typed)
     {
-        InputField field = _root.GetComponentsInChildren<InputField>().First(i => i.text == shown);
+        InputField field = _root.GetComponentsInChildren<InputField>()[index];
         field.ActivateInputField();
         field.text = typed;
         field.DeactivateInputField();

@@ -1,12 +1,66 @@
 using System.IO;
+using System.Linq;
 using BrateVo;
+using Il2CppScheduleOne.Dialogue;
+using Il2CppScheduleOne.Levelling;
+using Il2CppScheduleOne.NPCs;
+using Il2CppScheduleOne.PlayerTasks;
+using Il2CppScheduleOne.Quests;
+using UnityEngine;
 using Xunit;
 
 namespace StrainONator.Tests;
 
 // Job 15: unlock requirements, Manny's invitation and phone handoff, registration and the developer shortcuts.
+[Collection(InWorldCollection.Name)]
 public class ProgressionTests
 {
+    [Fact]
+    public void MannyInvitesTakesThePhoneOnHisDeskAndTheAppRegistersTheAccount()
+    {
+        using var game = new InWorld();
+        foreach (Quest mission in QuestManager.Instance.DefaultQuests)
+        {
+            mission.Begin();
+            mission.Complete();
+        }
+        LevelManager levels = LevelManager.Instance;
+        levels.AddXP(levels.GetTotalXPForRank(new FullRank(ERank.Bagman, 1)) - levels.TotalXP);
+        game.Command("start son"); // for the three-ingredient mix: the Mixing Station's mix does not finish yet
+        game.World.RunFrames(120);
+        NPC manny = NPCManager.NPCRegistry.ToArray().Single(n => n.ID == "manny_oakfield");
+        manny.MSGConversation.SetOpen(true);
+        Assert.EndsWith("Bring your phone.", manny.MSGConversation._messageHistory.ToArray().Last().text);
+        Quest son = Quest.Quests.ToArray().Single(q => q.title == "Strain-O-Nator");
+        string Step() => son.Entries.ToArray().Single(e => e.State == EQuestState.Active).Title;
+        Assert.Equal("Talk to Manny", Step());
+
+        var talk = manny.GetComponent<DialogueController>();
+        manny.DialogueHandler.StartDialogue(talk._genericConversation);
+        game.World.RunFrames(1);
+        talk.Choices.ToArray().Single(c => c.ChoiceText == "I brought my phone" && c.Enabled).onChoosen.Invoke();
+        game.World.RunFrames(60);
+        Assert.Equal("Place your phone on Manny's Desk", TaskManager.Instance.CurrentTask._CurrentInstruction_k__BackingField);
+        Input.mousePosition = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f); // the desk's port, where the view is turned
+        Input.Press(KeyCode.Mouse0);
+        game.World.RunFrames(90);
+        Input.Release(KeyCode.Mouse0);
+        game.World.RunFrames(60 * 6);
+        Assert.StartsWith("The Network's a private group", DialogueCanvas.Instance.CurrentText);
+        manny.DialogueHandler.ChoiceSelected(0); // "Got it."
+        game.World.RunFrames(60);
+        Assert.Equal("Register in the Strain-O-Nator App", Step());
+
+        var app = SonApp.Open(game);
+        app.Type(0, "");
+        app.Click("Register & continue");
+        Assert.True(app.Shows("Enter a username to continue."));
+        app.Type(0, "Westville Chem");
+        app.Click("Register & continue");
+        Assert.True(app.Shows("WELCOME BACK"));
+        Assert.Equal(EQuestState.Completed, son.State);
+    }
+
     private static readonly SonSettings Rules = new(); // Bagman I, 2 employees, Heavenly made by hand, 60 min delay
     private static readonly SonUnlockProgress MadeHeavenly = SonUnlockRules.RecordProduction(new SonUnlockProgress(), 4, true);
 
@@ -39,7 +93,7 @@ public class ProgressionTests
     }
 
     [Fact]
-    public void MannyInvitesOnlyAfterTheDelayThenPhoneThenRegistration()
+    public void MannyInvitesOnlyAfterTheDelayAndNoStepIsSkipped()
     {
         SonUnlockProgress qualified = SonUnlockRules.Observe(MadeHeavenly, Rules, 100, 4, 1, 2);
         Assert.False(SonUnlockRules.InvitationDue(qualified, Rules, 159));
@@ -50,9 +104,6 @@ public class ProgressionTests
         Assert.True(invited.Invited);
         Assert.False(SonUnlockRules.InvitationDue(invited, Rules, 500));
         Assert.Throws<InvalidOperationException>(() => SonUnlockRules.Register(invited));
-
-        SonUnlockProgress registered = SonUnlockRules.Register(SonUnlockRules.CompletePhoneHandoff(invited));
-        Assert.Equal(new SonUnlockProgress(4, 100, true, true, true), registered);
         Assert.Throws<InvalidDataException>(() => SonUnlockRules.Validate(new SonUnlockProgress(Invited: true)));
     }
 
@@ -71,10 +122,9 @@ public class ProgressionTests
     }
 
     [Fact]
-    public void StartSonNeedsTheDeveloperConsoleAndOnlyInvites()
+    public void StartSonNeedsTheDeveloperConsoleAndKeepsARegistration()
     {
         Assert.Throws<InvalidOperationException>(() => SonDeveloperRules.Start(new SonUnlockProgress(), false, 10));
-        Assert.Equal(new SonUnlockProgress(-1, 10, true), SonDeveloperRules.Start(new SonUnlockProgress(), true, 10));
         var registered = new SonUnlockProgress(4, 5, true, true, true);
         Assert.Same(registered, SonDeveloperRules.Start(registered, true, 10));
         Assert.Equal(250, SonDeveloperRules.RequiredXP(750, 1000));
