@@ -1,6 +1,7 @@
 using System.Linq;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Money;
+using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.UI.Phone;
 using UnityEngine;
 using UnityEngine.UI;
@@ -52,12 +53,14 @@ public class PhoneAppTests
 
         app.Click("View Orders & Pickups");
         Assert.Equal(2, app.Texts().Count(t => t.StartsWith("Order SON")));
+        var shipping = NPCManager.NPCRegistry.ToArray().Single(n => n.ID == "strainonator.sons.shipping").MSGConversation;
+        Assert.Equal(2, shipping._messageHistory.ToArray().Count(m => m.text.Contains(" booked for Barn.")));
         app.Click("Register");
         Assert.True(app.Shows("No eligible samples in inventory."));
     }
 }
 
-// The SON app as the player sees it: found under the phone, opened by its home-screen icon, read through its texts.
+// The SON app as the player sees it: the phone taken out, the app opened by its home-screen icon, read through its texts.
 internal sealed class SonApp
 {
     private readonly InWorld _game;
@@ -71,6 +74,7 @@ internal sealed class SonApp
 
     public static SonApp Open(InWorld game)
     {
+        PlayerSingleton<Phone>.Instance.SetIsOpen(true);
         HomeScreen home = PlayerSingleton<HomeScreen>.Instance;
         Button icon = home.appIcons.ToArray().Single(b => b.GetComponentInChildren<Text>().text == "SON");
         Assert.True(icon.gameObject.activeInHierarchy && icon.interactable);
