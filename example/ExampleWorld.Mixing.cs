@@ -1,17 +1,13 @@
-// The parts of the game's scene that mixing, cooking and drying use: the mixing station's screen and the naming screen, the
-// products' drug types and the ingredients' effects, the shroom spawn's colony, the oven items of cocaine base and liquid meth,
-// the cauldron with its gasoline, and the drying rack.
+// The parts of the game's scene that mixing, cooking and drying use: the products' drug types and the ingredients' effects,
+// the shroom spawn's colony, the oven items of cocaine base and liquid meth, liquid meth's chemistry recipe, the cauldron with
+// its gasoline, and the drying rack.
 using Il2CppScheduleOne.Effects;
 using Il2CppScheduleOne.Growing;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.ObjectScripts;
 using Il2CppScheduleOne.Product;
 using Il2CppScheduleOne.StationFramework;
-using Il2CppScheduleOne.UI;
-using Il2CppScheduleOne.UI.Stations;
-using Il2CppTMPro;
 using UnityEngine;
-using UnityEngine.UI;
 
 public sealed partial class ExampleWorld
 {
@@ -43,29 +39,20 @@ public sealed partial class ExampleWorld
         spawn.ColonyPrefab._spawnDefinition = spawn;
         var cocaineBase = Il2CppScheduleOne.Registry.GetItem<QualityItemDefinition>("cocainebase");
         cocaineBase.StationItem = OvenItem("Cocaine Base", products.DefaultCocaine);
-        Il2CppScheduleOne.Registry.GetItem<LiquidMethDefinition>("liquidmeth").StationItem = OvenItem("Liquid Meth", products.DefaultMeth);
+        var liquidMeth = Il2CppScheduleOne.Registry.GetItem<LiquidMethDefinition>("liquidmeth");
+        liquidMeth.StationItem = OvenItem("Liquid Meth", products.DefaultMeth);
+        var meth = ScriptableObject.CreateInstance<StationRecipe>();
+        meth.RecipeID = meth.name = "liquidmeth";
+        meth.RecipeTitle = "Liquid Meth";
+        meth.Unlocked = meth.IsDiscovered = true;
+        foreach (var input in new[] { Il2CppScheduleOne.Registry.GetItem("pseudo"), Il2CppScheduleOne.Registry.GetItem("acid"), Define<StorableItemDefinition>("phosphorus", "Phosphorus") })
+            meth.Ingredients.Add(new StationRecipe.IngredientQuantity { Items = { input } });
+        meth.Product = new StationRecipe.ItemQuantity { Item = liquidMeth, Quantity = 10 };
         Station<Cauldron>("cauldron", "Cauldron", 2, 2).CocaineBaseDefinition = cocaineBase;
         Define<StorableItemDefinition>("gasoline", "Gasoline");
         Station<DryingRack>("dryingrack", "Drying Rack", 2, 1);
         ItemFilter_Dryable.DryableItemIDs.Add("cocaleaf");
         ItemFilter_Dryable.DryableItemIDs.Add(products.DefaultWeed.ID);
-
-        var mixing = Child(World.transform, "MixingStationInterface").AddComponent<MixingStationInterface>();
-        mixing._container = Ui<RectTransform>(mixing, "Container");
-        mixing.MainSlotContainer = Ui<RectTransform>(mixing._container, "Slots");
-        mixing.ProductSlotUI = Ui<ItemSlotUI>(mixing.MainSlotContainer, "Product");
-        mixing.IngredientSlotUI = Ui<ItemSlotUI>(mixing.MainSlotContainer, "Ingredient");
-        mixing.PreviewSlotUI = Ui<ItemSlotUI>(mixing.MainSlotContainer, "Preview");
-        mixing.OutputSlotUI = Ui<ItemSlotUI>(mixing._container, "Output");
-        mixing.BeginButton = Ui<Button>(mixing._container, "Begin");
-        mixing.InstructionLabel = Ui<TextMeshProUGUI>(mixing._container, "Instruction");
-        mixing.PreviewIcon = Ui<Image>(mixing._container, "Preview icon");
-        mixing.UnknownOutputIcon = Ui<RectTransform>(mixing._container, "Unknown output");
-        mixing.PreviewLabel = Ui<TextMeshProUGUI>(mixing._container, "Preview name");
-        mixing.PreviewPropertiesLabel = Ui<TextMeshProUGUI>(mixing._container, "Preview properties");
-        mixing.ProductPropertiesLabel = Ui<TextMeshProUGUI>(mixing._container, "Product properties");
-        mixing.gameObject.SetActive(false);
-        if (NewMixScreen.Instance == null) Child(World.transform, "NewMixScreen").AddComponent<NewMixScreen>();
     }
 
     private static GameObject Inactive(string name)
@@ -83,12 +70,5 @@ public sealed partial class ExampleWorld
         cookable.Product = product;
         item.Modules.Add(cookable);
         return item;
-    }
-
-    private static T Ui<T>(Component parent, string name) where T : Component
-    {
-        var part = Child(parent, name);
-        part.AddComponent<RectTransform>();
-        return part.GetComponent<T>() ?? part.AddComponent<T>();
     }
 }
