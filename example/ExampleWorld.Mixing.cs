@@ -1,13 +1,16 @@
 // The parts of the game's scene that mixing, cooking and drying use: the products' drug types and the ingredients' effects,
-// the shroom spawn's colony, the oven items of cocaine base and liquid meth, liquid meth's chemistry recipe, the cauldron with
-// its gasoline, and the drying rack.
+// the shroom spawn's colony, the oven items of cocaine base and liquid meth, liquid meth's chemistry recipe and the chemistry
+// station's screen, the cauldron with its gasoline, and the drying rack.
 using Il2CppScheduleOne.Effects;
 using Il2CppScheduleOne.Growing;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.ObjectScripts;
 using Il2CppScheduleOne.Product;
 using Il2CppScheduleOne.StationFramework;
+using Il2CppScheduleOne.UI.Stations;
+using Il2CppTMPro;
 using UnityEngine;
+using UnityEngine.UI;
 
 public sealed partial class ExampleWorld
 {
@@ -48,6 +51,21 @@ public sealed partial class ExampleWorld
         foreach (var input in new[] { Il2CppScheduleOne.Registry.GetItem("pseudo"), Il2CppScheduleOne.Registry.GetItem("acid"), Define<StorableItemDefinition>("phosphorus", "Phosphorus") })
             meth.Ingredients.Add(new StationRecipe.IngredientQuantity { Items = { input } });
         meth.Product = new StationRecipe.ItemQuantity { Item = liquidMeth, Quantity = 10 };
+        var chemistry = Child(World.transform, "ChemistryStationInterface").AddComponent<ChemistryStationInterface>();
+        chemistry.RecipeContainer = Child(chemistry, "Recipes").AddComponent<RectTransform>();
+        chemistry.RecipeEntryPrefab = Inactive("Recipe entry").AddComponent<StationRecipeEntry>();
+        chemistry.RecipeEntryPrefab.Button = chemistry.RecipeEntryPrefab.gameObject.AddComponent<Button>();
+        chemistry.RecipeEntryPrefab.TitleLabel = Child(chemistry.RecipeEntryPrefab, "Title").AddComponent<TextMeshProUGUI>();
+        chemistry.Recipes.Add(meth);
+        var entry = UnityEngine.Object.Instantiate(chemistry.RecipeEntryPrefab, chemistry.RecipeContainer);
+        entry.gameObject.SetActive(true);
+        entry.AssignRecipe(meth);
+        entry.Button.onClick.AddListener((System.Action)(() => chemistry.SetSelectedRecipe(entry)));
+        chemistry.recipeEntries.Add(entry);
+        chemistry.BeginButton = Child(chemistry, "Begin").AddComponent<Button>();
+        chemistry.BeginButton.onClick.AddListener((System.Action)chemistry.BeginTask);
+        chemistry.InstructionLabel = Child(chemistry, "Instruction").AddComponent<TextMeshProUGUI>();
+        chemistry.gameObject.SetActive(false);
         Station<Cauldron>("cauldron", "Cauldron", 2, 2).CocaineBaseDefinition = cocaineBase;
         Define<StorableItemDefinition>("gasoline", "Gasoline");
         Station<DryingRack>("dryingrack", "Drying Rack", 2, 1);

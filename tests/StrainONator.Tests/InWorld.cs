@@ -12,8 +12,9 @@ public sealed class InWorldCollection
     public const string Name = "In the example world";
 }
 
-// Loads example/'s world in this process as example/ does: the mod is started once (developer console and verbose
-// log on), each test loads the Main scene with a save folder of its own and leaves it; Log is what the console got.
+// Loads example/'s world in this process as example/ does: the mod is started once (developer console, verbose log and
+// Heavenly fresh liquid meth on), each test loads the Main scene with a save folder of its own and leaves it; Log is what
+// the console got.
 internal sealed class InWorld : System.IDisposable
 {
     private static readonly string Root = Directory.CreateTempSubdirectory("son-world-").FullName;
@@ -27,7 +28,10 @@ internal sealed class InWorld : System.IDisposable
         if (_mod == null)
         {
             Directory.CreateDirectory(Path.Combine(Root, "UserData"));
-            File.WriteAllText(Path.Combine(Root, "UserData", SettingsFile.Filename), SettingsFile.Render(ExampleHost.Developer));
+            // Fresh liquid meth cooks Heavenly (BaseLiquidMethQuality 4), as job 12 asks; the mod reads it only when it starts.
+            var settings = ExampleHost.Developer;
+            settings.BaseLiquidMethQuality = 4;
+            File.WriteAllText(Path.Combine(Root, "UserData", SettingsFile.Filename), SettingsFile.Render(settings));
             _mod = ExampleWorld.StartMod(Path.Combine(Root, "UserData"));
         }
         Save = Directory.CreateTempSubdirectory("son-save-").FullName;

@@ -1,4 +1,5 @@
-// Stand-in for Il2CppScheduleOne.ObjectScripts.ChemistryStation: a placed chemistry station with ingredient slots, an output slot and its cook operation.
+// Stand-in for Il2CppScheduleOne.ObjectScripts.ChemistryStation: a placed chemistry station with ingredient slots, an output slot and its cook
+// operation, which cooks a game minute at a time and then puts the recipe's product in the output slot.
 using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Management;
@@ -52,6 +53,36 @@ public class ChemistryStation : Il2CppScheduleOne.EntityFramework.GridItem, IIte
         }
         return OutputSlot.ItemInstance.CanStackWith(output, false)
             && OutputSlot.Quantity + output.Quantity <= output.Definition.StackLimit;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Use() => Il2CppScheduleOne.UI.Stations.ChemistryStationInterface.Instance?.Open(this);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SendCookOperation(ChemistryCookOperation operation) => CurrentCookOperation = operation;
+
+    private int _lastMinute = -1;
+
+    private void Update()
+    {
+        for (var minutes = Il2CppScheduleOne.GameTime.MinutePass.Since(ref _lastMinute); minutes > 0; minutes--)
+        {
+            OnMinPass();
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnMinPass()
+    {
+        if (CurrentCookOperation == null)
+        {
+            return;
+        }
+        CurrentCookOperation.CurrentTime++;
+        if (CurrentCookOperation.IsComplete())
+        {
+            RpcLogic___FinalizeOperation_2166136261();
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,4 +1,5 @@
-// Stand-in for Il2CppScheduleOne.PlayerTasks.UseChemistryStationTask: the task that runs a recipe at a chemistry station with the removed ingredients.
+// Stand-in for Il2CppScheduleOne.PlayerTasks.UseChemistryStationTask: the task that runs a recipe at a chemistry station with the removed
+// ingredients; done, the station starts cooking them.
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.ObjectScripts;
 using Il2CppScheduleOne.StationFramework;
@@ -21,5 +22,31 @@ public class UseChemistryStationTask : Task
     {
         Station = station;
         Recipe = recipe;
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public override void Success()
+    {
+        if (Station != null && Recipe != null && Station.CurrentCookOperation == null && Recipe.DoIngredientsSatisfy(Station.GetIngredients()))
+        {
+            var used = new Il2CppSystem.Collections.Generic.List<ItemInstance>();
+            foreach (var group in Recipe.Ingredients)
+            {
+                var needed = group.Quantity;
+                foreach (var slot in Station.IngredientSlots)
+                {
+                    if (needed > 0 && slot.ItemInstance != null && group.Items.ToArray().Any(i => i?.ID == slot.ItemInstance.Definition.ID))
+                    {
+                        var take = Math.Min(needed, slot.Quantity);
+                        used.Add(slot.ItemInstance.GetCopy(take));
+                        slot.ChangeQuantity(-take, false);
+                        needed -= take;
+                    }
+                }
+            }
+            RemovedIngredients = used.ToArray();
+            Station.SendCookOperation(new ChemistryCookOperation(Recipe, Recipe.CalculateQuality(used), UnityEngine.Color.white, 1f));
+        }
+        base.Success();
     }
 }
