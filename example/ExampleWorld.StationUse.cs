@@ -1,7 +1,8 @@
 // The scene parts that using a station needs: the player's network object, camera and movement, the task manager,
-// the slot UI manager with its slot prefab, the mixing and packaging stations' screens, the naming screen and the cursor.
+// the hotbar's slot UIs, the slot UI manager with its slot prefab, the mixing and packaging stations' screens, the naming screen and the cursor.
 using Il2CppFishNet.Object;
 using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.Growing;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.PlayerTasks;
 using Il2CppScheduleOne.UI;
@@ -15,6 +16,7 @@ public sealed partial class ExampleWorld
 {
     private void StationUse(GameObject player)
     {
+        StationItems();
         player.AddComponent<NetworkObject>();
         player.AddComponent<PlayerCamera>().Camera = Child(player.transform, "Camera").AddComponent<Camera>();
         player.AddComponent<PlayerMovement>();
@@ -25,6 +27,8 @@ public sealed partial class ExampleWorld
         items.Canvas = ui.AddComponent<Canvas>();
         items.ItemSlotUIPrefab = SlotUI(ui.transform, "ItemSlotUI");
         items.ItemSlotUIPrefab.gameObject.SetActive(false);
+        var hud = Child(ui.transform, "HUD").AddComponent<HUD>();
+        hud.slotUIs = Enumerable.Range(1, PlayerInventory.INVENTORY_SLOT_COUNT).Select(i => SlotUI(hud.transform, "Hotbar slot " + i)).ToArray();
         var mixing = Child(ui.transform, "MixingStationInterface").AddComponent<MixingStationInterface>();
         mixing._container = Child(mixing, "Container").AddComponent<RectTransform>();
         mixing.MainSlotContainer = Child(mixing._container, "Slots").AddComponent<RectTransform>();
@@ -58,6 +62,15 @@ public sealed partial class ExampleWorld
         var screen = naming.AddComponent<NewMixScreen>();
         screen.nameInputField = nameField;
         screen.confirmButton = confirm;
+        confirm.onClick.AddListener((System.Action)screen.ConfirmButtonClicked);
+    }
+
+    // What the game's items hold that the stations use.
+    private static void StationItems()
+    {
+        var spawn = Il2CppScheduleOne.Registry.GetItem("shroomspawn").Cast<ShroomSpawnDefinition>();
+        spawn.ColonyPrefab = new GameObject("Shroom Colony").AddComponent<ShroomColony>();
+        spawn.ColonyPrefab._spawnDefinition = spawn;
     }
 
     // A slot's UI as the game's prefab has it: a rect, its label and the item shown in it.

@@ -14,12 +14,6 @@ public class NewMixScreen : Il2CppScheduleOne.DevUtilities.Singleton<NewMixScree
     public Il2CppTMPro.TMP_InputField nameInputField;
     public UnityEngine.UI.Button confirmButton;
 
-    protected override void Awake()
-    {
-        base.Awake();
-        confirmButton?.onClick.AddListener((System.Action)ConfirmButtonClicked);
-    }
-
     public void ConfirmButtonClicked()
     {
         if (!IsOpen || string.IsNullOrWhiteSpace(nameInputField?.text))
