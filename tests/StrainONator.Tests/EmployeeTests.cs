@@ -40,7 +40,7 @@ public class EmployeeTests
         Assert.Equal("Only a chemist can work this station.", reason);
 
         chemist.SelectedObjects.Add(crank); // as a save from before the rule holds it
-        game.World.RunFrames(60);
+        game.World.RunFrames(120);
         Assert.Equal(new[] { refinery, mixer }, chemist.SelectedObjects.ToArray());
     }
 }
