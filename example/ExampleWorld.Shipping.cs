@@ -1,5 +1,5 @@
-// The scene's parts that shipping and employees use: the HUD's inventory slots and the storage menu on the UI, a chemist
-// and a botanist working at the barn, the management clipboard's rows and the option lists employees are offered.
+// The scene's parts that shipping and employees use: the storage menu on the UI (the HUD's slots are the station-use
+// part's), a chemist and a botanist working at the barn, the management clipboard's rows and the option lists employees are offered.
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Employees;
 using Il2CppScheduleOne.Management;
@@ -14,14 +14,6 @@ public sealed partial class ExampleWorld
     private void BuildShipping()
     {
         var canvas = Singleton<ItemUIManager>.Instance.Canvas;
-        var hud = Child(canvas, "HUD").AddComponent<HUD>();
-        var carried = Player.Local.GetComponent<PlayerInventory>().GetAllInventorySlots().ToArray();
-        hud.SlotUIs = carried.Select(slot =>
-        {
-            var ui = SlotUI(hud.transform, "Slot");
-            ui.AssignSlot(slot);
-            return ui;
-        }).ToArray();
         var menu = Child(canvas, "StorageMenu").AddComponent<StorageMenu>();
         menu.SlotsUIs = Enumerable.Range(0, 20).Select(_ => SlotUI(menu.transform, "Slot")).ToArray();
         menu.gameObject.SetActive(false);

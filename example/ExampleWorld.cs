@@ -184,8 +184,8 @@ public sealed partial class ExampleWorld
         Contact<Dealer>("benji_coleman", "Benji", "Coleman").RelationData.Connections.Add(Contact<NPC>("kyle_cooley", "Kyle", "Cooley"));
         Contact<Supplier>("albert_hoover", "Albert", "Hoover").RelationData.Connections.Add(Contact<NPC>("peter_file", "Peter", "File"));
         world.AddComponent<DarkMarket>();
-        BuildPhone();
         BuildShipping();
+        BuildPhone();
         Directory.CreateDirectory(save);
         world.AddComponent<SaveManager>();
         world.AddComponent<LoadManager>().QueueLoadRequest(new SaveInfo { SavePath = Path.GetFullPath(save) });
@@ -260,6 +260,7 @@ public sealed partial class ExampleWorld
     {
         var prefab = new GameObject(name);
         prefab.SetActive(false);
+        UnityEngine.Object.DontDestroyOnLoad(prefab); // a prefab is an asset: it outlives the scene
         var station = prefab.AddComponent<T>();
         station.BoundingCollider = prefab.AddComponent<BoxCollider>();
         station.BoundingCollider.size = new Vector3(width * 0.5f, 1f, length * 0.5f);
