@@ -1,8 +1,8 @@
-// The scene parts that using a station needs: the player's network object, camera and movement, the task manager,
-// the hotbar's slot UIs, the slot UI manager with its slot prefab, the mixing and packaging stations' screens, the naming screen and the cursor.
+// The scene parts that using a station needs: the player's network object, camera and movement, the task manager, the
+// hotbar's slot UIs, the slot UI manager with its slot prefab, the packaging station's screen, the cursor, the mixing
+// station screen's begin button, plus and arrow, its slots' labels, and the naming screen's name field and confirm button.
 using Il2CppFishNet.Object;
 using Il2CppScheduleOne.DevUtilities;
-using Il2CppScheduleOne.Growing;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.PlayerTasks;
 using Il2CppScheduleOne.UI;
@@ -16,7 +16,6 @@ public sealed partial class ExampleWorld
 {
     private void StationUse(GameObject player)
     {
-        StationItems();
         player.AddComponent<NetworkObject>();
         player.AddComponent<PlayerCamera>().Camera = Child(player.transform, "Camera").AddComponent<Camera>();
         player.AddComponent<PlayerMovement>();
@@ -29,24 +28,15 @@ public sealed partial class ExampleWorld
         items.ItemSlotUIPrefab.gameObject.SetActive(false);
         var hud = Child(ui.transform, "HUD").AddComponent<HUD>();
         hud.slotUIs = Enumerable.Range(1, PlayerInventory.INVENTORY_SLOT_COUNT).Select(i => SlotUI(hud.transform, "Hotbar slot " + i)).ToArray();
-        var mixing = Child(ui.transform, "MixingStationInterface").AddComponent<MixingStationInterface>();
-        mixing._container = Child(mixing, "Container").AddComponent<RectTransform>();
-        mixing.MainSlotContainer = Child(mixing._container, "Slots").AddComponent<RectTransform>();
+        var mixing = MixingStationInterface.Instance;
         Child(mixing.MainSlotContainer, "Plus").AddComponent<RectTransform>();
         Child(mixing.MainSlotContainer, "Arrow").AddComponent<RectTransform>();
-        mixing.ProductSlotUI = SlotUI(mixing.MainSlotContainer, "ProductSlot");
-        mixing.IngredientSlotUI = SlotUI(mixing.MainSlotContainer, "IngredientSlot");
-        mixing.PreviewSlotUI = SlotUI(mixing.MainSlotContainer, "PreviewSlot");
-        mixing.OutputSlotUI = SlotUI(mixing._container, "OutputSlot");
-        mixing.PreviewIcon = Child(mixing.PreviewSlotUI, "Icon").AddComponent<Image>();
-        mixing.UnknownOutputIcon = Child(mixing.PreviewSlotUI, "Unknown").AddComponent<RectTransform>();
-        mixing.PreviewLabel = Child(mixing._container, "Preview").AddComponent<TextMeshProUGUI>();
-        mixing.PreviewPropertiesLabel = Child(mixing._container, "Preview properties").AddComponent<TextMeshProUGUI>();
-        mixing.ProductPropertiesLabel = Child(mixing._container, "Product properties").AddComponent<TextMeshProUGUI>();
-        mixing.InstructionLabel = Child(mixing._container, "Instruction").AddComponent<TextMeshProUGUI>();
-        mixing.BeginButton = Child(mixing._container, "Begin").AddComponent<Button>();
+        foreach (var slot in new[] { mixing.ProductSlotUI, mixing.IngredientSlotUI, mixing.PreviewSlotUI, mixing.OutputSlotUI })
+        {
+            slot.Rect = slot.GetComponent<RectTransform>();
+            Child(slot, "Label").AddComponent<TextMeshProUGUI>();
+        }
         mixing.BeginButton.onClick.AddListener((System.Action)mixing.BeginButtonPressed);
-        mixing.gameObject.SetActive(false);
         var packaging = Child(ui.transform, "PackagingStationCanvas").AddComponent<PackagingStationCanvas>();
         packaging.PackagingSlotUI = SlotUI(packaging.transform, "PackagingSlot");
         packaging.ProductSlotUI = SlotUI(packaging.transform, "ProductSlot");
@@ -56,21 +46,10 @@ public sealed partial class ExampleWorld
         packaging.InstructionLabel = Child(packaging, "Instruction").AddComponent<TextMeshProUGUI>();
         packaging.BeginButton.onClick.AddListener((System.Action)packaging.BeginButtonPressed);
         packaging.gameObject.SetActive(false);
-        var naming = Child(ui.transform, "NewMixScreen");
-        var nameField = Child(naming.transform, "Name").AddComponent<TMP_InputField>();
-        var confirm = Child(naming.transform, "Confirm").AddComponent<Button>();
-        var screen = naming.AddComponent<NewMixScreen>();
-        screen.nameInputField = nameField;
-        screen.confirmButton = confirm;
-        confirm.onClick.AddListener((System.Action)screen.ConfirmButtonClicked);
-    }
-
-    // What the game's items hold that the stations use.
-    private static void StationItems()
-    {
-        var spawn = Il2CppScheduleOne.Registry.GetItem("shroomspawn").Cast<ShroomSpawnDefinition>();
-        spawn.ColonyPrefab = new GameObject("Shroom Colony").AddComponent<ShroomColony>();
-        spawn.ColonyPrefab._spawnDefinition = spawn;
+        var screen = NewMixScreen.Instance;
+        screen.nameInputField = Child(screen, "Name").AddComponent<TMP_InputField>();
+        screen.confirmButton = Child(screen, "Confirm").AddComponent<Button>();
+        screen.confirmButton.onClick.AddListener((System.Action)screen.ConfirmButtonClicked);
     }
 
     // A slot's UI as the game's prefab has it: a rect, its label and the item shown in it.

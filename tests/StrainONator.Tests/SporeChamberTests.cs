@@ -1,20 +1,50 @@
 using System.IO;
 using BrateVo;
+using Il2CppScheduleOne.ObjectScripts;
+using Il2CppScheduleOne.UI;
+using Il2CppScheduleOne.UI.Stations;
 using Xunit;
 
 namespace StrainONator.Tests;
 
 // Job 7: the Spore-O-Nator takes a matching syringe per side and two mixers and yields two prototypes.
+[Collection(InWorldCollection.Name)]
 public class SporeChamberTests
 {
     private static readonly StrainRecord Spores = new() { Kind = StrainKind.Spores, BaseId = "sporesyringe", Name = "Shroom" };
 
     [Fact]
-    public void OnlySporeSyringesMixAndTheIngredientIsAppended()
+    public void ASyringePerSideAndTwoBananasBlendIntoTwoPrototypesOfTheNamedStrain()
     {
-        StrainRecord next = SporeChamberRules.Next(Spores, "banana");
-        Assert.Equal(new[] { "banana" }, next.Ingredients);
-        Assert.NotEqual(Spores.Key, next.Key);
+        using var game = new InWorld();
+        using var unlocked = StationUse.Unlocked(game);
+        game.Command("give sporesyringe 2");
+        game.Command("give banana 2");
+        var chamber = PlacingTests.Place("strainonator.sporechamber", 0).Cast<MixingStation>();
+        game.World.RunFrames(10);
+        chamber.IntObj.StartInteract();
+        var panel = MixingStationInterface.Instance;
+        StationUse.Drag("sporesyringe", panel.ProductSlotUI, 1);
+        StationUse.Drag("banana", panel.MainSlotContainer.Find("SporeChamberIngredientSlot").GetComponent<ItemSlotUI>());
+        game.World.RunFrames(60);
+        Assert.False(panel.BeginButton.interactable);
+        Assert.Equal("Add a matching full syringe to the right slot.", panel.InstructionLabel.text);
+
+        StationUse.Drag("sporesyringe", panel.IngredientSlotUI);
+        game.World.RunFrames(120);
+        Assert.True(panel.BeginButton.interactable);
+        panel.BeginButton.onClick.Invoke();
+        StationUse.Name("Blue Shroom");
+        game.World.RunFrames(60 * 21);
+
+        Assert.Equal(2, chamber.OutputSlot.Quantity);
+        Assert.Equal("Blue Shroom Spore Prototype", chamber.OutputSlot.ItemInstance.Definition.Name);
+        Assert.Equal(0, chamber.ProductSlot.Quantity + chamber.MixerSlot.Quantity);
+    }
+
+    [Fact]
+    public void OnlySporeSyringesMix()
+    {
         Assert.Throws<InvalidOperationException>(() => SporeChamberRules.Next(Spores with { Kind = StrainKind.Weed, BaseId = "ogkushseed" }, "banana"));
     }
 
