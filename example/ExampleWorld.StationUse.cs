@@ -1,6 +1,6 @@
 // The scene parts that using a station needs: the player's network object, camera and movement, the task manager, the
-// hotbar's slot UIs, the slot UI manager with its slot prefab, the packaging station's screen, the cursor, the mixing
-// station screen's begin button, plus and arrow, its slots' labels, and the naming screen's name field and confirm button.
+// hotbar's slot UIs, the slot UI manager with its slot prefab, the cursor, the mixing and packaging stations' screens,
+// and the naming screen with its name field and confirm button.
 using Il2CppFishNet.Object;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.PlayerScripts;
@@ -28,15 +28,24 @@ public sealed partial class ExampleWorld
         items.ItemSlotUIPrefab.gameObject.SetActive(false);
         var hud = Child(ui.transform, "HUD").AddComponent<HUD>();
         hud.slotUIs = Enumerable.Range(1, PlayerInventory.INVENTORY_SLOT_COUNT).Select(i => SlotUI(hud.transform, "Hotbar slot " + i)).ToArray();
-        var mixing = MixingStationInterface.Instance;
+        var mixing = Child(ui.transform, "MixingStationInterface").AddComponent<MixingStationInterface>();
+        mixing._container = Child(mixing, "Container").AddComponent<RectTransform>();
+        mixing.MainSlotContainer = Child(mixing._container, "Slots").AddComponent<RectTransform>();
         Child(mixing.MainSlotContainer, "Plus").AddComponent<RectTransform>();
         Child(mixing.MainSlotContainer, "Arrow").AddComponent<RectTransform>();
-        foreach (var slot in new[] { mixing.ProductSlotUI, mixing.IngredientSlotUI, mixing.PreviewSlotUI, mixing.OutputSlotUI })
-        {
-            slot.Rect = slot.GetComponent<RectTransform>();
-            Child(slot, "Label").AddComponent<TextMeshProUGUI>();
-        }
+        mixing.ProductSlotUI = SlotUI(mixing.MainSlotContainer, "ProductSlot");
+        mixing.IngredientSlotUI = SlotUI(mixing.MainSlotContainer, "IngredientSlot");
+        mixing.PreviewSlotUI = SlotUI(mixing.MainSlotContainer, "PreviewSlot");
+        mixing.OutputSlotUI = SlotUI(mixing._container, "OutputSlot");
+        mixing.PreviewIcon = Child(mixing.PreviewSlotUI, "Icon").AddComponent<Image>();
+        mixing.UnknownOutputIcon = Child(mixing.PreviewSlotUI, "Unknown").AddComponent<RectTransform>();
+        mixing.PreviewLabel = Child(mixing._container, "Preview").AddComponent<TextMeshProUGUI>();
+        mixing.PreviewPropertiesLabel = Child(mixing._container, "Preview properties").AddComponent<TextMeshProUGUI>();
+        mixing.ProductPropertiesLabel = Child(mixing._container, "Product properties").AddComponent<TextMeshProUGUI>();
+        mixing.InstructionLabel = Child(mixing._container, "Instruction").AddComponent<TextMeshProUGUI>();
+        mixing.BeginButton = Child(mixing._container, "Begin").AddComponent<Button>();
         mixing.BeginButton.onClick.AddListener((System.Action)mixing.BeginButtonPressed);
+        mixing.gameObject.SetActive(false);
         var packaging = Child(ui.transform, "PackagingStationCanvas").AddComponent<PackagingStationCanvas>();
         packaging.PackagingSlotUI = SlotUI(packaging.transform, "PackagingSlot");
         packaging.ProductSlotUI = SlotUI(packaging.transform, "ProductSlot");
@@ -46,7 +55,7 @@ public sealed partial class ExampleWorld
         packaging.InstructionLabel = Child(packaging, "Instruction").AddComponent<TextMeshProUGUI>();
         packaging.BeginButton.onClick.AddListener((System.Action)packaging.BeginButtonPressed);
         packaging.gameObject.SetActive(false);
-        var screen = NewMixScreen.Instance;
+        var screen = Child(ui.transform, "NewMixScreen").AddComponent<NewMixScreen>();
         screen.nameInputField = Child(screen, "Name").AddComponent<TMP_InputField>();
         screen.confirmButton = Child(screen, "Confirm").AddComponent<Button>();
         screen.confirmButton.onClick.AddListener((System.Action)screen.ConfirmButtonClicked);
