@@ -4,8 +4,12 @@ using BrateVo;
 using Il2CppScheduleOne.Dialogue;
 using Il2CppScheduleOne.Levelling;
 using Il2CppScheduleOne.NPCs;
+using Il2CppScheduleOne.ObjectScripts;
 using Il2CppScheduleOne.PlayerTasks;
 using Il2CppScheduleOne.Quests;
+using Il2CppScheduleOne.UI;
+using Il2CppScheduleOne.UI.Items;
+using Il2CppScheduleOne.UI.Stations;
 using UnityEngine;
 using Xunit;
 
@@ -26,7 +30,22 @@ public class ProgressionTests
         }
         LevelManager levels = LevelManager.Instance;
         levels.AddXP(levels.GetTotalXPForRank(new FullRank(ERank.Bagman, 1)) - levels.TotalXP);
-        game.Command("start son"); // for the three-ingredient mix: the Mixing Station's mix does not finish yet
+        var station = PlacingTests.Place("mixingstation", 20).Cast<MixingStation>();
+        foreach (string item in new[] { "ogkush", "banana", "cuke", "paracetamol" }) game.Command("give " + item);
+        string product = "ogkush";
+        foreach (var (mixer, name) in new[] { ("banana", "Kush One"), ("cuke", "Kush Two"), ("paracetamol", "Kush Three") })
+        {
+            station.Use();
+            StationUse.Drag(product, MixingStationInterface.Instance.ProductSlotUI);
+            StationUse.Drag(mixer, MixingStationInterface.Instance.IngredientSlotUI);
+            MixingStationInterface.Instance.BeginButton.onClick.Invoke();
+            StationUse.Name(name);
+            game.World.RunFrames(60 * 16); // 15 game minutes of mixing
+            product = station.OutputSlot.ItemInstance.Definition.ID;
+            ItemUIManager.Instance.SlotClicked(MixingStationInterface.Instance.OutputSlotUI);
+            ItemUIManager.Instance.SlotClicked(HUD.Instance.slotUIs.First(ui => ui.assignedSlot.ItemInstance == null));
+            MixingStationInterface.Instance.Close();
+        }
         game.World.RunFrames(120);
         NPC manny = NPCManager.NPCRegistry.ToArray().Single(n => n.ID == "manny_oakfield");
         manny.MSGConversation.SetOpen(true);
