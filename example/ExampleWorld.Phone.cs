@@ -18,8 +18,7 @@ public sealed partial class ExampleWorld
         phone.phoneModel = Child(phone, "Phone model");
         Model(phone.phoneModel.transform, "Body", "Phone case");
         Model(phone.phoneModel.transform, "Screen", "Phone screen");
-        var home = Child(phone, "HomeScreen").AddComponent<HomeScreen>();
-        Child(home, "Clock").AddComponent<Text>().text = "12:00";
+        Child(phone, "HomeScreen").AddComponent<HomeScreen>();
         var messages = Child(phone, "Messages").AddComponent<MessagesApp>();
         messages.conversationContainer = Child(messages, "Conversations").AddComponent<RectTransform>();
         messages.conversationContainerPrefab = new GameObject("Conversation");
