@@ -1,6 +1,6 @@
-// The parts of the game's scene that mixing, cooking and drying use: the products' drug types and the ingredients' effects,
-// the shroom spawn's colony, the oven items of cocaine base and liquid meth, liquid meth's chemistry recipe and the chemistry
-// station's screen, the cauldron with its gasoline, and the drying rack.
+// The parts of the game's scene that mixing, cooking and drying use: the items' drug types and icons, the ingredients'
+// effects, the shroom spawn's colony, the oven items of cocaine base and liquid meth, liquid meth's chemistry recipe and the
+// chemistry station's screen, the cauldron with its gasoline, and the drying rack.
 using Il2CppScheduleOne.Effects;
 using Il2CppScheduleOne.Growing;
 using Il2CppScheduleOne.ItemFramework;
@@ -17,11 +17,14 @@ public sealed partial class ExampleWorld
     private void BuildMixing()
     {
         var products = ProductManager.Instance;
-        foreach (var (product, type) in new (ProductDefinition, EDrugType)[] { (products.DefaultWeed, EDrugType.Marijuana),
-            (products.DefaultMeth, EDrugType.Methamphetamine), (products.DefaultCocaine, EDrugType.Cocaine),
-            (Il2CppScheduleOne.Registry.GetItem<ShroomDefinition>("shroom"), EDrugType.Shrooms) })
+        foreach (var (product, type, colour) in new (ProductDefinition, EDrugType, Color)[] {
+            (products.DefaultWeed, EDrugType.Marijuana, new Color(.3f, .6f, .2f)),
+            (products.DefaultMeth, EDrugType.Methamphetamine, new Color(.8f, .9f, 1f)),
+            (products.DefaultCocaine, EDrugType.Cocaine, Color.white),
+            (Il2CppScheduleOne.Registry.GetItem<ShroomDefinition>("shroom"), EDrugType.Shrooms, new Color(.6f, .4f, .3f)) })
         {
             product.DrugTypes.Add(type);
+            product.Icon = Icon(product.Name, colour);
             products.AllProducts.Add(product);
             products.DefaultKnownProducts.Add(product);
         }
@@ -37,6 +40,7 @@ public sealed partial class ExampleWorld
             if (!products.ValidMixIngredients.Contains(ingredient)) products.ValidMixIngredients.Add(ingredient);
         }
 
+        Il2CppScheduleOne.Registry.GetItem("pseudo").Icon = Icon("Pseudo", Color.white);
         var spawn = Il2CppScheduleOne.Registry.GetItem<ShroomSpawnDefinition>("shroomspawn");
         spawn.ColonyPrefab = Inactive("Shroom Colony").AddComponent<ShroomColony>();
         spawn.ColonyPrefab._spawnDefinition = spawn;
@@ -44,11 +48,13 @@ public sealed partial class ExampleWorld
         cocaineBase.StationItem = OvenItem("Cocaine Base", products.DefaultCocaine);
         var liquidMeth = Il2CppScheduleOne.Registry.GetItem<LiquidMethDefinition>("liquidmeth");
         liquidMeth.StationItem = OvenItem("Liquid Meth", products.DefaultMeth);
+        liquidMeth.Icon = Icon("Liquid Meth", new Color(1f, .8f, .2f));
         var meth = ScriptableObject.CreateInstance<StationRecipe>();
         meth.RecipeID = meth.name = "liquidmeth";
         meth.RecipeTitle = "Liquid Meth";
         meth.Unlocked = meth.IsDiscovered = true;
-        foreach (var input in new[] { Il2CppScheduleOne.Registry.GetItem("pseudo"), Il2CppScheduleOne.Registry.GetItem("acid"), Define<StorableItemDefinition>("phosphorus", "Phosphorus") })
+        var phosphorus = Define<StorableItemDefinition>("phosphorus", "Phosphorus");
+        foreach (var input in new[] { Il2CppScheduleOne.Registry.GetItem("pseudo"), Il2CppScheduleOne.Registry.GetItem("acid"), phosphorus })
             meth.Ingredients.Add(new StationRecipe.IngredientQuantity { Items = { input } });
         meth.Product = new StationRecipe.ItemQuantity { Item = liquidMeth, Quantity = 10 };
         var chemistry = Child(World.transform, "ChemistryStationInterface").AddComponent<ChemistryStationInterface>();
@@ -73,11 +79,24 @@ public sealed partial class ExampleWorld
         ItemFilter_Dryable.DryableItemIDs.Add(products.DefaultWeed.ID);
     }
 
+    // A prefab: inactive, and an asset that outlives the scene.
     private static GameObject Inactive(string name)
     {
         var prefab = new GameObject(name);
         prefab.SetActive(false);
+        UnityEngine.Object.DontDestroyOnLoad(prefab);
         return prefab;
+    }
+
+    // An item's icon: placeholder art, one colour.
+    private static Sprite Icon(string name, Color colour)
+    {
+        var texture = new Texture2D(32, 32);
+        texture.SetPixels32(Enumerable.Repeat((Color32)colour, 32 * 32).ToArray());
+        texture.Apply();
+        var sprite = Sprite.Create(texture, new Rect(0, 0, 32, 32), new Vector2(0.5f, 0.5f), 100f);
+        sprite.name = name + "_Icon";
+        return sprite;
     }
 
     // What an item becomes in the lab oven.

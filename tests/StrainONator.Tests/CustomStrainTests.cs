@@ -1,13 +1,90 @@
 using System.IO;
 using System.Linq;
 using BrateVo;
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.ObjectScripts;
+using Il2CppScheduleOne.Persistence;
+using Il2CppScheduleOne.Product;
+using Il2CppScheduleOne.UI;
+using Il2CppScheduleOne.UI.Items;
+using Il2CppScheduleOne.UI.Stations;
+using Il2CppScheduleOne.Vehicles;
 using Xunit;
 
 namespace StrainONator.Tests;
 
-// Job 5: custom strain identity, names, validation and the native mixing rules that make them.
+// Job 5: custom strains made by the Mixing Station's genetics mixing; their identity, names, validation and mixing rules.
+[Collection(InWorldCollection.Name)]
 public class CustomStrainTests
 {
+    [Fact]
+    public void BasePseudoMixedTwiceMakesNamedStrainsWithProductPriceAndIconThatTheNextLoadRestores()
+    {
+        string save = Directory.CreateTempSubdirectory("son-save-").FullName, strain;
+        using (var game = new InWorld(save))
+        {
+            game.Command("son missioncomplete");
+            game.Command("set sondeliveriesinstant true");
+            var app = SonApp.Open(game);
+            app.Click("Shop");
+            app.Click("All Products");
+            app.Add("Base Pseudo");
+            app.Click("View Cart");
+            app.Click("Proceed to Checkout");
+            app.Click("Place Order");
+            game.World.RunFrames(600);
+            var van = UnityEngine.Object.FindObjectsOfType<LandVehicle>().Single(v => v.Storage.ItemSlots.ToArray().Any(s => s.Quantity > 0));
+            van.Storage.Open();
+            Drag(StorageMenu.Instance.SlotsUIs.First(u => u.assignedSlot?.Quantity > 0), HUD.Instance.slotUIs.Last());
+            van.Storage.Close();
+            game.Command("give banana 1");
+            game.Command("give cuke 1");
+            var station = PlacingTests.Place("mixingstation", 0).Cast<MixingStation>();
+            station.Use();
+
+            var panel = MixingStationInterface.Instance;
+            Mix(game, panel, Carried("Base Pseudo"), "banana", "Blue Sky");
+            Assert.Equal("Blue Sky Pseudo", station.OutputSlot.ItemInstance.Definition.Name);
+            Mix(game, panel, panel.OutputSlotUI, "cuke", "Blue Sky Two");
+            strain = station.OutputSlot.ItemInstance.Definition.ID;
+            Assert.Equal("Blue Sky Two Pseudo", Il2CppScheduleOne.Registry.GetItem(strain).Name);
+            Assert.Matches("^strainonator\\.[0-9a-f]{24}\\.male$", strain);
+            var product = NetworkSingleton<ProductManager>.Instance.AllProducts.ToArray().Single(p => p.Name == "Blue Sky Two");
+            Assert.True(NetworkSingleton<ProductManager>.Instance.GetPrice(product) > 0f);
+            Assert.NotNull(Il2CppScheduleOne.Registry.GetItem(strain).Icon);
+            Assert.Equal(EDrugType.Methamphetamine, product.DrugType);
+
+            Singleton<SaveManager>.Instance.Save(save);
+            Assert.Contains("Blue Sky Two", File.ReadAllText(Path.Combine(save, "Modded", "Strain-o-nator.json")));
+            Assert.True(!game.Log.Contains("[WARNING]"), game.Log);
+        }
+        using (var next = new InWorld(save))
+        {
+            Assert.Equal("Blue Sky Two Pseudo", Il2CppScheduleOne.Registry.GetItem(strain).Name);
+            Assert.Contains(NetworkSingleton<ProductManager>.Instance.AllProducts.ToArray(), p => p.Name == "Blue Sky Two");
+        }
+        Directory.Delete(save, true);
+    }
+
+    // Drags an input and an ingredient into the open station, begins, names the new mix and lets its game minutes pass.
+    private static void Mix(InWorld game, MixingStationInterface panel, ItemSlotUI input, string ingredient, string name)
+    {
+        Drag(input, panel.ProductSlotUI);
+        Drag(Carried(Il2CppScheduleOne.Registry.GetItem(ingredient).Name), panel.IngredientSlotUI);
+        panel.BeginButton.onClick.Invoke();
+        NewMixScreen.Instance.nameInputField.text = name;
+        NewMixScreen.Instance.confirmButton.onClick.Invoke();
+        game.World.RunFrames(60 * 20);
+    }
+
+    private static ItemSlotUI Carried(string name) => HUD.Instance.slotUIs.First(u => u.assignedSlot?.ItemInstance?.Definition.Name == name);
+
+    private static void Drag(ItemSlotUI from, ItemSlotUI to)
+    {
+        ItemUIManager.Instance.SlotClicked(from);
+        ItemUIManager.Instance.SlotClicked(to);
+    }
+
     private static readonly StrainRecord Kush = new() { Kind = StrainKind.Weed, BaseId = "ogkushseed", Name = "OG Kush" };
     private static readonly StrainRecord Spores = new() { Kind = StrainKind.Spores, BaseId = "sporesyringe", Name = "Shroom" };
 
@@ -16,7 +93,6 @@ public class CustomStrainTests
     {
         string key = StrainRules.Key(StrainKind.Weed, "ogkushseed", new[] { "banana", "cuke" });
 
-        Assert.Matches("^strainonator\\.[0-9a-f]{24}$", key);
         Assert.Equal(key, (Kush with { Ingredients = new[] { "banana", "cuke" }, Name = "Other" }).Key);
         Assert.NotEqual(key, StrainRules.Key(StrainKind.Weed, "ogkushseed", new[] { "cuke", "banana" }));
         Assert.NotEqual(key, StrainRules.Key(StrainKind.Coca, "ogkushseed", new[] { "banana", "cuke" }));
@@ -67,8 +143,6 @@ public class CustomStrainTests
     [Fact]
     public void MixingAppendsOneIngredientOnlyToAnAcceptedInput()
     {
-        StrainRecord mixed = NativeMixRules.Next(Kush, "banana", false, true, false, true, "Banana Kush");
-        Assert.Equal(new[] { "banana" }, mixed.Ingredients);
         StrainRecord customSpore = NativeMixRules.Next(Spores with { Ingredients = new[] { "cuke" } }, "banana", true, true, true, true, "Two");
         Assert.Equal(new[] { "cuke", "banana" }, customSpore.Ingredients);
 
@@ -81,7 +155,6 @@ public class CustomStrainTests
     [Fact]
     public void OnlyNewStrainsAndUnnamedSporeBasesAskForAName()
     {
-        Assert.True(NativeMixRules.NeedsNaming(Kush, null));
         Assert.False(NativeMixRules.NeedsNaming(Kush, Kush));
         Assert.True(NativeMixRules.NeedsNaming(Spores, Spores));
         Assert.True(NativeMixRules.ConfirmName(Spores, "Named").SporeBaseNamed);

@@ -21,8 +21,10 @@ internal sealed class InWorld : System.IDisposable
     private static BrateVoMod _mod;
     private readonly StringWriter _log = new();
     private readonly TextWriter _console = System.Console.Out;
+    private readonly bool _ownSave;
 
-    public InWorld()
+    // A save folder to load, as a saved game's next load does (kept when the world is left); else a new one of its own.
+    public InWorld(string save = null)
     {
         System.Console.SetOut(_log);
         if (_mod == null)
@@ -34,7 +36,8 @@ internal sealed class InWorld : System.IDisposable
             File.WriteAllText(Path.Combine(Root, "UserData", SettingsFile.Filename), SettingsFile.Render(settings));
             _mod = ExampleWorld.StartMod(Path.Combine(Root, "UserData"));
         }
-        Save = Directory.CreateTempSubdirectory("son-save-").FullName;
+        _ownSave = save == null;
+        Save = save ?? Directory.CreateTempSubdirectory("son-save-").FullName;
         World = ExampleWorld.Load(_mod, Save);
     }
 
@@ -55,6 +58,6 @@ internal sealed class InWorld : System.IDisposable
     {
         World.Leave();
         System.Console.SetOut(_console);
-        Directory.Delete(Save, true);
+        if (_ownSave) Directory.Delete(Save, true);
     }
 }
