@@ -1,13 +1,52 @@
 using BrateVo;
+using Il2CppScheduleOne.ObjectScripts;
+using Il2CppScheduleOne.UI;
+using Il2CppScheduleOne.UI.Stations;
+using UnityEngine.UI;
 using Xunit;
 
 namespace StrainONator.Tests;
 
 // Job 9: the Crank-O-Nator's mixed pseudo flasks: prototypes before SON registration, cookable flasks after.
+[Collection(InWorldCollection.Name)]
 public class CrankONatorTests
 {
     private static readonly StrainRecord BasePseudo = new() { Kind = StrainKind.Meth, BaseId = "pseudo", Name = "Pseudo" };
     private static readonly StrainRecord Mixed = BasePseudo with { Ingredients = new[] { "banana" }, Name = "Blue" };
+
+    [Fact]
+    public void BasePseudoGlucosAndABananaMakeANamedPrototypeFlask()
+    {
+        using var game = new InWorld();
+        using var unlocked = StationUse.Unlocked(game);
+        game.Command("give Basepseudo 1");
+        game.Command("give strainonator.glucos 1");
+        game.Command("give banana 1");
+        var crank = PlacingTests.Place("strainonator.methmixer", 0).Cast<MixingStation>();
+        game.World.RunFrames(10);
+        crank.IntObj.StartInteract();
+        var panel = MixingStationInterface.Instance;
+        var processor = StationUse.Find<Button>(panel, "MethMixer_ProcessorView");
+        var finish = StationUse.Find<Button>(panel, "MethMixer_Finish");
+        StationUse.Drag("Base Pseudo", StationUse.Find<ItemSlotUI>(panel, "MethMixerSlot_0"));
+        processor.onClick.Invoke();
+        StationUse.Drag("Banana", StationUse.Find<ItemSlotUI>(panel, "MethMixerSlot_3"));
+        processor.onClick.Invoke();
+        game.World.RunFrames(60);
+        Assert.False(finish.interactable);
+        Assert.Equal("Add Glucos to its unlocked slot.", panel.InstructionLabel.text);
+
+        StationUse.Drag("Glucos", StationUse.Find<ItemSlotUI>(panel, "MethMixerSlot_1"));
+        game.World.RunFrames(60 * 4);
+        Assert.True(finish.interactable);
+        finish.onClick.Invoke();
+        StationUse.Name("Blue Crank");
+        game.World.RunFrames(60 * 60);
+
+        Assert.Equal("Blue Crank", crank.OutputSlot.ItemInstance?.Definition.Name);
+        Assert.Equal(1, crank.OutputSlot.Quantity);
+        Assert.Equal("Collect the prototype flask.", panel.InstructionLabel.text);
+    }
 
     [Fact]
     public void BothFlasksOfAMixedStrainGoBackIntoTheMixer()

@@ -24,13 +24,13 @@ public class SporeChamberTests
         game.World.RunFrames(10);
         chamber.IntObj.StartInteract();
         var panel = MixingStationInterface.Instance;
-        StationUse.Drag("sporesyringe", panel.ProductSlotUI, 1);
-        StationUse.Drag("banana", panel.MainSlotContainer.Find("SporeChamberIngredientSlot").GetComponent<ItemSlotUI>());
+        StationUse.Drag("Spore Syringe", panel.ProductSlotUI, 1);
+        StationUse.Drag("Banana", StationUse.Find<ItemSlotUI>(panel, "SporeChamberIngredientSlot"));
         game.World.RunFrames(60);
         Assert.False(panel.BeginButton.interactable);
         Assert.Equal("Add a matching full syringe to the right slot.", panel.InstructionLabel.text);
 
-        StationUse.Drag("sporesyringe", panel.IngredientSlotUI);
+        StationUse.Drag("Spore Syringe", panel.IngredientSlotUI);
         game.World.RunFrames(120);
         Assert.True(panel.BeginButton.interactable);
         panel.BeginButton.onClick.Invoke();

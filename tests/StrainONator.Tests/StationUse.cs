@@ -19,13 +19,17 @@ internal static class StationUse
         public void Dispose() => Game.Command("bypasssonrequirements false");
     }
 
-    // Drags the hotbar's stack of the item (or some of it) onto the slot, as the player drags with the mouse.
-    internal static void Drag(string id, ItemSlotUI to, int amount = 0)
+    // Drags the hotbar's stack of the named item (or some of it) onto the slot, as the player drags with the mouse.
+    internal static void Drag(string name, ItemSlotUI to, int amount = 0)
     {
-        ItemUIManager.Instance.SlotClicked(HUD.Instance.slotUIs.First(ui => ui.assignedSlot.ItemInstance?.Definition.ID == id));
+        ItemUIManager.Instance.SlotClicked(HUD.Instance.slotUIs.First(ui => ui.assignedSlot.ItemInstance?.Definition.Name == name));
         if (amount > 0) ItemUIManager.Instance.SetDraggedAmount(amount);
         ItemUIManager.Instance.SlotClicked(to);
     }
+
+    // The slot UI or button of that name on the screen.
+    internal static T Find<T>(UnityEngine.Component screen, string name) where T : UnityEngine.Component =>
+        screen.GetComponentsInChildren<T>(true).First(part => part.name == name);
 
     // Types the name on the naming screen and confirms it.
     internal static void Name(string name)
