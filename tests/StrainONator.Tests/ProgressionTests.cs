@@ -32,8 +32,8 @@ public class ProgressionTests
         levels.AddXP(levels.GetTotalXPForRank(new FullRank(ERank.Bagman, 1)) - levels.TotalXP);
         var station = PlacingTests.Place("mixingstation", 20).Cast<MixingStation>();
         foreach (string item in new[] { "ogkush", "banana", "cuke", "paracetamol" }) game.Command("give " + item);
-        string product = "ogkush";
-        foreach (var (mixer, name) in new[] { ("banana", "Kush One"), ("cuke", "Kush Two"), ("paracetamol", "Kush Three") })
+        string product = "OG Kush";
+        foreach (var (mixer, name) in new[] { ("Banana", "Kush One"), ("Cuke", "Kush Two"), ("Paracetamol", "Kush Three") })
         {
             station.Use();
             StationUse.Drag(product, MixingStationInterface.Instance.ProductSlotUI);
@@ -41,7 +41,7 @@ public class ProgressionTests
             MixingStationInterface.Instance.BeginButton.onClick.Invoke();
             StationUse.Name(name);
             game.World.RunFrames(60 * 16); // 15 game minutes of mixing
-            product = station.OutputSlot.ItemInstance.Definition.ID;
+            product = station.OutputSlot.ItemInstance.Definition.Name;
             ItemUIManager.Instance.SlotClicked(MixingStationInterface.Instance.OutputSlotUI);
             ItemUIManager.Instance.SlotClicked(HUD.Instance.slotUIs.First(ui => ui.assignedSlot.ItemInstance == null));
             MixingStationInterface.Instance.Close();
