@@ -94,7 +94,7 @@ public sealed partial class ExampleWorld
         }
         var coca = new GameObject("Coca Plant").AddComponent<CocaPlant>();
         coca.Harvestable = coca.gameObject.AddComponent<PlantHarvestable>();
-        coca.Harvestable.Product = Define<StorableItemDefinition>("cocaleaf", "Coca Leaf");
+        coca.Harvestable.Product = Define<QualityItemDefinition>("cocaleaf", "Coca Leaf");
         Seed("cocaseed", "Coca Seed", coca);
         products.DefaultCocaine = Define<CocaineDefinition>("cocaine", "Cocaine");
         products.DefaultMeth = Define<MethDefinition>("meth", "Meth");
@@ -120,9 +120,11 @@ public sealed partial class ExampleWorld
         Station<Pot>("growtent", "Grow Tent", 1, 1);
         Station<LabOven>("laboven", "Lab Oven", 1, 1);
         Station<PackagingStation>("packagingstation", "Packaging Station", 2, 1);
+        BuildMixing();
         var player = new GameObject("Player");
         Player.Local = player.AddComponent<Player>();
         player.AddComponent<PlayerInventory>().cashSlot.SetStoredItem(Define<CashDefinition>("cash", "Cash").GetDefaultInstance(), false);
+        StationUse(player);
         world.AddComponent<MoneyManager>().ChangeCashBalance(5000f, false);
         MoneyManager.Instance.CreateOnlineTransaction("Opening balance", 20000f, 1f, string.Empty);
         world.AddComponent<LevelManager>().AddXP(2000);
@@ -182,6 +184,8 @@ public sealed partial class ExampleWorld
         Contact<Dealer>("benji_coleman", "Benji", "Coleman").RelationData.Connections.Add(Contact<NPC>("kyle_cooley", "Kyle", "Cooley"));
         Contact<Supplier>("albert_hoover", "Albert", "Hoover").RelationData.Connections.Add(Contact<NPC>("peter_file", "Peter", "File"));
         world.AddComponent<DarkMarket>();
+        BuildShipping();
+        BuildPhone();
         Directory.CreateDirectory(save);
         world.AddComponent<SaveManager>();
         world.AddComponent<LoadManager>().QueueLoadRequest(new SaveInfo { SavePath = Path.GetFullPath(save) });
