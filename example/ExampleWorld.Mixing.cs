@@ -1,6 +1,6 @@
 // The parts of the game's scene that mixing, cooking and drying use: the items' drug types and icons, the ingredients'
-// effects, the shroom spawn's colony, the oven items of cocaine base and liquid meth, liquid meth's chemistry recipe and the
-// chemistry station's screen, the cauldron with its gasoline, and the drying rack.
+// effects, the shroom spawn's colony, the oven items of cocaine base and liquid meth, liquid meth's chemistry recipe, the
+// cauldron with its gasoline, the drying rack, and the screens of the chemistry station, cauldron, lab oven and drying rack.
 using Il2CppScheduleOne.Effects;
 using Il2CppScheduleOne.Growing;
 using Il2CppScheduleOne.ItemFramework;
@@ -71,7 +71,22 @@ public sealed partial class ExampleWorld
         chemistry.BeginButton = Child(chemistry, "Begin").AddComponent<Button>();
         chemistry.BeginButton.onClick.AddListener((System.Action)chemistry.BeginTask);
         chemistry.InstructionLabel = Child(chemistry, "Instruction").AddComponent<TextMeshProUGUI>();
+        chemistry.IngredientSlotUIs = Enumerable.Range(1, 3).Select(i => SlotUI(chemistry.transform, "Ingredient " + i)).ToArray();
+        chemistry.OutputSlotUI = SlotUI(chemistry.transform, "Output");
         chemistry.gameObject.SetActive(false);
+        var cauldron = Screen<CauldronCanvas>("CauldronCanvas", out var begin);
+        cauldron.IngredientSlotUIs = Enumerable.Range(1, 4).Select(i => SlotUI(cauldron.transform, "Leaves " + i)).ToArray();
+        cauldron.LiquidSlotUI = SlotUI(cauldron.transform, "Liquid");
+        cauldron.OutputSlotUI = SlotUI(cauldron.transform, "Output");
+        (cauldron.BeginButton = begin).onClick.AddListener((System.Action)cauldron.BeginButtonPressed);
+        var oven = Screen<LabOvenCanvas>("LabOvenCanvas", out begin);
+        oven.IngredientSlotUI = SlotUI(oven.transform, "Ingredient");
+        oven.OutputSlotUI = SlotUI(oven.transform, "Output");
+        (oven.BeginButton = begin).onClick.AddListener((System.Action)oven.BeginButtonPressed);
+        var rack = Screen<DryingRackCanvas>("DryingRackCanvas", out begin);
+        rack.InputSlotUI = SlotUI(rack.transform, "Input");
+        rack.OutputSlotUI = SlotUI(rack.transform, "Output");
+        (rack.BeginButton = begin).onClick.AddListener((System.Action)rack.BeginButtonPressed);
         Station<Cauldron>("cauldron", "Cauldron", 2, 2).CocaineBaseDefinition = cocaineBase;
         Define<StorableItemDefinition>("gasoline", "Gasoline");
         Station<DryingRack>("dryingrack", "Drying Rack", 2, 1);
@@ -86,6 +101,15 @@ public sealed partial class ExampleWorld
         prefab.SetActive(false);
         UnityEngine.Object.DontDestroyOnLoad(prefab);
         return prefab;
+    }
+
+    // A station's screen on the scene's UI, hidden, with its Begin button.
+    private T Screen<T>(string name, out Button begin) where T : Component
+    {
+        var screen = Child(World.transform, name);
+        begin = Child(screen.transform, "Begin").AddComponent<Button>();
+        screen.SetActive(false);
+        return screen.AddComponent<T>();
     }
 
     // An item's icon: placeholder art, one colour.

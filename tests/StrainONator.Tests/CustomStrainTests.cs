@@ -67,7 +67,7 @@ public class CustomStrainTests
     }
 
     // Drags an input and an ingredient into the open station, begins, names the new mix and lets its game minutes pass.
-    private static void Mix(InWorld game, MixingStationInterface panel, ItemSlotUI input, string ingredient, string name)
+    internal static void Mix(InWorld game, MixingStationInterface panel, ItemSlotUI input, string ingredient, string name)
     {
         Drag(input, panel.ProductSlotUI);
         Drag(Carried(Il2CppScheduleOne.Registry.GetItem(ingredient).Name), panel.IngredientSlotUI);
@@ -77,9 +77,9 @@ public class CustomStrainTests
         game.World.RunFrames(60 * 20);
     }
 
-    private static ItemSlotUI Carried(string name) => HUD.Instance.slotUIs.First(u => u.assignedSlot?.ItemInstance?.Definition.Name == name);
+    internal static ItemSlotUI Carried(string name) => HUD.Instance.slotUIs.First(u => u.assignedSlot?.ItemInstance?.Definition.Name == name);
 
-    private static void Drag(ItemSlotUI from, ItemSlotUI to)
+    internal static void Drag(ItemSlotUI from, ItemSlotUI to)
     {
         ItemUIManager.Instance.SlotClicked(from);
         ItemUIManager.Instance.SlotClicked(to);

@@ -108,6 +108,9 @@ public class Cauldron : Il2CppScheduleOne.EntityFramework.GridItem, IItemSlotOwn
         InputQuality = quality;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Use() => Il2CppScheduleOne.UI.Stations.CauldronCanvas.Instance?.Open(this);
+
     // The cauldron's Begin: with the leaves, the gasoline and room for the base, the ingredients go in and the cook starts.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Begin()
@@ -120,6 +123,8 @@ public class Cauldron : Il2CppScheduleOne.EntityFramework.GridItem, IItemSlotOwn
     }
 
     private int _lastMinute = -1;
+
+    private void Awake() => Il2CppScheduleOne.GameTime.MinutePass.Since(ref _lastMinute);
 
     private void Update()
     {

@@ -63,6 +63,8 @@ public class ChemistryStation : Il2CppScheduleOne.EntityFramework.GridItem, IIte
 
     private int _lastMinute = -1;
 
+    private void Awake() => Il2CppScheduleOne.GameTime.MinutePass.Since(ref _lastMinute);
+
     private void Update()
     {
         for (var minutes = Il2CppScheduleOne.GameTime.MinutePass.Since(ref _lastMinute); minutes > 0; minutes--)

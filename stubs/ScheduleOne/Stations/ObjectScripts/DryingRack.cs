@@ -22,6 +22,9 @@ public class DryingRack : Il2CppScheduleOne.EntityFramework.GridItem, IItemSlotO
         InputSlot.HardFilters.Add(new ItemFilter_Dryable());
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Use() => Il2CppScheduleOne.UI.Stations.DryingRackCanvas.Instance?.Open(this);
+
     // The rack's Begin: what lies in the input starts drying.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void StartOperation()
@@ -36,6 +39,8 @@ public class DryingRack : Il2CppScheduleOne.EntityFramework.GridItem, IItemSlotO
     }
 
     private int _lastMinute = -1;
+
+    private void Awake() => Il2CppScheduleOne.GameTime.MinutePass.Since(ref _lastMinute);
 
     private void Update()
     {

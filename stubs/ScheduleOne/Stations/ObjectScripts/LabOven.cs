@@ -24,6 +24,9 @@ public class LabOven : Il2CppScheduleOne.EntityFramework.GridItem, IItemSlotOwne
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Use() => Il2CppScheduleOne.UI.Stations.LabOvenCanvas.Instance?.Open(this);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SendCookOperation(OvenCookOperation operation)
     {
         CurrentOperation = operation;
@@ -32,6 +35,8 @@ public class LabOven : Il2CppScheduleOne.EntityFramework.GridItem, IItemSlotOwne
     }
 
     private int _lastMinute = -1;
+
+    private void Awake() => Il2CppScheduleOne.GameTime.MinutePass.Since(ref _lastMinute);
 
     private void Update()
     {

@@ -112,6 +112,8 @@ public class MixingStation : Il2CppScheduleOne.EntityFramework.GridItem, IItemSl
 
     private int _lastMinute = -1;
 
+    private void Awake() => Il2CppScheduleOne.GameTime.MinutePass.Since(ref _lastMinute);
+
     private void Update()
     {
         for (var minutes = Il2CppScheduleOne.GameTime.MinutePass.Since(ref _lastMinute); minutes > 0; minutes--)

@@ -1,4 +1,5 @@
-// Stand-in for Il2CppScheduleOne.UI.Stations.ChemistryStationInterface: the chemistry station screen: recipe entries, selection and begin button.
+// Stand-in for Il2CppScheduleOne.UI.Stations.ChemistryStationInterface: the chemistry station screen: its slots, recipe entries,
+// selection and begin button.
 using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.ObjectScripts;
@@ -21,12 +22,19 @@ public class ChemistryStationInterface : Il2CppScheduleOne.DevUtilities.Singleto
     public RectTransform RecipeContainer;
     public Button BeginButton;
     public TextMeshProUGUI InstructionLabel;
+    public ItemSlotUI[] IngredientSlotUIs = new ItemSlotUI[0];
+    public ItemSlotUI OutputSlotUI;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Open(ChemistryStation station)
     {
         ChemistryStation = station;
         IsOpen = true;
+        for (var i = 0; i < IngredientSlotUIs.Length && i < station.IngredientSlots.Length; i++)
+        {
+            IngredientSlotUIs[i].AssignSlot(station.IngredientSlots[i]);
+        }
+        OutputSlotUI?.AssignSlot(station.OutputSlot);
         gameObject?.SetActive(true);
         StationSlotsChanged();
     }
