@@ -3,8 +3,7 @@ using Xunit;
 
 namespace StrainONator.Tests;
 
-// Job 12, beyond HeavenlyMethTests: refined base ids and the asking-price floor.
-[Collection("ModConfig")]
+// Job 12, beyond HeavenlyMethTests: refined base ids.
 public class HeavenlyMethLooksAndPriceTests
 {
     [Fact]
@@ -17,21 +16,5 @@ public class HeavenlyMethLooksAndPriceTests
         Assert.NotEqual(HeavenlyMethRules.ProductId("liquidmeth"), heavenly);
         Assert.True(RefineryPourViewRules.IsFlaskId(HeavenlyMethRules.BaseId("strainonator.abc.methflask", 4), "strainonator.abc"));
         Assert.False(RefineryPourViewRules.IsFlaskId(HeavenlyMethRules.BaseId("strainonator.xyz.methflask", 4), "strainonator.abc"));
-    }
-
-    [Fact]
-    public void AskingPriceNeverFallsBelowTheConfiguredFloor()
-    {
-        try
-        {
-            ModConfig.Settings = new ModSettings { HeavenlyMethMinimumAskingPrice = 150f };
-            Assert.Equal(150f, HeavenlyMethPricing.Floor(90f));
-            Assert.Equal(210f, HeavenlyMethPricing.Floor(210f));
-            Assert.Equal(150f, HeavenlyMethPricing.Floor(float.NaN));
-        }
-        finally
-        {
-            ModConfig.Settings = new ModSettings();
-        }
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for Il2CppScheduleOne.UI.Stations.ChemistryStationInterface: the chemistry station screen: its slots, recipe entries,
-// selection and begin button.
+// Stand-in for Il2CppScheduleOne.UI.Stations.ChemistryStationInterface: the chemistry station screen: its slots, recipe entries
+// (valid again whenever the ingredients change), selection and begin button.
 using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.ObjectScripts;
@@ -34,6 +34,11 @@ public class ChemistryStationInterface : Il2CppScheduleOne.DevUtilities.Singleto
         {
             IngredientSlotUIs[i].AssignSlot(station.IngredientSlots[i]);
         }
+        foreach (var slot in station.IngredientSlots)
+        {
+            slot.onItemInstanceChanged += (System.Action)StationSlotsChanged;
+            slot.onItemDataChanged += (System.Action)StationSlotsChanged;
+        }
         OutputSlotUI?.AssignSlot(station.OutputSlot);
         gameObject?.SetActive(true);
         StationSlotsChanged();
@@ -41,6 +46,11 @@ public class ChemistryStationInterface : Il2CppScheduleOne.DevUtilities.Singleto
 
     public void Close(bool enablePlayerControl = true)
     {
+        foreach (var slot in ChemistryStation?.IngredientSlots ?? new ItemSlot[0])
+        {
+            slot.onItemInstanceChanged -= (System.Action)StationSlotsChanged;
+            slot.onItemDataChanged -= (System.Action)StationSlotsChanged;
+        }
         IsOpen = false;
         ChemistryStation = null;
         selectedRecipe = null;
