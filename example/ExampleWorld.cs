@@ -72,6 +72,8 @@ public sealed partial class ExampleWorld
         {
             if (gameObject.transform.parent == null && !gameObject.KeepAcrossScenes) UnityEngine.Object.Destroy(gameObject);
         }
+        // The chemistry recipes go with the scene whose items they make (the mod's are built again on the next load).
+        foreach (var recipe in Resources.FindObjectsOfTypeAll<Il2CppScheduleOne.StationFramework.StationRecipe>()) UnityEngine.Object.Destroy(recipe);
     }
 
     private void Build(string save)
