@@ -1,5 +1,6 @@
-// The scene's parts that shipping and employees use: the HUD's inventory slots and the storage menu on the UI, a chemist
-// and a botanist working at the barn, the management clipboard's rows and the option lists employees are offered.
+// The scene's parts that shipping and employees use: the HUD's inventory slots and the storage menu on the UI, the barn's
+// ground with the van's box standing on it, the cartel's note paper, a chemist and a botanist working at the barn, the management clipboard's rows and the
+// option lists employees are offered.
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Employees;
 using Il2CppScheduleOne.Management;
@@ -7,6 +8,7 @@ using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.UI;
 using Il2CppScheduleOne.UI.Items;
 using Il2CppScheduleOne.UI.Management;
+using Il2CppScheduleOne.Vehicles;
 using UnityEngine;
 
 public sealed partial class ExampleWorld
@@ -34,6 +36,12 @@ public sealed partial class ExampleWorld
         botanist.ID = "botanist_barn";
         botanist.FirstName = "Rosa";
         botanist.configuration = new BotanistConfiguration();
+        NetworkSingleton<VehicleManager>.Instance.VehiclePrefabs[0].boundingBox.center = new Vector3(0f, 1.3f, 0f);
+        var ground = Child(barn, "Ground").AddComponent<BoxCollider>();
+        ground.center = new Vector3(0f, -0.1f, 0f);
+        ground.size = new Vector3(60f, 0.2f, 60f);
+        var note = Model(Child(World.transform, "CartelNote").transform, "Note", "Cartel blank note mat");
+        note.GetComponent<MeshRenderer>().sharedMaterial.mainTexture = new Texture2D(64, 64);
         World.AddComponent<ManagementUtilities>();
         var clipboard = Child(canvas, "Clipboard").AddComponent<ManagementInterface>();
         Child(clipboard, "Stations").AddComponent<ObjectListFieldUI>();

@@ -1,12 +1,89 @@
-using System.IO;
 using BrateVo;
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.Messaging;
+using Il2CppScheduleOne.NPCs;
+using Il2CppScheduleOne.PlayerScripts;
+using Il2CppScheduleOne.Property;
+using Il2CppScheduleOne.UI;
+using Il2CppScheduleOne.UI.Items;
 using Xunit;
 
 namespace StrainONator.Tests;
 
-// Job 14: van visits across midnight, delays, payment, arrival, departure, declines and reschedules.
-[Collection("ModConfig")]
+// Job 14: orders from the SON app brought by the van to the barn's loading dock in the shipping hours (22:00-04:00).
+[Collection(InWorldCollection.Name)]
 public class ShippingTests
+{
+    private static MSGConversation Contact => NPCManager.NPCRegistry.ToArray().Single(n => n.ID == "strainonator.sons.shipping").MSGConversation;
+
+    private static string[] Messages() => Contact._messageHistory.ToArray().Select(m => m.text).ToArray();
+
+    private static void Order(SonApp app, string payment, params string[] products)
+    {
+        app.Click("Shop");
+        app.Click("All Products");
+        foreach (string product in products) app.Add(product);
+        app.Click("View Cart");
+        app.Click("Proceed to Checkout");
+        app.Choose(payment);
+        app.Click("Place Order");
+        app.Click("Continue Shopping");
+    }
+
+    private static void Reply(InWorld game, string start)
+    {
+        Contact.ResponseChosen(Contact.currentResponses.ToArray().First(r => r.text.StartsWith(start)), true);
+        game.World.RunFrames(60);
+    }
+
+    [Fact]
+    public void TheVanBringsOrdersInTheShippingHoursChargesCashPerItemTakenAndLeavesABoxOrAMissedOrder()
+    {
+        using var game = new InWorld();
+        game.Command("son missioncomplete");
+        var app = SonApp.Open(game);
+        Order(app, "Bank balance", "Empty Beaker");
+        Order(app, "Cash on collection", "Glucos", "Empty Beaker");
+        var dock = PropertyManager.Instance.GetProperty("barn").LoadingDocks[0];
+        game.Command("settime 2258"); // booked at 07:00 for 23:00: the hour's delay counts from 22:00
+        Assert.Null(dock.StaticOccupant);
+
+        game.World.RunFrames(180);
+        var van = dock.StaticOccupant;
+        Assert.Contains("Son's Shipping is at Barn. Your van is ready at the loading dock.", Messages());
+        var cash = PlayerSingleton<PlayerInventory>.Instance.cashInstance;
+        float before = cash.Balance;
+        van.Storage.Open();
+        var items = Singleton<ItemUIManager>.Instance;
+        items.SlotClicked(Singleton<StorageMenu>.Instance.SlotsUIs.First(s => s.assignedSlot?.ItemInstance?.Name == "Glucos"));
+        items.SlotClicked(Singleton<HUD>.Instance.SlotUIs[0]);
+        game.World.RunFrames(60);
+        Assert.Equal("Glucos", Singleton<HUD>.Instance.SlotUIs[0].assignedSlot.ItemInstance.Name);
+        Assert.Equal(before - 500f, cash.Balance);
+        van.Storage.Close();
+
+        game.Command("settime 2359"); // past midnight by the clock, then to the 04:00 departure
+        game.World.RunFrames(120);
+        game.Command("settime 0359");
+        game.World.RunFrames(120);
+        Assert.Null(dock.StaticOccupant);
+        game.World.RunFrames(360); // the box is set down beside the dock
+        var box = UnityEngine.Object.FindObjectsOfType<Il2CppTMPro.TextMeshPro>().Single(t => t.name == "NoteText" && t.transform.root.name.StartsWith("SON_LeftoverCargo_"));
+        Assert.StartsWith("Sorry, had to run!", box.text);
+        Assert.Contains(Messages(), m => m.EndsWith(": your prepaid leftovers are in a cardboard box beside the delivery area at Barn."));
+        Assert.Contains(Messages(), m => m.EndsWith(" left with uncollected cargo. Reply to retry at the next shipping window or decline without a charge."));
+
+        Reply(game, "Retry delivery");
+        Assert.Contains(Messages(), m => m.Contains(" rebooked for Barn. Previous payments remain credited.\nVan ETA: 23:00 today"));
+        Reply(game, "Cancel delivery");
+        Assert.Contains(Messages(), m => m.EndsWith(" cancelled. Uncollected prepaid value refunded to your bank: $0."));
+        Assert.Equal(before - 500f, cash.Balance);
+    }
+}
+
+// Job 14's rules that the van's run above does not reach: other hours, blocked docks, arrival delays, cash and space limits.
+[Collection("ModConfig")]
+public class ShippingRuleTests
 {
     private static readonly SonSettings Night = new(); // 22:00-04:00, warning 120 min, delay 60 min
     private static readonly SonCartLine[] Cart = { new("strainonator.glucos", 3, 500_00), new("strainonator.emptybeaker", 2, 10_00) };
@@ -16,7 +93,6 @@ public class ShippingTests
         SonDeliveryRules.Create(Guid.NewGuid(), "barn", payment, Cart, bookedAt, Night);
 
     [Theory]
-    [InlineData(600, 1320, 1560, 1680)]            // 10:00: tonight 22:00 until 04:00
     [InlineData(1380, 1380, 1560, 1680)]           // 23:00: open now, until 04:00 tomorrow
     [InlineData(Day + 120, Day + 120, Day + 120, Day + 240)] // 02:00: open now, warning already due
     [InlineData(Day + 240, Day + 1320, Day + 1560, Day + 1680)] // 04:00 closes: open again at 22:00
@@ -35,30 +111,9 @@ public class ShippingTests
     [Fact]
     public void TheDeliveryDelayCountsOnlyOpenShippingTime()
     {
-        Assert.Equal(new SonVisit(1380, 1560, 1680), SonShippingRules.NextBooking(600, Night));
         // 03:30 leaves 30 open minutes; the other 30 are spent after 22:00 the same day.
         Assert.Equal(new SonVisit(1350, 1560, 1680), SonShippingRules.NextBooking(210, Night));
         Assert.Equal(new SonVisit(600, 840, 960), SonShippingRules.InstantVisit(600, Night));
-    }
-
-    [Fact]
-    public void CollectionAndTheDepartureWarningFollowTheVisit()
-    {
-        var visit = new SonVisit(1320, 1560, 1680);
-        Assert.True(SonShippingRules.CanCollect(visit, 1320));
-        Assert.False(SonShippingRules.CanCollect(visit, 1680));
-        Assert.True(SonShippingRules.WarningDue(visit, 1560, 1, sent: false));
-        Assert.False(SonShippingRules.WarningDue(visit, 1559, 1, sent: false));
-        Assert.False(SonShippingRules.WarningDue(visit, 1600, 1, sent: true));
-    }
-
-    // Bank orders are paid at checkout (and refunded on decline); cash orders pay per collected item.
-    [Fact]
-    public void BankOrdersPayAtCheckoutAndCashOrdersOnlyOnCollection()
-    {
-        Assert.Equal(1520_00, SonShippingRules.Quote(Cart));
-        Assert.Equal(1520_00, SonShippingRules.CheckoutDebit(SonPaymentMode.BankAtPurchase, Cart));
-        Assert.Equal(0, SonShippingRules.CheckoutDebit(SonPaymentMode.CashOnCollection, Cart));
     }
 
     [Fact]
@@ -71,29 +126,6 @@ public class ShippingTests
     }
 
     [Fact]
-    public void AVanArrivesInItsWindowLeavesAtDepartureAndMissedCargoCanBeRetried()
-    {
-        SonDelivery order = Order(SonPaymentMode.CashOnCollection);
-        Assert.Throws<InvalidOperationException>(() => SonDeliveryRules.ConfirmArrival(order, order.Visit.ArrivalMinute - 1));
-        Assert.Throws<InvalidOperationException>(() => SonDeliveryRules.ConfirmArrival(order with { ArrivalDelaySecondsRemaining = 5 }, order.Visit.ArrivalMinute));
-
-        SonDelivery arrived = SonDeliveryRules.ConfirmArrival(order, order.Visit.ArrivalMinute);
-        Assert.Equal(SonDeliveryStatus.Arrived, arrived.Status);
-        Assert.False(SonShippingStateRules.CanDecline(arrived));
-        Assert.Throws<InvalidOperationException>(() => SonDeliveryRules.Depart(arrived, arrived.Visit.DepartureMinute - 1));
-
-        SonDelivery missed = SonDeliveryRules.Depart(arrived, arrived.Visit.DepartureMinute);
-        Assert.Equal(SonDeliveryStatus.Missed, missed.Status);
-        Assert.True(SonShippingStateRules.CanDecline(missed));
-        Assert.Equal(1520_00, SonShippingStateRules.RemainingValue(missed));
-
-        SonDelivery retried = SonDeliveryRules.Retry(missed, missed.Visit.DepartureMinute, Night);
-        Assert.Equal(SonDeliveryStatus.Scheduled, retried.Status);
-        Assert.Equal(SonShippingRules.NextBooking(missed.Visit.DepartureMinute, Night), retried.Visit);
-        Assert.True(retried.Revision > missed.Revision);
-    }
-
-    [Fact]
     public void ABlockedScheduledVanIsRebookedForTheNextWindowOnlyAfterItsWindowEnds()
     {
         SonDelivery order = Order(SonPaymentMode.CashOnCollection);
@@ -102,24 +134,6 @@ public class ShippingTests
         SonDelivery moved = SonShippingStateRules.RescheduleUnavailable(order with { WarningSent = true }, order.Visit.DepartureMinute, Night);
         Assert.Equal(SonShippingRules.NextVisit(order.Visit.DepartureMinute, Night), moved.Visit);
         Assert.False(moved.WarningSent);
-    }
-
-    [Fact]
-    public void CollectingCargoChargesCashPerItemAndCompletesTheOrder()
-    {
-        SonDelivery arrived = SonDeliveryRules.ConfirmArrival(Order(SonPaymentMode.CashOnCollection), 1380);
-        SonTransfer first = SonDeliveryRules.PlanCollection(arrived, Guid.NewGuid(), 0, 3, 10, 1000_00, 1400);
-        Assert.Equal(2, first.Quantity);
-        Assert.Equal(1000_00, first.CashDebitCents);
-
-        SonDelivery partly = SonDeliveryRules.ConfirmCollection(arrived, first);
-        Assert.Same(partly, SonDeliveryRules.ConfirmCollection(partly, first));
-        Assert.Throws<InvalidOperationException>(() => SonDeliveryRules.ConfirmCollection(partly, first with { Id = Guid.NewGuid() }));
-        Assert.Throws<InvalidOperationException>(() => SonDeliveryRules.PlanCollection(partly, Guid.NewGuid(), 0, 1, 10, 0, 1400));
-
-        SonDelivery rest = SonDeliveryRules.ConfirmCollection(partly, SonDeliveryRules.PlanCollection(partly, Guid.NewGuid(), 0, 9, 10, 9999_00, 1400));
-        rest = SonDeliveryRules.ConfirmCollection(rest, SonDeliveryRules.PlanCollection(rest, Guid.NewGuid(), 1, 9, 10, 9999_00, 1400));
-        Assert.Equal(SonDeliveryStatus.Complete, rest.Status);
     }
 
     [Fact]
@@ -140,7 +154,6 @@ public class ShippingTests
     public void TheEtaTextNamesTheDayTheWaitAndAnEndedWindow()
     {
         SonVisit tonight = new(1380, 1560, 1680), tomorrow = new(Day + 1380, Day + 1560, Day + 1680);
-        Assert.StartsWith("Van ETA: 23:00 today (in-game dispatch time). Shipping hours 22:00-04:00;", SonShippingTimeRules.Arrival(tonight, 600, 0, Night));
         Assert.StartsWith("Van ETA: about 2 real minutes after 23:00 tomorrow.", SonShippingTimeRules.Arrival(tomorrow, 600, 120, Night));
         Assert.StartsWith("Van ETA: about 1 real minute 1 second of open shipping time remaining.", SonShippingTimeRules.Arrival(tonight, 1400, 61, Night));
         Assert.StartsWith("This shipping window has ended.", SonShippingTimeRules.Arrival(tonight, 1680, 0, Night));

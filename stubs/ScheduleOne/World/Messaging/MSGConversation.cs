@@ -1,4 +1,4 @@
-// Stand-in for Il2CppScheduleOne.Messaging.MSGConversation: an NPC's phone conversation keeping its message history, sendable messages and replies, its UI made in the Messages app.
+// Stand-in for Il2CppScheduleOne.Messaging.MSGConversation: an NPC's phone conversation keeping its message history, sendable messages and replies (the player's choice runs its callback), its UI made in the Messages app.
 using System.Runtime.CompilerServices;
 
 namespace Il2CppScheduleOne.Messaging
@@ -71,6 +71,17 @@ namespace Il2CppScheduleOne.Messaging
             {
                 currentResponses.Add(response);
             }
+        }
+
+        // The player taps a reply: it is said (unless the reply says otherwise), the replies go, its callback runs.
+        public void ResponseChosen(Response r, bool network)
+        {
+            if (!r.disableDefaultResponseBehaviour)
+            {
+                SendMessage(new Message(r.text, Message.ESenderType.Player, true, UnityEngine.Random.Range(int.MinValue, int.MaxValue)), false, network);
+                ClearResponses(network);
+            }
+            r.callback?.Invoke();
         }
 
         public void ClearResponses(bool network = false) => currentResponses = new Il2CppSystem.Collections.Generic.List<Response>();
