@@ -1,13 +1,12 @@
-// The parts of the game's scene that mixing, cooking and drying use: the mixing station's screen and the naming screen, the
-// products' drug types and the ingredients' effects, the shroom spawn's colony, the oven items of cocaine base and liquid meth,
-// the cauldron with its gasoline, and the drying rack.
+// The parts of the game's scene that mixing, cooking and drying use: the items' drug types and icons, the ingredients'
+// effects, the shroom spawn's colony, the oven items of cocaine base and liquid meth, liquid meth's chemistry recipe and the
+// chemistry station's screen, the cauldron with its gasoline, and the drying rack.
 using Il2CppScheduleOne.Effects;
 using Il2CppScheduleOne.Growing;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.ObjectScripts;
 using Il2CppScheduleOne.Product;
 using Il2CppScheduleOne.StationFramework;
-using Il2CppScheduleOne.UI;
 using Il2CppScheduleOne.UI.Stations;
 using Il2CppTMPro;
 using UnityEngine;
@@ -18,11 +17,14 @@ public sealed partial class ExampleWorld
     private void BuildMixing()
     {
         var products = ProductManager.Instance;
-        foreach (var (product, type) in new (ProductDefinition, EDrugType)[] { (products.DefaultWeed, EDrugType.Marijuana),
-            (products.DefaultMeth, EDrugType.Methamphetamine), (products.DefaultCocaine, EDrugType.Cocaine),
-            (Il2CppScheduleOne.Registry.GetItem<ShroomDefinition>("shroom"), EDrugType.Shrooms) })
+        foreach (var (product, type, colour) in new (ProductDefinition, EDrugType, Color)[] {
+            (products.DefaultWeed, EDrugType.Marijuana, new Color(.3f, .6f, .2f)),
+            (products.DefaultMeth, EDrugType.Methamphetamine, new Color(.8f, .9f, 1f)),
+            (products.DefaultCocaine, EDrugType.Cocaine, Color.white),
+            (Il2CppScheduleOne.Registry.GetItem<ShroomDefinition>("shroom"), EDrugType.Shrooms, new Color(.6f, .4f, .3f)) })
         {
             product.DrugTypes.Add(type);
+            product.Icon = Icon(product.Name, colour);
             products.AllProducts.Add(product);
             products.DefaultKnownProducts.Add(product);
         }
@@ -38,41 +40,63 @@ public sealed partial class ExampleWorld
             if (!products.ValidMixIngredients.Contains(ingredient)) products.ValidMixIngredients.Add(ingredient);
         }
 
+        Il2CppScheduleOne.Registry.GetItem("pseudo").Icon = Icon("Pseudo", Color.white);
         var spawn = Il2CppScheduleOne.Registry.GetItem<ShroomSpawnDefinition>("shroomspawn");
         spawn.ColonyPrefab = Inactive("Shroom Colony").AddComponent<ShroomColony>();
         spawn.ColonyPrefab._spawnDefinition = spawn;
         var cocaineBase = Il2CppScheduleOne.Registry.GetItem<QualityItemDefinition>("cocainebase");
         cocaineBase.StationItem = OvenItem("Cocaine Base", products.DefaultCocaine);
-        Il2CppScheduleOne.Registry.GetItem<LiquidMethDefinition>("liquidmeth").StationItem = OvenItem("Liquid Meth", products.DefaultMeth);
+        var liquidMeth = Il2CppScheduleOne.Registry.GetItem<LiquidMethDefinition>("liquidmeth");
+        liquidMeth.StationItem = OvenItem("Liquid Meth", products.DefaultMeth);
+        liquidMeth.Icon = Icon("Liquid Meth", new Color(1f, .8f, .2f));
+        var meth = ScriptableObject.CreateInstance<StationRecipe>();
+        meth.RecipeID = meth.name = "liquidmeth";
+        meth.RecipeTitle = "Liquid Meth";
+        meth.Unlocked = meth.IsDiscovered = true;
+        var phosphorus = Define<StorableItemDefinition>("phosphorus", "Phosphorus");
+        foreach (var input in new[] { Il2CppScheduleOne.Registry.GetItem("pseudo"), Il2CppScheduleOne.Registry.GetItem("acid"), phosphorus })
+            meth.Ingredients.Add(new StationRecipe.IngredientQuantity { Items = { input } });
+        meth.Product = new StationRecipe.ItemQuantity { Item = liquidMeth, Quantity = 10 };
+        var chemistry = Child(World.transform, "ChemistryStationInterface").AddComponent<ChemistryStationInterface>();
+        chemistry.RecipeContainer = Child(chemistry, "Recipes").AddComponent<RectTransform>();
+        chemistry.RecipeEntryPrefab = Inactive("Recipe entry").AddComponent<StationRecipeEntry>();
+        chemistry.RecipeEntryPrefab.Button = chemistry.RecipeEntryPrefab.gameObject.AddComponent<Button>();
+        chemistry.RecipeEntryPrefab.TitleLabel = Child(chemistry.RecipeEntryPrefab, "Title").AddComponent<TextMeshProUGUI>();
+        chemistry.Recipes.Add(meth);
+        var entry = UnityEngine.Object.Instantiate(chemistry.RecipeEntryPrefab, chemistry.RecipeContainer);
+        entry.gameObject.SetActive(true);
+        entry.AssignRecipe(meth);
+        entry.Button.onClick.AddListener((System.Action)(() => chemistry.SetSelectedRecipe(entry)));
+        chemistry.recipeEntries.Add(entry);
+        chemistry.BeginButton = Child(chemistry, "Begin").AddComponent<Button>();
+        chemistry.BeginButton.onClick.AddListener((System.Action)chemistry.BeginTask);
+        chemistry.InstructionLabel = Child(chemistry, "Instruction").AddComponent<TextMeshProUGUI>();
+        chemistry.gameObject.SetActive(false);
         Station<Cauldron>("cauldron", "Cauldron", 2, 2).CocaineBaseDefinition = cocaineBase;
         Define<StorableItemDefinition>("gasoline", "Gasoline");
         Station<DryingRack>("dryingrack", "Drying Rack", 2, 1);
         ItemFilter_Dryable.DryableItemIDs.Add("cocaleaf");
         ItemFilter_Dryable.DryableItemIDs.Add(products.DefaultWeed.ID);
-
-        var mixing = Child(World.transform, "MixingStationInterface").AddComponent<MixingStationInterface>();
-        mixing._container = Ui<RectTransform>(mixing, "Container");
-        mixing.MainSlotContainer = Ui<RectTransform>(mixing._container, "Slots");
-        mixing.ProductSlotUI = Ui<ItemSlotUI>(mixing.MainSlotContainer, "Product");
-        mixing.IngredientSlotUI = Ui<ItemSlotUI>(mixing.MainSlotContainer, "Ingredient");
-        mixing.PreviewSlotUI = Ui<ItemSlotUI>(mixing.MainSlotContainer, "Preview");
-        mixing.OutputSlotUI = Ui<ItemSlotUI>(mixing._container, "Output");
-        mixing.BeginButton = Ui<Button>(mixing._container, "Begin");
-        mixing.InstructionLabel = Ui<TextMeshProUGUI>(mixing._container, "Instruction");
-        mixing.PreviewIcon = Ui<Image>(mixing._container, "Preview icon");
-        mixing.UnknownOutputIcon = Ui<RectTransform>(mixing._container, "Unknown output");
-        mixing.PreviewLabel = Ui<TextMeshProUGUI>(mixing._container, "Preview name");
-        mixing.PreviewPropertiesLabel = Ui<TextMeshProUGUI>(mixing._container, "Preview properties");
-        mixing.ProductPropertiesLabel = Ui<TextMeshProUGUI>(mixing._container, "Product properties");
-        mixing.gameObject.SetActive(false);
-        if (NewMixScreen.Instance == null) Child(World.transform, "NewMixScreen").AddComponent<NewMixScreen>();
     }
 
+    // A prefab: inactive, and an asset that outlives the scene.
     private static GameObject Inactive(string name)
     {
         var prefab = new GameObject(name);
         prefab.SetActive(false);
+        UnityEngine.Object.DontDestroyOnLoad(prefab);
         return prefab;
+    }
+
+    // An item's icon: placeholder art, one colour.
+    private static Sprite Icon(string name, Color colour)
+    {
+        var texture = new Texture2D(32, 32);
+        texture.SetPixels32(Enumerable.Repeat((Color32)colour, 32 * 32).ToArray());
+        texture.Apply();
+        var sprite = Sprite.Create(texture, new Rect(0, 0, 32, 32), new Vector2(0.5f, 0.5f), 100f);
+        sprite.name = name + "_Icon";
+        return sprite;
     }
 
     // What an item becomes in the lab oven.
@@ -83,12 +107,5 @@ public sealed partial class ExampleWorld
         cookable.Product = product;
         item.Modules.Add(cookable);
         return item;
-    }
-
-    private static T Ui<T>(Component parent, string name) where T : Component
-    {
-        var part = Child(parent, name);
-        part.AddComponent<RectTransform>();
-        return part.GetComponent<T>() ?? part.AddComponent<T>();
     }
 }

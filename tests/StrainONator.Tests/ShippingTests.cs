@@ -56,9 +56,9 @@ public class ShippingTests
         van.Storage.Open();
         var items = Singleton<ItemUIManager>.Instance;
         items.SlotClicked(Singleton<StorageMenu>.Instance.SlotsUIs.First(s => s.assignedSlot?.ItemInstance?.Name == "Glucos"));
-        items.SlotClicked(Singleton<HUD>.Instance.SlotUIs[0]);
+        items.SlotClicked(Singleton<HUD>.Instance.slotUIs[0]);
         game.World.RunFrames(60);
-        Assert.Equal("Glucos", Singleton<HUD>.Instance.SlotUIs[0].assignedSlot.ItemInstance.Name);
+        Assert.Equal("Glucos", Singleton<HUD>.Instance.slotUIs[0].assignedSlot.ItemInstance.Name);
         Assert.Equal(before - 500f, cash.Balance);
         van.Storage.Close();
 
