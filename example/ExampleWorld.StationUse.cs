@@ -1,8 +1,8 @@
-// The scene parts that using a station needs: the player's network object, camera and movement, the task manager,
-// the hotbar's slot UIs, the slot UI manager with its slot prefab, the mixing and packaging stations' screens, the naming screen and the cursor.
+// The scene parts that using a station needs: the player's network object, camera and movement, the task manager, the
+// hotbar's slot UIs, the slot UI manager with its slot prefab, the cursor, the mixing and packaging stations' screens,
+// and the naming screen with its name field and confirm button.
 using Il2CppFishNet.Object;
 using Il2CppScheduleOne.DevUtilities;
-using Il2CppScheduleOne.Growing;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.PlayerTasks;
 using Il2CppScheduleOne.UI;
@@ -16,7 +16,6 @@ public sealed partial class ExampleWorld
 {
     private void StationUse(GameObject player)
     {
-        StationItems();
         player.AddComponent<NetworkObject>();
         player.AddComponent<PlayerCamera>().Camera = Child(player.transform, "Camera").AddComponent<Camera>();
         player.AddComponent<PlayerMovement>();
@@ -56,21 +55,10 @@ public sealed partial class ExampleWorld
         packaging.InstructionLabel = Child(packaging, "Instruction").AddComponent<TextMeshProUGUI>();
         packaging.BeginButton.onClick.AddListener((System.Action)packaging.BeginButtonPressed);
         packaging.gameObject.SetActive(false);
-        var naming = Child(ui.transform, "NewMixScreen");
-        var nameField = Child(naming.transform, "Name").AddComponent<TMP_InputField>();
-        var confirm = Child(naming.transform, "Confirm").AddComponent<Button>();
-        var screen = naming.AddComponent<NewMixScreen>();
-        screen.nameInputField = nameField;
-        screen.confirmButton = confirm;
-        confirm.onClick.AddListener((System.Action)screen.ConfirmButtonClicked);
-    }
-
-    // What the game's items hold that the stations use.
-    private static void StationItems()
-    {
-        var spawn = Il2CppScheduleOne.Registry.GetItem("shroomspawn").Cast<ShroomSpawnDefinition>();
-        spawn.ColonyPrefab = new GameObject("Shroom Colony").AddComponent<ShroomColony>();
-        spawn.ColonyPrefab._spawnDefinition = spawn;
+        var screen = Child(ui.transform, "NewMixScreen").AddComponent<NewMixScreen>();
+        screen.nameInputField = Child(screen, "Name").AddComponent<TMP_InputField>();
+        screen.confirmButton = Child(screen, "Confirm").AddComponent<Button>();
+        screen.confirmButton.onClick.AddListener((System.Action)screen.ConfirmButtonClicked);
     }
 
     // A slot's UI as the game's prefab has it: a rect, its label and the item shown in it.
