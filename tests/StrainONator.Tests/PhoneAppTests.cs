@@ -1,6 +1,7 @@
 using System.Linq;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Money;
+using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.UI.Phone;
 using UnityEngine;
 using UnityEngine.UI;
@@ -40,7 +41,7 @@ public class PhoneAppTests
         app.Click("All Products");
         app.Add("Heisenberg-O-Nator");
         app.Click("View Cart");
-        app.Type("1", "9");
+        app.Type(0, "9");
         app.Click("Proceed to Checkout");
         app.Click("Place Order");
         Assert.True(app.Shows("Insufficient bank balance."));
@@ -52,12 +53,14 @@ public class PhoneAppTests
 
         app.Click("View Orders & Pickups");
         Assert.Equal(2, app.Texts().Count(t => t.StartsWith("Order SON")));
+        var shipping = NPCManager.NPCRegistry.ToArray().Single(n => n.ID == "strainonator.sons.shipping").MSGConversation;
+        Assert.Equal(2, shipping._messageHistory.ToArray().Count(m => m.text.Contains(" booked for Barn.")));
         app.Click("Register");
         Assert.True(app.Shows("No eligible samples in inventory."));
     }
 }
 
-// The SON app as the player sees it: found under the phone, opened by its home-screen icon, read through its texts.
+// The SON app as the player sees it: the phone taken out, the app opened by its home-screen icon, read through its texts.
 internal sealed class SonApp
 {
     private readonly InWorld _game;
@@ -71,6 +74,7 @@ internal sealed class SonApp
 
     public static SonApp Open(InWorld game)
     {
+        PlayerSingleton<Phone>.Instance.SetIsOpen(true);
         HomeScreen home = PlayerSingleton<HomeScreen>.Instance;
         Button icon = home.appIcons.ToArray().Single(b => b.GetComponentInChildren<Text>().text == "SON");
         Assert.True(icon.gameObject.activeInHierarchy && icon.interactable);
@@ -93,10 +97,10 @@ internal sealed class SonApp
         Press(Buttons(_root.GetComponentsInChildren<HorizontalLayoutGroup>().Select(g => g.transform)
             .First(row => row.GetComponentsInChildren<Text>().Any(t => t.text == product))).First(b => Label(b) == "Add"));
 
-    // Focus an input field that shows a value, type another, leave it.
-    public void Type(string shown, string typed)
+    // Focus the screen's n-th input field, type, leave it.
+    public void Type(int index, string typed)
     {
-        InputField field = _root.GetComponentsInChildren<InputField>().First(i => i.text == shown);
+        InputField field = _root.GetComponentsInChildren<InputField>()[index];
         field.ActivateInputField();
         field.text = typed;
         field.DeactivateInputField();
