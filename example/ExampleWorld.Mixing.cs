@@ -1,6 +1,7 @@
-// The parts of the game's scene that mixing, cooking and drying use: the items' drug types and icons, the ingredients'
-// effects, the shroom spawn's colony, the oven items of cocaine base and liquid meth, liquid meth's chemistry recipe, the
-// cauldron with its gasoline, the drying rack, and the screens of the chemistry station, cauldron, lab oven and drying rack.
+// The parts of the game's scene that mixing, cooking, drying and looking use: the items' drug types and icons, the
+// ingredients' effects, the supplier's place and body, the shroom spawn's colony, the oven items of cocaine base and liquid
+// meth, liquid meth's chemistry recipe, the cauldron with its gasoline, the drying rack, and the screens of the chemistry
+// station, cauldron, lab oven and drying rack.
 using Il2CppScheduleOne.Effects;
 using Il2CppScheduleOne.Growing;
 using Il2CppScheduleOne.ItemFramework;
@@ -41,6 +42,10 @@ public sealed partial class ExampleWorld
         }
 
         Il2CppScheduleOne.Registry.GetItem("pseudo").Icon = Icon("Pseudo", Color.white);
+        var supplier = World.GetComponentsInChildren<Il2CppScheduleOne.Economy.Supplier>().Single();
+        supplier.transform.position = new Vector3(-10f, 0f, 10f);
+        var body = supplier.gameObject.AddComponent<CapsuleCollider>();
+        body.center = Vector3.up;
         var spawn = Il2CppScheduleOne.Registry.GetItem<ShroomSpawnDefinition>("shroomspawn");
         spawn.ColonyPrefab = Inactive("Shroom Colony").AddComponent<ShroomColony>();
         spawn.ColonyPrefab._spawnDefinition = spawn;

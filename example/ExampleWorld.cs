@@ -122,7 +122,6 @@ public sealed partial class ExampleWorld
         Station<Pot>("growtent", "Grow Tent", 1, 1);
         Station<LabOven>("laboven", "Lab Oven", 1, 1);
         Station<PackagingStation>("packagingstation", "Packaging Station", 2, 1);
-        BuildMixing();
         var player = new GameObject("Player");
         Player.Local = player.AddComponent<Player>();
         player.AddComponent<PlayerInventory>().cashSlot.SetStoredItem(Define<CashDefinition>("cash", "Cash").GetDefaultInstance(), false);
@@ -185,6 +184,7 @@ public sealed partial class ExampleWorld
         manny.gameObject.AddComponent<Il2CppScheduleOne.Dialogue.DialogueController>();
         Contact<Dealer>("benji_coleman", "Benji", "Coleman").RelationData.Connections.Add(Contact<NPC>("kyle_cooley", "Kyle", "Cooley"));
         Contact<Supplier>("albert_hoover", "Albert", "Hoover").RelationData.Connections.Add(Contact<NPC>("peter_file", "Peter", "File"));
+        BuildMixing();
         world.AddComponent<DarkMarket>();
         BuildShipping();
         BuildPhone();
