@@ -1,10 +1,13 @@
 // The scene parts that using a station needs: the player's network object, camera and movement, the task manager, the
 // hotbar's slot UIs, the slot UI manager with its slot prefab, the cursor, the mixing and packaging stations' screens,
-// and the naming screen with its name field and confirm button.
+// the naming screen with its name field and confirm button, liquid meth's and acid's pour vessels, and the trash manager.
 using Il2CppFishNet.Object;
 using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.PlayerTasks;
+using Il2CppScheduleOne.StationFramework;
+using Il2CppScheduleOne.Trash;
 using Il2CppScheduleOne.UI;
 using Il2CppScheduleOne.UI.Items;
 using Il2CppScheduleOne.UI.Stations;
@@ -16,6 +19,7 @@ public sealed partial class ExampleWorld
 {
     private void StationUse(GameObject player)
     {
+        PourVessels();
         player.AddComponent<NetworkObject>();
         player.AddComponent<PlayerCamera>().Camera = Child(player.transform, "Camera").AddComponent<Camera>();
         player.AddComponent<PlayerMovement>();
@@ -59,6 +63,57 @@ public sealed partial class ExampleWorld
         screen.nameInputField = Child(screen, "Name").AddComponent<TMP_InputField>();
         screen.confirmButton = Child(screen, "Confirm").AddComponent<Button>();
         screen.confirmButton.onClick.AddListener((System.Action)screen.ConfirmButtonClicked);
+    }
+
+    // Liquid meth and acid as they stand in a station's task (a body, a draggable rigidbody, a pour point, the liquid
+    // inside; the acid's empty bottle is trash), the seeds' empty vial, and the trash manager with the glass bottle and those.
+    private void PourVessels()
+    {
+        var glass = Trash("glassbottle", "Glass bottle");
+        var bottle = Trash("acid", "Acid bottle");
+        var seedTrash = Trash("seedvial", "Seed vial");
+        foreach (var seed in new[] { "ogkushseed", "sourdieselseed", "greencrackseed", "granddaddypurpleseed", "cocaseed" })
+        {
+            Il2CppScheduleOne.Registry.GetItem<Il2CppScheduleOne.Growing.SeedDefinition>(seed).FunctionSeedPrefab.TrashPrefab = seedTrash;
+        }
+        World.AddComponent<TrashManager>().TrashPrefabs = new[] { glass, bottle, seedTrash };
+        var acid = Il2CppScheduleOne.Registry.GetItem<StorableItemDefinition>("acid");
+        acid.StationItem.gameObject.SetActive(false);
+        PourVessel(acid.StationItem);
+        acid.StationItem.TrashPrefab = bottle;
+        var liquidMeth = Il2CppScheduleOne.Registry.GetItem<StorableItemDefinition>("liquidmeth");
+        PourVessel(liquidMeth.StationItem);
+        Model(liquidMeth.StoredItem.transform, "Beaker", "Glass");
+    }
+
+    // A piece of trash as the game's prefabs have it: a body that falls, a mesh and its rigidbody.
+    private static TrashItem Trash(string id, string name)
+    {
+        var trash = Inactive(name).AddComponent<TrashItem>();
+        trash.Id = id;
+        Model(trash.transform, "Mesh", "Glass");
+        trash.gameObject.AddComponent<Rigidbody>();
+        return trash;
+    }
+
+    private static void PourVessel(StationItem item)
+    {
+        var pour = item.GetModule<PourableModule>();
+        if (pour == null)
+        {
+            item.Modules.Add(pour = item.gameObject.AddComponent<PourableModule>());
+        }
+        Model(item.transform, "Body", "Glass");
+        pour.PourPoint = Child(item, "Pour point").transform;
+        pour.PourPoint.localPosition = new Vector3(0f, 0.2f, 0f);
+        var box = item.gameObject.AddComponent<BoxCollider>();
+        box.center = new Vector3(0f, 0.1f, 0f);
+        box.size = new Vector3(0.1f, 0.2f, 0.1f);
+        pour.Draggable = item.gameObject.AddComponent<Draggable>();
+        pour.Draggable.Rb = item.gameObject.AddComponent<Rigidbody>();
+        pour.LiquidContainer = Child(item, "Liquid").AddComponent<LiquidContainer>();
+        pour.LiquidContainer.LiquidVolume = pour.LiquidContainer.gameObject.AddComponent<Il2CppLiquidVolumeFX.LiquidVolume>();
+        pour.LiquidContainer.LiquidVolume.mr = Model(pour.LiquidContainer.transform, "Liquid mesh", "Liquid").GetComponent<MeshRenderer>();
     }
 
     // A slot's UI as the game's prefab has it: a rect, its label and the item shown in it.

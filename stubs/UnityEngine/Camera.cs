@@ -37,6 +37,15 @@ namespace UnityEngine
             return transform.TransformPoint(new Vector3(nx * tan * aspect * position.z, ny * tan * position.z, position.z));
         }
 
+        public Vector3 WorldToScreenPoint(Vector3 position)
+        {
+            var local = transform.InverseTransformPoint(position);
+            var tan = MathF.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            var nx = orthographic ? local.x / (orthographicSize * aspect) : local.x / (tan * aspect * local.z);
+            var ny = orthographic ? local.y / orthographicSize : local.y / (tan * local.z);
+            return new Vector3((nx + 1f) * 0.5f * pixelWidth, (ny + 1f) * 0.5f * pixelHeight, local.z);
+        }
+
         public Ray ScreenPointToRay(Vector3 position)
         {
             var far = ScreenToWorldPoint(new Vector3(position.x, position.y, 1f));

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Input, KeyCode, Cursor and Screen: keys and buttons the host presses and releases (down or up for the next frame); mouse, cursor and screen settings stored.
+// Stand-in for UnityEngine.Input, KeyCode, Cursor and Screen: keys and buttons the host presses and releases (down or up for the next frame), the wheel's turn for the next frame; mouse, cursor and screen settings stored.
 namespace UnityEngine
 {
     public static class Input
@@ -9,7 +9,19 @@ namespace UnityEngine
 
         public static Vector3 mousePosition { get; set; }
 
-        public static Vector2 mouseScrollDelta { get; set; }
+        private static Vector2 _scroll;
+        private static int _scrollFrame = -1;
+
+        // The mouse wheel turned: the delta holds during the next frame.
+        public static Vector2 mouseScrollDelta
+        {
+            get => _scrollFrame == Time.frameCount ? _scroll : Vector2.zero;
+            set
+            {
+                _scroll = value;
+                _scrollFrame = Time.frameCount + 1;
+            }
+        }
 
         // The player presses a key or button: held from now, down during the next frame.
         public static void Press(KeyCode key)

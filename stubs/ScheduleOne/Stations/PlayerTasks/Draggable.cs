@@ -1,4 +1,4 @@
-// Stand-in for Il2CppScheduleOne.PlayerTasks.Draggable: an object in a task that the mouse drags through its rigidbody.
+// Stand-in for Il2CppScheduleOne.PlayerTasks.Draggable: an object in a task that the mouse drags on its drag plane and the wheel turns.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -43,10 +43,35 @@ public class Draggable : Clickable
         set => _Rb_k__BackingField = value;
     }
 
+    private Vector3 _grabOffset;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void StartClick(RaycastHit hit)
     {
         base.StartClick(hit);
+        _grabOffset = transform.position - hit.point;
+    }
+
+    // While held: keeps the grabbed point under the mouse on the drag plane (the custom plane, else one facing the mouse
+    // through the grabbed point) and turns by the mouse wheel about the plane's normal.
+    public void Drag(Ray ray)
+    {
+        var normal = CustomDragPlane != null ? CustomDragPlane.forward : -ray.direction;
+        var point = CustomDragPlane != null ? CustomDragPlane.position : originalHitPoint;
+        var along = Vector3.Dot(ray.direction, normal);
+        if (Math.Abs(along) > 1e-6f)
+        {
+            transform.position = ray.origin + ray.direction * (Vector3.Dot(point - ray.origin, normal) / along) + _grabOffset;
+        }
+        if (RotationEnabled && Input.mouseScrollDelta.y != 0f)
+        {
+            transform.rotation = Quaternion.AngleAxis(Input.mouseScrollDelta.y * 15f, normal) * transform.rotation;
+        }
+        if (Rb != null)
+        {
+            Rb.position = transform.position;
+            Rb.rotation = transform.rotation;
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

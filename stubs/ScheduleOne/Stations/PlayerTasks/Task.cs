@@ -1,4 +1,4 @@
-// Stand-in for Il2CppScheduleOne.PlayerTasks.Task: a player minigame task with a name, an instruction, an outcome and a stop event.
+// Stand-in for Il2CppScheduleOne.PlayerTasks.Task: a player minigame task with a name, an instruction, an outcome and a stop event; the mouse takes, drags and lets go of its clickables.
 using System.Runtime.CompilerServices;
 
 namespace Il2CppScheduleOne.PlayerTasks;
@@ -50,9 +50,44 @@ public class Task : Il2CppScheduleOne.State.State
         multiDragTargets.Remove(c);
     }
 
+    // The player's mouse in the task: pressing over a clickable takes it, a held draggable follows the mouse, releasing lets go.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Update()
     {
+        var camera = Il2CppScheduleOne.PlayerScripts.PlayerCamera.Instance?.Camera;
+        if (camera == null)
+        {
+            return;
+        }
+        var ray = camera.ScreenPointToRay(UnityEngine.Input.mousePosition);
+        if (UnityEngine.Input.GetMouseButtonDown(0) && clickable == null)
+        {
+            Clickable target = null;
+            var nearest = default(UnityEngine.RaycastHit);
+            foreach (var collider in UnityEngine.Object.FindObjectsOfType<UnityEngine.Collider>())
+            {
+                var owner = collider.GetComponentInParent<Clickable>();
+                if (owner != null && owner.ClickableEnabled && collider.Raycast(ray, out var hit, 10f) && (target == null || hit.distance < nearest.distance))
+                {
+                    target = owner;
+                    nearest = hit;
+                }
+            }
+            if (target != null)
+            {
+                clickable = target;
+                draggable = target as Draggable;
+                target.StartClick(nearest);
+            }
+        }
+        if (draggable != null && draggable.IsHeld)
+        {
+            draggable.Drag(ray);
+        }
+        if (UnityEngine.Input.GetMouseButtonUp(0) && clickable != null)
+        {
+            ForceEndClick(clickable);
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
