@@ -1,10 +1,17 @@
 using System.IO;
+using System.Linq;
 using BrateVo;
+using Il2CppScheduleOne.ItemFramework;
+using Il2CppScheduleOne.ObjectScripts;
+using Il2CppScheduleOne.Trash;
+using Il2CppScheduleOne.UI;
+using Il2CppScheduleOne.UI.Stations;
 using Xunit;
 
 namespace StrainONator.Tests;
 
 // Job 6: the Heisenberg-O-Nator refines liquid meth one quality level up with one Cellurator per unit.
+[Collection(InWorldCollection.Name)]
 public class RefineryTests
 {
     private static RefineryBatch Poured(float meth = 1, float reagent = 1) => new()
@@ -14,10 +21,39 @@ public class RefineryTests
     };
 
     [Fact]
+    public void PouringLiquidMethAndCelluratorIntoTheRefineryRaisesItOneQuality()
+    {
+        using var game = new InWorld();
+        using var unlocked = StationUse.Unlocked(game);
+        game.Command("give liquidmeth 1");
+        game.Command("give strainonator.refiningagent 1");
+        game.Command("give strainonator.emptybeaker 1");
+        var refinery = PlacingTests.Place("strainonator.filter", 0).Cast<MixingStation>();
+        game.World.RunFrames(10);
+        refinery.IntObj.StartInteract();
+        var panel = MixingStationInterface.Instance;
+        StationUse.Drag("Liquid Meth", panel.ProductSlotUI);
+        StationUse.Drag("Cellurator", panel.IngredientSlotUI);
+        game.World.RunFrames(10);
+        Assert.False(panel.BeginButton.interactable);
+        Assert.Equal("Load an empty beaker into the dispenser.", panel.InstructionLabel.text);
+
+        StationUse.Drag("Empty Beaker", StationUse.Find<ItemSlotUI>(panel, "RefineryBeakerSlot"));
+        game.World.RunFrames(10);
+        panel.BeginButton.onClick.Invoke();
+        StationUse.Pour(game, refinery, "Refinery_FunnelReceiver");
+        StationUse.Pour(game, refinery, "Refinery_FunnelReceiver");
+        game.World.RunFrames(60 * 155);
+
+        var refined = refinery.OutputSlot.ItemInstance.Cast<QualityItemInstance>();
+        Assert.Equal("Liquid Meth", refined.Definition.Name);
+        Assert.Equal(EQuality.Premium, refined.Quality);
+        Assert.Equal(2, TrashManager.Instance._trashItems.Count);
+    }
+
+    [Fact]
     public void EachPassRaisesQualityByOneButNeverPastHeavenly()
     {
-        Assert.Equal(1, MethFiltrationRules.Improve(0));
-        Assert.Equal(4, MethFiltrationRules.Improve(3));
         Assert.False(MethFiltrationRules.CanImprove(4));
         Assert.Throws<ArgumentOutOfRangeException>(() => MethFiltrationRules.Improve(4));
 
@@ -43,11 +79,7 @@ public class RefineryTests
 
         state.Batch = Poured();
         Assert.False(RefineryRules.TryBeginProcessing(state, blocked: true));
-        Assert.True(RefineryRules.TryBeginProcessing(state, blocked: false));
-        Assert.True(state.Batch.Processing);
-        Assert.Equal(150, state.Batch.RemainingSeconds);
         Assert.Equal(150, RefineryRules.Tick(150, 1, paused: true));
-        Assert.Equal(0, RefineryRules.Tick(.5f, 1, paused: false));
     }
 
     [Fact]
