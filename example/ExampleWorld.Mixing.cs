@@ -42,10 +42,6 @@ public sealed partial class ExampleWorld
         }
 
         Il2CppScheduleOne.Registry.GetItem("pseudo").Icon = Icon("Pseudo", Color.white);
-        var supplier = World.GetComponentsInChildren<Il2CppScheduleOne.Economy.Supplier>().Single();
-        supplier.transform.position = new Vector3(-10f, 0f, 10f);
-        var body = supplier.gameObject.AddComponent<CapsuleCollider>();
-        body.center = Vector3.up;
         var spawn = Il2CppScheduleOne.Registry.GetItem<ShroomSpawnDefinition>("shroomspawn");
         spawn.ColonyPrefab = Inactive("Shroom Colony").AddComponent<ShroomColony>();
         spawn.ColonyPrefab._spawnDefinition = spawn;
@@ -97,6 +93,14 @@ public sealed partial class ExampleWorld
         Station<DryingRack>("dryingrack", "Drying Rack", 2, 1);
         ItemFilter_Dryable.DryableItemIDs.Add("cocaleaf");
         ItemFilter_Dryable.DryableItemIDs.Add(products.DefaultWeed.ID);
+    }
+
+    // Where the supplier stands, and his body, which a look finds.
+    private void SupplierBody()
+    {
+        var supplier = World.GetComponentsInChildren<Il2CppScheduleOne.Economy.Supplier>().Single();
+        supplier.transform.position = new Vector3(-10f, 0f, 10f);
+        supplier.gameObject.AddComponent<CapsuleCollider>().center = Vector3.up;
     }
 
     // A prefab: inactive, and an asset that outlives the scene.

@@ -125,6 +125,7 @@ public sealed partial class ExampleWorld
         var player = new GameObject("Player");
         Player.Local = player.AddComponent<Player>();
         player.AddComponent<PlayerInventory>().cashSlot.SetStoredItem(Define<CashDefinition>("cash", "Cash").GetDefaultInstance(), false);
+        BuildMixing();
         StationUse(player);
         world.AddComponent<MoneyManager>().ChangeCashBalance(5000f, false);
         MoneyManager.Instance.CreateOnlineTransaction("Opening balance", 20000f, 1f, string.Empty);
@@ -184,7 +185,7 @@ public sealed partial class ExampleWorld
         manny.gameObject.AddComponent<Il2CppScheduleOne.Dialogue.DialogueController>();
         Contact<Dealer>("benji_coleman", "Benji", "Coleman").RelationData.Connections.Add(Contact<NPC>("kyle_cooley", "Kyle", "Cooley"));
         Contact<Supplier>("albert_hoover", "Albert", "Hoover").RelationData.Connections.Add(Contact<NPC>("peter_file", "Peter", "File"));
-        BuildMixing();
+        SupplierBody();
         world.AddComponent<DarkMarket>();
         BuildShipping();
         BuildPhone();
