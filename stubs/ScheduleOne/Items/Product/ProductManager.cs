@@ -1,4 +1,5 @@
-// Stand-in for Il2CppScheduleOne.Product.ProductManager: keeps all, discovered and listed products, their asking prices and mix recipes.
+// Stand-in for Il2CppScheduleOne.Product.ProductManager: keeps all, discovered and listed products, their asking prices and mix recipes;
+// a newly named mix becomes a product with its recipe.
 using System.Runtime.CompilerServices;
 using Il2CppFishNet.Connection;
 using Il2CppScheduleOne.DevUtilities;
