@@ -1,9 +1,11 @@
 // The scene parts that using a station needs: the player's network object, camera and movement, the task manager, the
 // hotbar's slot UIs, the slot UI manager with its slot prefab, the cursor, the mixing and packaging stations' screens,
-// the naming screen with its name field and confirm button, liquid meth's and acid's pour vessels, and the trash manager.
+// the naming screen with its name field and confirm button, liquid meth's and acid's pour vessels, the trash manager, and
+// the packaging station's task points, and the chemistry station's beaker.
 using Il2CppFishNet.Object;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.ItemFramework;
+using Il2CppScheduleOne.ObjectScripts;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.PlayerTasks;
 using Il2CppScheduleOne.StationFramework;
@@ -20,6 +22,17 @@ public sealed partial class ExampleWorld
     private void StationUse(GameObject player)
     {
         PourVessels();
+        var beaker = Inactive("Beaker").AddComponent<Beaker>();
+        beaker.Draggable = beaker.gameObject.AddComponent<Draggable>();
+        beaker.Draggable.Rb = beaker.gameObject.AddComponent<Rigidbody>();
+        Il2CppScheduleOne.Registry.GetItem<BuildableItemDefinition>("chemistrystation").BuiltItem.Cast<ChemistryStation>().BeakerPrefab = beaker.gameObject;
+        var packer = Il2CppScheduleOne.Registry.GetItem<BuildableItemDefinition>("packagingstation").BuiltItem.Cast<PackagingStation>();
+        packer.ActivePackagingAlignent = Child(packer, "Packaging alignment").transform;
+        packer.ActivePackagingAlignent.localPosition = new Vector3(0.3f, 1f, 0f);
+        packer.ActiveProductAlignments = new[] { Child(packer, "Product alignment").transform };
+        packer.ActiveProductAlignments[0].localPosition = new Vector3(-0.3f, 1f, 0f);
+        packer.CameraPosition_Task = Child(packer, "Task camera").transform;
+        packer.CameraPosition_Task.localPosition = new Vector3(0f, 1.6f, -0.6f);
         player.AddComponent<NetworkObject>();
         player.AddComponent<PlayerCamera>().Camera = Child(player.transform, "Camera").AddComponent<Camera>();
         player.AddComponent<PlayerMovement>();

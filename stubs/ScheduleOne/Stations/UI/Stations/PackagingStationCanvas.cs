@@ -1,4 +1,4 @@
-// Stand-in for Il2CppScheduleOne.UI.Stations.PackagingStationCanvas: the packaging station screen: slots, mode and begin button; closing ends the station's interaction state.
+// Stand-in for Il2CppScheduleOne.UI.Stations.PackagingStationCanvas: the packaging station screen: slots, mode and begin button; closing ends the station's interaction state; while open it shows the station's state.
 using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.ObjectScripts;
 using Il2CppTMPro;
@@ -44,6 +44,14 @@ public class PackagingStationCanvas : Il2CppScheduleOne.DevUtilities.Singleton<P
         OutputSlotUI?.ClearSlot();
         Station = null;
         gameObject?.SetActive(false);
+    }
+
+    private void Update()
+    {
+        if (IsOpen)
+        {
+            UpdateUI();
+        }
     }
 
     public void SetMode(PackagingStation.EMode mode)
