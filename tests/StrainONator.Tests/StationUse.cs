@@ -39,7 +39,7 @@ internal static class StationUse
         var camera = Il2CppScheduleOne.PlayerScripts.PlayerCamera.Instance.Camera;
         var vessel = station.GetComponentsInChildren<Il2CppScheduleOne.StationFramework.PourableModule>().First();
         var target = station.GetComponentsInChildren<UnityEngine.Transform>().First(t => t.name == receiver);
-        UnityEngine.Input.mousePosition = camera.WorldToScreenPoint(vessel.GetComponent<UnityEngine.Collider>().bounds.center);
+        UnityEngine.Input.mousePosition = camera.WorldToScreenPoint(vessel.Draggable.GetComponents<UnityEngine.Collider>().First(c => c.enabled).bounds.center);
         UnityEngine.Input.Press(UnityEngine.KeyCode.Mouse0);
         game.World.RunFrames(1);
         for (var notch = 0; notch < 7; notch++)
@@ -52,6 +52,28 @@ internal static class StationUse
         game.World.RunFrames(300);
         UnityEngine.Input.Release(UnityEngine.KeyCode.Mouse0);
         game.World.RunFrames(1);
+    }
+
+    // Drags a task object by the mouse: presses on it, moves it along the points in steps, lets go.
+    internal static void DragTo(InWorld game, Il2CppScheduleOne.PlayerTasks.Draggable item, params UnityEngine.Vector3[] path)
+    {
+        var camera = Il2CppScheduleOne.PlayerScripts.PlayerCamera.Instance.Camera;
+        UnityEngine.Input.mousePosition = camera.WorldToScreenPoint(item.GetComponents<UnityEngine.Collider>().First(c => c.enabled).bounds.center);
+        UnityEngine.Input.Press(UnityEngine.KeyCode.Mouse0);
+        game.World.RunFrames(1);
+        var start = item.transform.position;
+        var from = start;
+        foreach (var point in path)
+        {
+            for (var step = 1; step <= 20; step++)
+            {
+                UnityEngine.Input.mousePosition = camera.WorldToScreenPoint(item.originalHitPoint + UnityEngine.Vector3.Lerp(from, point, step / 20f) - start);
+                game.World.RunFrames(1);
+            }
+            from = point;
+        }
+        UnityEngine.Input.Release(UnityEngine.KeyCode.Mouse0);
+        game.World.RunFrames(60);
     }
 
     // Types the name on the naming screen and confirms it.
