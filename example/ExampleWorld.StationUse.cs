@@ -1,7 +1,7 @@
 // The scene parts that using a station needs: the player's network object, camera and movement, the task manager, the
 // hotbar's slot UIs, the slot UI manager with its slot prefab, the cursor, the mixing and packaging stations' screens,
 // the naming screen with its name field and confirm button, liquid meth's and acid's pour vessels, the trash manager, and
-// the packaging station's task points, and the chemistry station's beaker.
+// the packaging station's task points and table, pseudo's pill, and the chemistry station's beaker.
 using Il2CppFishNet.Object;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.ItemFramework;
@@ -33,6 +33,10 @@ public sealed partial class ExampleWorld
         packer.ActiveProductAlignments[0].localPosition = new Vector3(-0.3f, 1f, 0f);
         packer.CameraPosition_Task = Child(packer, "Task camera").transform;
         packer.CameraPosition_Task.localPosition = new Vector3(0f, 1.6f, -0.6f);
+        Child(packer, "Table").AddComponent<MeshCollider>().sharedMesh = new Mesh { vertices = new[] { new Vector3(-0.5f, 0.9f, -0.3f), new Vector3(0.5f, 0.95f, 0.3f) } };
+        var pseudo = Il2CppScheduleOne.Registry.GetItem<StorableItemDefinition>("pseudo");
+        pseudo.StationItem = Inactive("Pseudo").AddComponent<StationItem>();
+        Model(pseudo.StationItem.transform, "PseudoPill", "Pill");
         player.AddComponent<NetworkObject>();
         player.AddComponent<PlayerCamera>().Camera = Child(player.transform, "Camera").AddComponent<Camera>();
         player.AddComponent<PlayerMovement>();

@@ -1,7 +1,12 @@
+using System.Linq;
 using BrateVo;
 using Il2CppScheduleOne.ObjectScripts;
+using Il2CppScheduleOne.PlayerTasks;
+using Il2CppScheduleOne.Storage;
 using Il2CppScheduleOne.UI;
 using Il2CppScheduleOne.UI.Stations;
+using Il2CppScheduleOne.Vehicles;
+using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
@@ -46,6 +51,48 @@ public class CrankONatorTests
         Assert.Equal("Blue Crank", crank.OutputSlot.ItemInstance?.Definition.Name);
         Assert.Equal(1, crank.OutputSlot.Quantity);
         Assert.Equal("Collect the prototype flask.", panel.InstructionLabel.text);
+    }
+
+    [Fact]
+    public void BasePseudoPillsBoughtFromSonAreDroppedIntoACustomVialAtThePackagingStation()
+    {
+        using var game = new InWorld();
+        game.Command("son missioncomplete");
+        game.Command("set sondeliveriesinstant true");
+        var app = SonApp.Open(game);
+        app.Click("Shop");
+        app.Click("All Products");
+        app.Add("Base Pseudo");
+        app.Click("View Cart");
+        app.Click("Proceed to Checkout");
+        app.Click("Place Order");
+        game.World.RunFrames(600);
+        var van = UnityEngine.Object.FindObjectsOfType<LandVehicle>().Single(v => v.Storage.ItemSlots.ToArray().Any(s => s.Quantity > 0));
+        van.Storage.Open();
+        CustomStrainTests.Drag(StorageMenu.Instance.SlotsUIs.First(u => u.assignedSlot?.Quantity > 0), HUD.Instance.slotUIs.Last());
+        van.Storage.Close();
+        game.Command("give strainonator.emptyseedvial 1");
+        var packer = PlacingTests.Place("packagingstation", 6).Cast<PackagingStation>();
+        game.World.RunFrames(10);
+        packer.Use();
+        var panel = PackagingStationCanvas.Instance;
+        StationUse.Drag("Base Pseudo", panel.ProductSlotUI);
+        game.World.RunFrames(10);
+        Assert.False(panel.BeginButton.interactable);
+        Assert.Equal("Add an Empty Custom Vial to the packaging slot.", panel.InstructionLabel.text);
+
+        StationUse.Drag("Empty Custom Vial", panel.PackagingSlotUI);
+        game.World.RunFrames(10);
+        panel.BeginButton.onClick.Invoke();
+        game.World.RunFrames(60);
+        var mouth = packer.GetComponentsInChildren<Transform>().First(t => t.name == "Packaging_OpenMouth").position;
+        foreach (var pill in packer.GetComponentsInChildren<Draggable>().ToArray())
+            StationUse.DragTo(game, pill, mouth + Vector3.up * 0.05f, mouth + Vector3.down * 0.05f);
+        game.World.RunFrames(120);
+
+        Assert.EndsWith(".basevial", packer.OutputSlot.ItemInstance?.Definition.ID);
+        Assert.Equal(1, packer.OutputSlot.Quantity);
+        Assert.Equal(0, packer.ProductSlot.Quantity + packer.PackagingSlot.Quantity);
     }
 
     [Fact]
