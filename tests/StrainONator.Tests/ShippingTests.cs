@@ -14,9 +14,9 @@ namespace StrainONator.Tests;
 [Collection(InWorldCollection.Name)]
 public class ShippingTests
 {
-    private static MSGConversation Contact => NPCManager.NPCRegistry.ToArray().Single(n => n.ID == "strainonator.sons.shipping").MSGConversation;
+    internal static MSGConversation Contact => NPCManager.NPCRegistry.ToArray().Single(n => n.ID == "strainonator.sons.shipping").MSGConversation;
 
-    private static string[] Messages() => Contact._messageHistory.ToArray().Select(m => m.text).ToArray();
+    internal static string[] Messages() => Contact._messageHistory.ToArray().Select(m => m.text).ToArray();
 
     private static void Order(SonApp app, string payment, params string[] products)
     {

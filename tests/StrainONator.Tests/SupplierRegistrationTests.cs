@@ -1,11 +1,76 @@
 using BrateVo;
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.Money;
+using Il2CppScheduleOne.ObjectScripts;
+using Il2CppScheduleOne.Property;
+using Il2CppScheduleOne.UI;
+using Il2CppScheduleOne.UI.Items;
+using Il2CppScheduleOne.UI.Stations;
+using UnityEngine.UI;
 using Xunit;
 
 namespace StrainONator.Tests;
 
-// Job 16: which supplier registers which family, the $500 drop-box fee, and submitted samples leaving with the van.
+// Job 16: a Crank-O-Nator prototype registered through the SON app's Register tab and handed to the van, then bought.
+[Collection(InWorldCollection.Name)]
 public class SupplierRegistrationTests
 {
+    [Fact]
+    public void APrototypeNamedInTheAppAndHandedToTheVanIsRegisteredForTheFeeAndThenSoldFor45()
+    {
+        using var game = new InWorld();
+        game.Command("son missioncomplete");
+        game.Command("give Basepseudo 1");
+        game.Command("give strainonator.glucos 1");
+        game.Command("give banana 1");
+        var crank = PlacingTests.Place("strainonator.methmixer", 0).Cast<MixingStation>();
+        game.World.RunFrames(10);
+        crank.IntObj.StartInteract();
+        var panel = MixingStationInterface.Instance;
+        StationUse.Drag("Base Pseudo", StationUse.Find<ItemSlotUI>(panel, "MethMixerSlot_0"));
+        StationUse.Drag("Glucos", StationUse.Find<ItemSlotUI>(panel, "MethMixerSlot_1"));
+        StationUse.Find<Button>(panel, "MethMixer_ProcessorView").onClick.Invoke();
+        StationUse.Drag("Banana", StationUse.Find<ItemSlotUI>(panel, "MethMixerSlot_3"));
+        StationUse.Find<Button>(panel, "MethMixer_ProcessorView").onClick.Invoke();
+        game.World.RunFrames(60 * 4);
+        StationUse.Find<Button>(panel, "MethMixer_Finish").onClick.Invoke();
+        StationUse.Name("Blue Crank");
+        game.World.RunFrames(60 * 60);
+        ItemUIManager.Instance.SlotClicked(panel.OutputSlotUI);
+        ItemUIManager.Instance.SlotClicked(HUD.Instance.slotUIs.First(u => u.assignedSlot.ItemInstance == null));
+
+        float bank = MoneyManager.Instance.sync___get_value_onlineBalance();
+        var app = SonApp.Open(game);
+        app.Click("Register");
+        app.Click("Blue Crank");
+        app.Type("Blue Crank", "Blue Heaven");
+        app.Click("Add Submission");
+        app.Click("Request Pickup");
+        Assert.True(app.Shows("Pickup Requested") && app.Shows("Registration fee   $1,200"));
+        Assert.Equal(bank - 1200f, MoneyManager.Instance.sync___get_value_onlineBalance());
+
+        game.Command("settime 2258"); // the van comes at 23:00
+        game.World.RunFrames(180);
+        var van = PropertyManager.Instance.GetProperty("barn").LoadingDocks[0].StaticOccupant;
+        van.Storage.Open();
+        ItemUIManager.Instance.SlotClicked(HUD.Instance.slotUIs.First(u => u.assignedSlot.ItemInstance?.Name == "Blue Crank"));
+        ItemUIManager.Instance.SlotClicked(StorageMenu.Instance.SlotsUIs.Last(u => u.gameObject.activeSelf));
+        game.World.RunFrames(60);
+        van.Storage.Close();
+        Assert.Contains("Received 1 Blue Heaven prototype. Your strain is registered and available in SON. Any remaining samples stay with you.",
+            ShippingTests.Messages());
+
+        app.Click("Continue Shopping");
+        app.Click("All Products");
+        app.Add("Blue Heaven Pseudo");
+        app.Click("View Cart");
+        app.Click("Proceed to Checkout");
+        Assert.True(app.Shows("Total   $45"));
+        app.Click("Place Order");
+        Assert.True(app.Shows("Order Placed"));
+        Assert.Equal(bank - 1245f, MoneyManager.Instance.sync___get_value_onlineBalance());
+    }
+
     [Fact]
     public void SalvadorTakesCocaPhilTakesSporesOthersTheirOnlyFamily()
     {
