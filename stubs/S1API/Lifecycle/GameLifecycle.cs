@@ -1,4 +1,4 @@
-// Stand-in for S1API.Lifecycle.GameLifecycle: the game's load, scene-change and save events; the host raises load and scene-change, the game's save raises save start.
+// Stand-in for S1API.Lifecycle.GameLifecycle: the game's load, scene-change and save events; the host raises load and scene-change, S1API's patch on the game's save raises save start.
 namespace S1API.Lifecycle
 {
     public static class GameLifecycle
@@ -19,11 +19,15 @@ namespace S1API.Lifecycle
             S1API.Console.ConsoleHelper.RegisterAll();
             S1API.Entities.NPC.CreateCustomNPCs();
             S1API.Internal.Patches.PhoneAppRegistry.CreateApps();
-            Il2CppScheduleOne.DevUtilities.PersistentSingleton<Il2CppScheduleOne.Persistence.SaveManager>.Instance?.onSaveStart.AddListener(new Action(RaiseSaveStart));
             OnLoadComplete?.Invoke();
         }
 
-        private static void RaiseSaveStart() => OnSaveStart?.Invoke();
+        [HarmonyLib.HarmonyPatch(typeof(Il2CppScheduleOne.Persistence.SaveManager), nameof(Il2CppScheduleOne.Persistence.SaveManager.Save), typeof(string))]
+        private static class SaveStarted
+        {
+            [HarmonyLib.HarmonyPrefix]
+            private static void Prefix() => OnSaveStart?.Invoke();
+        }
 
         public static void RaisePreSceneChange()
         {
