@@ -43,7 +43,7 @@ public class SupplierRegistrationTests
         var app = SonApp.Open(game);
         app.Click("Register");
         app.Click("Blue Crank");
-        app.Type("Blue Crank", "Blue Heaven");
+        app.Type(0, "Blue Heaven");
         app.Click("Add Submission");
         app.Click("Request Pickup");
         Assert.True(app.Shows("Pickup Requested") && app.Shows("Registration fee   $1,200"));

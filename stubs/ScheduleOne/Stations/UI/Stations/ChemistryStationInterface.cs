@@ -1,4 +1,5 @@
-// Stand-in for Il2CppScheduleOne.UI.Stations.ChemistryStationInterface: the chemistry station screen: recipe entries, selection and begin button.
+// Stand-in for Il2CppScheduleOne.UI.Stations.ChemistryStationInterface: the chemistry station screen: its slots, recipe entries
+// (valid again whenever the ingredients change), selection and begin button.
 using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.ObjectScripts;
@@ -21,18 +22,35 @@ public class ChemistryStationInterface : Il2CppScheduleOne.DevUtilities.Singleto
     public RectTransform RecipeContainer;
     public Button BeginButton;
     public TextMeshProUGUI InstructionLabel;
+    public ItemSlotUI[] IngredientSlotUIs = new ItemSlotUI[0];
+    public ItemSlotUI OutputSlotUI;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Open(ChemistryStation station)
     {
         ChemistryStation = station;
         IsOpen = true;
+        for (var i = 0; i < IngredientSlotUIs.Length && i < station.IngredientSlots.Length; i++)
+        {
+            IngredientSlotUIs[i].AssignSlot(station.IngredientSlots[i]);
+        }
+        foreach (var slot in station.IngredientSlots)
+        {
+            slot.onItemInstanceChanged += (System.Action)StationSlotsChanged;
+            slot.onItemDataChanged += (System.Action)StationSlotsChanged;
+        }
+        OutputSlotUI?.AssignSlot(station.OutputSlot);
         gameObject?.SetActive(true);
         StationSlotsChanged();
     }
 
     public void Close(bool enablePlayerControl = true)
     {
+        foreach (var slot in ChemistryStation?.IngredientSlots ?? new ItemSlot[0])
+        {
+            slot.onItemInstanceChanged -= (System.Action)StationSlotsChanged;
+            slot.onItemDataChanged -= (System.Action)StationSlotsChanged;
+        }
         IsOpen = false;
         ChemistryStation = null;
         selectedRecipe = null;
