@@ -41,22 +41,9 @@ public class SupplierRegistrationTests
 
         float bank = MoneyManager.Instance.sync___get_value_onlineBalance();
         var app = SonApp.Open(game);
-        app.Click("Register");
-        app.Click("Blue Crank");
-        app.Type(0, "Blue Heaven");
-        app.Click("Add Submission");
-        app.Click("Request Pickup");
-        Assert.True(app.Shows("Pickup Requested") && app.Shows("Registration fee   $1,200"));
+        Register(game, app, "Blue Crank", "Blue Heaven");
+        Assert.True(app.Shows("Registration fee   $1,200"));
         Assert.Equal(bank - 1200f, MoneyManager.Instance.sync___get_value_onlineBalance());
-
-        game.Command("settime 2258"); // the van comes at 23:00
-        game.World.RunFrames(180);
-        var van = PropertyManager.Instance.GetProperty("barn").LoadingDocks[0].StaticOccupant;
-        van.Storage.Open();
-        ItemUIManager.Instance.SlotClicked(HUD.Instance.slotUIs.First(u => u.assignedSlot.ItemInstance?.Name == "Blue Crank"));
-        ItemUIManager.Instance.SlotClicked(StorageMenu.Instance.SlotsUIs.Last(u => u.gameObject.activeSelf));
-        game.World.RunFrames(60);
-        van.Storage.Close();
         Assert.Contains("Received 1 Blue Heaven prototype. Your strain is registered and available in SON. Any remaining samples stay with you.",
             ShippingTests.Messages());
 
@@ -69,6 +56,26 @@ public class SupplierRegistrationTests
         app.Click("Place Order");
         Assert.True(app.Shows("Order Placed"));
         Assert.Equal(bank - 1245f, MoneyManager.Instance.sync___get_value_onlineBalance());
+    }
+
+    // In the app's Register tab: the carried prototype picked, named and booked; then at the van that comes at 23:00
+    // the prototype dragged from the hotbar into its opened storage.
+    internal static void Register(InWorld game, SonApp app, string prototype, string name)
+    {
+        app.Click("Register");
+        app.Click(prototype);
+        app.Type(0, name);
+        app.Click("Add Submission");
+        app.Click("Request Pickup");
+        Assert.True(app.Shows("Pickup Requested"));
+        game.Command("settime 2258");
+        game.World.RunFrames(180);
+        var van = PropertyManager.Instance.GetProperty("barn").LoadingDocks[0].StaticOccupant;
+        van.Storage.Open();
+        ItemUIManager.Instance.SlotClicked(HUD.Instance.slotUIs.First(u => u.assignedSlot.ItemInstance?.Definition.Name.StartsWith(prototype) == true));
+        ItemUIManager.Instance.SlotClicked(StorageMenu.Instance.SlotsUIs.Last(u => u.gameObject.activeSelf));
+        game.World.RunFrames(60);
+        van.Storage.Close();
     }
 
     [Fact]
