@@ -1,6 +1,7 @@
-// The parts of the game's scene that mixing, cooking and drying use: the items' drug types and icons, the ingredients'
-// effects, the shroom spawn's colony, the oven items of cocaine base and liquid meth, liquid meth's chemistry recipe, the
-// cauldron with its gasoline, the drying rack, and the screens of the chemistry station, cauldron, lab oven and drying rack.
+// The parts of the game's scene that mixing, cooking, drying and looking use: the items' drug types and icons, the
+// ingredients' effects, the supplier's place and body, the shroom spawn's colony, the oven items of cocaine base and liquid
+// meth, liquid meth's chemistry recipe, the cauldron with its gasoline, the drying rack, and the screens of the chemistry
+// station, cauldron, lab oven and drying rack.
 using Il2CppScheduleOne.Effects;
 using Il2CppScheduleOne.Growing;
 using Il2CppScheduleOne.ItemFramework;
@@ -92,6 +93,14 @@ public sealed partial class ExampleWorld
         Station<DryingRack>("dryingrack", "Drying Rack", 2, 1);
         ItemFilter_Dryable.DryableItemIDs.Add("cocaleaf");
         ItemFilter_Dryable.DryableItemIDs.Add(products.DefaultWeed.ID);
+    }
+
+    // Where the supplier stands, and his body, which a look finds.
+    private void SupplierBody()
+    {
+        var supplier = World.GetComponentsInChildren<Il2CppScheduleOne.Economy.Supplier>().Single();
+        supplier.transform.position = new Vector3(-10f, 0f, 10f);
+        supplier.gameObject.AddComponent<CapsuleCollider>().center = Vector3.up;
     }
 
     // A prefab: inactive, and an asset that outlives the scene.
