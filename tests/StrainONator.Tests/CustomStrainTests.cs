@@ -8,7 +8,6 @@ using Il2CppScheduleOne.Product;
 using Il2CppScheduleOne.UI;
 using Il2CppScheduleOne.UI.Items;
 using Il2CppScheduleOne.UI.Stations;
-using Il2CppScheduleOne.Vehicles;
 using Xunit;
 
 namespace StrainONator.Tests;
@@ -25,18 +24,7 @@ public class CustomStrainTests
         {
             game.Command("son missioncomplete");
             game.Command("set sondeliveriesinstant true");
-            var app = SonApp.Open(game);
-            app.Click("Shop");
-            app.Click("All Products");
-            app.Add("Base Pseudo");
-            app.Click("View Cart");
-            app.Click("Proceed to Checkout");
-            app.Click("Place Order");
-            game.World.RunFrames(600);
-            var van = UnityEngine.Object.FindObjectsOfType<LandVehicle>().Single(v => v.Storage.ItemSlots.ToArray().Any(s => s.Quantity > 0));
-            van.Storage.Open();
-            Drag(StorageMenu.Instance.SlotsUIs.First(u => u.assignedSlot?.Quantity > 0), HUD.Instance.slotUIs.Last());
-            van.Storage.Close();
+            SonApp.Open(game).BuyFromVan("Base Pseudo");
             game.Command("give banana 1");
             game.Command("give cuke 1");
             var station = PlacingTests.Place("mixingstation", 0).Cast<MixingStation>();

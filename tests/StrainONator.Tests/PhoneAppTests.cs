@@ -2,7 +2,9 @@ using System.Linq;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Money;
 using Il2CppScheduleOne.NPCs;
+using Il2CppScheduleOne.UI;
 using Il2CppScheduleOne.UI.Phone;
+using Il2CppScheduleOne.Vehicles;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -96,6 +98,22 @@ internal sealed class SonApp
     public void Add(string product) =>
         Press(Buttons(_root.GetComponentsInChildren<HorizontalLayoutGroup>().Select(g => g.transform)
             .First(row => row.GetComponentsInChildren<Text>().Any(t => t.text == product))).First(b => Label(b) == "Add"));
+
+    // Bought by bank from the shop and, with instant deliveries, taken from the van's opened storage into the hotbar.
+    public void BuyFromVan(string product)
+    {
+        Click("Shop");
+        Click("All Products");
+        Add(product);
+        Click("View Cart");
+        Click("Proceed to Checkout");
+        Click("Place Order");
+        _game.World.RunFrames(600);
+        var van = UnityEngine.Object.FindObjectsOfType<LandVehicle>().Single(v => v.Storage.ItemSlots.ToArray().Any(s => s.Quantity > 0));
+        van.Storage.Open();
+        CustomStrainTests.Drag(StorageMenu.Instance.SlotsUIs.First(u => u.assignedSlot?.Quantity > 0), HUD.Instance.slotUIs.Last());
+        van.Storage.Close();
+    }
 
     // Focus the screen's n-th input field, type, leave it.
     public void Type(int index, string typed)

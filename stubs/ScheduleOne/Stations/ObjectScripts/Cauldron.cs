@@ -126,13 +126,7 @@ public class Cauldron : Il2CppScheduleOne.EntityFramework.GridItem, IItemSlotOwn
 
     private void Awake() => Il2CppScheduleOne.GameTime.MinutePass.Since(ref _lastMinute);
 
-    private void Update()
-    {
-        for (var minutes = Il2CppScheduleOne.GameTime.MinutePass.Since(ref _lastMinute); minutes > 0; minutes--)
-        {
-            OnMinPass();
-        }
-    }
+    private void Update() => Il2CppScheduleOne.GameTime.MinutePass.Run(ref _lastMinute, OnMinPass);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnMinPass()

@@ -19,5 +19,14 @@ namespace Il2CppScheduleOne.GameTime
             last = now;
             return passed;
         }
+
+        // Calls onMinPass once for each game minute passed since `last`.
+        internal static void Run(ref int last, Action onMinPass)
+        {
+            for (var minutes = Since(ref last); minutes > 0; minutes--)
+            {
+                onMinPass();
+            }
+        }
     }
 }
