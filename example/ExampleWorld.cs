@@ -289,6 +289,7 @@ public sealed partial class ExampleWorld
             Time.Advance(1f / 60f);
             MonoBehaviour.Tick("FixedUpdate");
             _mod.OnFixedUpdate();
+            Physics.Simulate(Time.fixedDeltaTime);
             MonoBehaviour.Tick("Update");
             _mod.OnUpdate();
             MonoBehaviour.Tick("LateUpdate");

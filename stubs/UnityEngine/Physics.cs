@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's physics pieces (Collider kinds, Rigidbody, Physics, RaycastHit): shapes store their values; a ray hits
-// a collider where it enters its bounding box.
+// a collider where it enters its bounding box; a physics step moves each non-kinematic body by its velocity.
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine
@@ -262,6 +262,19 @@ namespace UnityEngine
 
         public static void SyncTransforms()
         {
+        }
+
+        // One physics step, run after FixedUpdate: each non-kinematic body moves by its velocity (no gravity, no turning, no contacts).
+        public static void Simulate(float step)
+        {
+            foreach (var body in Object.FindObjectsOfType<Rigidbody>())
+            {
+                if (body.isKinematic)
+                {
+                    continue;
+                }
+                body.position += body.velocity * step;
+            }
         }
     }
 }

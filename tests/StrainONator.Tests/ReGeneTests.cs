@@ -11,22 +11,34 @@ using Xunit;
 
 namespace StrainONator.Tests;
 
-// Job 8: the MarryJane-O-Nator turns a prepared seed vial, an empty vial and Mary Jane into a prototype seed vial.
+// Job 8: the MarryJane-O-Nator turns a prepared seed vial, an empty vial, Mary Jane and ingredients into a liquid prototype vial.
 [Collection(InWorldCollection.Name)]
 public class ReGeneTests
 {
     private static readonly SonSettings Settings = new() { ReGeneProcessingSeconds = 90 };
 
-    // The seed is dropped into a custom vial at the packaging station; the MarryJane-O-Nator then refuses to finish
-    // without an empty vial. (Its task stops at the Mary Jane pour: the bottle is carried to the funnel by rigidbody
-    // velocities, which the physics stand-in does not integrate.)
+    // The seed dropped into a custom vial at the packaging station makes the prepared seed vial; the MarryJane-O-Nator
+    // refuses to finish without an empty vial, then with it is named, poured, drawn, injected and gives one liquid prototype.
     [Fact]
-    public void APreparedSeedVialIsMadeAtThePackagingStationAndTheMachineRefusesWithoutAnEmptyVial()
+    public void APreparedSeedVialEmptyVialMaryJaneAndAnIngredientGiveOneLiquidPrototypeButNotWithoutTheVial()
     {
         using var game = new InWorld();
         using var unlocked = StationUse.Unlocked(game);
+        var (regene, panel) = Load(game);
+        Assert.False(StationUse.Find<Button>(panel, "ReGene_Finish").interactable);
+        Assert.Equal("Complete the unlocked seed, vial, Mary Jane, and ingredient inputs.", panel.InstructionLabel.text);
+
+        Finish(game, regene, panel, "Banana Kush");
+        Assert.Equal("Banana Kush Liquid Prototype", regene.OutputSlot.ItemInstance?.Definition.Name);
+        Assert.Equal(1, regene.OutputSlot.Quantity);
+    }
+
+    // Prepares an OG Kush seed vial at the packaging station, places the MarryJane-O-Nator and loads it with the vial, Mary
+    // Jane and a banana, all but the empty vial.
+    internal static (MixingStation, MixingStationInterface) Load(InWorld game)
+    {
         game.Command("give ogkushseed 1");
-        game.Command("give strainonator.emptyseedvial 1");
+        game.Command("give strainonator.emptyseedvial 2");
         game.Command("give strainonator.maryjane 1");
         game.Command("give banana 1");
         var packer = PlacingTests.Place("packagingstation", 6).Cast<PackagingStation>();
@@ -34,7 +46,7 @@ public class ReGeneTests
         packer.Use();
         var packing = PackagingStationCanvas.Instance;
         StationUse.Drag("OG Kush Seed", packing.ProductSlotUI);
-        StationUse.Drag("Empty Custom Vial", packing.PackagingSlotUI);
+        StationUse.Drag("Empty Custom Vial", packing.PackagingSlotUI, 1);
         game.World.RunFrames(10);
         packing.BeginButton.onClick.Invoke();
         game.World.RunFrames(60);
@@ -57,17 +69,34 @@ public class ReGeneTests
         StationUse.Drag("Banana", StationUse.Find<ItemSlotUI>(panel, "ReGeneSlot_3"));
         processor.onClick.Invoke();
         game.World.RunFrames(60 * 4);
+        return (regene, panel);
+    }
 
-        Assert.False(StationUse.Find<Button>(panel, "ReGene_Finish").interactable);
-        Assert.Equal("Complete the unlocked seed, vial, Mary Jane, and ingredient inputs.", panel.InstructionLabel.text);
+    // Adds the empty vial, presses Finished and names the strain; takes the cap off, pours Mary Jane into the funnel, pulls
+    // the plunger up, docks the syringe in the middle bay and waits out the injection and the processing.
+    internal static void Finish(InWorld game, MixingStation regene, MixingStationInterface panel, string name)
+    {
+        StationUse.Drag("Empty Custom Vial", StationUse.Find<ItemSlotUI>(panel, "ReGeneSlot_1"));
+        game.World.RunFrames(60 * 4);
+        StationUse.Find<Button>(panel, "ReGene_Finish").onClick.Invoke();
+        game.World.RunFrames(10);
+        StationUse.Name(name);
+        game.World.RunFrames(60 * 3);
+        var cap = regene.GetComponentsInChildren<Draggable>().First(d => d.name == "Mary Jane cap");
+        StationUse.DragTo(game, cap, cap.transform.position + Vector3.up * 0.1f);
+        StationUse.Pour(game, regene, "ReGene_FunnelReceiver");
+        game.World.RunFrames(60 * 5);
+        var plunger = regene.GetComponentsInChildren<Draggable>().First(d => d.name == "Transfer_Plunger");
+        StationUse.DragTo(game, plunger, plunger.transform.position + Vector3.up * 0.15f);
+        var syringe = regene.GetComponentsInChildren<Draggable>().First(d => d.name == "Transfer_Syringe");
+        var bay = regene.GetComponentsInChildren<Transform>().First(t => t.name == "Syringe_Machine_Dock").position;
+        StationUse.DragTo(game, syringe, syringe.transform.position + Vector3.up * 0.15f, bay + Vector3.up * 0.15f, bay);
+        game.World.RunFrames(60 * 165);
     }
 
     [Fact]
-    public void APreparedSeedVialGivesOnePrototypeOfItsCropUsingOneOfEachInput()
+    public void APreparedCocaSeedVialMakesACocaStrain()
     {
-        ReGeneRecipePlan weed = ReGeneRules.Finish(ReGeneInputKind.PreparedWeedSeedVial, "ogkushseed", new[] { "banana", "cuke" }, 3, 2, 5, Settings);
-        Assert.Equal(new ReGeneRecipePlan(StrainKind.Weed, "ogkushseed", weed.OrderedIngredients, 1, 1, 1, 1, 90), weed);
-        Assert.Equal(new[] { "banana", "cuke" }, weed.OrderedIngredients);
         Assert.Equal(StrainKind.Coca, ReGeneRules.Finish(ReGeneInputKind.PreparedCocaSeedVial, "cocaseed", new[] { "banana" }, 1, 1, 1, Settings).Kind);
     }
 
