@@ -13,7 +13,7 @@ using Object = UnityEngine.Object;
 namespace StrainONator.Tests;
 
 // Job 17: the chemist and the botanist at the barn, assigned to stations on the management clipboard, and the options
-// a registered custom strain adds for them.
+// a registered custom seed adds for the botanist.
 [Collection(InWorldCollection.Name)]
 public class EmployeeTests
 {
@@ -48,26 +48,17 @@ public class EmployeeTests
         game.World.RunFrames(120);
         Assert.Equal(new[] { refinery, mixer }, chemist.SelectedObjects.ToArray());
 
-        // A custom spore strain blended at the Spore-O-Nator and registered is offered to the botanist's beds.
+        // A weed prototype made at the MarryJane-O-Nator and registered gives a custom seed that the botanist is offered.
         game.Command("son missioncomplete");
-        game.Command("give sporesyringe 2");
-        game.Command("give banana 2");
-        var chamber = PlacingTests.Place("strainonator.sporechamber", 12).Cast<MixingStation>();
-        game.World.RunFrames(10);
-        chamber.IntObj.StartInteract();
-        var panel = MixingStationInterface.Instance;
-        StationUse.Drag("Spore Syringe", panel.ProductSlotUI, 1);
-        StationUse.Drag("Banana", StationUse.Find<ItemSlotUI>(panel, "SporeChamberIngredientSlot"));
-        StationUse.Drag("Spore Syringe", panel.IngredientSlotUI);
-        game.World.RunFrames(120);
-        panel.BeginButton.onClick.Invoke();
-        StationUse.Name("Blue Shroom");
-        game.World.RunFrames(60 * 21);
-        ItemUIManager.Instance.SlotClicked(panel.OutputSlotUI);
+        var (regene, panel) = ReGeneTests.Load(game, 12);
+        ReGeneTests.Finish(game, regene, panel, "Banana Kush");
+        regene.IntObj.StartInteract();
+        ItemUIManager.Instance.SlotClicked(StationUse.Find<ItemSlotUI>(panel, "ReGeneSlot_19"));
         ItemUIManager.Instance.SlotClicked(HUD.Instance.slotUIs.First(u => u.assignedSlot.ItemInstance == null));
-        Assert.DoesNotContain(ManagementUtilities.Instance.MushroomSpawns.ToArray(), spawn => spawn.Name.StartsWith("Glow"));
-        SupplierRegistrationTests.Register(game, SonApp.Open(game), "Blue Shroom", "Glow Cap");
+        panel.Close();
+        Assert.DoesNotContain(ManagementUtilities.Instance.Seeds.ToArray(), seed => seed.Name.StartsWith("Glow"));
+        SupplierRegistrationTests.Register(game, SonApp.Open(game), "Banana Kush", "Glow Kush");
         game.World.RunFrames(60);
-        Assert.Contains(ManagementUtilities.Instance.MushroomSpawns.ToArray(), spawn => spawn.Name == "Glow Cap Spawn");
+        Assert.Contains(ManagementUtilities.Instance.Seeds.ToArray(), seed => seed.Name == "Glow Kush Seed");
     }
 }

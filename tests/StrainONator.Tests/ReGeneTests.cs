@@ -24,7 +24,7 @@ public class ReGeneTests
     {
         using var game = new InWorld();
         using var unlocked = StationUse.Unlocked(game);
-        var (regene, panel) = Load(game);
+        var (regene, panel) = Load(game, 0);
         Assert.False(StationUse.Find<Button>(panel, "ReGene_Finish").interactable);
         Assert.Equal("Complete the unlocked seed, vial, Mary Jane, and ingredient inputs.", panel.InstructionLabel.text);
 
@@ -33,15 +33,15 @@ public class ReGeneTests
         Assert.Equal(1, regene.OutputSlot.Quantity);
     }
 
-    // Prepares an OG Kush seed vial at the packaging station, places the MarryJane-O-Nator and loads it with the vial, Mary
-    // Jane and a banana, all but the empty vial.
-    internal static (MixingStation, MixingStationInterface) Load(InWorld game)
+    // Prepares an OG Kush seed vial at a packaging station, places the MarryJane-O-Nator at x on the barn's grid and loads it
+    // with the vial, Mary Jane and a banana, all but the empty vial.
+    internal static (MixingStation, MixingStationInterface) Load(InWorld game, int x)
     {
         game.Command("give ogkushseed 1");
         game.Command("give strainonator.emptyseedvial 2");
         game.Command("give strainonator.maryjane 1");
         game.Command("give banana 1");
-        var packer = PlacingTests.Place("packagingstation", 6).Cast<PackagingStation>();
+        var packer = PlacingTests.Place("packagingstation", x + 6).Cast<PackagingStation>();
         game.World.RunFrames(10);
         packer.Use();
         var packing = PackagingStationCanvas.Instance;
@@ -58,7 +58,7 @@ public class ReGeneTests
         ItemUIManager.Instance.SlotClicked(HUD.Instance.slotUIs[5]);
         packing.Close();
 
-        var regene = PlacingTests.Place("strainonator.regeneonator", 0).Cast<MixingStation>();
+        var regene = PlacingTests.Place("strainonator.regeneonator", x).Cast<MixingStation>();
         game.World.RunFrames(10);
         regene.IntObj.StartInteract();
         var panel = MixingStationInterface.Instance;
