@@ -10,7 +10,8 @@ using Xunit;
 
 namespace StrainONator.Tests;
 
-// Job 6: the Heisenberg-O-Nator refines liquid meth one quality level up with one Cellurator per unit.
+// Job 6: the Heisenberg-O-Nator refines liquid meth one quality level up with one Cellurator per unit (and job 19: its
+// sounds are the embedded WAVs).
 [Collection(InWorldCollection.Name)]
 public class RefineryTests
 {
@@ -49,6 +50,7 @@ public class RefineryTests
         Assert.Equal("Liquid Meth", refined.Definition.Name);
         Assert.Equal(EQuality.Premium, refined.Quality);
         Assert.Equal(2, TrashManager.Instance._trashItems.Count);
+        Assert.Contains(refinery.GetComponentsInChildren<UnityEngine.AudioSource>(true), a => a.clip?.name == "SON_burner" && a.clip.samples > 0);
     }
 
     [Fact]
