@@ -1581,8 +1581,7 @@ namespace BrateVo
                 p.Status is SonPickupStatus.Scheduled or
                 SonPickupStatus.Arrived or SonPickupStatus.Missed),
                 ModText.T("Pickups"), new Color(.94f, .72f, .38f));
-            Metric(metrics, SonService.Save.Deliveries.Count(d =>
-                d.Status != SonDeliveryStatus.Complete),
+            Metric(metrics, SonService.Save.Deliveries.Count(SonShipping.Active),
                 ModText.T("Orders"), new Color(.44f, .76f, .88f));
         }
 
@@ -1617,7 +1616,7 @@ namespace BrateVo
         private string DashboardSummary()
         {
             SonDelivery delivery = SonService.Save.Deliveries
-                .Where(d => d.Status != SonDeliveryStatus.Complete)
+                .Where(SonShipping.Active)
                 .OrderBy(d => d.Visit.ArrivalMinute).FirstOrDefault();
             SonPickup pickup = SonService.Save.Pickups
                 .Where(p => p.Status is SonPickupStatus.Scheduled or
@@ -1664,7 +1663,7 @@ namespace BrateVo
             int rows = 0;
             UI.Line(_body, ModText.T("RECENT DELIVERIES"), 26f, 13, UI.Muted);
             foreach (SonDelivery delivery in SonService.Save.Deliveries
-                .OrderBy(d => d.Status == SonDeliveryStatus.Complete)
+                .OrderBy(d => !SonShipping.Active(d))
                 .ThenByDescending(d => d.Visit.ArrivalMinute).Take(20))
             {
                 UI.Line(_body, delivery.OrderNumber == null ? ModText.T("Supply delivery")
@@ -1672,7 +1671,7 @@ namespace BrateVo
                 UI.Line(_body, properties.GetValueOrDefault(delivery.PropertyId,
                     ModText.T("Property unavailable")), 24f, 14, UI.Muted);
                 UI.Line(_body, delivery.Status == SonDeliveryStatus.Complete ?
-                    ModText.T("Collected") : delivery.Status == SonDeliveryStatus.Boxed ?
+                    ModText.T("Collected") : !SonShipping.Active(delivery) ? ModText.T("Cancelled") : delivery.Status == SonDeliveryStatus.Boxed ?
                     ModText.T("Left in a box beside the delivery area") :
                     VisitSummary(delivery.Visit,
                         delivery.Status == SonDeliveryStatus.Arrived,

@@ -85,7 +85,7 @@ public static class SonConsoleRules
 	public static string GiveExample(SonConsoleItem item) => "give " + new string((item.Aliases.FirstOrDefault() ?? item.Name).Where(static c => char.IsLetterOrDigit(c) || c == '-').ToArray()); // @nofmt
 	public static string GiveHelp(SonConsoleItem item) => GiveExample(item) + ModText.T(" - Adds ") + item.Name + ModText.T(" to your inventory."); // @nofmt
 
-	public static bool Retired(string id) => id.Equals("strainonator.emptysyringe", StringComparison.OrdinalIgnoreCase) || id.Equals("strainonator.emptypseudopackage", StringComparison.OrdinalIgnoreCase) || (id.StartsWith("strainonator.", StringComparison.OrdinalIgnoreCase) && id.EndsWith(".male", StringComparison.OrdinalIgnoreCase)); // @nofmt
+	public static bool Retired(string id) => id.Equals("strainonator.emptysyringe", StringComparison.OrdinalIgnoreCase) || id.Equals("strainonator.emptypseudopackage", StringComparison.OrdinalIgnoreCase) || (id.StartsWith("strainonator.", StringComparison.OrdinalIgnoreCase) && id.EndsWith(".male", StringComparison.OrdinalIgnoreCase) && GeneticsItems.Inputs.GetValueOrDefault(id)?.Kind != StrainKind.Meth); // @nofmt
 	private static string Key(string value) => new string(value.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
 
 	private static bool LegacyMaleSeedName(string value)

@@ -36,7 +36,7 @@ public static class MethMixerRules {
     public const int OutputQuality = 2;
     public const int SlotCount = 19;
     public const double PreparationDuration = 10;
-    public static int[] VisibleSlots(bool processor) => processor ? Enumerable.Range(3, SlotCount - 3).ToArray() : new[] { 0, 1, 2 };
+    public static int[] VisibleSlots(bool processor) => processor ? Enumerable.Range(3, SlotCount - 3).ToArray() : new[] { 0, 1, 19 };
     public static int[] Remainders(IReadOnlyList<int> quantities, IReadOnlyList<int> order) {
         if (quantities.Count != SlotCount || quantities.Any(q => q < 0) || order.Count is < 1 or > 16 ||
             order.Distinct().Count() != order.Count || order.Any(i => i < 3 || i >= SlotCount) ||

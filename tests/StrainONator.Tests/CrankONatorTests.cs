@@ -3,6 +3,7 @@ using BrateVo;
 using Il2CppScheduleOne.ObjectScripts;
 using Il2CppScheduleOne.PlayerTasks;
 using Il2CppScheduleOne.UI;
+using Il2CppScheduleOne.UI.Items;
 using Il2CppScheduleOne.UI.Stations;
 using UnityEngine;
 using UnityEngine.UI;
@@ -22,7 +23,7 @@ public class CrankONatorTests
     {
         using var game = new InWorld();
         using var unlocked = StationUse.Unlocked(game);
-        game.Command("give Basepseudo 1");
+        game.Command("give BasePseudoVial 1");
         game.Command("give strainonator.glucos 1");
         game.Command("give banana 1");
         var crank = PlacingTests.Place("strainonator.methmixer", 0).Cast<MixingStation>();
@@ -46,9 +47,14 @@ public class CrankONatorTests
         StationUse.Name("Blue Crank");
         game.World.RunFrames(60 * 60);
 
-        Assert.Equal("Blue Crank", crank.OutputSlot.ItemInstance?.Definition.Name);
-        Assert.Equal(1, crank.OutputSlot.Quantity);
         Assert.Equal("Collect the prototype flask.", panel.InstructionLabel.text);
+        var output = StationUse.Find<ItemSlotUI>(panel, "MethMixerSlot_19");
+        Assert.True(output.gameObject.activeInHierarchy);
+        ItemUIManager.Instance.SlotClicked(output);
+        ItemUIManager.Instance.SlotClicked(HUD.Instance.slotUIs.First(u => u.assignedSlot.ItemInstance == null));
+        Assert.Equal(1, CustomStrainTests.Carried("Blue Crank").assignedSlot.Quantity);
+        Assert.Equal(0, crank.OutputSlot.Quantity);
+
     }
 
     [Fact]

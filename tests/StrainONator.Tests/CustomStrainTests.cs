@@ -23,8 +23,7 @@ public class CustomStrainTests
         using (var game = new InWorld(save))
         {
             game.Command("son missioncomplete");
-            game.Command("set sondeliveriesinstant true");
-            SonApp.Open(game).BuyFromVan("Base Pseudo");
+            game.Command("give Basepseudo 1");
             game.Command("give banana 1");
             game.Command("give cuke 1");
             var station = PlacingTests.Place("mixingstation", 0).Cast<MixingStation>();

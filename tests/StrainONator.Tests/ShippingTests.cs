@@ -78,6 +78,13 @@ public class ShippingTests
         Reply(game, "Cancel delivery");
         Assert.Contains(Messages(), m => m.EndsWith(" cancelled. Uncollected prepaid value refunded to your bank: $0."));
         Assert.Equal(before - 500f, cash.Balance);
+        app = SonApp.Open(game); // the cancelled order is no longer counted or listed as coming
+        app.Click("Home");
+        var home = app.Texts();
+        Assert.Equal("01", home[System.Array.IndexOf(home, "Orders") - 1]);
+        app.Click("View Orders & Pickups");
+        Assert.True(app.Shows("Cancelled"));
+        Assert.DoesNotContain(app.Texts(), t => t.StartsWith("Scheduled") || t == "Dispatch pending");
     }
 }
 

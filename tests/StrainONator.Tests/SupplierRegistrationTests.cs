@@ -20,7 +20,7 @@ public class SupplierRegistrationTests
     {
         using var game = new InWorld();
         game.Command("son missioncomplete");
-        game.Command("give Basepseudo 1");
+        game.Command("give BasePseudoVial 1");
         game.Command("give strainonator.glucos 1");
         game.Command("give banana 1");
         var crank = PlacingTests.Place("strainonator.methmixer", 0).Cast<MixingStation>();
@@ -36,7 +36,7 @@ public class SupplierRegistrationTests
         StationUse.Find<Button>(panel, "MethMixer_Finish").onClick.Invoke();
         StationUse.Name("Blue Crank");
         game.World.RunFrames(60 * 60);
-        ItemUIManager.Instance.SlotClicked(panel.OutputSlotUI);
+        ItemUIManager.Instance.SlotClicked(StationUse.Find<ItemSlotUI>(panel, "MethMixerSlot_19"));
         ItemUIManager.Instance.SlotClicked(HUD.Instance.slotUIs.First(u => u.assignedSlot.ItemInstance == null));
 
         float bank = MoneyManager.Instance.sync___get_value_onlineBalance();
