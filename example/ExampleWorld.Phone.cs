@@ -1,5 +1,6 @@
-// The example world's phone: the player's phone with its home screen, the Messages app, the call manager, the
-// dialogue canvas, the missions' quest icon, the phone conversations of Manny and the supplier, and Manny's talk.
+// The example world's phone: the player's phone with its home screen, the Messages app (a conversation's bubbles,
+// replies and composer), the call manager, the dialogue canvas, the missions' quest icon, the phone conversations of
+// Manny and the supplier, and Manny's talk.
 using Il2CppScheduleOne.Calling;
 using Il2CppScheduleOne.Dialogue;
 using Il2CppScheduleOne.NPCs;
@@ -26,6 +27,7 @@ public sealed partial class ExampleWorld
         messages.conversationContainerPrefab.AddComponent<RectTransform>();
         Child(messages.conversationContainerPrefab.transform, "Bubbles").AddComponent<RectTransform>();
         Child(messages.conversationContainerPrefab.transform, "Responses").AddComponent<RectTransform>();
+        Child(messages.conversationContainerPrefab.transform, "Sender").AddComponent<MessageSenderInterface>();
         World.AddComponent<CallManager>();
         Child(World.transform, "DialogueCanvas").AddComponent<DialogueCanvas>();
         var icon = new GameObject("QuestIcon").AddComponent<RectTransform>();

@@ -1,6 +1,7 @@
-// The scene's parts that shipping and employees use: the storage menu on the UI (the HUD's slots are the station-use
-// part's), the barn's ground with the van's box standing on it, the cartel's note paper, a chemist and a botanist working
-// at the barn, the management clipboard's rows and the option lists employees are offered.
+// The scene's parts that shipping and employees use: the storage menu on the UI (its slot grid and close button; the
+// HUD's slots are the station-use part's), the barn's ground with the van's box standing on it, the cartel's note paper
+// and the document viewer with the RV's note page, a chemist and a botanist working at the barn, the management
+// clipboard's rows and the option lists employees are offered.
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Employees;
 using Il2CppScheduleOne.Management;
@@ -9,7 +10,9 @@ using Il2CppScheduleOne.UI;
 using Il2CppScheduleOne.UI.Items;
 using Il2CppScheduleOne.UI.Management;
 using Il2CppScheduleOne.Vehicles;
+using Il2CppTMPro;
 using UnityEngine;
+using UnityEngine.UI;
 
 public sealed partial class ExampleWorld
 {
@@ -17,7 +20,19 @@ public sealed partial class ExampleWorld
     {
         var canvas = Singleton<ItemUIManager>.Instance.Canvas;
         var menu = Child(canvas, "StorageMenu").AddComponent<StorageMenu>();
-        menu.SlotsUIs = Enumerable.Range(0, 20).Select(_ => SlotUI(menu.transform, "Slot")).ToArray();
+        menu.Container = Child(menu, "Container").AddComponent<RectTransform>();
+        menu.TitleLabel = Child(menu.Container, "Title").AddComponent<TextMeshProUGUI>();
+        menu.SubtitleLabel = Child(menu.Container, "Subtitle").AddComponent<TextMeshProUGUI>();
+        menu.SlotContainer = Child(menu.Container, "Slots").AddComponent<RectTransform>();
+        menu.SlotGridLayout = menu.SlotContainer.gameObject.AddComponent<GridLayoutGroup>();
+        menu.SlotGridLayout.cellSize = new Vector2(80f, 80f);
+        menu.SlotGridLayout.constraint = GridLayoutGroup.Constraint.FixedRowCount;
+        menu.SlotGridLayout.constraintCount = 4;
+        menu.SlotsUIs = Enumerable.Range(0, 20).Select(_ => SlotUI(menu.SlotContainer, "Slot")).ToArray();
+        menu.CloseButtonContainer = Child(menu.Container, "CloseButtonContainer").AddComponent<RectTransform>();
+        var close = Child(menu.CloseButtonContainer, "Close").AddComponent<Button>();
+        Child(close, "Label").AddComponent<TextMeshProUGUI>().text = "Close";
+        close.onClick.AddListener((Action)menu.Close);
         menu.gameObject.SetActive(false);
         var barn = GameObject.Find("Barn").transform;
         var chemist = Child(barn, "Chemist").AddComponent<Chemist>();
@@ -34,6 +49,12 @@ public sealed partial class ExampleWorld
         ground.size = new Vector3(60f, 0.2f, 60f);
         var note = Model(Child(World.transform, "CartelNote").transform, "Note", "Cartel blank note mat");
         note.GetComponent<MeshRenderer>().sharedMaterial.mainTexture = new Texture2D(64, 64);
+        var viewer = Child(canvas, "DocumentViewer").AddComponent<DocumentViewer>();
+        var page = Child(viewer, "Cartel Intro Note").AddComponent<DocumentViewerPage>();
+        page.Name = page.name;
+        page.gameObject.AddComponent<RectTransform>();
+        page.gameObject.SetActive(false);
+        viewer.Documents = new[] { page };
         World.AddComponent<ManagementUtilities>();
         var clipboard = Child(canvas, "Clipboard").AddComponent<ManagementInterface>();
         Child(clipboard, "Stations").AddComponent<ObjectListFieldUI>();

@@ -125,7 +125,7 @@ public static class SonLeftoverBoxRules
                 if (!orders.Add(id) || order == null || order.PropertyId != box.PropertyId ||
                     order.Visit.DepartureMinute != box.DepartureMinute ||
                     order.Payment != SonPaymentMode.BankAtPurchase ||
-                    order.Status is not (SonDeliveryStatus.Arrived or SonDeliveryStatus.Boxed))
+                    order.Status is not (SonDeliveryStatus.Arrived or SonDeliveryStatus.Boxed or SonDeliveryStatus.Complete))
                     throw new System.IO.InvalidDataException(ModText.T("Leftover box does not match its prepaid delivery."));
             }
         }

@@ -1,11 +1,14 @@
 using BrateVo;
 using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.Interaction;
 using Il2CppScheduleOne.Messaging;
 using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Property;
 using Il2CppScheduleOne.UI;
 using Il2CppScheduleOne.UI.Items;
+using Il2CppScheduleOne.UI.Phone.Messages;
+using UnityEngine.UI;
 using Xunit;
 
 namespace StrainONator.Tests;
@@ -44,6 +47,11 @@ public class ShippingTests
         var app = SonApp.Open(game);
         Order(app, "Bank balance", "Empty Beaker");
         Order(app, "Cash on collection", "Glucos", "Empty Beaker");
+        Contact.SetOpen(true); // the conversation opened in the Messages app; the player taps the text to send
+        Contact.senderInterface.GetComponentsInChildren<MessageBubble>().Single(b => b.text == "Manage my deliveries and pickups").GetComponent<Button>().onClick.Invoke();
+        game.World.RunFrames(60);
+        Assert.Contains("Manage my deliveries and pickups", Messages());
+        Assert.Contains(Messages(), m => m.Contains(" to Barn. Van ETA: ") && m.EndsWith("Choose a delivery or pickup below."));
         var dock = PropertyManager.Instance.GetProperty("barn").LoadingDocks[0];
         game.Command("settime 2258"); // booked at 07:00 for 23:00: the hour's delay counts from 22:00
         Assert.Null(dock.StaticOccupant);
@@ -70,6 +78,15 @@ public class ShippingTests
         game.World.RunFrames(360); // the box is set down beside the dock
         var box = UnityEngine.Object.FindObjectsOfType<Il2CppTMPro.TextMeshPro>().Single(t => t.name == "NoteText" && t.transform.root.name.StartsWith("SON_LeftoverCargo_"));
         Assert.StartsWith("Sorry, had to run!", box.text);
+        box.transform.root.GetComponent<InteractableObject>().StartInteract(); // the note is read first, then the box opens
+        Assert.StartsWith("Sorry, had to run!", DocumentViewer.Instance.OpenPage.GetComponentInChildren<Il2CppTMPro.TextMeshProUGUI>().text);
+        DocumentViewer.Instance.Close();
+        game.World.RunFrames(60);
+        var free = Singleton<HUD>.Instance.slotUIs.First(s => s.assignedSlot.ItemInstance == null);
+        items.SlotClicked(Singleton<StorageMenu>.Instance.SlotsUIs.Single(s => s.assignedSlot?.ItemInstance?.Name == "Empty Beaker"));
+        items.SlotClicked(free);
+        game.World.RunFrames(60);
+        Assert.Equal("Empty Beaker", free.assignedSlot.ItemInstance.Name);
         Assert.Contains(Messages(), m => m.EndsWith(": your prepaid leftovers are in a cardboard box beside the delivery area at Barn."));
         Assert.Contains(Messages(), m => m.EndsWith(" left with uncollected cargo. Reply to retry at the next shipping window or decline without a charge."));
 

@@ -1,4 +1,4 @@
-// Stand-in for Il2CppScheduleOne.Messaging.MSGConversation: an NPC's phone conversation keeping its message history, sendable messages and replies (the player's choice runs its callback), its UI made in the Messages app.
+// Stand-in for Il2CppScheduleOne.Messaging.MSGConversation: an NPC's phone conversation keeping its message history, sendable messages and replies (the player's choice runs its callback), its UI made in the Messages app, shown while it is open, with its composer offering the sendable messages.
 using System.Runtime.CompilerServices;
 
 namespace Il2CppScheduleOne.Messaging
@@ -59,7 +59,7 @@ namespace Il2CppScheduleOne.Messaging
 
         public SendableMessage CreateSendableMessage(string text)
         {
-            var sendable = new SendableMessage(text);
+            var sendable = new SendableMessage(text, this);
             _sendables.Add(sendable);
             return sendable;
         }
@@ -111,6 +111,11 @@ namespace Il2CppScheduleOne.Messaging
             bubbleContainer = container.Find("Bubbles") as UnityEngine.RectTransform;
             responseContainer = container.Find("Responses") as UnityEngine.RectTransform;
             responseRects ??= new Il2CppSystem.Collections.Generic.List<UnityEngine.RectTransform>();
+            senderInterface = container.GetComponentInChildren<Il2CppScheduleOne.UI.Phone.Messages.MessageSenderInterface>(true);
+            if (senderInterface != null)
+            {
+                senderInterface.Sendables = _sendables;
+            }
             uiCreated = true;
         }
 
@@ -121,6 +126,11 @@ namespace Il2CppScheduleOne.Messaging
             if (open)
             {
                 EnsureUIExists();
+            }
+            container?.gameObject.SetActive(open);
+            if (open)
+            {
+                senderInterface?.UpdateSendables();
             }
         }
 

@@ -1,4 +1,4 @@
-// Stand-in for Il2CppScheduleOne.Messaging messages: a sent message, a message the player can send (with its show check) and a reply option.
+// Stand-in for Il2CppScheduleOne.Messaging messages: a sent message, a message the player can send (with its show check; sent in its conversation, then its callback) and a reply option.
 namespace Il2CppScheduleOne.Messaging
 {
     public class Message : Il2CppSystem.Object
@@ -52,9 +52,21 @@ namespace Il2CppScheduleOne.Messaging
 
         public Il2CppSystem.Action onSent;
 
-        public SendableMessage(string text)
+        public MSGConversation msg;
+
+        public SendableMessage(string text, MSGConversation msg)
         {
             Text = text;
+            this.msg = msg;
+        }
+
+        public bool ShouldShow() => ShouldShowCheck == null || ShouldShowCheck.Invoke(this);
+
+        // The player sends it: said in the conversation, then its callback runs.
+        public void Send(bool network)
+        {
+            msg?.SendMessage(new Message(Text, Message.ESenderType.Player, true), true, network);
+            onSent?.Invoke();
         }
     }
 
