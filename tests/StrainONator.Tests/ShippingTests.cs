@@ -98,7 +98,7 @@ public class ShippingTests
         app = SonApp.Open(game); // the cancelled order is no longer counted or listed as coming
         app.Click("Home");
         var home = app.Texts();
-        Assert.Equal("01", home[System.Array.IndexOf(home, "Orders") - 1]);
+        Assert.Equal("00", home[System.Array.IndexOf(home, "Orders") - 1]);
         app.Click("View Orders & Pickups");
         Assert.True(app.Shows("Cancelled"));
         Assert.DoesNotContain(app.Texts(), t => t.StartsWith("Scheduled") || t == "Dispatch pending");
