@@ -54,11 +54,13 @@ public class CustomStrainTests
         Directory.Delete(save, true);
     }
 
-    // Drags an input and an ingredient into the open station, begins, names the new mix and lets its game minutes pass.
+    // Drags an input and an ingredient into the open station (its screen follows), begins, names the new mix and lets its game minutes pass.
     internal static void Mix(InWorld game, MixingStationInterface panel, ItemSlotUI input, string ingredient, string name)
     {
         Drag(input, panel.ProductSlotUI);
+        Assert.Equal("Add a mixing ingredient.", panel.InstructionLabel.text);
         Drag(Carried(Il2CppScheduleOne.Registry.GetItem(ingredient).Name), panel.IngredientSlotUI);
+        Assert.True(panel.BeginButton.interactable);
         panel.BeginButton.onClick.Invoke();
         NewMixScreen.Instance.nameInputField.text = name;
         NewMixScreen.Instance.confirmButton.onClick.Invoke();

@@ -1,4 +1,4 @@
-// Stand-in for Il2CppScheduleOne.UI.Stations.MixingStationInterface: the mixing station screen: slots, preview, instruction and begin button; closing ends the station's interaction state; an unknown mix opens the naming screen, and its name makes the new product.
+// Stand-in for Il2CppScheduleOne.UI.Stations.MixingStationInterface: the mixing station screen: slots, preview, instruction and begin button; closing ends the station's interaction state; while open it refreshes whenever the station's slots change; an unknown mix opens the naming screen, and its name makes the new product.
 using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.Effects;
 using Il2CppScheduleOne.ObjectScripts;
@@ -31,11 +31,13 @@ public class MixingStationInterface : Il2CppScheduleOne.DevUtilities.Singleton<M
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Open(MixingStation station)
     {
+        Follow(false);
         Station = station;
         IsOpen = true;
         ProductSlotUI?.AssignSlot(station?.ProductSlot);
         IngredientSlotUI?.AssignSlot(station?.MixerSlot);
         OutputSlotUI?.AssignSlot(station?.OutputSlot);
+        Follow(true);
         gameObject?.SetActive(true);
         StationContentsChanged();
         UpdateDisplayMode();
@@ -45,6 +47,7 @@ public class MixingStationInterface : Il2CppScheduleOne.DevUtilities.Singleton<M
     public void Close(bool enablePlayerControl = true)
     {
         IsOpen = false;
+        Follow(false);
         if (Station != null)
         {
             Station.InteractionState.RemoveFromDefaultParent();
@@ -55,6 +58,23 @@ public class MixingStationInterface : Il2CppScheduleOne.DevUtilities.Singleton<M
         OutputSlotUI?.ClearSlot();
         Station = null;
         gameObject?.SetActive(false);
+    }
+
+    // Follows (or stops following) the open station's slots.
+    private void Follow(bool follow)
+    {
+        foreach (var slot in new[] { Station?.ProductSlot, Station?.MixerSlot, Station?.OutputSlot })
+        {
+            if (slot == null)
+            {
+                continue;
+            }
+            slot.onItemDataChanged -= (System.Action)StationContentsChanged;
+            if (follow)
+            {
+                slot.onItemDataChanged += (System.Action)StationContentsChanged;
+            }
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
