@@ -1,7 +1,7 @@
-// The parts of the game's scene that mixing, cooking, drying and looking use: the items' drug types and icons, the
-// ingredients' effects, the supplier's place and body, the shroom spawn's colony, the oven items of cocaine base and liquid
-// meth, liquid meth's chemistry recipe, the cauldron with its gasoline, the drying rack, and the screens of the chemistry
-// station, cauldron, lab oven and drying rack.
+// The parts of the game's scene that mixing, cooking, drying and looking use: the items' drug types and icons (blank for
+// the seeds and spore syringe), the ingredients' effects and blank models, the supplier's place and body, the shroom spawn's
+// colony, the oven items of cocaine base and liquid meth, liquid meth's chemistry recipe, the cauldron with its gasoline, the
+// drying rack, and the screens of the chemistry station, cauldron, lab oven and drying rack.
 using Il2CppScheduleOne.Effects;
 using Il2CppScheduleOne.Growing;
 using Il2CppScheduleOne.ItemFramework;
@@ -38,10 +38,13 @@ public sealed partial class ExampleWorld
             property.Name = effect;
             property.ValueMultiplier = value;
             ingredient.Properties.Add(property);
+            Model(ingredient.StoredItem.transform, "Body", name);
             if (!products.ValidMixIngredients.Contains(ingredient)) products.ValidMixIngredients.Add(ingredient);
         }
 
         Il2CppScheduleOne.Registry.GetItem("pseudo").Icon = Icon("Pseudo", Color.white);
+        foreach (var id in new[] { "ogkushseed", "sourdieselseed", "greencrackseed", "granddaddypurpleseed", "cocaseed", "sporesyringe" })
+            Il2CppScheduleOne.Registry.GetItem(id).Icon = Icon(id, Color.white);
         var spawn = Il2CppScheduleOne.Registry.GetItem<ShroomSpawnDefinition>("shroomspawn");
         spawn.ColonyPrefab = Inactive("Shroom Colony").AddComponent<ShroomColony>();
         spawn.ColonyPrefab._spawnDefinition = spawn;

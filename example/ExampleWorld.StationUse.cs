@@ -1,7 +1,8 @@
 // The scene parts that using a station needs: the player's network object, camera and movement, the task manager, the
-// hotbar's slot UIs, the slot UI manager with its slot prefab, the cursor, the mixing and packaging stations' screens,
-// the naming screen with its name field and confirm button, liquid meth's and acid's pour vessels, the trash manager, and
-// the packaging station's task points and table, pseudo's pill, and the chemistry station's beaker.
+// hotbar's slot UIs, the slot UI manager with its slot prefab, the cursor, the mixing station's screen (its Begin button
+// labelled) and the packaging station's, the naming screen with its name field and confirm button, liquid meth's and acid's
+// pour vessels, the trash manager, and the packaging station's task points and table, pseudo's pill, and the chemistry
+// station's beaker.
 using Il2CppFishNet.Object;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.ItemFramework;
@@ -65,6 +66,7 @@ public sealed partial class ExampleWorld
         mixing.ProductPropertiesLabel = Child(mixing._container, "Product properties").AddComponent<TextMeshProUGUI>();
         mixing.InstructionLabel = Child(mixing._container, "Instruction").AddComponent<TextMeshProUGUI>();
         mixing.BeginButton = Child(mixing._container, "Begin").AddComponent<Button>();
+        Child(mixing.BeginButton, "Label").AddComponent<TextMeshProUGUI>().text = "Begin";
         mixing.BeginButton.onClick.AddListener((System.Action)mixing.BeginButtonPressed);
         mixing.gameObject.SetActive(false);
         var packaging = Child(ui.transform, "PackagingStationCanvas").AddComponent<PackagingStationCanvas>();

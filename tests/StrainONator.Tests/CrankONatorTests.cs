@@ -38,6 +38,8 @@ public class CrankONatorTests
         game.World.RunFrames(60);
         Assert.False(finish.interactable);
         Assert.Equal("Add Glucos to its unlocked slot.", panel.InstructionLabel.text);
+        Assert.Equal("Finished", finish.GetComponentInChildren<Il2CppTMPro.TMP_Text>().text);
+        Assert.Equal("Processor (1/16)", processor.GetComponentInChildren<Il2CppTMPro.TMP_Text>().text);
 
         StationUse.Drag("Glucos", StationUse.Find<ItemSlotUI>(panel, "MethMixerSlot_1"));
         game.World.RunFrames(60 * 4);
@@ -49,6 +51,7 @@ public class CrankONatorTests
         Assert.Equal("Blue Crank", crank.OutputSlot.ItemInstance?.Definition.Name);
         Assert.Equal(1, crank.OutputSlot.Quantity);
         Assert.Equal("Collect the prototype flask.", panel.InstructionLabel.text);
+        Assert.DoesNotContain("no visible native geometry", game.Log);
     }
 
     [Fact]

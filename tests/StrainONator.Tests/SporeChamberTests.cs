@@ -39,6 +39,7 @@ public class SporeChamberTests
 
         Assert.Equal(2, chamber.OutputSlot.Quantity);
         Assert.Equal("Blue Shroom Spore Prototype", chamber.OutputSlot.ItemInstance.Definition.Name);
+        Assert.NotNull(chamber.OutputSlot.ItemInstance.Definition.Icon);
         Assert.Equal(0, chamber.ProductSlot.Quantity + chamber.MixerSlot.Quantity);
     }
 
