@@ -19,6 +19,7 @@ public class GrowTentTests
     public void TheTwinTentShowsItsArrowTracksBothBaysAndPacksOnlyWhenEmpty()
     {
         using var game = new InWorld();
+        game.Command("give bratevo.breedingtent 2");
         var left = PlacingTests.Place("bratevo.breedingtent", 0, Left);
         var ghost = BuildManager.Instance.currentBuildHandler.GetComponent<BuildUpdate_Grid>().GhostModel.transform;
         Assert.NotNull(ghost.Find("BrateVo_RightPreview"));

@@ -2,6 +2,7 @@ using Il2CppScheduleOne;
 using Il2CppScheduleOne.Building;
 using Il2CppScheduleOne.EntityFramework;
 using Il2CppScheduleOne.ObjectScripts;
+using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Property;
 using Il2CppTMPro;
 using UnityEngine;
@@ -13,7 +14,7 @@ namespace StrainONator.Tests;
 [Collection(InWorldCollection.Name)]
 public class PlacingTests
 {
-    // The player's build: equip the item (its ghost shows), then place it on the barn's grid.
+    // The player's build: equip the item (its ghost shows), then place it on the barn's grid (one leaves the inventory).
     internal static GridItem Place(string id, int x, string guid = "")
     {
         var item = Registry.GetItem(id).GetDefaultInstance();
@@ -29,11 +30,16 @@ public class PlacingTests
     public void EachSonStationPlacedIsSetUpByTheModWithSlotsOfItsOwn()
     {
         using var game = new InWorld();
+        game.Command("give strainonator.filter 2");
         var refinery = Place("strainonator.filter", 0).Cast<MixingStation>();
+        Assert.Equal(1u, PlayerInventory.Instance.GetAmountOfItem("strainonator.filter"));
+        Assert.NotNull(BuildManager.Instance.currentBuildHandler);
         var chamber = Place("strainonator.sporechamber", 4).Cast<MixingStation>();
         var regene = Place("strainonator.regeneonator", 8).Cast<MixingStation>();
         var crank = Place("strainonator.methmixer", 12).Cast<MixingStation>();
         var second = Place("strainonator.filter", 16).Cast<MixingStation>();
+        Assert.Equal(0u, PlayerInventory.Instance.GetAmountOfItem("strainonator.filter"));
+        Assert.Null(BuildManager.Instance.currentBuildHandler);
         game.World.RunFrames(60);
 
         Assert.True(Has(refinery, "StationNameplate_Heisenberg-O-Nator"));

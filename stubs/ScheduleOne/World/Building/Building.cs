@@ -1,5 +1,6 @@
-// Stand-in for Il2CppScheduleOne.Building: BuildManager starting a build (its handler shows the ghost of the item) and placing a
-// built item on a grid, and the per-frame placement with its rotation.
+// Stand-in for Il2CppScheduleOne.Building: BuildManager starting a build (its handler shows the ghost of the item), placing a
+// built item on a grid (the placed one leaves the player's inventory; with none left the build stops and its ghost goes), and
+// the per-frame placement with its rotation.
 using System.Runtime.CompilerServices;
 
 namespace Il2CppScheduleOne.Building
@@ -20,15 +21,23 @@ namespace Il2CppScheduleOne.Building
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void StartBuilding(Il2CppScheduleOne.ItemFramework.ItemInstance item)
         {
-            if (currentBuildHandler != null)
-            {
-                UnityEngine.Object.Destroy(currentBuildHandler);
-            }
+            StopBuilding();
             currentBuildHandler = new UnityEngine.GameObject("BuildHandler");
             currentBuildHandler.AddComponent<BuildStart_Grid>().StartBuilding(item);
         }
 
-        // The player's build action: a copy of the definition's built item on the grid, initialized with the item, GUID and property.
+        // The build ending: the build handler and the ghost it shows go.
+        public void StopBuilding()
+        {
+            if (currentBuildHandler != null)
+            {
+                UnityEngine.Object.Destroy(currentBuildHandler);
+            }
+            currentBuildHandler = null;
+        }
+
+        // The player's build action: a copy of the definition's built item on the grid, initialized with one of the item, GUID and
+        // property; one of it leaves the player's hotbar (the slot built from), and with none left building stops.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public Il2CppScheduleOne.EntityFramework.GridItem CreateGridItem(Il2CppScheduleOne.ItemFramework.ItemInstance item,
             Il2CppScheduleOne.Tiles.Grid grid, UnityEngine.Vector2 originCoordinate, int rotation, string guid = "")
@@ -39,7 +48,20 @@ namespace Il2CppScheduleOne.Building
             gridItem.transform.localPosition = new UnityEngine.Vector3(originCoordinate.x * 0.5f, 0f, originCoordinate.y * 0.5f);
             gridItem.transform.localRotation = UnityEngine.Quaternion.Euler(0f, rotation, 0f);
             gridItem.gameObject.SetActive(true);
-            gridItem.InitializeGridItem(item, grid, originCoordinate, rotation, string.IsNullOrEmpty(guid) ? Guid.NewGuid().ToString() : guid);
+            gridItem.InitializeGridItem(item.GetCopy(1), grid, originCoordinate, rotation, string.IsNullOrEmpty(guid) ? Guid.NewGuid().ToString() : guid);
+            var inventory = Il2CppScheduleOne.PlayerScripts.PlayerInventory.Instance;
+            foreach (var slot in inventory.hotbarSlots)
+            {
+                if (slot.ItemInstance?.ID == item.ID)
+                {
+                    slot.ChangeQuantity(-1);
+                    break;
+                }
+            }
+            if (inventory.GetAmountOfItem(item.ID) == 0)
+            {
+                StopBuilding();
+            }
             return gridItem;
         }
     }
