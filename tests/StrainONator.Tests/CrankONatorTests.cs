@@ -39,6 +39,8 @@ public class CrankONatorTests
         game.World.RunFrames(60);
         Assert.False(finish.interactable);
         Assert.Equal("Add Glucos to its unlocked slot.", panel.InstructionLabel.text);
+        Assert.Equal("Finished", finish.GetComponentInChildren<Il2CppTMPro.TMP_Text>().text);
+        Assert.Equal("Processor (1/16)", processor.GetComponentInChildren<Il2CppTMPro.TMP_Text>().text);
 
         StationUse.Drag("Glucos", StationUse.Find<ItemSlotUI>(panel, "MethMixerSlot_1"));
         game.World.RunFrames(60 * 4);
@@ -54,7 +56,7 @@ public class CrankONatorTests
         ItemUIManager.Instance.SlotClicked(HUD.Instance.slotUIs.First(u => u.assignedSlot.ItemInstance == null));
         Assert.Equal(1, CustomStrainTests.Carried("Blue Crank").assignedSlot.Quantity);
         Assert.Equal(0, crank.OutputSlot.Quantity);
-
+        Assert.DoesNotContain("no visible native geometry", game.Log);
     }
 
     [Fact]
