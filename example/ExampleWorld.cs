@@ -188,6 +188,7 @@ public sealed partial class ExampleWorld
         SupplierBody();
         world.AddComponent<DarkMarket>();
         BuildShipping();
+        BuildEmployees();
         BuildPhone();
         Directory.CreateDirectory(save);
         world.AddComponent<SaveManager>();

@@ -31,16 +31,34 @@ static class RefineryEmployeeRoutine
     internal static void Forget(StartMixingStationBehaviour behaviour) => Preparations.Remove(((Il2CppObjectBase)behaviour).Pointer);
 
     [HarmonyPrefix]
-    internal static void CaptureState(IACompiler __instance, out int __state) => __state = __instance.__1__state;
+    internal static bool CaptureState(IACompiler __instance, out int __state)
+    {
+        __state = __instance.__1__state;
+        return __instance.__4__this == null || !Preparations.ContainsKey(((Il2CppObjectBase)__instance.__4__this).Pointer);
+    }
 
     [HarmonyPostfix]
-    internal static void Postfix(IACompiler __instance, bool __result, int __state)
+    internal static void Postfix(IACompiler __instance, ref bool __result, int __state)
     {
         StartMixingStationBehaviour behaviour = __instance.__4__this;
+        if (behaviour != null && Preparations.TryGetValue(((Il2CppObjectBase)behaviour).Pointer, out var preparation))
+        {
+            if (__result = (preparation.Elapsed += Time.deltaTime) < StartMixingStationBehaviour.INSERT_INGREDIENT_BASE_TIME) return;
+            try { if (NativeFiltration.CanStartEmployee(preparation.Station, behaviour.chemist)) NativeFiltration.Refine(preparation.Station); Failures.Remove(((Il2CppObjectBase)behaviour).Pointer); }
+            catch (Exception error) { if (Failures.Add(((Il2CppObjectBase)behaviour).Pointer)) BrateVoMod.Log.Warning("Chemist refinery preparation paused: " + error.Message); }
+            finally { __instance.__1__state = -1; __instance.__2__current = null; behaviour.StopCook(); }
+            return;
+        }
         if (!__result || __state != 1 || __instance.__1__state != 2 || behaviour == null || !NativeFiltration.IsFilter(behaviour.targetStation)) return;
         Preparations[((Il2CppObjectBase)behaviour).Pointer] = new(__instance, behaviour.targetStation);
         __instance.__2__current = null;
     }
+}
+
+static partial class NativeFiltration
+{
+    // A chemist's pass: the employee input reserved as a batch that processes without the player's pours.
+    internal static void Refine(MixingStation station) { var source = EmployeeInput(station); Reserve(RefineryRuntime.Get(station), Plan(station, source), automated: true, source); }
 }
 
 [HarmonyPatch]

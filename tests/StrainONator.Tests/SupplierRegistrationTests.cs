@@ -20,24 +20,7 @@ public class SupplierRegistrationTests
     {
         using var game = new InWorld();
         game.Command("son missioncomplete");
-        game.Command("give Basepseudo 1");
-        game.Command("give strainonator.glucos 1");
-        game.Command("give banana 1");
-        var crank = PlacingTests.Place("strainonator.methmixer", 0).Cast<MixingStation>();
-        game.World.RunFrames(10);
-        crank.IntObj.StartInteract();
-        var panel = MixingStationInterface.Instance;
-        StationUse.Drag("Base Pseudo", StationUse.Find<ItemSlotUI>(panel, "MethMixerSlot_0"));
-        StationUse.Drag("Glucos", StationUse.Find<ItemSlotUI>(panel, "MethMixerSlot_1"));
-        StationUse.Find<Button>(panel, "MethMixer_ProcessorView").onClick.Invoke();
-        StationUse.Drag("Banana", StationUse.Find<ItemSlotUI>(panel, "MethMixerSlot_3"));
-        StationUse.Find<Button>(panel, "MethMixer_ProcessorView").onClick.Invoke();
-        game.World.RunFrames(60 * 4);
-        StationUse.Find<Button>(panel, "MethMixer_Finish").onClick.Invoke();
-        StationUse.Name("Blue Crank");
-        game.World.RunFrames(60 * 60);
-        ItemUIManager.Instance.SlotClicked(panel.OutputSlotUI);
-        ItemUIManager.Instance.SlotClicked(HUD.Instance.slotUIs.First(u => u.assignedSlot.ItemInstance == null));
+        Prototype(game, "Blue Crank");
 
         float bank = MoneyManager.Instance.sync___get_value_onlineBalance();
         var app = SonApp.Open(game);
@@ -56,6 +39,29 @@ public class SupplierRegistrationTests
         app.Click("Place Order");
         Assert.True(app.Shows("Order Placed"));
         Assert.Equal(bank - 1245f, MoneyManager.Instance.sync___get_value_onlineBalance());
+    }
+
+    // A prototype flask made at the Crank-O-Nator from Base Pseudo, Glucos and an ingredient, named and carried.
+    internal static void Prototype(InWorld game, string name, string ingredient = "banana")
+    {
+        game.Command("give Basepseudo 1");
+        game.Command("give strainonator.glucos 1");
+        game.Command("give " + ingredient + " 1");
+        var crank = PlacingTests.Place("strainonator.methmixer", 0).Cast<MixingStation>();
+        game.World.RunFrames(10);
+        crank.IntObj.StartInteract();
+        var panel = MixingStationInterface.Instance;
+        StationUse.Drag("Base Pseudo", StationUse.Find<ItemSlotUI>(panel, "MethMixerSlot_0"));
+        StationUse.Drag("Glucos", StationUse.Find<ItemSlotUI>(panel, "MethMixerSlot_1"));
+        StationUse.Find<Button>(panel, "MethMixer_ProcessorView").onClick.Invoke();
+        StationUse.Drag(Il2CppScheduleOne.Registry.GetItem(ingredient).Name, StationUse.Find<ItemSlotUI>(panel, "MethMixerSlot_3"));
+        StationUse.Find<Button>(panel, "MethMixer_ProcessorView").onClick.Invoke();
+        game.World.RunFrames(60 * 4);
+        StationUse.Find<Button>(panel, "MethMixer_Finish").onClick.Invoke();
+        StationUse.Name(name);
+        game.World.RunFrames(60 * 60);
+        ItemUIManager.Instance.SlotClicked(panel.OutputSlotUI);
+        ItemUIManager.Instance.SlotClicked(HUD.Instance.slotUIs.First(u => u.assignedSlot.ItemInstance == null));
     }
 
     // In the app's Register tab: the carried prototype picked, named and booked; then at the van that comes at 23:00

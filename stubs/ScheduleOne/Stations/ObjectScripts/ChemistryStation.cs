@@ -58,6 +58,28 @@ public class ChemistryStation : Il2CppScheduleOne.EntityFramework.GridItem, IIte
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Use() => Il2CppScheduleOne.UI.Stations.ChemistryStationInterface.Instance?.Open(this);
 
+    // Takes the recipe's ingredients from the slots and starts its cook (for the player's task or a chemist); returns what it took.
+    internal ItemInstance[] StartCook(StationRecipe recipe)
+    {
+        var used = new Il2CppSystem.Collections.Generic.List<ItemInstance>();
+        foreach (var group in recipe.Ingredients)
+        {
+            var needed = group.Quantity;
+            foreach (var slot in IngredientSlots)
+            {
+                if (needed > 0 && slot.ItemInstance != null && group.Items.ToArray().Any(i => i?.ID == slot.ItemInstance.Definition.ID))
+                {
+                    var take = Math.Min(needed, slot.Quantity);
+                    used.Add(slot.ItemInstance.GetCopy(take));
+                    slot.ChangeQuantity(-take, false);
+                    needed -= take;
+                }
+            }
+        }
+        SendCookOperation(new ChemistryCookOperation(recipe, recipe.CalculateQuality(used), Color.white, 1f));
+        return used.ToArray();
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SendCookOperation(ChemistryCookOperation operation) => CurrentCookOperation = operation;
 

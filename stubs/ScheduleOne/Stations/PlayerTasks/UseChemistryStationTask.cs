@@ -29,23 +29,7 @@ public class UseChemistryStationTask : Task
     {
         if (Station != null && Recipe != null && Station.CurrentCookOperation == null && Recipe.DoIngredientsSatisfy(Station.GetIngredients()))
         {
-            var used = new Il2CppSystem.Collections.Generic.List<ItemInstance>();
-            foreach (var group in Recipe.Ingredients)
-            {
-                var needed = group.Quantity;
-                foreach (var slot in Station.IngredientSlots)
-                {
-                    if (needed > 0 && slot.ItemInstance != null && group.Items.ToArray().Any(i => i?.ID == slot.ItemInstance.Definition.ID))
-                    {
-                        var take = Math.Min(needed, slot.Quantity);
-                        used.Add(slot.ItemInstance.GetCopy(take));
-                        slot.ChangeQuantity(-take, false);
-                        needed -= take;
-                    }
-                }
-            }
-            RemovedIngredients = used.ToArray();
-            Station.SendCookOperation(new ChemistryCookOperation(Recipe, Recipe.CalculateQuality(used), UnityEngine.Color.white, 1f));
+            RemovedIngredients = Station.StartCook(Recipe);
         }
         base.Success();
     }

@@ -1,5 +1,7 @@
-// Stand-in for Il2CppScheduleOne.Employees: employees working at a property, their behaviour updated each game minute; a chemist picks the stations from its configuration that are ready; a botanist.
+// Stand-in for Il2CppScheduleOne.Employees: employees working at a property, their behaviour updated each game minute; a chemist works
+// the stations of its configuration through its station behaviours; a botanist.
 using System.Runtime.CompilerServices;
+using Il2CppScheduleOne.NPCs.Behaviour;
 using Il2CppScheduleOne.ObjectScripts;
 
 namespace Il2CppScheduleOne.Employees
@@ -32,73 +34,93 @@ namespace Il2CppScheduleOne.Employees
     {
         public Il2CppScheduleOne.Management.ChemistConfiguration configuration;
 
-        public MixingStation CurrentMixingStation { get; protected set; }
+        public StartChemistryStationBehaviour StartChemistryStationBehaviour;
 
+        public StartCauldronBehaviour StartCauldronBehaviour;
+
+        public StartMixingStationBehaviour StartMixingStationBehaviour;
+
+        // The behaviour at work has its minute; else the chemist starts the first ready station of its configuration: a chemistry
+        // station, else a cauldron, else a mixing station.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void UpdateBehaviour()
         {
-            var ready = GetMixingStationsReadyToStart();
-            if (ready.Count > 0)
+            Behaviour[] behaviours = { StartChemistryStationBehaviour, StartCauldronBehaviour, StartMixingStationBehaviour };
+            var working = behaviours.FirstOrDefault(behaviour => behaviour.Active);
+            if (working != null)
             {
-                StartMixingStation(ready[0]);
+                working.ActiveMinPass();
+                return;
+            }
+            var chemistry = GetChemistryStationsReadyToStart();
+            var cauldrons = GetCauldronsReadyToStart();
+            var mixers = GetMixingStationsReadyToStart();
+            if (chemistry.Count > 0)
+            {
+                StartChemistryStation(chemistry[0]);
+            }
+            else if (cauldrons.Count > 0)
+            {
+                StartCauldron(cauldrons[0]);
+            }
+            else if (mixers.Count > 0)
+            {
+                StartMixingStation(mixers[0]);
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void StartMixingStation(MixingStation station) => CurrentMixingStation = station;
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public Il2CppSystem.Collections.Generic.List<MixingStation> GetMixingStationsReadyToStart()
+        public void StartMixingStation(MixingStation station)
         {
-            var ready = new Il2CppSystem.Collections.Generic.List<MixingStation>();
-            if (configuration?.MixStations == null)
-            {
-                return ready;
-            }
-            foreach (var station in configuration.MixStations)
-            {
-                if (station != null && station.CanStartMix())
-                {
-                    ready.Add(station);
-                }
-            }
-            return ready;
+            StartMixingStationBehaviour.AssignStation(station);
+            Begin(StartMixingStationBehaviour);
+        }
+
+        public void StartChemistryStation(ChemistryStation station)
+        {
+            StartChemistryStationBehaviour.SetTargetStation(station);
+            Begin(StartChemistryStationBehaviour);
+        }
+
+        public void StartCauldron(Cauldron station)
+        {
+            StartCauldronBehaviour.AssignStation(station);
+            Begin(StartCauldronBehaviour);
+        }
+
+        private static void Begin(Behaviour behaviour)
+        {
+            behaviour.Activate();
+            behaviour.ActiveMinPass();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public Il2CppSystem.Collections.Generic.List<MixingStation> GetMixStationsReadyToMove()
-        {
-            var ready = new Il2CppSystem.Collections.Generic.List<MixingStation>();
-            if (configuration?.MixStations == null)
-            {
-                return ready;
-            }
-            foreach (var station in configuration.MixStations)
-            {
-                if (station != null && station.OutputSlot?.Quantity > 0)
-                {
-                    ready.Add(station);
-                }
-            }
-            return ready;
-        }
+        public Il2CppSystem.Collections.Generic.List<MixingStation> GetMixingStationsReadyToStart() =>
+            Ready(configuration?.MixStations, station => station.CanStartMix());
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public Il2CppSystem.Collections.Generic.List<ChemistryStation> GetChemistryStationsReadyToStart()
+        public Il2CppSystem.Collections.Generic.List<MixingStation> GetMixStationsReadyToMove() =>
+            Ready(configuration?.MixStations, station => station.OutputSlot?.Quantity > 0);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public Il2CppSystem.Collections.Generic.List<ChemistryStation> GetChemistryStationsReadyToStart() =>
+            Ready(configuration?.ChemStations, StartChemistryStationBehaviour.IsStationReady);
+
+        public Il2CppSystem.Collections.Generic.List<Cauldron> GetCauldronsReadyToStart() =>
+            Ready(configuration?.Cauldrons, StartCauldronBehaviour.IsStationReady);
+
+        private static Il2CppSystem.Collections.Generic.List<T> Ready<T>(Il2CppSystem.Collections.Generic.List<T> stations, System.Func<T, bool> ready)
+            where T : UnityEngine.Object
         {
-            var ready = new Il2CppSystem.Collections.Generic.List<ChemistryStation>();
-            if (configuration?.ChemStations == null)
+            var result = new Il2CppSystem.Collections.Generic.List<T>();
+            foreach (var station in stations ?? new Il2CppSystem.Collections.Generic.List<T>())
             {
-                return ready;
-            }
-            foreach (var station in configuration.ChemStations)
-            {
-                if (station != null)
+                if (station != null && ready(station))
                 {
-                    ready.Add(station);
+                    result.Add(station);
                 }
             }
-            return ready;
+            return result;
         }
     }
 

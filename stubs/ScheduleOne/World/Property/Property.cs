@@ -1,5 +1,5 @@
-// Stand-in for Il2CppScheduleOne.Property.Property: a named property with a code, a spawn point, its building grids, loading docks
-// and ownership.
+// Stand-in for Il2CppScheduleOne.Property.Property: a named property with a code, a spawn point, its building grids, loading docks,
+// employees and ownership (an owned business is listed among the businesses, not the owned properties).
 using Il2CppScheduleOne.Delivery;
 
 namespace Il2CppScheduleOne.Property
@@ -15,6 +15,8 @@ namespace Il2CppScheduleOne.Property
         public string PropertyCode = string.Empty;
 
         public int EmployeeCapacity = 10;
+
+        public Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.Employees.Employee> Employees = new();
 
         public Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.EntityFramework.BuildableItem> BuildableItems = new();
 
@@ -39,7 +41,7 @@ namespace Il2CppScheduleOne.Property
 
         public bool IsOwned { get; protected set; }
 
-        public void SetOwned()
+        public virtual void SetOwned()
         {
             IsOwned = true;
             if (!OwnedProperties.Contains(this))
@@ -72,6 +74,8 @@ namespace Il2CppScheduleOne.Property
                 Businesses.Add(this);
             }
         }
+
+        public override void SetOwned() => IsOwned = true;
 
         protected override void OnDestroy()
         {

@@ -1,4 +1,5 @@
-// Stand-in for Il2CppScheduleOne.NPCs.Behaviour.Behaviour: an NPC behaviour that can be activated and updated each tick.
+// Stand-in for Il2CppScheduleOne.NPCs.Behaviour.Behaviour: an NPC behaviour that can be activated and updated each tick and, active,
+// each minute.
 using System.Runtime.CompilerServices;
 
 namespace Il2CppScheduleOne.NPCs.Behaviour
@@ -16,6 +17,10 @@ namespace Il2CppScheduleOne.NPCs.Behaviour
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void BehaviourUpdate()
+        {
+        }
+
+        public virtual void ActiveMinPass()
         {
         }
     }
