@@ -91,7 +91,7 @@ public class EmployeeTests
         StationUse.Drag("Empty Beaker", StationUse.Find<ItemSlotUI>(panel, "RefineryBeakerSlot"));
         StationUse.Find<QualityFieldUI>(panel, "RefineryTargetQuality").QualityButtons[(int)EQuality.Heavenly].onClick.Invoke();
         panel.Close();
-        game.World.RunFrames(60 * 310);
+        game.World.RunFrames(60 * 60);
 
         Assert.Equal(EQuality.Heavenly, refinery.OutputSlot.ItemInstance.Cast<QualityItemInstance>().Quality);
         Assert.Equal(0, refinery.MixerSlot.Quantity);

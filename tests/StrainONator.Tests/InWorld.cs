@@ -12,9 +12,9 @@ public sealed class InWorldCollection
     public const string Name = "In the example world";
 }
 
-// Loads example/'s world in this process as example/ does: the mod is started once (developer console, verbose log and
-// Heavenly fresh liquid meth on), each test loads the Main scene with a save folder of its own and leaves it; Log is what
-// the console got.
+// Loads example/'s world in this process as example/ does: the mod is started once (developer console, verbose log,
+// Heavenly fresh liquid meth and short refining on), each test loads the Main scene with a save folder of its own and
+// leaves it; Log is what the console got.
 internal sealed class InWorld : System.IDisposable
 {
     private static readonly string Root = Directory.CreateTempSubdirectory("son-world-").FullName;
@@ -33,6 +33,7 @@ internal sealed class InWorld : System.IDisposable
             // Fresh liquid meth cooks Heavenly (BaseLiquidMethQuality 4), as job 12 asks; the mod reads it only when it starts.
             var settings = ExampleHost.Developer;
             settings.BaseLiquidMethQuality = 4;
+            settings.ChemicalRefineryProcessingSeconds = 20; // the Heisenberg-O-Nator's passes kept short in game time
             File.WriteAllText(Path.Combine(Root, "UserData", SettingsFile.Filename), SettingsFile.Render(settings));
             _mod = ExampleWorld.StartMod(Path.Combine(Root, "UserData"));
         }

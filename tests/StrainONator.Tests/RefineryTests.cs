@@ -44,7 +44,7 @@ public class RefineryTests
         panel.BeginButton.onClick.Invoke();
         StationUse.Pour(game, refinery, "Refinery_FunnelReceiver");
         StationUse.Pour(game, refinery, "Refinery_FunnelReceiver");
-        game.World.RunFrames(60 * 155);
+        game.World.RunFrames(60 * 25);
 
         var refined = refinery.OutputSlot.ItemInstance.Cast<QualityItemInstance>();
         Assert.Equal("Liquid Meth", refined.Definition.Name);
