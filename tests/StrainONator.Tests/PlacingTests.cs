@@ -43,7 +43,7 @@ public class PlacingTests
         game.World.RunFrames(60);
 
         Assert.True(Has(refinery, "StationNameplate_Heisenberg-O-Nator"));
-        Assert.Equal("02:30", Text(refinery, "Refinery_Countdown"));
+        Assert.Equal("00:20", Text(refinery, "Refinery_Countdown")); // the processing seconds set in the cfg
         Assert.True(Has(chamber, "StationNameplate_Spore-O-Nator"));
         Assert.True(Has(regene, "StationNameplate_MarryJane-O-Nator"));
         Assert.Equal(3, regene.GetComponentsInChildren<Light>(true).Count(l => l.name == "Occupied_Bay_Light"));
