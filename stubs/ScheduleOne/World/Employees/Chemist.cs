@@ -53,17 +53,19 @@ namespace Il2CppScheduleOne.Employees
                 return;
             }
             var chemistry = GetChemistryStationsReadyToStart();
-            var cauldrons = GetCauldronsReadyToStart();
-            var mixers = GetMixingStationsReadyToStart();
             if (chemistry.Count > 0)
             {
                 StartChemistryStation(chemistry[0]);
+                return;
             }
-            else if (cauldrons.Count > 0)
+            var cauldrons = GetCauldronsReadyToStart();
+            if (cauldrons.Count > 0)
             {
                 StartCauldron(cauldrons[0]);
+                return;
             }
-            else if (mixers.Count > 0)
+            var mixers = GetMixingStationsReadyToStart();
+            if (mixers.Count > 0)
             {
                 StartMixingStation(mixers[0]);
             }
