@@ -78,16 +78,8 @@ public class EmployeeTests
     {
         using var game = new InWorld();
         using var unlocked = StationUse.Unlocked(game);
-        game.Command("give liquidmeth 1");
-        game.Command("give strainonator.refiningagent 2");
-        game.Command("give strainonator.emptybeaker 1");
-        var refinery = PlacingTests.Place("strainonator.filter", 0).Cast<MixingStation>();
-        game.World.RunFrames(10);
+        var (refinery, panel) = RefineryTests.Load(game, cellurators: 2);
         Assign(refinery);
-        refinery.IntObj.StartInteract();
-        var panel = MixingStationInterface.Instance;
-        StationUse.Drag("Liquid Meth", panel.ProductSlotUI);
-        StationUse.Drag("Cellurator", panel.IngredientSlotUI);
         StationUse.Drag("Empty Beaker", StationUse.Find<ItemSlotUI>(panel, "RefineryBeakerSlot"));
         StationUse.Find<QualityFieldUI>(panel, "RefineryTargetQuality").QualityButtons[(int)EQuality.Heavenly].onClick.Invoke();
         panel.Close();

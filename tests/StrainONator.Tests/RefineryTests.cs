@@ -21,13 +21,12 @@ public class RefineryTests
         MethFraction = meth, ReagentFraction = reagent, RemainingSeconds = 150, DurationSeconds = 150,
     };
 
-    [Fact]
-    public void PouringLiquidMethAndCelluratorIntoTheRefineryRaisesItOneQuality()
+    // Liquid meth, Cellurators and an empty beaker given, a Heisenberg-O-Nator placed and opened, the meth and a Cellurator
+    // dragged in.
+    internal static (MixingStation, MixingStationInterface) Load(InWorld game, int cellurators = 1)
     {
-        using var game = new InWorld();
-        using var unlocked = StationUse.Unlocked(game);
         game.Command("give liquidmeth 1");
-        game.Command("give strainonator.refiningagent 1");
+        game.Command("give strainonator.refiningagent " + cellurators);
         game.Command("give strainonator.emptybeaker 1");
         var refinery = PlacingTests.Place("strainonator.filter", 0).Cast<MixingStation>();
         game.World.RunFrames(10);
@@ -35,6 +34,15 @@ public class RefineryTests
         var panel = MixingStationInterface.Instance;
         StationUse.Drag("Liquid Meth", panel.ProductSlotUI);
         StationUse.Drag("Cellurator", panel.IngredientSlotUI);
+        return (refinery, panel);
+    }
+
+    [Fact]
+    public void PouringLiquidMethAndCelluratorIntoTheRefineryRaisesItOneQuality()
+    {
+        using var game = new InWorld();
+        using var unlocked = StationUse.Unlocked(game);
+        var (refinery, panel) = Load(game);
         game.World.RunFrames(10);
         Assert.False(panel.BeginButton.interactable);
         Assert.Equal("Load an empty beaker into the dispenser.", panel.InstructionLabel.text);
