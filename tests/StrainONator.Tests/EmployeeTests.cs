@@ -117,7 +117,7 @@ public class EmployeeTests
     }
 
     [Fact]
-    public void AChemistDropsTheCustomPseudoRecipeOfAnUnregisteredStrainAndCooksItOnceRegistered()
+    public void AChemistDropsTheCustomPseudoRecipeOfAnUnregisteredStrainAndCooksItUnderItsNewNameOnceRegistered()
     {
         using var game = new InWorld();
         game.Command("son missioncomplete");
@@ -133,20 +133,20 @@ public class EmployeeTests
         game.World.RunFrames(120);
         Assert.Null(station.stationConfiguration.Recipe.SelectedRecipe);
 
-        SupplierRegistrationTests.Register(game, SonApp.Open(game), "Blue Crank", "Blue Crank");
+        SupplierRegistrationTests.Register(game, SonApp.Open(game), "Blue Crank", "Blue Frost");
         game.Command("set sondeliveriesinstant true");
-        SonApp.Open(game).BuyFromVan("Blue Crank Pseudo");
+        SonApp.Open(game).BuyFromVan("Blue Frost Pseudo");
         game.Command("give acid 1");
         game.Command("give phosphorus 1");
         station.Use();
         var screen = ChemistryStationInterface.Instance;
-        StationUse.Drag("Blue Crank Pseudo", screen.IngredientSlotUIs[0]);
+        StationUse.Drag("Blue Frost Pseudo", screen.IngredientSlotUIs[0]);
         StationUse.Drag("Acid", screen.IngredientSlotUIs[1]);
         StationUse.Drag("Phosphorus", screen.IngredientSlotUIs[2]);
         screen.Close();
-        row.RecipeSelected(recipe);
+        row.RecipeSelected(ChemistryStationInterface.Instance.Recipes.ToArray().Single(r => r.RecipeTitle == "Blue Frost"));
         game.World.RunFrames(60 * 70);
-        Assert.Equal(("Blue Crank Liquid", 10), (station.OutputSlot.ItemInstance?.Definition.Name, station.OutputSlot.Quantity));
+        Assert.Equal(("Blue Frost Liquid", 10), (station.OutputSlot.ItemInstance?.Definition.Name, station.OutputSlot.Quantity));
     }
 
     [Fact]
