@@ -91,7 +91,9 @@ public sealed partial class ExampleWorld
         {
             var plant = new GameObject(name + " Plant").AddComponent<WeedPlant>();
             plant.BranchPrefab = plant.gameObject.AddComponent<PlantHarvestable>();
-            plant.BranchPrefab.Product = products.DefaultWeed ??= Define<WeedDefinition>(id, name);
+            var weed = Define<WeedDefinition>(id, name);
+            products.DefaultWeed ??= weed;
+            plant.BranchPrefab.Product = weed;
             Seed(id + "seed", name + " Seed", plant);
         }
         var coca = new GameObject("Coca Plant").AddComponent<CocaPlant>();
