@@ -79,7 +79,10 @@ public sealed class SonShippingContact : NPC
                 else
                 {
                     if(string.IsNullOrWhiteSpace(text))
+                    {
+                        Notices.Dequeue();
                         throw new InvalidOperationException(ModText.T("Shipping notice text is not ready."));
+                    }
                     var message=new Message(text,Message.ESenderType.Other,true,UnityEngine.Random.Range(int.MinValue,int.MaxValue));
                     _conversation.SendMessage(message,SonService.Settings.ShippingNotificationPopups,false);
                     Visibility.MessageCommitted(_conversation,message);
