@@ -25,6 +25,7 @@ internal sealed class MethMixerModel : IDisposable
     static readonly Dictionary<string, NodeCurveSamplers[]> Clips = new();
     static readonly Vector3 FlaskStage = new(-0.205f, 0.814f, -0.300f);
     readonly Renderer _baseLiquid;
+    readonly Color _baseLiquidColor;
     readonly Transform _basePowder;
     readonly Vector3 _basePowderScale;
     readonly MethMixerIdleBay _base = new();
@@ -60,6 +61,7 @@ internal sealed class MethMixerModel : IDisposable
             Root.transform.localRotation = MethMixerRegistration.Rotation;
             StationTableHeight.FitLegs(Root, 0f);
             _baseLiquid = Node("Base_Vial_Liquid").GetComponentInChildren<Renderer>(true);
+            _baseLiquidColor = _baseLiquid.sharedMaterial.color;
             _basePowder = CreateBasePowder();
             _basePowderScale = _basePowder.localScale;
             _processor = new FoodProcessorModel(Asset);
@@ -153,7 +155,7 @@ internal sealed class MethMixerModel : IDisposable
         if (complete || (active && time > 16f))
             Node("Output_Flask_Liquid").localScale = Vector3.one;
 
-        var sourceColor = _baseLiquid.sharedMaterial.color;
+        var sourceColor = _baseLiquidColor;
         var red = MethMixerPresentation.RedFraction(time);
         var blended = new Color(
             Mathf.Clamp01(sourceColor.r + (outputColor.r - Red.r) * red),
