@@ -63,6 +63,7 @@ static class ProcessorIngredientGraphics
         var parentNode = map[renderer.transform.GetInstanceID()];
         Renderer created;
         Bounds localBounds;
+        Transform boundsNode = parentNode;
         if (renderer.TryCast<SkinnedMeshRenderer>() is { } skinned)
         {
           var copy = parentNode.gameObject.AddComponent<SkinnedMeshRenderer>();
@@ -75,6 +76,7 @@ static class ProcessorIngredientGraphics
           for (int i = 0; i < mesh.blendShapeCount; i++) copy.SetBlendShapeWeight(i, skinned.GetBlendShapeWeight(i));
           created = copy;
           localBounds = skinned.localBounds;
+          if (skinned.rootBone != null) boundsNode = map[skinned.rootBone.GetInstanceID()];
         }
         else
         {
@@ -101,7 +103,7 @@ static class ProcessorIngredientGraphics
             if (!block.isEmpty) created.SetPropertyBlock(block, i);
           }
         }
-        var local = root.transform.worldToLocalMatrix * parentNode.localToWorldMatrix;
+        var local = root.transform.worldToLocalMatrix * boundsNode.localToWorldMatrix;
         for (int i = 0; i < 8; i++)
         {
           var p = local.MultiplyPoint3x4(localBounds.center + Vector3.Scale(localBounds.extents,
