@@ -76,11 +76,11 @@ internal static class RefineryBeakerPanel
                 var label = UnityEngine.Object.Instantiate(panel.ProductSlotUI.transform.Find("Label"), _ui.transform, false)
                     .GetComponent<TMP_Text>();
                 label.text = ModText.T("Empty Beakers");
-                label.fontSize = 16;
+                label.fontSize = StationTextRules.BodySize;
                 label.enableAutoSizing = false;
                 label.enableWordWrapping = true;
                 label.alignment = TextAlignmentOptions.Center;
-                label.rectTransform.sizeDelta = new Vector2(110, 44);
+                label.rectTransform.sizeDelta = new Vector2(StationTextRules.SlotWidth, 44);
                 _ui.AssignSlot(receiver.Slot);
                 _ui.gameObject.SetActive(true);
                 var sourcePlus = panel.MainSlotContainer.transform.Find("Plus")!.Cast<RectTransform>();

@@ -80,7 +80,7 @@ internal sealed class RefineryDispenser : IDisposable
     }
 
     private void Pose(GameObject holder, float height, float x, float z)
-        => holder.transform.localPosition = new(x - _glassBounds.center.x, 0.98375607f - _glassBounds.min.y + height,
+        => holder.transform.localPosition = new(x - _glassBounds.center.x, RefineryRules.TableSurfaceHeight - _glassBounds.min.y + height,
             z - _glassBounds.center.z);
 
     internal void Tick(RefinerySave state, float delta, bool paused)
@@ -108,8 +108,8 @@ internal sealed class RefineryDispenser : IDisposable
     internal void ShowReceiver(bool beaker, bool output)
     {
         bool active = output || beaker && _clock.ReceiverVisible;
-        if (((UnityEngine.Component)_receiver).gameObject.activeSelf != active)
-            ((UnityEngine.Component)_receiver).gameObject.SetActive(active);
+        if (_receiver.gameObject.activeSelf != active)
+            _receiver.gameObject.SetActive(active);
     }
 
     public void Dispose() => _asset.Dispose();

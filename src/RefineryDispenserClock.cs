@@ -6,7 +6,7 @@ sealed class RefineryDispenserClock
     internal bool Feeding => Cycle != RefineryDispenserCycle.Idle;
     internal bool Clink { get; private set; }
     internal int PreviousSpares { get; private set; }
-    internal float Time { get; private set; } = 3.5f;
+    internal float Time { get; private set; } = RefineryDispenserRules.CycleSeconds;
     bool _initialized, _beaker;
     int _spares;
     int Added => _spares - PreviousSpares;
@@ -15,14 +15,14 @@ sealed class RefineryDispenserClock
     internal float FeedTime => Cycle == RefineryDispenserCycle.Load ? Math.Max(0, Time - LoadDuration) : Time;
     internal float Duration => Cycle switch
     {
-        RefineryDispenserCycle.Load => LoadDuration + 3.5f,
+        RefineryDispenserCycle.Load => LoadDuration + RefineryDispenserRules.CycleSeconds,
         RefineryDispenserCycle.Restock => RefineryDispenserRules.LoadSeconds(Added),
-        _ => 3.5f,
+        _ => RefineryDispenserRules.CycleSeconds,
     };
-    internal bool ReceiverVisible => Cycle is RefineryDispenserCycle.Idle or RefineryDispenserCycle.Restock || FeedTime >= 1.45f;
-    internal bool MovingVisible => Cycle is RefineryDispenserCycle.Load or RefineryDispenserCycle.Unload && FeedTime < 1.45f;
+    internal bool ReceiverVisible => Cycle is RefineryDispenserCycle.Idle or RefineryDispenserCycle.Restock || FeedTime >= RefineryDispenserRules.Settle;
+    internal bool MovingVisible => Cycle is RefineryDispenserCycle.Load or RefineryDispenserCycle.Unload && FeedTime < RefineryDispenserRules.Settle;
     internal float MovingHeight => Loading ? RefineryDispenserRules.IncomingHeight(0, Time, 0) : 0;
-    internal float MovingX => 0.832f - 0.18200004f * RefineryDispenserRules.Push(FeedTime);
+    internal float MovingX => RefineryDispenserRules.FeedX - RefineryDispenserRules.Stroke * RefineryDispenserRules.Push(FeedTime);
     internal float Arm => Cycle is RefineryDispenserCycle.Idle or RefineryDispenserCycle.Restock || Loading ? 0 : RefineryDispenserRules.Arm(FeedTime);
     internal float Gate
     {
@@ -40,12 +40,12 @@ sealed class RefineryDispenserClock
             : Feeding && RefineryDispenserRules.ArmMoving(FeedTime, _spares > 0);
     internal bool Sliding => Cycle is RefineryDispenserCycle.Load or RefineryDispenserCycle.Unload && !Loading && RefineryDispenserRules.Sliding(FeedTime);
     internal bool StockVisible(int index) => index < _spares &&
-        (Cycle != RefineryDispenserCycle.Load || Time >= (index + 1) * 0.16f)
-        && (Cycle != RefineryDispenserCycle.Restock || index < PreviousSpares || Time >= (index - PreviousSpares) * 0.16f);
+        (Cycle != RefineryDispenserCycle.Load || Time >= (index + 1) * RefineryDispenserRules.LoadStagger)
+        && (Cycle != RefineryDispenserCycle.Restock || index < PreviousSpares || Time >= (index - PreviousSpares) * RefineryDispenserRules.LoadStagger);
 
     internal float StockHeight(int index)
     {
-        if (Loading) return RefineryDispenserRules.IncomingHeight(index + 1, Time, 0.235f + index * 0.05f);
+        if (Loading) return RefineryDispenserRules.IncomingHeight(index + 1, Time, RefineryDispenserRules.UpperHeight + index * RefineryDispenserRules.NestPitch);
         float baseline = RefineryDispenserRules.StockHeight(index, false, 0);
         if (Cycle == RefineryDispenserCycle.Restock) return index < PreviousSpares ? baseline : RefineryDispenserRules.IncomingHeight(index - PreviousSpares, Time, baseline);
         return RefineryDispenserRules.StockHeight(index, Cycle is RefineryDispenserCycle.Load or RefineryDispenserCycle.Unload, FeedTime);
@@ -74,7 +74,7 @@ sealed class RefineryDispenserClock
         if (!state.Beaker || state.HasOutput || state.Batch is not null)
         {
             Cycle = RefineryDispenserCycle.Idle;
-            Time = 3.5f;
+            Time = RefineryDispenserRules.CycleSeconds;
             return;
         }
         if (!Feeding || paused) return;
@@ -87,7 +87,7 @@ sealed class RefineryDispenserClock
         if (Cycle is RefineryDispenserCycle.Load or RefineryDispenserCycle.Unload)
         {
             float start = Cycle == RefineryDispenserCycle.Load ? LoadDuration : 0;
-            Clink |= Crossed(start + 1.45f) || _spares > 0 && Crossed(start + 3.4f);
+            Clink |= Crossed(start + RefineryDispenserRules.Settle) || _spares > 0 && Crossed(start + RefineryDispenserRules.ReleaseEnd);
         }
         if (Time >= Duration) Cycle = RefineryDispenserCycle.Idle;
     }

@@ -4,16 +4,16 @@ using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppScheduleOne.NPCs.Behaviour;
 using Il2CppScheduleOne.ObjectScripts;
 using UnityEngine;
-using IACompiler = Il2CppScheduleOne.NPCs.Behaviour.StartMixingStationBehaviour.ObjectCompilerGeneratedNPrivateSealedIEnumerator1ObjectIEnumeratorIDisposableInObStQuItInObInObUnique;
+using StartMixingRoutine = Il2CppScheduleOne.NPCs.Behaviour.StartMixingStationBehaviour.ObjectCompilerGeneratedNPrivateSealedIEnumerator1ObjectIEnumeratorIDisposableInObStQuItInObInObUnique;
 
 namespace BrateVo;
 
-[HarmonyPatch(typeof(IACompiler), nameof(IACompiler.MoveNext))]
+[HarmonyPatch(typeof(StartMixingRoutine), nameof(StartMixingRoutine.MoveNext))]
 static class RefineryEmployeeRoutine
 {
-    sealed class Preparation(IACompiler routine, MixingStation station)
+    sealed class Preparation(StartMixingRoutine routine, MixingStation station)
     {
-        internal readonly IACompiler Routine = routine;
+        internal readonly StartMixingRoutine Routine = routine;
         internal readonly MixingStation Station = station;
         internal double Elapsed;
         internal int Frame = Time.frameCount;
@@ -31,14 +31,14 @@ static class RefineryEmployeeRoutine
     internal static void Forget(StartMixingStationBehaviour behaviour) => Preparations.Remove(((Il2CppObjectBase)behaviour).Pointer);
 
     [HarmonyPrefix]
-    internal static bool CaptureState(IACompiler __instance, out int __state)
+    internal static bool CaptureState(StartMixingRoutine __instance, out int __state)
     {
         __state = __instance.__1__state;
         return __instance.__4__this == null || !Preparations.ContainsKey(((Il2CppObjectBase)__instance.__4__this).Pointer);
     }
 
     [HarmonyPostfix]
-    internal static void Postfix(IACompiler __instance, ref bool __result, int __state)
+    internal static void Postfix(StartMixingRoutine __instance, ref bool __result, int __state)
     {
         StartMixingStationBehaviour behaviour = __instance.__4__this;
         if (behaviour != null && Preparations.TryGetValue(((Il2CppObjectBase)behaviour).Pointer, out var preparation))

@@ -120,7 +120,7 @@ internal static class RefineryItems
             var preview = new RefineryModel(GeneticsItems.Root);
             try
             {
-                preview.SetState(true, false, false, 0, 0, duration: 150);
+                preview.SetState(true, false, false, 0, 0, duration: RefineryRules.Duration);
                 var icon = StationIcon.Generate(preview.Root.transform);
                 if (icon == null) throw new InvalidOperationException(ModText.T("Refinery icon could not be rendered."));
                 UnityEngine.Object.DontDestroyOnLoad(icon);

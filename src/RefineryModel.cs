@@ -79,7 +79,7 @@ internal sealed class RefineryModel
     }
     internal void SetInputColor(Color? color) { if (_inputTint == null && color.HasValue) _inputTint = new(Root, false); _inputTint?.Set(color); }
     internal void SetOutputColor(Color? color) { if (_outputTint == null && color.HasValue) _outputTint = new(Root, true); _outputTint?.Set(color); }
-    internal void SetState(bool beaker, bool running, bool output, float elapsed, float meth = 0, float reagent = 0, bool pouringMeth = false, bool pouringReagent = false, bool paused = false, float duration = 150f)
+    internal void SetState(bool beaker, bool running, bool output, float elapsed, float meth = 0, float reagent = 0, bool pouringMeth = false, bool pouringReagent = false, bool paused = false, float duration = RefineryRules.Duration)
     {
         RenameNameplate();
         if (!running || !_wasRunning || elapsed < _lastElapsed)

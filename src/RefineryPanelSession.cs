@@ -94,7 +94,6 @@ namespace BrateVo
                     throw new InvalidDataException("Unexpected refinery pipe ring topology.");
                 var order = Enumerable.Range(0, Sides).ToArray();
                 int firstRing = vertices.Count / Sides;
-                int sampleFirstRing;
                 if (segment > 0)
                 {
                     firstRing--;
@@ -125,8 +124,7 @@ namespace BrateVo
                         vertices.Add(source.Vertices[source_index]);
                         normals.Add(Unit(source.Normals[source_index]));
                     }
-                sampleFirstRing = firstRing;
-                _segments[segment] = (sampleFirstRing, vertices.Count / Sides - 1);
+                _segments[segment] = (firstRing, vertices.Count / Sides - 1);
             }
             _vertices = vertices.ToArray(); _normals = normals.ToArray();
             var indices = new List<int>();

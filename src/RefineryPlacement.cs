@@ -87,8 +87,8 @@ namespace BrateVo {
             body.localScale = Vector3.one;
             var collision = body.GetComponent<BoxCollider>()
                 ?? body.gameObject.AddComponent<BoxCollider>();
-            collision.center = new Vector3(0f, 0.49187803f, 0.002f);
-            collision.size = new Vector3(1.902f, TableHeight, 0.848f);
+            collision.center = new Vector3(0f, 0.49187803f, RefineryRules.BodyCollisionCenterZ);
+            collision.size = new Vector3(RefineryRules.BodyCollisionWidth, TableHeight, RefineryRules.BodyCollisionDepth);
             collision.isTrigger = false;
             collision.enabled = true;
         }
@@ -112,8 +112,8 @@ namespace BrateVo {
             footprint.transform.SetParent(result.transform, false);
             var rows = new Il2CppSystem.Collections.Generic.List<
                 Il2CppScheduleOne.Tiles.CoordinateFootprintTilePair>();
-            for (var x = 0; x < 4; x++)
-                for (var y = 0; y < 2; y++) {
+            for (var x = 0; x < RefineryRules.FootprintWidth; x++)
+                for (var y = 0; y < RefineryRules.FootprintDepth; y++) {
                     var tile = UnityEngine.Object.Instantiate(
                         coordinates[0].footprintTile, footprint.transform, false);
                     tile.X = x;

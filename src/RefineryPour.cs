@@ -254,7 +254,7 @@ static partial class RefineryPour
             joint.angularXMotion = joint.angularYMotion = ConfigurableJointMotion.Locked;
             // Only the presentation tilt may rotate, limited short of a full turn.
             joint.angularZMotion = ConfigurableJointMotion.Limited;
-            var limit = joint.angularZLimit; limit.limit = 175; joint.angularZLimit = limit;
+            var limit = joint.angularZLimit; limit.limit = RefineryRules.VesselTiltLimit; joint.angularZLimit = limit;
         }
     }
 
@@ -309,7 +309,7 @@ static partial class RefineryPour
     {
         var table = runtime.Station.transform;
         var target = reagent ? runtime.Model.ReagentTarget : runtime.Model.PourTarget;
-        var desired = table.TransformPoint(RefineryPlacement.ModelOffset + new Vector3(reagent ? .7f : .4f, .98375607f, -.3f));
+        var desired = table.TransformPoint(RefineryPlacement.ModelOffset + new Vector3(reagent ? RefineryRules.ReagentStagingX : RefineryRules.MethStagingX, RefineryRules.TableSurfaceHeight, -.3f));
         _vessel!.transform.rotation = table.rotation;
         _vessel.transform.position = desired;
         // Align the vessel's pour point with the funnel target at the start.
@@ -395,7 +395,7 @@ static partial class RefineryPour
         if (target != _fillable) return true;
         if (!_scope || _pourable == null || label != _pourable.LiquidType || !float.IsFinite(volume) || volume <= 0) return false;
         SonTutorialRefineryPour.Capture(_runtime!, out var before);
-        var progress = _runtime!.Save.Batch!; float old = _reagent ? progress.ReagentFraction : progress.MethFraction, oldAmount = old;
+        var progress = _runtime!.Save.Batch!; float old = _reagent ? progress.ReagentFraction : progress.MethFraction;
         float added = Math.Min(volume, _required * (1 - old));
         // Avoid a float-rounding parking spot below an exact integer-dose floor.
         float value = Math.Clamp(old + added / _required, 0, 1);
@@ -403,7 +403,7 @@ static partial class RefineryPour
         if (_reagent) progress.ReagentFraction = value; else progress.MethFraction = value;
         target.contents.Clear(); target.contents.Add(new() { Label = label, Volume_L = _required * value, Color = color });
         _lastTransfer = Time.time;
-        if (oldAmount == 0 || ((int)(oldAmount * 4)) != ((int)(value * 4))) BrateVoMod.Log.Msg($"Refinery received {(_reagent ? "Cellurator" : "meth")}: {value:P0}; source remaining={_pourable!.LiquidLevel:0.000}L.");
+        if (old == 0 || ((int)(old * 4)) != ((int)(value * 4))) BrateVoMod.Log.Msg($"Refinery received {(_reagent ? "Cellurator" : "meth")}: {value:P0}; source remaining={_pourable!.LiquidLevel:0.000}L.");
         SonTutorialRefineryPour.Completed(before);
         return false;
     }
@@ -439,6 +439,6 @@ static partial class RefineryPour
                 ("interaction gates", () => CheckReleasedControls(otherTask)));
         }
         catch (Exception e) { BrateVoMod.Log.Warning("Refinery pour cleanup: " + e.Message); }
-        finally { try { if (_task != null) _task.onTaskStop = null; } catch (Exception e) { BrateVoMod.Log.Warning("Refinery task callback cleanup: " + e.Message); } _runtime = null; _task = null; _receiver = null; _vessel = null; _root = null; _flask = null; _stream = null; _flaskHidden = []; _dragPlane = null; _pourable = null; _sourceFillable = null; _fillable = null; _panelStation = null; _panelControls = null; bool cue = false; _cameraReturned = cue; _fovOwned = cue; _viewReady = cue; _reportedActive = cue; _captured = cue; _stopping = cue; _scope = cue; }
+        finally { try { if (_task != null) _task.onTaskStop = null; } catch (Exception e) { BrateVoMod.Log.Warning("Refinery task callback cleanup: " + e.Message); } _runtime = null; _task = null; _receiver = null; _vessel = null; _root = null; _flask = null; _stream = null; _flaskHidden = []; _dragPlane = null; _pourable = null; _sourceFillable = null; _fillable = null; _panelStation = null; _panelControls = null; _cameraReturned = false; _fovOwned = false; _viewReady = false; _reportedActive = false; _captured = false; _stopping = false; _scope = false; }
     }
 }

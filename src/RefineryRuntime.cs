@@ -167,7 +167,7 @@ internal sealed class RefineryRuntime
         var productDefinition = Station.ProductSlot.Quantity > 0 ? Station.ProductSlot.ItemInstance?.Definition : null;
         var mixerDefinition = Station.MixerSlot.Quantity > 0 ? Station.MixerSlot.ItemInstance?.Definition : null;
         var quality = Station.ProductSlot.ItemInstance is { } sourceInstance &&
-                      sourceInstance.TryCast<QualityItemInstance>() is { } quantity ? quantity.Quality : (EQuality?)null;
+                      sourceInstance.TryCast<QualityItemInstance>() is { } qualityItem ? qualityItem.Quality : (EQuality?)null;
         // Quality is part of the key: force a redisplay when only quality changes
         var displayKey = $"{productDefinition?.ID}|{quality}|{mixerDefinition?.ID}";
         if (_displayKey != displayKey)
@@ -181,8 +181,8 @@ internal sealed class RefineryRuntime
             foreach (var material in _inputMaterials)
                 Object.Destroy(material);
             _inputMaterials.Clear();
-            AddInputDisplay(productDefinition, 0.4f, quality.HasValue ? (int)quality.Value : -1);
-            AddInputDisplay(mixerDefinition, 0.7f);
+            AddInputDisplay(productDefinition, RefineryRules.MethStagingX, quality.HasValue ? (int)quality.Value : -1);
+            AddInputDisplay(mixerDefinition, RefineryRules.ReagentStagingX);
             _displayKey = displayKey;
         }
         _inputDisplay.SetActive(RefineryRules.ShowStagedInputs(Save, RefineryPour.IsFor(this), Station.OutputSlot.Quantity));
@@ -195,7 +195,7 @@ internal sealed class RefineryRuntime
 
         var display = new GameObject("Input_" + definition.ID);
         display.transform.SetParent(_inputDisplay.transform, false);
-        display.transform.localPosition = RefineryPlacement.ModelOffset + new Vector3(x, 0.98375607f, -0.3f);
+        display.transform.localPosition = RefineryPlacement.ModelOffset + new Vector3(x, RefineryRules.TableSurfaceHeight, -0.3f);
 
         var visuals = storedItem.GetComponentsInChildren<LiquidMethVisuals>(true).ToArray();
         var replacedLiquidMeshes = visuals
@@ -282,8 +282,8 @@ internal sealed class RefineryRuntime
         clockText.font = Station.Clock.ScreenText.font;
         clockText.color = new Color(0.48f, 1f, 0.26f, 1f);
         clockText.transform.localPosition = new Vector3(0f, 0.0015f, 0f);
-        clockText.transform.localRotation = Quaternion.Euler(90f, 0f, 0f) *
-                                            Quaternion.Euler(0f, 0f, 0f);
+        clockText.transform.localRotation = Quaternion.Euler(RefineryRules.TimerTextPitch, 0f, 0f) *
+                                            Quaternion.Euler(0f, 0f, RefineryRules.TimerTextRoll);
         clockText.transform.localScale = Vector3.one;
         clockText.rectTransform.sizeDelta = new Vector2(clockWidth, clockHeight);
         clockText.enableAutoSizing = true;
@@ -401,9 +401,9 @@ internal sealed class RefineryRuntime
                            StrainPersistence.Failed || !SonService.Ready || NativeFiltration.Busy;
         for (var i = 0; i < slots.Length; i++)
         {
-            var graftedOutput = Save.Batch is { Processing: false, Inputs: { } } batch &&
+            var reservedInput = Save.Batch is { Processing: false, Inputs: { } } batch &&
                                batch.Inputs.Indices.Contains(i);
-            _inputLocks.Set(slots[i], offlineBlock || graftedOutput, offlineBlock);
+            _inputLocks.Set(slots[i], offlineBlock || reservedInput, offlineBlock);
         }
     }
     internal bool OwnsInputAddLock(int index) => _inputLocks.OwnsAdd(index == 0 ? Station.ProductSlot : Station.MixerSlot);

@@ -19,8 +19,8 @@ public sealed class RefineryBatch
 	public float MethFraction { get; set; }
 	public float ReagentFraction { get; set; }
 	public bool Processing { get; set; }
-	public float RemainingSeconds { get; set; } = 150;
-	public float DurationSeconds { get; set; } = 150;
+	public float RemainingSeconds { get; set; } = RefineryRules.Duration;
+	public float DurationSeconds { get; set; } = RefineryRules.Duration;
 	public StationInputReceipt Inputs { get; set; }
 	public int TrashBottlesReleased { get; set; }
 	public int TrashBeakersReleased { get; set; }
