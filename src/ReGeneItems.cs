@@ -100,9 +100,9 @@ namespace BrateVo
 			def.StoredItem = CreateStored(donor, seedId, liquid);
 			var root = new GameObject("ReGene_HeldVial"); root.transform.SetParent(GeneticsItems.Root, false);
 			var view = root.AddComponent<Equippable_Viewmodel>();
-			var first = donor.Equippable.TryCast<Equippable_Viewmodel>();
-			view.localPosition = first != null ? first.localPosition : new Vector3(.15f, -.2f, .35f);
-			view.localEulerAngles = first != null ? first.localEulerAngles : Vector3.zero;
+			var donorView = donor.Equippable.TryCast<Equippable_Viewmodel>();
+			view.localPosition = donorView != null ? donorView.localPosition : new Vector3(.15f, -.2f, .35f);
+			view.localEulerAngles = donorView != null ? donorView.localEulerAngles : Vector3.zero;
 			view.localScale = Vector3.one; view.CanInteractWhenEquipped = true; view.CanPickUpWhenEquipped = true;
 			NormalizeHeldVial(Vial(root.transform, seedId, liquid).transform); root.SetActive(true);
 			def.Equippable = view;
@@ -168,9 +168,8 @@ namespace BrateVo
 
 		internal static void ReplaceSeed(Transform anchor, string seedId)
 		{
-			var source = GeneticsItems.Get(seedId).Cast<SeedDefinition>().FunctionSeedPrefab?.SeedRigidbody?.transform
+			var nativeSourceRoot = GeneticsItems.Get(seedId).Cast<SeedDefinition>().FunctionSeedPrefab?.SeedRigidbody?.transform
 				?? throw new InvalidOperationException(ModText.T("Supplier seed has no native bare-seed mesh: ") + seedId);
-			var nativeSourceRoot = source;
 			foreach (var renderer in anchor.GetComponentsInChildren<Renderer>(true)) renderer.enabled = false;
 			var existing = anchor.Find("ReGene_NativeSeed");
 			if (existing != null) UnityEngine.Object.Destroy(existing.gameObject);

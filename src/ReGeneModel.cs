@@ -303,10 +303,10 @@ internal sealed class ReGeneModel : IDisposable
 
     internal void RenderSyringeMechanism(ReGeneBatch batch)
     {
-        float clean = batch?.Phase is ReGenePhase.Inject ? ReGeneSyringeMotion.Lift(batch.Inject) :
+        float lift = batch?.Phase is ReGenePhase.Inject ? ReGeneSyringeMotion.Lift(batch.Inject) :
             batch?.Phase is ReGenePhase.SeedTreatment ? .1f * (1f - ReGeneSyringeMotion.Smooth((float)(batch.Elapsed / ReGeneStateRules.PhaseDuration(batch)))) : 0;
-        _syringeCarrier.localPosition = Vector3.up * clean;
-        if (!SyringeOwned && clean > 0f) Node("Transfer_Syringe").position += Root.transform.up * clean;
+        _syringeCarrier.localPosition = Vector3.up * lift;
+        if (!SyringeOwned && lift > 0f) Node("Transfer_Syringe").position += Root.transform.up * lift;
         var stroke = batch?.Phase is ReGenePhase.Inject ? ReGeneSyringeMotion.Stroke(batch.Inject) : 0;
         float head = batch?.Phase is ReGenePhase.Inject ? 1.484f - .135f * stroke :
             batch?.Phase is ReGenePhase.SeedTreatment ? Mathf.Lerp(1.3490001f, 1.484f, ReGeneSyringeMotion.Smooth((float)(batch.Elapsed / ReGeneStateRules.PhaseDuration(batch)))) : 1.484f;

@@ -22,12 +22,12 @@ internal sealed partial class ReGeneRuntime : IDisposable
     private readonly Renderer[] _donor;
     private bool _restoring, _disposed, _editing, _naming, _cancelPreparation;
     private string _seedId, _failure;
-    internal readonly ItemSlot[] Slots = Enumerable.Range(0, 19).Select(_ => new ItemSlot()).ToArray();
+    internal readonly ItemSlot[] Slots = Enumerable.Range(0, ReGeneStateRules.SlotCount).Select(_ => new ItemSlot()).ToArray();
     private readonly Dictionary<nint, (ItemSlot Slot, bool Add, bool Remove)> _locks = new();
     private readonly StationInputLocks _inputLocks = new();
     private bool _preparationActive = true;
-    private readonly string[] _identities = new string[19];
-    private readonly int[] _quantities = new int[19];
+    private readonly string[] _identities = new string[ReGeneStateRules.SlotCount];
+    private readonly int[] _quantities = new int[ReGeneStateRules.SlotCount];
     private InteractionPrompt _trashPrompt;
     internal static bool Busy { get; private set; }
     internal static bool Faulted { get; private set; }
@@ -299,7 +299,7 @@ internal sealed partial class ReGeneRuntime : IDisposable
             Slots[0].Quantity, Slots[1].Quantity, Slots[2].Quantity,
             SonService.Settings);
         StrainRecord record = seed with { Ingredients = plan.OrderedIngredients };
-        if (StrainPersistence.Data.Strains.Count >= 512 &&
+        if (StrainPersistence.Data.Strains.Count >= StrainRules.MaxStrains &&
             !StrainPersistence.Data.Strains.Any(s => s.Key == record.Key))
             throw new InvalidOperationException(ModText.T("Strain catalog is full."));
         return record;

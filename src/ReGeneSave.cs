@@ -27,7 +27,7 @@ public sealed class ReGeneBatch
 }
 public sealed class ReGeneSave
 {
-    public ReGeneSlotSave[] Slots{get;set;}=Enumerable.Range(0,19).Select(_=>new ReGeneSlotSave()).ToArray(); public List<int> Order{get;set;}=new(); public ReGeneBatch? Batch{get;set;} public void Validate()=>ReGeneStateRules.Validate(this);
+    public ReGeneSlotSave[] Slots{get;set;}=Enumerable.Range(0,ReGeneStateRules.SlotCount).Select(_=>new ReGeneSlotSave()).ToArray(); public List<int> Order{get;set;}=new(); public ReGeneBatch? Batch{get;set;} public void Validate()=>ReGeneStateRules.Validate(this);
 }
 public static class ReGeneStateRules
 {
@@ -114,7 +114,7 @@ public static class ReGenePresentationRules
     public static float DockClipTime(float fraction,float duration)=>(2f/48f)+Math.Clamp(fraction,0,1)*duration;
     public static float IngredientDropFraction(float elapsed)=>float.IsFinite(elapsed)?Math.Clamp(elapsed/.65f,0,1)*Math.Clamp(elapsed/.65f,0,1):0;
     public static float HeldScale(float height){if(!float.IsFinite(height)||height<=0)throw new ArgumentOutOfRangeException(nameof(height));return HeldVialHeight/height;}
-    public static int[] VisibleSlots(bool processor)=>processor?Enumerable.Range(3,16).ToArray():new[]{0,1,2,19};
+    public static int[] VisibleSlots(bool processor)=>processor?Enumerable.Range(3,16).ToArray():new[]{ReGeneProtocol.Seed,ReGeneProtocol.Vial,ReGeneProtocol.Reagent,ReGeneProtocol.Output};
     public static float SeedMediumFraction(ReGeneBatch? batch){if(batch==null||batch.Phase<ReGenePhase.Inject||batch.Phase>=ReGenePhase.Return)return 0;if(batch.Phase!=ReGenePhase.Inject)return 1;var u=Math.Clamp((batch.Inject-.375f)/.625f,0,1);return u*u*(3-2*u);}
 }
 public static class ReGenePackagingRules

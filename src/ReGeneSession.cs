@@ -187,15 +187,15 @@ internal static class ReGeneSession
                 if (!_seated)
                 {
                     if (!model.DoorReady(1)) return;
-                    _seatTime = Math.Min(.35f, _seatTime + Time.deltaTime);
-                    float t = ReGeneSyringeMotion.Smooth(_seatTime / .35f);
+                    _seatTime = Math.Min(ReGeneSyringeMotion.SeatDuration, _seatTime + Time.deltaTime);
+                    float t = ReGeneSyringeMotion.Smooth(_seatTime / ReGeneSyringeMotion.SeatDuration);
                     body.SetPositionAndRotation(Vector3.Lerp(_seatFrom, machineBay.position, t),
                         Quaternion.Slerp(_seatRotation, machineBay.rotation, t));
                     _syringeBody!.position = body.position; _syringeBody.rotation = body.rotation;
                     _plungerBody!.position = model.Node("Transfer_Plunger").position;
                     _plungerBody.rotation = model.Node("Transfer_Plunger").rotation;
                     _session.Task._CurrentInstruction_k__BackingField = ModText.T("Seating syringe");
-                    if (_seatTime < .35f) return;
+                    if (_seatTime < ReGeneSyringeMotion.SeatDuration) return;
                     _seated = true; model.Door(1, false);
                 }
                 if (!model.DoorClosed(1)) return;
@@ -205,7 +205,7 @@ internal static class ReGeneSession
                 _syringeBody!.position = body.position; _syringeBody.rotation = body.rotation;
                 float stroke = ReGeneSyringeMotion.Stroke(batch.Inject);
                 Transform plunger = model.Node("Transfer_Plunger");
-                plunger.localPosition = new(0, .135f * (1 - stroke), 0);
+                plunger.localPosition = new(0, ReGeneSyringeMotion.StrokeLength * (1 - stroke), 0);
                 _plungerBody!.position = plunger.position; _plungerBody.rotation = plunger.rotation;
                 SyringeFluid(1 - stroke);
                 _session.Task._CurrentInstruction_k__BackingField = stroke == 0
@@ -274,8 +274,8 @@ internal static class ReGeneSession
         _pourPickedUp = false;
         _pickupBodyDepth = 0;
         _pickupMoving = false;
-        Vector3 pose = pickup.position + runtime.Model.Root.transform.right * -.12f
-            + runtime.Model.Root.transform.forward * -.24f;
+        Vector3 pose = pickup.position + runtime.Model.Root.transform.right * ReGenePourViewRules.StagingOffset
+            + runtime.Model.Root.transform.forward * ReGenePourViewRules.StagingForwardOffset;
         pose.y = benchY;
         _bottle.transform.position = pose;
         MeshRenderer[] renderers = visual.GetComponentsInChildren<MeshRenderer>(false)
@@ -322,7 +322,7 @@ internal static class ReGeneSession
         target.transform.SetParent(_session.Root.transform, false);
         target.transform.position = pickup.position; target.layer = modelBody.gameObject.layer;
         SphereCollider sphere = target.AddComponent<SphereCollider>();
-        sphere.radius = .055f; sphere.isTrigger = true;
+        sphere.radius = ReGenePourViewRules.MouthRadius; sphere.isTrigger = true;
         _receiver = target.AddComponent<Fillable>();
         _receiver._contents_k__BackingField = new Il2CppSystem.Collections.Generic.List<Fillable.Content>();
         _receiver.LiquidCapacity_L = _volume;
@@ -515,7 +515,7 @@ internal static class ReGeneSession
             Transform start = phase == ReGenePhase.Inject ? machineBay : reactorBay;
             body.SetPositionAndRotation(start.position, start.rotation);
             if (phase == ReGenePhase.Inject) { _seatFrom = body.position; _seatRotation = body.rotation;
-                _seatTime = .35f; _seated = true; model.Door(1, false); }
+                _seatTime = ReGeneSyringeMotion.SeatDuration; _seated = true; model.Door(1, false); }
             Vector3 direction = machineBay.position - reactorBay.position; direction.y = 0;
             _plane!.position = reactorBay.position;
             _plane.rotation = Quaternion.LookRotation(Vector3.Cross(direction.normalized, Vector3.up), Vector3.up);
@@ -535,7 +535,7 @@ internal static class ReGeneSession
 
         float plungerHeight = batch.Draw * (1f - ReGeneSyringeMotion.Stroke(batch.Inject));
         _syringeBody!.isKinematic = true; _plungerBody!.isKinematic = true;
-        plunger.localPosition = new(0, .135f * plungerHeight, 0);
+        plunger.localPosition = new(0, ReGeneSyringeMotion.StrokeLength * plungerHeight, 0);
         plunger.localRotation = Quaternion.identity;
         _syringeBody.position = body.position; _syringeBody.rotation = body.rotation;
         _plungerBody.position = plunger.position; _plungerBody.rotation = plunger.rotation;
@@ -571,7 +571,7 @@ internal static class ReGeneSession
     {
         if (_setup != ReGenePhase.Draw || _plungerBody == null ||
             Runtime?.Save.Batch is not { Phase: ReGenePhase.Draw } batch) return;
-        float fraction = Runtime.Model.Node("Transfer_Syringe").InverseTransformPoint(_plungerBody.position).y / .135f;
+        float fraction = Runtime.Model.Node("Transfer_Syringe").InverseTransformPoint(_plungerBody.position).y / ReGeneSyringeMotion.StrokeLength;
         if (float.IsFinite(fraction)) batch.Draw = Math.Max(batch.Draw, Mathf.Clamp01(fraction));
     }
 
@@ -654,7 +654,7 @@ internal static class ReGeneSession
     {
         if (_pour == null || _receiver == null) return false;
         Vector3 delta = _pour.PourPoint.position - _receiver.transform.position;
-        return RefineryRules.OverFunnel(delta.x, delta.y, delta.z, .055f);
+        return RefineryRules.OverFunnel(delta.x, delta.y, delta.z, ReGenePourViewRules.MouthRadius);
     }
 
     internal static bool Prepare(PourableModule source)
