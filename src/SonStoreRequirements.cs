@@ -17,7 +17,7 @@ internal static class SonStoreRequirements {
         }
         if (mixingIngredient && (allProducts || category == StrainKind.Spores)) {
             return ModText.T("Spore mixing: ") +
-                (2).ToString(CultureInfo.InvariantCulture) + ModText.T(" per run");
+                SporeChamberRules.IngredientCost.ToString(CultureInfo.InvariantCulture) + ModText.T(" per run");
         }
         return registeredStrain && category == StrainKind.Meth && requiredPerRun > 1
             ? ModText.T("Meth cooking: ") + requiredPerRun.ToString(CultureInfo.InvariantCulture) + ModText.T(" per run")

@@ -70,7 +70,7 @@ internal static class SonTutorialInputs
                 product.ItemInstance!.CanStackWith(mixer.ItemInstance, false))
                 SonProgression.NotifyStep("inputs.secondary", StrainKind.Spores);
             var hopper = run.Ingredient.Slot;
-            if (hopper.Quantity >= 2 &&
+            if (hopper.Quantity >= SporeChamberRules.IngredientCost &&
                 Observed(hopper, GeneticsItems.IsIngredient(hopper.ItemInstance?.Definition)))
                 SonProgression.NotifyStep("inputs.ingredient", StrainKind.Spores);
         }

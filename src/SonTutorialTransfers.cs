@@ -52,9 +52,9 @@ internal static class SonTutorialTransfers
     internal static void Clear() => _gesture = null;
     private static Snapshot Read(ItemSlot slot)
     {
-        var item = slot; var id = slot.ItemInstance?.Definition.ID ?? "";
+        var id = slot.ItemInstance?.Definition.ID ?? "";
         var q = slot.ItemInstance?.TryCast<QualityItemInstance>()?.Quality ?? default;
-        return new(item, id, (int)q, slot.Quantity);
+        return new(slot, id, (int)q, slot.Quantity);
     }
     internal static void Before(ItemSlot? slot)
     {
@@ -120,7 +120,7 @@ internal static class SonTutorialTransfers
         }
         if (SporeChamberIngredientSlot.Find(slot, out var ingredient))
         {
-            if (ingredient.Runtime.Save.Batch == null && slot.Quantity >= 2 &&
+            if (ingredient.Runtime.Save.Batch == null && slot.Quantity >= SporeChamberRules.IngredientCost &&
                     GeneticsItems.IsIngredient(slot.ItemInstance?.Definition))
                 SonProgression.NotifyStep("inputs.ingredient", StrainKind.Spores);
             return;

@@ -53,7 +53,7 @@ sealed class SporeChamberModel : IDisposable
         {
             Root.transform.localPosition = SporeChamberPlacement.VisualOffset;
             Root.transform.localRotation = SporeChamberPlacement.ModelRotation;
-            StationTableHeight.FitLegs(Root, 0.075f);
+            StationTableHeight.FitLegs(Root, SporeChamberPlacement.TableRaise);
             _nodes = Root.GetComponentsInChildren<Transform>(true).ToArray().ToDictionary(t => t.name);
             var materialMap = new Dictionary<int, Material>();
             foreach (var pair in _source.Materials)
@@ -358,7 +358,7 @@ sealed class SporeChamberModel : IDisposable
 
             foreach (var node in model.DefaultScene.VisualChildren)
                 BuildNode(node, root.transform);
-            NodeCurveSamplers[] foldedCurves(string side)
+            NodeCurveSamplers[] insertCurves(string side)
             {
                 var curves = Curves(ModelRoot.Load(Path.Combine(folder, side + "-Syringe-Insert.glb")));
                 if (curves.Length != 1 || curves[0].TargetNode.Name !=
@@ -368,7 +368,7 @@ sealed class SporeChamberModel : IDisposable
                 return curves;
             }
             _template = new Template(root, materials, Curves(model),
-                foldedCurves("LEFT"), foldedCurves("RIGHT"), ReadMaterialCurves(path, model));
+                insertCurves("LEFT"), insertCurves("RIGHT"), ReadMaterialCurves(path, model));
             foreach (var resource in resources) Object.DontDestroyOnLoad(resource);
             return _template;
         }

@@ -66,12 +66,12 @@ static class SporeChamberPanel
                 var label = Object.Instantiate(panel.ProductSlotUI.transform.Find("Label"), _ui.transform, false)
                     .GetComponent<TMP_Text>();
                 label.text = ModText.T("Mixer (2)");
-                label.fontSize = 16;
+                label.fontSize = StationTextRules.BodySize;
                 label.enableAutoSizing = false;
                 label.enableWordWrapping = true;
                 label.alignment = TextAlignmentOptions.Center;
                 label.overflowMode = TextOverflowModes.Ellipsis;
-                label.rectTransform.sizeDelta = new Vector2(110f, 44f);
+                label.rectTransform.sizeDelta = new Vector2(StationTextRules.SlotWidth, 44f);
                 _ui.AssignSlot(ingredient.Slot);
                 _ui.gameObject.SetActive(true);
                 var plusTemplate = panel.MainSlotContainer.Find("Plus").Cast<RectTransform>();
@@ -206,7 +206,7 @@ public sealed class SporeChamberBatch
     public int Quality { get; set; }
     public bool CustomInput { get; set; }
     public string InputId { get; set; }
-    public float DurationSeconds { get; set; } = 20f;
+    public float DurationSeconds { get; set; } = SporeChamberRules.Duration;
     public float Elapsed { get; set; }
 }
 
@@ -270,7 +270,7 @@ static class SporeChamberPlacement
     static Sprite _icon;
     static bool _iconWarning;
     internal static readonly Vector3 ModelOffset = new Vector3(0.75f, 0f, 0.25f);
-    internal static readonly Vector3 VisualOffset = ModelOffset + Vector3.up * 0.07599996f;
+    internal static readonly Vector3 VisualOffset = ModelOffset + Vector3.up * ExtraRaise;
     internal const float TableRaise = 0.075f;
     internal const float ExtraRaise = 0.07599996f;
     internal static readonly Quaternion ModelRotation = Quaternion.Euler(0f, 180f, 0f);

@@ -80,13 +80,13 @@ sealed class SporeChamberRuntime
         if (!AcceptsSyringe(mixer) || Station.MixerSlot.Quantity < 1) throw new InvalidOperationException(ModText.T("Add a matching full syringe to the right slot."));
         if (product.Definition.ID != mixer.Definition.ID || !product.CanStackWith(mixer, false))
             throw new InvalidOperationException(ModText.T("Both syringes must have the same strain and quality."));
-        if (!GeneticsItems.IsIngredient(Ingredient.Slot.ItemInstance?.Definition) || Ingredient.Slot.Quantity < 2)
+        if (!GeneticsItems.IsIngredient(Ingredient.Slot.ItemInstance?.Definition) || Ingredient.Slot.Quantity < SporeChamberRules.IngredientCost)
             throw new InvalidOperationException(ModText.T("Add 2 of the same mixing ingredient."));
         if (_leftDock < 0.999f || _rightDock < 0.999f) throw new InvalidOperationException(ModText.T("Wait for both needles to seat."));
         foreach (ItemSlot slot in Inputs()) if (slot.IsLocked || slot.IsRemovalLocked) throw new InvalidOperationException(ModText.T("A chamber input is locked."));
         StrainRecord next = SporeChamberRules.Next(Source(product), Ingredient.Slot.ItemInstance.Definition.ID);
-        if (StrainPersistence.Data.Strains.Count >= 512 && !StrainPersistence.Data.Strains.Any(s => s.Key == next.Key)) throw new InvalidOperationException(ModText.T("Strain catalog is full."));
-        if (!NativeMixRules.OutputFits(Station.OutputSlot.IsLocked, Station.OutputSlot.IsAddLocked, Station.OutputSlot.Quantity, 2, product.Definition.StackLimit, Station.OutputSlot.Quantity == 0))
+        if (StrainPersistence.Data.Strains.Count >= StrainRules.MaxStrains && !StrainPersistence.Data.Strains.Any(s => s.Key == next.Key)) throw new InvalidOperationException(ModText.T("Strain catalog is full."));
+        if (!NativeMixRules.OutputFits(Station.OutputSlot.IsLocked, Station.OutputSlot.IsAddLocked, Station.OutputSlot.Quantity, SporeChamberRules.OutputQuantity, product.Definition.StackLimit, Station.OutputSlot.Quantity == 0))
             throw new InvalidOperationException(ModText.T("Output cannot hold two syringes."));
         return next;
     }
@@ -147,7 +147,7 @@ sealed class SporeChamberRuntime
             StrainRecord named = StrainPersistence.Data.Strains.FirstOrDefault(s => s.Key == planned.Key);
             string name = named?.Name ?? NativeMixNaming.KnownName(panel) ?? "New Mix";
             panel.PreviewIcon.sprite = named != null ? GeneticsItems.Get(named.InputId).Icon : panel.Station.ProductSlot.ItemInstance?.Definition.Icon;
-            panel.PreviewLabel.text = StationTextRules.MixPreview(StrainKind.Spores, name, 2);
+            panel.PreviewLabel.text = StationTextRules.MixPreview(StrainKind.Spores, name, SporeChamberRules.OutputQuantity);
             panel.PreviewIcon.gameObject.SetActive(panel.PreviewIcon.sprite != null);
         }
         catch (Exception exception) { BrateVoMod.Log.Warning("Spore preview: " + exception.Message); }
@@ -158,10 +158,10 @@ sealed class SporeChamberRuntime
         if (batch == null || batch.Elapsed < batch.DurationSeconds || Station.OutputSlot.Quantity != 0 || Station.OutputSlot.IsLocked || Station.OutputSlot.IsRemovalLocked) return;
         SonTransactions.RequireStationIdle(); InventoryExchange.RequireReady();
         StrainRecord record = StrainPersistence.Data.Strains.Single(s => s.Key == batch.RecipeKey);
-        ItemInstance output = GeneticsItems.Get(record.InputId).GetDefaultInstance(2);
+        ItemInstance output = GeneticsItems.Get(record.InputId).GetDefaultInstance(SporeChamberRules.OutputQuantity);
         output.TryCast<QualityItemInstance>()?.SetQuality((EQuality)batch.Quality);
         Busy = true;
-        try { Station.OutputSlot.SetStoredItem(output); if (Station.OutputSlot.Quantity != 2 || Station.OutputSlot.ItemInstance?.Definition.ID != record.InputId) throw new InvalidOperationException(ModText.T("Chamber output insertion failed; batch retained.")); Save.HasOutput = true; Save.Batch = null; }
+        try { Station.OutputSlot.SetStoredItem(output); if (Station.OutputSlot.Quantity != SporeChamberRules.OutputQuantity || Station.OutputSlot.ItemInstance?.Definition.ID != record.InputId) throw new InvalidOperationException(ModText.T("Chamber output insertion failed; batch retained.")); Save.HasOutput = true; Save.Batch = null; }
         catch { try { Station.OutputSlot.ClearStoredInstance(); if (Station.OutputSlot.Quantity != 0) throw new InvalidOperationException(ModText.T("Chamber output rollback failed.")); } catch { Faulted = true; throw; } throw; }
         finally { Busy = false; }
         SonProgression.NotifyStep("prototype.produced", StrainKind.Spores); ProductCatalog.Refresh(); SporeChamberPanel.ContentsChanged(this);
@@ -193,10 +193,10 @@ sealed class SporeChamberRuntime
         if (processing?.CustomInput == true && processing.InputId == null) processingInputId = null;
         ApplyNeedleLiquid(leftVisible, _leftCustom, Save.HasOutput ? Station.OutputSlot.ItemInstance?.Definition.ID : processing != null ? processingInputId : Station.ProductSlot.ItemInstance?.Definition.ID, ref _leftId, ref _leftColor);
         ApplyNeedleLiquid(rightVisible, _rightCustom, Save.HasOutput ? Station.OutputSlot.ItemInstance?.Definition.ID : processing != null ? processingInputId : Station.MixerSlot.ItemInstance?.Definition.ID, ref _rightId, ref _rightColor);
-        Color source = processing != null ? SyringeVisuals.StrainColor(StrainPersistence.Data.Strains.Single(s => s.Key == processing.RecipeKey)) : _leftColor;
+        Color outputColor = processing != null ? SyringeVisuals.StrainColor(StrainPersistence.Data.Strains.Single(s => s.Key == processing.RecipeKey)) : _leftColor;
         _leftDock = processing != null ? 1f : Mathf.MoveTowards(_leftDock, leftVisible ? 1 : 0, delta / SporeChamberModel.DockSeconds);
         _rightDock = processing != null ? 1f : Mathf.MoveTowards(_rightDock, rightVisible ? 1 : 0, delta / SporeChamberModel.DockSeconds);
-        _model.Render(processing == null ? 0 : SporeChamberRules.Frame(processing.Elapsed, processing.DurationSeconds), leftVisible || _leftDock > 0, rightVisible || _rightDock > 0, _leftCustom, _rightCustom, _leftDock, _rightDock, _leftColor, _rightColor, source);
+        _model.Render(processing == null ? 0 : SporeChamberRules.Frame(processing.Elapsed, processing.DurationSeconds), leftVisible || _leftDock > 0, rightVisible || _rightDock > 0, _leftCustom, _rightCustom, _leftDock, _rightDock, _leftColor, _rightColor, outputColor);
         _sounds?.Update(StationSoundRules.Spores(processing == null ? 0 : SporeChamberRules.Frame(processing.Elapsed, processing.DurationSeconds), processing != null), Save.HasOutput, (leftVisible ? 1UL : 0) | (rightVisible ? 2UL : 0), inputLocked, false);
         _shelf.Refresh(Inputs(), processing != null || Save.HasOutput);
         foreach (Renderer renderer in _donorRenderers) if (renderer != null && renderer.GetComponentInParent<Il2CppScheduleOne.Tiles.FootprintTile>() == null) renderer.enabled = false;

@@ -150,14 +150,14 @@ namespace BrateVo
                 throw new ArgumentException("Expected the native syringe label material.", nameof(original));
             }
             Texture2D texture = LabelTexture();
-            var label = new Material(original) { name = "Strain-o-nator_SyringeLabel" };
+            var label = new Material(original) { name = SyringeBrandingRules.LabelMaterial };
             foreach (string property in new[] { "_BaseMap", "_MainTex" })
             {
                 if (label.HasProperty(property))
                 {
                     label.SetTexture(property, texture);
-                    label.SetTextureScale(property, new Vector2(1f, 1.5f));
-                    label.SetTextureOffset(property, new Vector2(0f, -0.25f));
+                    label.SetTextureScale(property, new Vector2(1f, SyringeBrandingRules.LabelScaleY));
+                    label.SetTextureOffset(property, new Vector2(0f, SyringeBrandingRules.LabelOffsetY));
                 }
             }
             return label;
@@ -170,7 +170,7 @@ namespace BrateVo
             }
             var asm = typeof(SyringeVisuals).Assembly;
             byte[]? data;
-            using (var source = asm.GetManifestResourceStream("StrainONator.SonSyringeLabel.png"))
+            using (var source = asm.GetManifestResourceStream(SyringeBrandingRules.LabelResource))
             {
                 if (source != null)
                 {
@@ -180,7 +180,7 @@ namespace BrateVo
                 }
                 else
                     data = File.ReadAllBytes(Path.Combine(
-                        Path.GetDirectoryName(asm.Location)!, "Strain-o-nator", "Textures", "SON-Syringe-Label.png"));
+                        Path.GetDirectoryName(asm.Location)!, "Strain-o-nator", "Textures", SyringeBrandingRules.LabelFile));
             }
             var label = new Texture2D(2, 2, TextureFormat.RGBA32, true)
             {
