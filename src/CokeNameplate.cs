@@ -112,13 +112,13 @@ internal sealed class CokeNameplate : IDisposable
     {
         var mesh = Own(new Mesh { name = name, vertices = vertices.ToArray(), triangles = Enumerable.Range(0, vertices.Count).ToArray() });
         mesh.RecalculateNormals(); mesh.RecalculateBounds();
-        var object3D = Own(new GameObject(name)) as GameObject;
-        object3D!.layer = parent.gameObject.layer;
+        var object3D = Own(new GameObject(name));
+        object3D.layer = parent.gameObject.layer;
         object3D.transform.SetParent(parent, false);
         object3D.AddComponent<MeshFilter>().sharedMesh = mesh;
         object3D.AddComponent<MeshRenderer>().sharedMaterial = material;
     }
-    private static void Stroke(List<Vector3> mesh, float widthMm, Vector3[] controls)
+    private static void Stroke(List<Vector3> vertices, float widthMm, Vector3[] controls)
     {
         var last = controls[0];
         for (var i = 0; i < controls.Length - 1; i++)
@@ -130,22 +130,22 @@ internal sealed class CokeNameplate : IDisposable
                 var amount = step / 8f;
                 var point = .5f * ((2 * p1) + (p2 - p0) * amount + (2 * p0 - 5 * p1 + 4 * p2 - p3) * (amount * amount) + (-p0 + 3 * p1 - 3 * p2 + p3) * (amount * amount * amount));
                 var radius = widthMm * .001f * (1 + .18f * MathF.Sin(i * 2.7f + amount * 2) + .045f * MathF.Sin(step * 4.1f + i));
-                Segment(mesh, last, point, radius); last = point;
+                Segment(vertices, last, point, radius); last = point;
             }
         }
     }
-    private static void Segment(List<Vector3> mesh, Vector3 from, Vector3 to, float width)
+    private static void Segment(List<Vector3> vertices, Vector3 from, Vector3 to, float width)
     {
         var d = to - from;
         var length = MathF.Sqrt(d.x * d.x + d.y * d.y);
         if (length < .000001f) return;
         var side = new Vector3(-d.y, d.x, 0) * (width * .5f / length);
-        mesh.Add(from - side); mesh.Add(from + side); mesh.Add(to + side);
-        mesh.Add(from - side); mesh.Add(to + side); mesh.Add(to - side);
+        vertices.Add(from - side); vertices.Add(from + side); vertices.Add(to + side);
+        vertices.Add(from - side); vertices.Add(to + side); vertices.Add(to - side);
         foreach (var center in new[] { from, to })   // round line caps
         {
             var corners = Enumerable.Range(0, 9).Select(i => center + new Vector3(MathF.Cos(i * MathF.PI / 4), MathF.Sin(i * MathF.PI / 4), 0) * (width * .5f)).ToArray();
-            for (var i = 0; i < 8; i++) { mesh.Add(center); mesh.Add(corners[i + 1]); mesh.Add(corners[i]); }
+            for (var i = 0; i < 8; i++) { vertices.Add(center); vertices.Add(corners[i + 1]); vertices.Add(corners[i]); }
         }
     }
     public void Dispose()

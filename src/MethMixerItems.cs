@@ -279,7 +279,7 @@ namespace BrateVo
                 if (!visible) continue; Mesh mesh;
                 var skinned = renderer.TryCast<SkinnedMeshRenderer>();
                 if (skinned != null) { mesh = new Mesh(); skinned.BakeMesh(mesh, false); }
-                else { var filter = renderer.GetComponent<MeshFilter>()?.sharedMesh; if (filter == null) continue; mesh = Object.Instantiate(filter); }
+                else { var sharedMesh = renderer.GetComponent<MeshFilter>()?.sharedMesh; if (sharedMesh == null) continue; mesh = Object.Instantiate(sharedMesh); }
                 var matrix = source.worldToLocalMatrix * renderer.transform.localToWorldMatrix;
                 var vertices = mesh.vertices.ToArray(); for (var i = 0; i < vertices.Length; i++) vertices[i] = matrix.MultiplyPoint3x4(vertices[i]);
                 mesh.vertices = vertices;

@@ -338,8 +338,8 @@ internal sealed class MethMixerModel : IDisposable
             _mixerId = null;
             if (!string.IsNullOrEmpty(id))
             {
-                var stored = ((S1.ItemFramework.ItemDefinition)
-                    GeneticsItems.Get(id)).TryCast<S1.ItemFramework.StorableItemDefinition>()?.StoredItem;
+                var stored = GeneticsItems.Get(id)
+                    .TryCast<S1.ItemFramework.StorableItemDefinition>()?.StoredItem;
                 if (stored != null)
                 {
                     _mixer = PseudoVialItems.Graphics(stored.transform, Root.transform);

@@ -89,7 +89,7 @@ internal sealed class MethMixerPreview
     {
         if (source.Kind != StrainKind.Meth) throw new InvalidOperationException(ModText.T("Invalid meth input."));
         var ingredients = source.Ingredients.Concat(queue).ToArray();
-        if (ingredients.Length > 16) throw new InvalidOperationException(ModText.T("Too many mixing ingredients."));
+        if (ingredients.Length > StrainRules.MaxIngredients) throw new InvalidOperationException(ModText.T("Too many mixing ingredients."));
         return EffectRecipes.Evaluate(
             NetworkSingleton<ProductManager>.Instance.DefaultMeth, ingredients);
     }

@@ -21,10 +21,10 @@ namespace BrateVo
         internal readonly MethMixerModel Model;
         private readonly StationAudio _sounds;
         internal readonly string Id;
-        internal readonly ItemSlot[] Slots = Enumerable.Range(0, 19).Select(_ => new ItemSlot(false)).ToArray();
+        internal readonly ItemSlot[] Slots = Enumerable.Range(0, MethMixerRules.SlotCount).Select(_ => new ItemSlot(false)).ToArray();
         private readonly Dictionary<nint, (ItemSlot Slot, bool AddLock, bool RemoveLock)> _locks = new();
-        private readonly string[] _identities = new string[19];
-        private readonly int[] _quantities = new int[19];
+        private readonly string[] _identities = new string[MethMixerRules.SlotCount];
+        private readonly int[] _quantities = new int[MethMixerRules.SlotCount];
         private readonly Renderer[] _donor;
         private bool _restoring;
         private bool _naming;
@@ -68,7 +68,7 @@ namespace BrateVo
             try { RestorePreparation(); } catch { Dispose(); throw; }
             Update(0);
         }
-        internal static bool Accepts(int index, ItemInstance? item) => item?.Definition != null && (index switch { 0 => MethMixerItems.TryInput(item.Definition.ID, out _), 1 => item.Definition.ID == "strainonator.glucos", 2 => item.Definition.ID == "strainonator.emptypseudopackage", >= 3 and < 19 => GeneticsItems.IsIngredient(item.Definition), _ => false });
+        internal static bool Accepts(int index, ItemInstance? item) => item?.Definition != null && (index switch { 0 => MethMixerItems.TryInput(item.Definition.ID, out _), 1 => item.Definition.ID == "strainonator.glucos", 2 => item.Definition.ID == "strainonator.emptypseudopackage", >= 3 and < MethMixerRules.SlotCount => GeneticsItems.IsIngredient(item.Definition), _ => false });
         private static bool CanRestore(int index, ItemInstance? item) => Accepts(index, item) || (index == 0 && item?.Definition != null && MethMixerItems.TrySavedInput(item.Definition.ID, out _));
         private void Changed(int index)
         {
@@ -111,7 +111,7 @@ namespace BrateVo
             if (Model.LoadingIngredient) throw new InvalidOperationException(ModText.T("Wait for the ingredient to enter the processor.")); if (Save.Batch == null && !Model.VialsSettled(Slots[0].Quantity > 0, Slots[1].Quantity > 0)) throw new InvalidOperationException(ModText.T("Wait for the vials to finish moving."));
             MethMixerItems.TryInput(Slots[0].ItemInstance!.Definition.ID, out var input);
             var result = MethMixerRules.Finish(input!, order.Select(i => Slots[i].ItemInstance!.Definition.ID));
-            if (StrainPersistence.Data.Strains.Count >= 512 && !StrainPersistence.Data.Strains.Any(s => s.Key == result.Key)) throw new InvalidOperationException(ModText.T("Strain catalog is full."));
+            if (StrainPersistence.Data.Strains.Count >= StrainRules.MaxStrains && !StrainPersistence.Data.Strains.Any(s => s.Key == result.Key)) throw new InvalidOperationException(ModText.T("Strain catalog is full."));
             return result;
         }
         internal static bool SlotBlocked(ItemSlot slot, bool output) => slot.IsLocked || slot.IsRemovalLocked || (!output && slot.IsAddLocked);
@@ -190,11 +190,11 @@ namespace BrateVo
         private static void Put(ItemSlot slot, ItemInstance? item) => SonSampleRules.WriteReserved(slot.IsAddLocked, slot.IsRemovalLocked, (add, remove) => { slot.SetIsAddLocked(add); slot.SetIsRemovalLocked(remove); }, () => { if (item == null) slot.ClearStoredInstance(true); else slot.SetStoredItem(item.GetCopy(item.Quantity), true); });
         private void UpdateLocks()
         {
-            var normal = SonTransactions.StationBlockReason != null || StrainPersistence.Failed || !SonService.Ready;
+            var blocked = SonTransactions.StationBlockReason != null || StrainPersistence.Failed || !SonService.Ready;
             foreach (var slot in Slots.Append(Station.OutputSlot))
             {
                 var finished = slot.Pointer == Station.OutputSlot.Pointer && Save.Batch is { InputsConsumed: true, OutputCommitted: false };
-                if (normal || finished)
+                if (blocked || finished)
                 { _locks.TryAdd(slot.Pointer, (slot, slot.IsAddLocked, slot.IsRemovalLocked)); slot.SetIsAddLocked(true); slot.SetIsRemovalLocked(true); }
                 else if (_locks.Remove(slot.Pointer, out var original)) { slot.SetIsAddLocked(original.AddLock); slot.SetIsRemovalLocked(original.RemoveLock); }
             }
@@ -208,7 +208,7 @@ namespace BrateVo
                 if (!batch.InputsConsumed)
                 {
                     MethMixerRules.Prepare(batch, delta, !_preparing || Time.timeScale <= 0);
-                    if (_preparing && Time.timeScale > 0 && batch.PreparationElapsed >= 10 && Model.ProcessorClosed)
+                    if (_preparing && Time.timeScale > 0 && batch.PreparationElapsed >= MethMixerRules.PreparationDuration && Model.ProcessorClosed)
                         try
                         { StartProcessing(batch); }
                         catch { _preparing = false; throw; }

@@ -37,7 +37,7 @@ internal static class PseudoVisuals
         var key = (donor.ID, mixed, mixed ? PseudoAppearanceRules.Palette(quality) : -1);
         if (!Sets.TryGetValue(key, out var set))
         {
-            var rgb = PseudoAppearanceRules.ColorFor(mixed, quality); var (red, green, blue) = rgb;
+            var (red, green, blue) = PseudoAppearanceRules.ColorFor(mixed, quality);
             var copies = new Dictionary<int, Material>();
             var color = new Color(red, green, blue);
             set = new VisualSet
@@ -52,12 +52,12 @@ internal static class PseudoVisuals
 
     internal static Sprite? IconFor(ItemInstance item)
     {
-        QualityItemInstance importedQuality;
+        QualityItemInstance qualityItem;
         if (SonService.Ready
-            && (importedQuality = item?.TryCast<QualityItemInstance>()!) != null
+            && (qualityItem = item?.TryCast<QualityItemInstance>()!) != null
             && MixedDonors.TryGetValue(item!.Definition.ID, out var donor))
         {
-            return GetSet(donor, true, (int)importedQuality!.Quality).Icon;
+            return GetSet(donor, true, (int)qualityItem!.Quality).Icon;
         }
         return null;
     }
@@ -87,12 +87,12 @@ internal static class PseudoVisuals
 
     internal static void TintInstance(Component root, ItemInstance item)
     {
-        QualityItemInstance importedQuality;
+        QualityItemInstance qualityItem;
         if (!SonService.Ready
-            || (importedQuality = item?.TryCast<QualityItemInstance>()!) == null
+            || (qualityItem = item?.TryCast<QualityItemInstance>()!) == null
             || !MixedDonors.ContainsKey(item!.Definition.ID)) return;
-        int palette = PseudoAppearanceRules.Palette((int)importedQuality!.Quality);
-        var rgb = PseudoAppearanceRules.ColorFor(true, palette); var (red, green, blue) = rgb;
+        int palette = PseudoAppearanceRules.Palette((int)qualityItem!.Quality);
+        var (red, green, blue) = PseudoAppearanceRules.ColorFor(true, palette);
         foreach (var renderer in root.GetComponentsInChildren<Renderer>(true))
         {
             var materials = renderer.sharedMaterials.ToArray();
@@ -196,8 +196,8 @@ internal static class PseudoVisuals
                     if (!set.Definitions.Any(d => d.ID == slot.ItemInstance.Definition.ID)
                         && !(MixedDonors.TryGetValue(slot.ItemInstance.Definition.ID, out var mixedDonor)
                             && mixedDonor.ID == set.Donor
-                            && slot.ItemInstance.TryCast<QualityItemInstance>() is { } pseudoSeed
-                            && PseudoAppearanceRules.Palette((int)pseudoSeed.Quality) == set.Quality)) continue;
+                            && slot.ItemInstance.TryCast<QualityItemInstance>() is { } qualityItem
+                            && PseudoAppearanceRules.Palette((int)qualityItem.Quality) == set.Quality)) continue;
                     slot.ItemDataChanged();
                 }
             }
