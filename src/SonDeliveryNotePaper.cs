@@ -34,26 +34,25 @@ internal static class SonDeliveryNotePaper
         Texture2D? sourceTexture = source.mainTexture?.TryCast<Texture2D>();
         if (sourceTexture is null) throw new InvalidOperationException("The native note texture is unavailable.");
 
-        Texture2D copiedSource = sourceTexture;
         RenderTexture previous = RenderTexture.active;
-        RenderTexture temporary = RenderTexture.GetTemporary(copiedSource.width, copiedSource.height, 0, RenderTextureFormat.Default);
+        RenderTexture temporary = RenderTexture.GetTemporary(sourceTexture.width, sourceTexture.height, 0, RenderTextureFormat.Default);
         Texture2D? mark = null;
         try
         {
-            Graphics.Blit(copiedSource, temporary);
+            Graphics.Blit(sourceTexture, temporary);
             RenderTexture.active = temporary;
-            _texture = new Texture2D(copiedSource.width, copiedSource.height, TextureFormat.RGBA32, false)
+            _texture = new Texture2D(sourceTexture.width, sourceTexture.height, TextureFormat.RGBA32, false)
             {
                 name = "SON_Delivery_Note_Paper"
             };
-            _texture.ReadPixels(new Rect(0, 0, copiedSource.width, copiedSource.height), 0, 0);
+            _texture.ReadPixels(new Rect(0, 0, sourceTexture.width, sourceTexture.height), 0, 0);
             _texture.Apply();
 
             // The vendor paper contains hand-drawn order details. Reuse its header
             // band and keep only the notebook ruling that runs into the band.
             var pixels = _texture.GetPixels();
-            int width = copiedSource.width;
-            int height = copiedSource.height;
+            int width = sourceTexture.width;
+            int height = sourceTexture.height;
             for (int y = (int)(height * 0.035f); y < (int)(height * 0.20f); y++)
                 for (int x = (int)(width * 0.37f); x < (int)(width * 0.64f); x++)
                     pixels[y * width + x] = pixels[(int)(height * 0.25f) * width + x];

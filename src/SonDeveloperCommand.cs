@@ -3,7 +3,7 @@ using Il2CppScheduleOne;
 using S1API.Console;
 using S1API.Leveling;
 using UnityEngine;
-using S1ConsoleAttribute = Il2CppScheduleOne.Console;
+using GameConsole = Il2CppScheduleOne.Console;
 
 namespace BrateVo;
 
@@ -59,7 +59,7 @@ public sealed class SonDeveloperCommand : BaseConsoleCommand
         }
         catch (Exception exception)
         {
-            S1ConsoleAttribute.LogCommandError(exception.Message);
+            GameConsole.LogCommandError(exception.Message);
             BrateVoMod.Log.Msg("start son rejected: " + exception);
         }
     }
@@ -90,7 +90,7 @@ public sealed class SonDeveloperCommand : BaseConsoleCommand
             SonService.Save.Tutorials.ContainsKey("son.intro.developer")
                 ? ModText.T("Waiting for Manny's conversation to receive the introduction. It will retry automatically.")
                 : ModText.T("Buy a Mixing Station Mk1 or Mk2 and create a new strain with three or more mixers to receive Manny's introduction.");
-        S1ConsoleAttribute.Log((Il2CppSystem.String)message, null);
+        GameConsole.Log((Il2CppSystem.String)message, null);
         BrateVoMod.Log.Msg("Developer console: " + message);
     }
 }

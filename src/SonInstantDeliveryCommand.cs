@@ -3,7 +3,7 @@ using Il2CppScheduleOne;
 
 using System.Collections.Generic;
 using HarmonyLib;
-using S1ConsoleAttribute = Il2CppScheduleOne.Console;
+using GameConsole = Il2CppScheduleOne.Console;
 
 namespace BrateVo;
 
@@ -33,19 +33,19 @@ internal static class SonInstantDeliveryCommand
 
             SonService.Save.DeliveriesInstant = mode == 1;
             SonShipping.TravelChanged();
-            S1ConsoleAttribute.Log((Il2CppSystem.String)(mode == 1
+            GameConsole.Log((Il2CppSystem.String)(mode == 1
                 ? ModText.T("Instant SON deliveries enabled for this save. Delivery waits and shipping hours are bypassed. Normal charges and parking checks still apply. Save the game to keep this setting.")
                 : ModText.T("Instant SON deliveries disabled for this save. New bookings use normal shipping times. Save the game to keep this setting.")), null);
         }
         catch (Exception exception)
         {
-            S1ConsoleAttribute.LogCommandError(exception.Message);
+            GameConsole.LogCommandError(exception.Message);
         }
         return false;
     }
 }
 
-[HarmonyPatch(typeof(S1ConsoleAttribute), "SubmitCommand",
+[HarmonyPatch(typeof(GameConsole), "SubmitCommand",
     typeof(Il2CppSystem.Collections.Generic.List<string>))]
 internal static class SonInstantDeliveryPatch
 {

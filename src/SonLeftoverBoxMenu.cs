@@ -180,11 +180,11 @@ namespace BrateVo
                 if (_fitter != null) _fitter.enabled = false;
             }
             grid.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
-            grid.constraintCount = 5;
+            grid.constraintCount = SonLeftoverBoxLayout.Columns;
             grid.startAxis = GridLayoutGroup.Axis.Horizontal;
             grid.childAlignment = TextAnchor.UpperCenter;
-            var width = grid.cellSize.x * 5f +
-                grid.spacing.x * 4f + grid.padding.horizontal;
+            var width = grid.cellSize.x * SonLeftoverBoxLayout.Columns +
+                grid.spacing.x * (SonLeftoverBoxLayout.Columns - 1) + grid.padding.horizontal;
             var height = grid.cellSize.y * layout.Rows + grid.spacing.y * (layout.Rows - 1) + grid.padding.vertical;
             var viewport_height = grid.cellSize.y * layout.ViewRows + grid.spacing.y * (layout.ViewRows - 1) + grid.padding.vertical;
             _scroll.GetComponent<RectTransform>().sizeDelta = new Vector2(width, viewport_height);

@@ -123,12 +123,12 @@ internal sealed class SonLog {
 	private void Diagnostic(Func<string> message) { if (_verbose()) _message(message()); }
 
 	internal void Timing(FrameTiming.Report report) {
-		Diagnostic(() => System.FormattableString.Invariant($"SON update timing: {report.SlowUpdates} updates >={8d:F0} ms, {report.LongFrameIntervals} foreground frame intervals >={100d:F0} ms; SON update peak {report.PeakWorkMilliseconds:F1} ms, interval peak {report.PeakFrameMilliseconds:F1} ms; slowest measured section {report.PeakSection} {report.PeakSectionMilliseconds:F1} ms; managed GC collection events near slow samples {report.ManagedCollections}. Frame interval includes native game/other mods/rendering; it does not identify their cause."));
+		Diagnostic(() => System.FormattableString.Invariant($"SON update timing: {report.SlowUpdates} updates >={FrameTiming.SlowWorkMilliseconds:F0} ms, {report.LongFrameIntervals} foreground frame intervals >={FrameTiming.SlowFrameMilliseconds:F0} ms; SON update peak {report.PeakWorkMilliseconds:F1} ms, interval peak {report.PeakFrameMilliseconds:F1} ms; slowest measured section {report.PeakSection} {report.PeakSectionMilliseconds:F1} ms; managed GC collection events near slow samples {report.ManagedCollections}. Frame interval includes native game/other mods/rendering; it does not identify their cause."));
 	}
 
 	internal void Maintenance(MaintenanceScheduler.Report report) {
 		if (report.LastFailure != null)
 			Warning("Background setup could not finish. SON will retry. " + report.LastFailure.Message);
-		Diagnostic(() => System.FormattableString.Invariant($"Maintenance '{report.Name}': {report.LastMilliseconds:F1} ms last, {report.PeakMilliseconds:F1} ms peak over {report.Runs} runs; {report.SlowRuns} slow (>={8d:F0} ms), {report.Failures} failed.") + (report.LastFailure == null ? "" : " Last failure: " + report.LastFailure));
+		Diagnostic(() => System.FormattableString.Invariant($"Maintenance '{report.Name}': {report.LastMilliseconds:F1} ms last, {report.PeakMilliseconds:F1} ms peak over {report.Runs} runs; {report.SlowRuns} slow (>={MaintenanceScheduler.SlowJobMilliseconds:F0} ms), {report.Failures} failed.") + (report.LastFailure == null ? "" : " Last failure: " + report.LastFailure));
 	}
 }

@@ -302,7 +302,7 @@ static class SonMannySequence {
           }
           break;
         case Stage.Download:
-          if (Time.time - _stageStarted >= 5.5f) Explain();
+          if (Time.time - _stageStarted >= SonMannyHandoffRules.WorkingLineSeconds) Explain();
           break;
         case Stage.Explain:
           if (!_manny.DialogueHandler.IsDialogueInProgress) {
@@ -425,7 +425,7 @@ static class SonMannySequence {
     _stageStarted = Time.time;
     if (stage == Stage.Download && _manny != null) {
       _workingLineVisible = true;
-      _manny.DialogueHandler.ShowWorldspaceDialogue(ModText.T(WorkingLine), 5.5f);
+      _manny.DialogueHandler.ShowWorldspaceDialogue(ModText.T(WorkingLine), SonMannyHandoffRules.WorkingLineSeconds);
     }
   }
   internal static void LateUpdate() {

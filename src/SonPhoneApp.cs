@@ -205,7 +205,7 @@ namespace BrateVo
                 _headerBackground = headerBackground.GetComponent<Image>();
                 headerBackground.anchorMin = new Vector2(0, 1);
                 headerBackground.anchorMax = Vector2.one;
-                headerBackground.offsetMin = new Vector2(0, -64f);
+                headerBackground.offsetMin = new Vector2(0, -SonPhoneLayout.Header);
                 headerBackground.offsetMax = Vector2.zero;
 
                 _header = UI.Row(_root, 48f, 5);
@@ -315,9 +315,9 @@ namespace BrateVo
             if (_header != null) SonPhoneUi.StyleHeader(_header);
             SonPhoneLayout.Frame frame = SonPhoneLayout.Measure(
                 viewport.x, viewport.y, registration, _feedbackExtra);
-            _root.sizeDelta = new Vector2(360f, frame.Height);
+            _root.sizeDelta = new Vector2(SonPhoneLayout.ReferenceWidth, frame.Height);
             _root.localScale = new Vector3(frame.Scale, frame.Scale, 1f);
-            _scroll.GetComponent<RectTransform>().Stretch(0, frame.BodyBottom, 0, 64f);
+            _scroll.GetComponent<RectTransform>().Stretch(0, frame.BodyBottom, 0, SonPhoneLayout.Header);
             VerticalLayoutGroup layout = _body.GetComponent<VerticalLayoutGroup>();
             layout.spacing = registration ? 0f : 8f;
             layout.padding = registration ?
@@ -334,7 +334,7 @@ namespace BrateVo
                     Texture2D texture = UI.LoginBackground;
                     _loginBackground.texture = texture;
                     SonPhoneLayout.Crop crop = SonPhoneLayout.Cover(
-                        texture.width, texture.height, 360f, frame.Height);
+                        texture.width, texture.height, SonPhoneLayout.ReferenceWidth, frame.Height);
                     _loginBackground.uvRect = new Rect(crop.X, crop.Y, crop.Width, crop.Height);
                 }
             }
@@ -517,35 +517,35 @@ namespace BrateVo
             RectTransform block = UI.Column(_body, 0f);
             block.name = "SON_LocalRegistration";
             _registrationRoot = block;
-            UI.Size(block, 408f);
-            RectTransform brand = UI.Row(block, 32f, 0f);
+            UI.Size(block, SonPhoneLayout.RegistrationHeight);
+            RectTransform brand = UI.Row(block, SonPhoneLayout.Brand, 0f);
             brand.GetComponent<HorizontalLayoutGroup>().childAlignment =
                 TextAnchor.MiddleCenter;
-            UI.Picture(brand, UI.Icon, 32f);
-            Text logo = UI.Line(block, "Strain-O-Nator", 30, 20, Color.white);
+            UI.Picture(brand, UI.Icon, SonPhoneLayout.Brand);
+            Text logo = UI.Line(block, "Strain-O-Nator", SonPhoneLayout.Wordmark, 20, Color.white);
             logo.alignment = TextAnchor.MiddleCenter;
             logo.fontStyle = FontStyle.Bold;
-            UI.Line(block, ModText.T("GENETICS NETWORK"), 18, 12, Color.white).alignment =
+            UI.Line(block, ModText.T("GENETICS NETWORK"), SonPhoneLayout.Kicker, 12, Color.white).alignment =
                 TextAnchor.MiddleCenter;
-            UI.Space(block, 12);
-            UI.Line(block, ModText.T("Create your account"), 30, 21, Color.white);
-            UI.Line(block, ModText.T("Username"), 22, 14, Color.white);
+            UI.Space(block, SonPhoneLayout.IntroGap);
+            UI.Line(block, ModText.T("Create your account"), SonPhoneLayout.Heading, 21, Color.white);
+            UI.Line(block, ModText.T("Username"), SonPhoneLayout.FieldLabel, 14, Color.white);
             _loginUsername = UI.Input(block, SonService.SaveName, _ => ClearLoginError(), 160, false, false);
             _loginUsername.name = "SON_LoginUsername";
-            UI.Size(_loginUsername, 46f);
+            UI.Size(_loginUsername, SonPhoneLayout.Field);
             TrackField(_loginUsername);
-            UI.Space(block, 14);
-            UI.Line(block, ModText.T("Password"), 22, 14, Color.white);
+            UI.Space(block, SonPhoneLayout.FieldGap);
+            UI.Line(block, ModText.T("Password"), SonPhoneLayout.FieldLabel, 14, Color.white);
             _loginPassword = UI.Input(block, "00000000", _ => ClearLoginError(), 64, false, true);
             _loginPassword.name = "SON_LoginPassword";
-            UI.Size(_loginPassword, 46f);
+            UI.Size(_loginPassword, SonPhoneLayout.Field);
             TrackField(_loginPassword);
-            _loginError = UI.Line(block, "", 40f, 14, new Color(1f, .45f, .42f, 1f));
+            _loginError = UI.Line(block, "", SonPhoneLayout.Feedback, 14, new Color(1f, .45f, .42f, 1f));
             _loginError.resizeTextForBestFit = false;
             _loginAction = UI.Button(block, ModText.T("Register & continue"),
-                SubmitRegistration, color: UI.Cyan, height: 48f);
-            UI.Space(block, 12);
-            UI.Line(block, ModText.T("PRIVATE MEMBER ACCESS"), 36f, 12, Color.white).alignment = TextAnchor.MiddleCenter;
+                SubmitRegistration, color: UI.Cyan, height: SonPhoneLayout.Primary);
+            UI.Space(block, SonPhoneLayout.NoticeGap);
+            UI.Line(block, ModText.T("PRIVATE MEMBER ACCESS"), SonPhoneLayout.Notice, 12, Color.white).alignment = TextAnchor.MiddleCenter;
             Navigation username = _loginUsername.navigation;
             username.mode = UnityEngine.UI.Navigation.Mode.Explicit;
             username.selectOnDown = _loginPassword;
@@ -752,18 +752,18 @@ namespace BrateVo
                     item.RequiredPerRun);
                 float height = SonStoreRequirements.RowHeight(note);
                 RectTransform row = UI.Row(_body, height);
-                Text images = QuantityBadge(row, item.Icon,
+                Text badge = QuantityBadge(row, item.Icon,
                     _cart.GetValueOrDefault(item.ItemId)?.Quantity ?? 0);
                 RectTransform column = UI.Column(row, 1);
                 UI.Size(column, height, flex: 1);
                 UI.Line(column, item.Name, 30f, 18);
-                if (note != null) UI.Line(column, note, 18f, 12, UI.Muted);
+                if (note != null) UI.Line(column, note, SonStoreRequirements.NoteHeight, SonStoreRequirements.NoteFontSize, UI.Muted);
                 UI.Line(column, item.Description, 24f, 14, UI.Muted);
                 Text price = UI.Line(column, UI.Money(item.UnitPriceCents), 22f, 17, UI.Green);
                 UI.ProductLink(column, () => Run(() => OpenProduct(item)));
-                UI.ProductLink(images.transform.parent.GetComponent<RectTransform>(),
+                UI.ProductLink(badge.transform.parent.GetComponent<RectTransform>(),
                     () => Run(() => OpenProduct(item)));
-                Quantity(item, new QuantityView(images, price), row);
+                Quantity(item, new QuantityView(badge, price), row);
                 Separator();
             }
         }
@@ -783,7 +783,7 @@ namespace BrateVo
                 _items.TryGetValue(line.ItemId, out SonCatalogItem item);
                 RectTransform rowBlock = UI.Column(_body, receipt ? 4 : 8);
                 RectTransform row = UI.Row(rowBlock, receipt ? 40 : 52);
-                Text images = QuantityBadge(row, item?.Icon, line.Quantity,
+                Text badge = QuantityBadge(row, item?.Icon, line.Quantity,
                     receipt ? 40 : 52);
                 UI.Line(row, StationNames.ForItem(line.ItemId,
                     item?.Name ?? ModText.T("Unavailable item")), receipt ? 40 : 52, receipt ? 16 : 18);
@@ -792,7 +792,7 @@ namespace BrateVo
                     receipt ? 40 : 44, receipt ? 14 : 16, UI.Green);
                 if (!receipt)
                 {
-                    QuantityView view = new QuantityView(images, price, rowBlock);
+                    QuantityView view = new QuantityView(badge, price, rowBlock);
                     _quantityViews[line.ItemId] = view;
                     UI.Button(row, "X", () => Run(() =>
                     {
@@ -879,9 +879,8 @@ namespace BrateVo
 
         private string ValidateProperty()
         {
-            string name = SonService.DeliveryProperties().FirstOrDefault(p => p.Id == _propertyId)?.Name
+            return SonService.DeliveryProperties().FirstOrDefault(p => p.Id == _propertyId)?.Name
                        ?? throw new InvalidOperationException(ModText.T("Choose an owned property with a vehicle slot for SON shipping."));
-            return name;
         }
 
         private void RevalidateCart()
@@ -909,9 +908,9 @@ namespace BrateVo
             confirmation.Add(ModText.T("Total   ") + UI.Money(total));
             confirmation.Add(_payment == SonPaymentMode.BankAtPurchase ?
                 ModText.T("Paid from bank balance") : ModText.T("Cash on collection"));
-            confirmation.Add(propertyName); confirmation.Add(ModText.T("Arrival   ") + Arrival()); string[] author = confirmation.ToArray();
+            confirmation.Add(propertyName); confirmation.Add(ModText.T("Arrival   ") + Arrival()); string[] confirmationLines = confirmation.ToArray();
             SonService.PlaceOrder(lines, _propertyId, _payment);
-            _cart.Clear(); _confirmation = author; _pickupConfirmation = false;
+            _cart.Clear(); _confirmation = confirmationLines; _pickupConfirmation = false;
             _message = ModText.T("Order placed"); Go(Page.Confirmation);
         });
 
@@ -1050,7 +1049,7 @@ namespace BrateVo
                 throw new InvalidOperationException(
                     ModText.T("Registration fee changed. Review the updated total."));
             long total = checked(registrationFee * submissions.Length);
-            string[] author = submissions.Select(s => s.Name)
+            string[] confirmationLines = submissions.Select(s => s.Name)
                 .Concat(new[]
                 {
                     ModText.T("Registration fee   ") + UI.Money(total),
@@ -1059,7 +1058,7 @@ namespace BrateVo
                     ModText.T("Awaiting sample collection")
                 }).ToArray();
             SonService.RequestPickups(submissions, _propertyId);
-            _submissions.Clear(); _sample = null; _sampleName = ""; _confirmation = author;
+            _submissions.Clear(); _sample = null; _sampleName = ""; _confirmation = confirmationLines;
             _pickupConfirmation = true; _message = ModText.T("Pickup requested"); Go(Page.Confirmation);
         });
 
@@ -1144,9 +1143,9 @@ namespace BrateVo
                 {
                     _loginError.text = feedback;
                     _feedbackExtra = Math.Max(0f,
-                        _loginError.preferredHeight + 4f - 40f);
-                    UI.Size(_loginError, 40f + _feedbackExtra);
-                    UI.Size(_registrationRoot, 408f + _feedbackExtra);
+                        _loginError.preferredHeight + 4f - SonPhoneLayout.Feedback);
+                    UI.Size(_loginError, SonPhoneLayout.Feedback + _feedbackExtra);
+                    UI.Size(_registrationRoot, SonPhoneLayout.RegistrationHeight + _feedbackExtra);
                     UpdateViewport(true);
                 }
             }
@@ -1440,7 +1439,7 @@ namespace BrateVo
             }
             UI.Paragraph(_body, item.Name, 22).fontStyle = FontStyle.Bold;
             RectTransform header = UI.Row(_body, 76f, 8f);
-            Text images = QuantityBadge(header, item.Icon,
+            Text badge = QuantityBadge(header, item.Icon,
                 _cart.GetValueOrDefault(item.ItemId)?.Quantity ?? 0, 72f);
             RectTransform details = UI.Column(header, 1f);
             UI.Line(details, CategoryName(item.Category), 22f, 14, UI.Muted);
@@ -1453,7 +1452,7 @@ namespace BrateVo
             if (note != null) UI.Paragraph(_body, note, 14, UI.Muted);
             UI.Paragraph(_body, item.Description, 16, UI.Ink);
             UI.Line(_body, ModText.T("Quantity"), 24f, 14, UI.Muted);
-            Quantity(item, new QuantityView(images, price), _body);
+            Quantity(item, new QuantityView(badge, price), _body);
             CatalogNext();
         }
 

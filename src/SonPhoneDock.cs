@@ -218,8 +218,8 @@ namespace BrateVo
                     _hasMoved = true;
                 }
             }
-            var socketInverse = SonPhoneDock.Socket!.parent;
-            Vector3 offset = socketInverse.InverseTransformPoint(_phone.transform.position) - socketInverse.InverseTransformPoint(SonPhoneDock.Position);
+            var socketParent = SonPhoneDock.Socket!.parent;
+            Vector3 offset = socketParent.InverseTransformPoint(_phone.transform.position) - socketParent.InverseTransformPoint(SonPhoneDock.Position);
             bool fits = _hasMoved && SonPhoneDockRules.Fits(new(offset.x, offset.y, offset.z),
                 Quaternion.Angle(_phone.transform.rotation, SonPhoneDock.Rotation));
             bool docked = _placement.Update(Time.unscaledTime >= _readyAt, start, active, release, fits);
@@ -251,11 +251,11 @@ namespace BrateVo
                 Vector3 next = Vector3.MoveTowards(_phone.transform.position, _target, 1.2f * Time.unscaledDeltaTime);
                 // Every collider corner stays above the deck top.
                 Vector3 local = anchorParent.InverseTransformPoint(next);
-                Vector3 r = anchorParent.InverseTransformDirection(_phone.transform.up);
-                Vector3 d = anchorParent.InverseTransformDirection(_phone.transform.right);
-                Vector3 f = anchorParent.InverseTransformDirection(_phone.transform.forward);
-                float extent = .085f * Mathf.Abs(r.y) + .05f * Mathf.Abs(d.y)
-                    + .007f * Mathf.Abs(f.y);
+                Vector3 up = anchorParent.InverseTransformDirection(_phone.transform.up);
+                Vector3 right = anchorParent.InverseTransformDirection(_phone.transform.right);
+                Vector3 forward = anchorParent.InverseTransformDirection(_phone.transform.forward);
+                float extent = .085f * Mathf.Abs(up.y) + .05f * Mathf.Abs(right.y)
+                    + .007f * Mathf.Abs(forward.y);
                 local.y = Mathf.Max(local.y, .016f + extent);
                 _phone.transform.position = anchorParent.TransformPoint(local);
             }

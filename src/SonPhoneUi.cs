@@ -55,14 +55,14 @@ internal static class SonPhoneUi
         get
         {
             if (_icon != null) return _icon;
-            _iconTexture ??= LoadTexture("StrainONator.SonAppIcon.png", "SON_AppIcon");
+            _iconTexture ??= LoadTexture(SonPhoneLayout.IconResource, "SON_AppIcon");
             _icon = Sprite.Create(_iconTexture, new Rect(0, 0, _iconTexture.width, _iconTexture.height), new Vector2(.5f, .5f));
             UnityEngine.Object.DontDestroyOnLoad(_icon);
             return _icon;
         }
     }
 
-    internal static Texture2D LoginBackground => _loginTexture ??= LoadTexture("StrainONator.SonLoginBackground.png", "SON_LoginBackground");
+    internal static Texture2D LoginBackground => _loginTexture ??= LoadTexture(SonPhoneLayout.BackgroundResource, "SON_LoginBackground");
     internal static string Money(long cents) => SonShippingRules.Money(cents);
 
     private static Texture2D LoadTexture(string resource, string name)

@@ -90,7 +90,6 @@ public static class SonShippingNoticeRules
 
     public static string Message(string propertyName, SonArrivalBlockReason reason)
     {
-        var property = propertyName;
         var detail = reason switch
         {
             SonArrivalBlockReason.PropertyNotOwned => "you no longer own this property.",
@@ -101,6 +100,6 @@ public static class SonShippingNoticeRules
             SonArrivalBlockReason.RouteBlocked => "the access route is obstructed or the van cannot safely reach the dock.",
             _ => "the delivery van could not be safely prepared.",
         };
-        return $"Son's Shipping is blocked at {property}: {detail} We're waiting and will retry during this arrival window. If it stays blocked, we'll return at the next scheduled arrival. Your cargo and paid fees are kept. There is no additional charge.";
+        return $"Son's Shipping is blocked at {propertyName}: {detail} We're waiting and will retry during this arrival window. If it stays blocked, we'll return at the next scheduled arrival. Your cargo and paid fees are kept. There is no additional charge.";
     }
 }

@@ -142,7 +142,7 @@ internal static class SonProgression {
             SonTutorials.Step("mixing.finished", kind);
             return;
         }
-        string asset = step switch {
+        string tutorialStep = step switch {
             "regene_prototype" => "prototype.produced",
             "seed_repackaged" => "seed.repackaged",
             "pickup_requested" => "pickup.requested",
@@ -153,7 +153,7 @@ internal static class SonProgression {
             "regene_processing" => "machine.processing",
             _ => step
         };
-        SonTutorials.Step(asset, kind);
+        SonTutorials.Step(tutorialStep, kind);
     }
 
     internal static void RecordProduction(int quality, StrainKind? kind, string productId = null) {

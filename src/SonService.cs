@@ -55,7 +55,7 @@ internal static class SonService
     internal static void NotifyChanged()
     {
         if (Changed == null) return;
-        foreach (Action handler in Changed.GetInvocationList().Cast<Action>())
+        foreach (Action handler in Changed.GetInvocationList())
         {
             try { handler(); }
             catch (Exception e) { BrateVoMod.Log.Warning("SON display refresh failed: " + e.Message); }

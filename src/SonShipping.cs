@@ -214,8 +214,8 @@ public static class SonShipping {
 		if (currentMinute != _lastMinute && Save.DeliveriesInstant)
 			PrepareInstantDeliveries(currentMinute);
 		// Vans advance their travel every frame, before the per-minute work below.
-		foreach (SonVanRuntime travel in SonVanRuntime.All.ToArray())
-			travel.TickTravel();
+		foreach (SonVanRuntime van in SonVanRuntime.All.ToArray())
+			van.TickTravel();
 		SonLeftoverBoxes.Update();
 		if (currentMinute == _lastMinute) return;
 		_lastMinute = currentMinute;

@@ -36,7 +36,7 @@ internal static class SonShippingBadge
     private static bool _warned;
 
     private static bool Owns(MessageConversation conversation) =>
-        string.Equals(conversation._sender?._npcId, "strainonator.sons.shipping", StringComparison.Ordinal);
+        string.Equals(conversation._sender?._npcId, SonShippingContact.ContactId, StringComparison.Ordinal);
 
     // The shipping contact's row wears an orange "S" badge in place of its initial.
     internal static void Refresh(MessageConversation conversation, bool force)

@@ -20,7 +20,7 @@ public sealed class SonShippingContact : NPC
     private static readonly Queue<(string Text, Action Sent, Func<bool> Current)> Notices = new();
     private static readonly Dictionary<string, double> RecentErrors = new(StringComparer.Ordinal);
     private static readonly RuntimeRetryGate UpdateGate = new(0.25f);
-    private static readonly SonMessageVisibility Visibility = new("strainonator.sons.shipping");
+    private static readonly SonMessageVisibility Visibility = new(ContactId);
     private static SonShippingContact _contact;
     private static MSGConversation _conversation;
     private static SendableMessage _manage;

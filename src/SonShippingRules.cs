@@ -18,7 +18,7 @@ public static class SonShippingRules
     {
         if (vanSlots < 1 || stackLimit < 1)
             throw new InvalidOperationException(ModText.T("Shipping storage capacity is unavailable."));
-        return (int)Math.Min(10_000L, (long)vanSlots * stackLimit);
+        return (int)Math.Min(MaximumLineQuantity, (long)vanSlots * stackLimit);
     }
 
     public static long Cents(decimal price)

@@ -1,7 +1,7 @@
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Quests;
 using UnityEngine;
-using S1ConsoleAttribute = Il2CppScheduleOne.Console;
+using GameConsole = Il2CppScheduleOne.Console;
 namespace BrateVo;
 
 // "start son": completes the story missions up to the warehouse, one per second, then starts SON's introduction.
@@ -40,7 +40,7 @@ internal static class SonStartSequence {
         }
         catch (Exception exception) {
             Running = false;
-            S1ConsoleAttribute.LogCommandError(exception.Message);
+            GameConsole.LogCommandError(exception.Message);
             BrateVoMod.Log.Warning("start son stopped: " + exception);
         }
     }

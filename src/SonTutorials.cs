@@ -232,7 +232,7 @@ internal static class SonTutorials
         foreach (var material in seen.Where(s => s.Quantity > 0))
         {
             StrainRecord? recipe =
-                ReGeneItems.TryPrototype(material.Id, out var gift) ? gift
+                ReGeneItems.TryPrototype(material.Id, out var prototype) ? prototype
                 : SonProgressionHooks.Strain(material.Id);
             if (recipe is not null && SonTutorialPlan.RecordCarriedOutput(
                     SonService.Save.Tutorials, material.Id, material.Quantity, recipe))

@@ -92,7 +92,7 @@ internal static class SonVanTransfers
         var originalTutorials = SonService.Save.Tutorials.ToArray();
         var id = Guid.NewGuid();
         var samples = pickup.Samples.ToArray(); samples[i] = sample with { Collected = true, ReceiptId = id };
-        var complete = pickup with { Samples = samples, Revision = pickup.Revision + 1,
+        var updatedPickup = pickup with { Samples = samples, Revision = pickup.Revision + 1,
             Status = samples.All(s => s.Collected) ? SonPickupStatus.Complete : SonPickupStatus.Arrived };
         var before = item.GetCopy(item.Quantity);
         var delivered = before.GetCopy(required);
@@ -108,7 +108,7 @@ internal static class SonVanTransfers
                     throw new InvalidOperationException(ModText.T("Prototype removal was not confirmed; registration cancelled."));
                 SonService.RegisterStrain(sample.RecipeKey, sample.Name);
                 if (!StrainPersistence.Data.Registered.Contains(sample.RecipeKey)) throw new InvalidOperationException(ModText.T("Registration was rejected."));
-                SonShipping.Replace(complete);
+                SonShipping.Replace(updatedPickup);
             }, () =>
             {
                 SonShipping.Replace(pickup);
@@ -205,8 +205,7 @@ internal static class SonVanTransfers
     {
         var source = manager.draggedSlot?.assignedSlot;
         if (source == null) { _gesture = false; return true; }
-        var hoveredUi = manager.GetHoveredItemSlot();
-        var target = hoveredUi?.assignedSlot;
+        var target = manager.GetHoveredItemSlot()?.assignedSlot;
         if (!_gesture && !SonVanRuntime.Owns(source) && !SonVanRuntime.Owns(target)) return true;
         if (_handledFrame == Time.frameCount) return false;
         _handledFrame = Time.frameCount;

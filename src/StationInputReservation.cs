@@ -20,7 +20,7 @@ internal static class StationInputReservation
         if (items.Any(i => i.Quantity < quantity))
             throw new InvalidOperationException("Not enough station inputs.");
 
-        var receipt = new StationInputReceipt
+        return new StationInputReceipt
         {
             Indices = indices.ToArray(),
             Quantities = indices.Select(_ => quantity).ToArray(),
@@ -28,7 +28,6 @@ internal static class StationInputReservation
             Before = items.Select(Snapshot).ToArray(),
             After = items.Select(i => Snapshot(i.Quantity == quantity ? null : i.GetCopy(i.Quantity - quantity))).ToArray(),
         };
-        return receipt;
     }
 
     private static bool Same(ReGeneSlotSave a, ReGeneSlotSave b) => a.Json == b.Json && a.Type == b.Type;

@@ -15,10 +15,10 @@ internal static class SupplierDropRules
 
     internal static float[] DeductCash(IReadOnlyList<float> balances)
     {
-        if (balances.Any(b => !float.IsFinite(b) || b < 0) || balances.Sum(b => (double)b) < 500)
+        if (balances.Any(b => !float.IsFinite(b) || b < 0) || balances.Sum(b => (double)b) < StrainRules.RegistrationFee)
             throw new InvalidOperationException(ModText.T("Put $500 cash in this supplier's drop box."));
         var result = balances.ToArray();
-        var remaining = 500f;
+        var remaining = StrainRules.RegistrationFee;
         for (var i = 0; i < result.Length && remaining > 0; i++)
         {
             var used = Math.Min(result[i], remaining);
@@ -26,7 +26,7 @@ internal static class SupplierDropRules
             remaining -= used;
         }
         if (remaining != 0) throw new InvalidOperationException(ModText.T("Could not reserve the registration fee."));
-        if (Math.Round(balances.Select((balance, index) => (double)balance - result[index]).Sum(), 2, MidpointRounding.AwayFromZero) != 500)
+        if (Math.Round(balances.Select((balance, index) => (double)balance - result[index]).Sum(), 2, MidpointRounding.AwayFromZero) != StrainRules.RegistrationFee)
             throw new InvalidOperationException(ModText.T("This deposit cannot pay exactly $500 at native cash precision. Use smaller cash stacks."));
         return result;
     }

@@ -31,7 +31,7 @@ namespace BrateVo
                 var contacts = NPCManager.NPCRegistry.ToArray()
                     .Where(n => n != null && (n.TryCast<Supplier>() != null || n.TryCast<Dealer>() != null))
                     .DistinctBy(n => n.Pointer)
-                    .Select(n => (n.RelationData, n.TryCast<Supplier>()))
+                    .Select(n => (n.RelationData, Supplier: n.TryCast<Supplier>()))
                     .ToArray();
                 if (contacts.Length == 0)
                     throw new InvalidOperationException(ModText.T("No suppliers or dealers have loaded. Try again after the scene finishes loading."));
@@ -43,7 +43,7 @@ namespace BrateVo
                 {
                     if (contact.RelationData.Unlocked) continue;
                     requests++;
-                    if (contact.Item2 != null) contact.Item2.SendUnlocked();
+                    if (contact.Supplier != null) contact.Supplier.SendUnlocked();
                     else contact.RelationData.Unlock(NPCRelationData.EUnlockType.DirectApproach, true);
                 }
                 Il2CppScheduleOne.Console.Log((Il2CppSystem.String)ModText.F($"Supplier/dealer unlock complete: {requests} native unlock requests, {already} already unlocked. Friendship, recruitment and assignments were not changed by this command."));
