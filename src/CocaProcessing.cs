@@ -8,7 +8,6 @@ using Il2CppScheduleOne.ObjectScripts;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using StrainComparer = System.StringComparer;
 
 namespace BrateVo
 {
@@ -42,7 +41,7 @@ namespace BrateVo
     static partial class CocaDrying
     {
         static bool _warned;
-        static readonly Dictionary<string, ItemDefinition> Leaves = new(StrainComparer.Ordinal);
+        static readonly Dictionary<string, ItemDefinition> Leaves = new(StringComparer.Ordinal);
         internal static void Track(ItemDefinition leaf, ItemDefinition donor)
         {
             if (donor.ID == "cocaleaf" && leaf.ID.StartsWith("strainonator.", StringComparison.Ordinal) && leaf.ID.EndsWith(".leaf", StringComparison.Ordinal))

@@ -165,15 +165,15 @@ internal static class CustomProductIcons
     {
         foreach (var (pointer, view) in Views.ToArray())
         {
-            if (view.Ui == null || view.Ui.IconImg == null || view.Ui.itemInstance?.TryCast<ProductItemInstance>() is not { } ui
-                || ui.Definition.ID != view.Product || ui.AppliedPackaging?.ID != view.Packaging)
+            if (view.Ui == null || view.Ui.IconImg == null || view.Ui.itemInstance?.TryCast<ProductItemInstance>() is not { } item
+                || item.Definition.ID != view.Product || item.AppliedPackaging?.ID != view.Packaging)
             {
                 Views.Remove(pointer);
                 continue;
             }
             // Exact Il2Cpp objects are required: catalog ProductDefinition subclasses have id-derived GetHashCode,
             // so HashSet membership would alias every generated strain whose ID starts with that catalog strain.
-            if (view.Product != entry.Product.ID || ui.Definition.Pointer != entry.Product.Pointer) continue;
+            if (view.Product != entry.Product.ID || item.Definition.Pointer != entry.Product.Pointer) continue;
             if (Icon(entry, view.Packaging, manager) is { } icon) view.Ui.IconImg.sprite = icon;
         }
     }

@@ -88,9 +88,9 @@ static class EmployeeAssignment
     {
         if (!IsPlayerOnly(station))
             return;
-        var chemist = station.stationConfiguration?.AssignedChemist;
-        if (chemist?.SelectedNPC != null && chemist.SelectedNPC.Pointer == employee.Pointer)
-            chemist.SetNPC(null, true);
+        var assignedChemist = station.stationConfiguration?.AssignedChemist;
+        if (assignedChemist?.SelectedNPC != null && assignedChemist.SelectedNPC.Pointer == employee.Pointer)
+            assignedChemist.SetNPC(null, true);
     }
 }
 

@@ -28,13 +28,13 @@ internal static class ExchangePlanner
 				throw new InvalidOperationException(ModText.T("Invalid input slot or quantity."));
 			required[cost.Slot]=checked(required.GetValueOrDefault(cost.Slot)+cost.Quantity);
 		}
-		foreach(var required1 in required)
+		foreach(var requirement in required)
 		{
-			var item=next[required1.Key];
-			if(removeLocked[required1.Key]||item==null||quantity(item)<required1.Value)
+			var item=next[requirement.Key];
+			if(removeLocked[requirement.Key]||item==null||quantity(item)<requirement.Value)
 				throw new InvalidOperationException(ModText.T("An input item is missing or locked."));
-			int left=quantity(item)-required1.Value;
-			next[required1.Key]=left==0?null:copy(item,left);
+			int left=quantity(item)-requirement.Value;
+			next[requirement.Key]=left==0?null:copy(item,left);
 		}
 		foreach(var output in outputs)
 		{

@@ -18,8 +18,7 @@ static class GeneticsActions
         if (!GeneticsItems.Inputs.TryGetValue(input.ItemInstance?.Definition.ID ?? string.Empty, out var parent)
             || parent.Kind == StrainKind.Spores)
             throw new InvalidOperationException(ModText.T("Select a male seed or Base Pseudo."));
-        var ingredientId = IngredientId(ingredient);
-        var record = StrainPersistence.Add(StrainRules.Append(parent, ingredientId, name));
+        var record = StrainPersistence.Add(StrainRules.Append(parent, IngredientId(ingredient), name));
         InventoryExchange.Run([ new(input, 1), new(ingredient, 1) ], [ GeneticsItems.Get(record.InputId).GetDefaultInstance() ]);
     }
 

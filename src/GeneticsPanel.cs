@@ -127,9 +127,9 @@ internal static class GeneticsPanel
     {
         if (_open)
         {
-            PlayerCamera? reopenCam = PlayerSingleton<PlayerCamera>.Instance;
-            if (_target == null || reopenCam == null || Input.GetKeyDown(KeyCode.F6) ||
-                Vector3.Distance(_target.transform.position, reopenCam.transform.position) > 4f) { Close(); return; }
+            PlayerCamera? camera = PlayerSingleton<PlayerCamera>.Instance;
+            if (_target == null || camera == null || Input.GetKeyDown(KeyCode.F6) ||
+                Vector3.Distance(_target.transform.position, camera.transform.position) > 4f) { Close(); return; }
             if (_pending != null)
             {
                 Action action = _pending; _pending = null;
@@ -138,8 +138,8 @@ internal static class GeneticsPanel
             else if (_selecting && !GeneticsSelectionMenu.IsOpen || _naming && GeneticsSelectionMenu.NamingScreen?.IsOpen != true) Close();
             if (_open)
             {
-                reopenCam.SetCanLook(false);
-                reopenCam.FreeMouse(true);
+                camera.SetCanLook(false);
+                camera.FreeMouse(true);
                 PlayerSingleton<PlayerMovement>.Instance.CanMove = false;
                 InventoryExchange.Inventory.SetEquippingEnabled(false);
             }
@@ -150,10 +150,10 @@ internal static class GeneticsPanel
         RaycastHit hit = default;
         if (cam == null || !cam.CanLook || !cam.LookRaycast(3f, ref hit, -1, true, 0f)) return;
         BuildableItem? buildable = hit.collider.GetComponentInParent<BuildableItem>();
-        bool frozenChamber = buildable != null && !buildable.isGhost && buildable.Initialized && !buildable.IsDestroyed &&
+        bool isStation = buildable != null && !buildable.isGhost && buildable.Initialized && !buildable.IsDestroyed &&
                              (buildable.ItemInstance?.Definition.ID is "strainonator.filter" or "strainonator.sporechamber" ||
                               buildable.TryCast<MixingStation>() != null);
-        if (frozenChamber) { Open(buildable!); return; }
+        if (isStation) { Open(buildable!); return; }
         Supplier? supplier = hit.collider.GetComponentInParent<Supplier>();
         if (supplier != null && supplier.RelationData.Unlocked) Open(supplier);
     }

@@ -21,10 +21,10 @@ internal static class HeavenlyMethVisuals
   private static readonly Dictionary<int, (MeshRenderer Renderer, Material Original, Material Copy)> LiquidMaterials = [];
   private static readonly Dictionary<int, (Renderer Renderer, Material Original, Material Copy)> OvenMaterials = [];
   private static readonly Color32 CrystalBlue = new(125, 215, 245, 175);
-  private static readonly Color32 LiquidBlue = new(120, 215, 255, 90);
+  private static readonly Color32 LiquidBlue = new(120, 215, 255, HeavenlyMethRules.LiquidAlpha);
 
   internal static Color32 LiquidColor(int quality) =>
-    quality == 3 ? new(70, 140, 90, 90) : LiquidBlue;
+    quality == 3 ? new(70, 140, 90, HeavenlyMethRules.LiquidAlpha) : LiquidBlue;
 
   internal static Color32 CrystalColor(int quality) =>
     quality == 3 ? new(140, 215, 240, 175) : CrystalBlue;

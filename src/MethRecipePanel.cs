@@ -54,7 +54,7 @@ internal static class MethRecipePanel {
     }
     internal static void ExplainLock(ChemistryStationInterface panel){
         foreach(var text in panel.GetComponentsInChildren<Il2CppTMPro.TMP_Text>(true)){
-            if(text.text is "Chemistry Station" or "Ingredients" or "Output"){text.enableAutoSizing=false;text.fontSize=text.text=="Chemistry Station"?24:16;}
+            if(text.text is "Chemistry Station" or "Ingredients" or "Output"){text.enableAutoSizing=false;text.fontSize=text.text=="Chemistry Station"?StationTextRules.TitleSize:StationTextRules.BodySize;}
         }
         if(panel.InstructionLabel!=null){panel.InstructionLabel.enableAutoSizing=false;panel.InstructionLabel.fontSize=16;panel.InstructionLabel.enableWordWrapping=true;panel.InstructionLabel.overflowMode=Il2CppTMPro.TextOverflowModes.Ellipsis;}
         var recipe=panel.selectedRecipe?.Recipe; if(recipe==null||!MethRecipes.NativeRecipes.ContainsKey(recipe.RecipeID))return;

@@ -122,17 +122,17 @@ internal static class MixerPanelLabels
     internal static void Refresh(MixingStationInterface panel)
     {
         bool spore = NativeGeneticsMixing.Chamber(panel.Station);
-        bool fermenter = NativeFiltration.IsFilter(panel.Station);
+        bool refinery = NativeFiltration.IsFilter(panel.Station);
         // A temporary mushroom substitution must not leak into this station's
         // other generated windows when the player switches machines.
         if (!spore)
             SporeChamberPanel.Hide();
-        if (!fermenter)
+        if (!refinery)
             RefineryBeakerPanel.Hide();
         string? item = panel.Station?.CurrentMixOperation?.ProductID ??
             panel.Station?.ProductSlot?.ItemInstance?.Definition.ID;
-        string? native = Title(panel);
-        if (native == null && !NativeGeneticsMixing.Handles(panel.Station) &&
+        string? title = Title(panel);
+        if (title == null && !NativeGeneticsMixing.Handles(panel.Station) &&
             !NativeGeneticsMixing.Seed(item) && !NativeGeneticsMixing.Pseudo(item))
         {
             if (_owner == panel)
@@ -184,9 +184,9 @@ internal static class MixerPanelLabels
             {
                 string value = caption.Role switch
                 {
-                    "Title" => native ?? caption.Original,
-                    "Product" when fermenter => ModText.T("Meth Base"),
-                    "Mixer" when fermenter => "Cellurator",
+                    "Title" => title ?? caption.Original,
+                    "Product" when refinery => ModText.T("Meth Base"),
+                    "Mixer" when refinery => "Cellurator",
                     "Product" when spore => ModText.T("Left Syringe"),
                     "Mixer" when spore => ModText.T("Right Syringe"),
                     "Product" when NativeGeneticsMixing.Seed(item) => ModText.T("Seed"),
@@ -204,12 +204,12 @@ internal static class MixerPanelLabels
                 if (style.Text == null)
                     continue;
                 style.Text.enableAutoSizing = false;
-                style.Text.fontSize = style.Title ? 24 : 16;
+                style.Text.fontSize = style.Title ? StationTextRules.TitleSize : StationTextRules.BodySize;
                 style.Text.enableWordWrapping = true;
                 style.Text.overflowMode = TextOverflowModes.Ellipsis;
                 if (style.Slot)
                 {
-                    style.Text.rectTransform.sizeDelta = new(110, 44);
+                    style.Text.rectTransform.sizeDelta = new(StationTextRules.SlotWidth, 44);
                     style.Text.alignment = TextAlignmentOptions.Center;
                 }
             }
@@ -220,12 +220,12 @@ internal static class MixerPanelLabels
                 if (style.Text == null)
                     continue;
                 style.Text.resizeTextForBestFit = false;
-                style.Text.fontSize = style.Title ? 24 : 16;
+                style.Text.fontSize = style.Title ? StationTextRules.TitleSize : StationTextRules.BodySize;
                 style.Text.horizontalOverflow = HorizontalWrapMode.Wrap;
                 style.Text.verticalOverflow = VerticalWrapMode.Truncate;
                 if (style.Slot)
                 {
-                    style.Text.rectTransform.sizeDelta = new(110, 44);
+                    style.Text.rectTransform.sizeDelta = new(StationTextRules.SlotWidth, 44);
                     style.Text.alignment = TextAnchor.MiddleCenter;
                 }
             }
@@ -277,13 +277,13 @@ internal static class MixerPanelLabels
                 continue;
             if (!style.Text.enableAutoSizing)
                 style.Text.enableAutoSizing = style.Auto;
-            if (style.Text.fontSize == (style.Title ? 24 : 16))
+            if (style.Text.fontSize == (style.Title ? StationTextRules.TitleSize : StationTextRules.BodySize))
                 style.Text.fontSize = style.Size;
             if (style.Text.enableWordWrapping)
                 style.Text.enableWordWrapping = style.Wrap;
             if (style.Text.overflowMode == TextOverflowModes.Ellipsis)
                 style.Text.overflowMode = style.Overflow;
-            if (style.Slot && style.Text.rectTransform.sizeDelta == new Vector2(110, 44))
+            if (style.Slot && style.Text.rectTransform.sizeDelta == new Vector2(StationTextRules.SlotWidth, 44))
                 style.Text.rectTransform.sizeDelta = style.Dimensions;
             if (style.Slot && style.Text.alignment == TextAlignmentOptions.Center)
                 style.Text.alignment = style.Alignment;
@@ -294,13 +294,13 @@ internal static class MixerPanelLabels
                 continue;
             if (!style.Text.resizeTextForBestFit)
                 style.Text.resizeTextForBestFit = style.Auto;
-            if (style.Text.fontSize == (style.Title ? 24 : 16))
+            if (style.Text.fontSize == (style.Title ? StationTextRules.TitleSize : StationTextRules.BodySize))
                 style.Text.fontSize = style.Size;
             if (style.Text.horizontalOverflow == HorizontalWrapMode.Wrap)
                 style.Text.horizontalOverflow = style.Wrap;
             if (style.Text.verticalOverflow == VerticalWrapMode.Truncate)
                 style.Text.verticalOverflow = style.Overflow;
-            if (style.Slot && style.Text.rectTransform.sizeDelta == new Vector2(110, 44))
+            if (style.Slot && style.Text.rectTransform.sizeDelta == new Vector2(StationTextRules.SlotWidth, 44))
                 style.Text.rectTransform.sizeDelta = style.Dimensions;
             if (style.Slot && style.Text.alignment == TextAnchor.MiddleCenter)
                 style.Text.alignment = style.Alignment;

@@ -55,9 +55,8 @@ namespace BrateVo
 
         internal static bool Seed(string id)
         {
-            var owned = Owned(id) && GeneticsItems.TryInput(id, out var source) &&
+            return Owned(id) && GeneticsItems.TryInput(id, out var source) &&
                 (source.Kind == StrainKind.Weed || source.Kind == StrainKind.Coca);
-            return owned;
         }
 
         internal static bool MixerInput(string id) => Pseudo(id) || Seed(id);
@@ -450,11 +449,10 @@ namespace BrateVo
                 ? SporeChamberRuntime.AcceptsSyringe(item)
                 : NativeGeneticsMixing.MixerInput(item.Definition.ID);
             if (!chamber && !syringeInput) return true;
-            var filtersMatch = syringeInput && __instance.HardFilters.ToArray().All(f =>
+            __result = syringeInput && __instance.HardFilters.ToArray().All(f =>
                     f.TryCast<ItemFilter_UnpackagedProduct>() != null ||
                     f.TryCast<ItemFilter_MixingIngredient>() != null ||
                     f.DoesItemMatchFilter(item));
-            __result = filtersMatch;
             return false;
         }
     }

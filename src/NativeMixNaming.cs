@@ -78,11 +78,11 @@ internal static class NativeMixNaming
         var input = NativeGeneticsMixing.InputProduct(panel.Station)
                     ?? throw new System.InvalidOperationException(ModText.T("Input product is not ready."));
         var ingredient = IngredientSlot(panel).ItemInstance.Definition.TryCast<PropertyItemDefinition>();
-        var product = next.Ingredients.Length == 0
+        var effects = next.Ingredients.Length == 0
             ? input.Properties
             : panel.GetOutputProperties(input, ingredient
                 ?? throw new System.InvalidOperationException(ModText.T("Mixing ingredient is not ready.")));
-        product = EffectRecipes.Normalize(product);
+        effects = EffectRecipes.Normalize(effects);
         var known = KnownName(panel);
         if (known != null)
         {
@@ -105,8 +105,8 @@ internal static class NativeMixNaming
         {
             screen.onMixNamed += callback;
             panel._container.gameObject.SetActive(false);
-            screen.Open(product, input.DrugType,
-                ProductManager.CalculateProductValue(input.BasePrice, product));
+            screen.Open(effects, input.DrugType,
+                ProductManager.CalculateProductValue(input.BasePrice, effects));
             if (NativeGeneticsMixing.Chamber(panel.Station))
                 SonProgressionHooks.Safe(() => SonProgression.NotifyStep("machine.inputs", StrainKind.Spores));
         }

@@ -56,7 +56,7 @@ static class ProcessorIngredientGraphics
       Bounds? bounds = null;
       foreach (var renderer in source.GetComponentsInChildren<Renderer>(true))
       {
-        if (!renderer.enabled || !Visible((Transform)renderer.transform, source) ||
+        if (!renderer.enabled || !Visible(renderer.transform, source) ||
             lod.Contains(renderer.GetInstanceID()) && !selected.Contains(renderer.GetInstanceID())) continue;
         var mesh = MeshOf(renderer);
         if (mesh == null) continue;
@@ -152,7 +152,7 @@ static class ProcessorIngredientGraphics
 
   static bool Visible(Transform node, Transform source)
   {
-    for (var item = node; item != source && item != null; item = (Transform)item.parent)
+    for (var item = node; item != source && item != null; item = item.parent)
       if (!item.gameObject.activeSelf) return false;
     return true;
   }

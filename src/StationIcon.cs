@@ -16,8 +16,8 @@ internal static class StationIcon
             var camera = generator.ItemContainer.InverseTransformPoint(generator.CameraPosition.transform.position);
             var viewDirection = new Vector3(camera.x, 0, camera.z);
             if (viewDirection.sqrMagnitude < .0001f) return null;
-            var roundTowardsCamera = Quaternion.FromToRotation(Vector3.back, viewDirection.normalized);
-            model.localRotation = roundTowardsCamera * Quaternion.Euler(0, -25, 0);
+            var faceCamera = Quaternion.FromToRotation(Vector3.back, viewDirection.normalized);
+            model.localRotation = faceCamera * Quaternion.Euler(0, -25, 0);
             return IconFactory.GenerateIconSprite(model, 256, skinned, true, .76f);
         }
         finally { model.localRotation = originalRotation; }
